@@ -49,7 +49,7 @@ namespace Architect
             // Fires only on Ctrl+I, with a local player and no other UI claiming input.
             if (!Input.GetKeyDown(KeyCode.I) ||
                 (!Input.GetKey(KeyCode.LeftControl) && !Input.GetKey(KeyCode.RightControl)) ||
-                Player.m_localPlayer == null || !Plugin.UiFree())
+                Player.m_localPlayer == null || !Plugin.UiLivre())
                 return;
             Toggle();
         }

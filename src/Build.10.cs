@@ -52,9 +52,9 @@ namespace Architect
             if (ghost != null) { ghost.transform.position = anchor; ghost.transform.rotation = Q; }
             Terrain.NewPlace();
             Phase = Phase.Pinned;
-            if (!BenchRequest.ResumeAssembly(anchor)) { ErasePlace(); Clear(); Plugin.Say("Planning without a bench discarded; use the hammer to select again."); yield break; }
+            if (!BenchRequest.ResumeAssembly(anchor)) { ErasePlace(); Clear(); Plugin.Dizer("Planning without a bench discarded; use the hammer to select again."); yield break; }
             nextAnalysis = 0f;
-            Plugin.Say($"saved area of {blueprintData.Name} restored");
+            Plugin.Dizer($"saved area of {blueprintData.Name} restored");
           }
           catch (Exception e)
           {
@@ -99,7 +99,7 @@ namespace Architect
       }
       searching = false;
       if (!found)
-        Plugin.Notify("could not find a spot within 24 m that works with just a hoe and stone without burying the floor; try another point or rotation");
+        Plugin.Avisar("could not find a spot within 24 m that works with just a hoe and stone without burying the floor; try another point or rotation");
       else
       {
         automaticMode = false; adjustY = 0f;
@@ -107,7 +107,7 @@ namespace Architect
         if (ghost != null) { ghost.transform.position = anchor; ghost.transform.rotation = Q; }
         Terrain.NewPlace();
         Pin();
-        Plugin.Say(string.Format(CultureInfo.InvariantCulture, "flattest spot: ({0:0}; {1:0}), locked; Backspace releases", where.x, where.z));
+        Plugin.Dizer(string.Format(CultureInfo.InvariantCulture, "flattest spot: ({0:0}; {1:0}), locked; Backspace releases", where.x, where.z));
       }
     }
 
@@ -157,7 +157,7 @@ namespace Architect
       if (error != null)
       {
         Plugin.Log.LogError($"Reposition containers: {error}");
-        Plugin.Notify(error.GetBaseException().Message);
+        Plugin.Avisar(error.GetBaseException().Message);
       }
     }
 

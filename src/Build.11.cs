@@ -257,7 +257,7 @@ internal static partial class Build
                     PileTakeAll.Changed(settlement.Key.GetInventory());
                 }
 
-            Plugin.Notify("The server did not authorize reusing the chests.");
+            Plugin.Avisar("The server did not authorize reusing the chests.");
             yield break;
         }
 

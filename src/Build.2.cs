@@ -142,10 +142,10 @@ namespace Architect
                 return;
             }
             Plugin.Log.LogInfo("Build pinned at the saved location of " + blueprintData.Name + " at " + anchor + " rotation " + rotation);
-            Plugin.Notify(blueprintData.Name + (RepairMode ? ": consertando." : ": at the saved location."));
+            Plugin.Avisar(blueprintData.Name + (RepairMode ? ": consertando." : ": at the saved location."));
         }
 
-        internal static bool Aiming => ((Phase == Phase.Aiming || Phase == Phase.Pinned) && Tools.AssembleInHand()) || (Dismantle.IsActive && Plugin.WithHammer());
+        internal static bool Aiming => ((Phase == Phase.Aiming || Phase == Phase.Pinned) && Tools.AssembleInHand()) || (Dismantle.IsActive && Plugin.ComMartelo());
 
         internal static bool IsBlueprintPiece(Piece p)
         {
@@ -187,7 +187,7 @@ namespace Architect
             if (Phase == Phase.Pinned && Time.time >= nextAnalysis && !previewInProgress && !counting)
             {
                 nextAnalysis = Time.time + 1f;
-                Plugin.Instance.StartCoroutine(ReviewPreview());
+                Plugin.Instancia.StartCoroutine(ReviewPreview());
             }
 
             if (Phase != Phase.Aiming) DestroyGhost();
@@ -197,7 +197,7 @@ namespace Architect
                 if (ghost != null) { ghost.transform.position = anchor; ghost.transform.rotation = Q; }
             }
 
-            if (!Plugin.WithHammer())
+            if (!Plugin.ComMartelo())
             {
                 if (ghost != null) ghost.SetActive(false);
                 return;
@@ -208,42 +208,42 @@ namespace Architect
             bool behind = Phase == Phase.Pinned && !Tools.AssembleInHand();
             if (ghost != null) ghost.SetActive(!behind);
             if (behind) return;
-            if (!Plugin.UiFree()) return;
+            if (!Plugin.UiLivre()) return;
             bool alt = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
 
             if (Phase == Phase.Constructing)
             {
-                if (Input.GetKeyDown(Plugin.BackKey.Value))
+                if (Input.GetKeyDown(Plugin.TeclaVoltar.Value))
                 {
                     stopConstruction = true;
-                    Plugin.Say("stopping the build; the material of the missing pieces goes back to the chest");
+                    Plugin.Dizer("stopping the build; the material of the missing pieces goes back to the chest");
                 }
                 return;
             }
 
             bool click = Input.GetMouseButtonDown(0);
-            float wheel = Plugin.Wheel();
+            float wheel = Plugin.Roda();
 
             if (Phase == Phase.Aiming)
             {
                 if (searching) return;
-                if (Input.GetKeyDown(Plugin.BackKey.Value)) { OpenList(); return; }
-                if (blueprintData != null && Input.GetKeyDown(Plugin.AutoKey.Value)) { Plugin.Instance.StartCoroutine(LookUp()); return; }
-                if (Input.GetKeyDown(Plugin.NextKey.Value)) Swap(1);
-                if (Input.GetKeyDown(Plugin.PreviousKey.Value)) Swap(-1);
+                if (Input.GetKeyDown(Plugin.TeclaVoltar.Value)) { OpenList(); return; }
+                if (blueprintData != null && Input.GetKeyDown(Plugin.TeclaAuto.Value)) { Plugin.Instancia.StartCoroutine(LookUp()); return; }
+                if (Input.GetKeyDown(Plugin.TeclaProxima.Value)) Swap(1);
+                if (Input.GetKeyDown(Plugin.TeclaAnterior.Value)) Swap(-1);
 
                 // The wheel turns the plan in 22.5 degree steps. With Shift held it raises or
                 // lowers the plan in 0.25 steps instead.
                 if (wheel != 0 && !alt) rotation = Mathf.Repeat(rotation + wheel * 22.5f, 360f);
                 if (wheel != 0) { if (alt) adjustY += wheel * 0.25f; }
 
-                if (Input.GetKeyDown(Plugin.RotateLeftKey.Value)) rotation = Mathf.Repeat(rotation - (alt ? 90 : 22.5f), 360f);
-                if (Input.GetKeyDown(Plugin.RotateRightKey.Value)) rotation = Mathf.Repeat(rotation + (alt ? 90 : 22.5f), 360f);
+                if (Input.GetKeyDown(Plugin.TeclaGirarEsq.Value)) rotation = Mathf.Repeat(rotation - (alt ? 90 : 22.5f), 360f);
+                if (Input.GetKeyDown(Plugin.TeclaGirarDir.Value)) rotation = Mathf.Repeat(rotation + (alt ? 90 : 22.5f), 360f);
 
-                if (Input.GetKeyDown(Plugin.RaiseKey.Value)) adjustY += alt ? 1f : 0.25f;
-                if (Input.GetKeyDown(Plugin.LowerKey.Value)) adjustY -= alt ? 1f : 0.25f;
+                if (Input.GetKeyDown(Plugin.TeclaSubir.Value)) adjustY += alt ? 1f : 0.25f;
+                if (Input.GetKeyDown(Plugin.TeclaDescer.Value)) adjustY -= alt ? 1f : 0.25f;
                 // Toggling automatic mode also resets the manual height offset.
-                if (Input.GetKeyDown(Plugin.RaiseOnlyKey.Value)) { automaticMode = !automaticMode; adjustY = 0; }
+                if (Input.GetKeyDown(Plugin.TeclaSoSubir.Value)) { automaticMode = !automaticMode; adjustY = 0; }
 
                 if (blueprintData == null) return;
                 TakeAim();
@@ -257,14 +257,14 @@ namespace Architect
                     // A 0.2 s analysis delays the next one by 0.8 s.
                     nextAnalysis = Time.time + Interval(0.25f, 4f);
                 }
-                if (click || Input.GetKeyDown(Plugin.ConfirmKey.Value)) Pin();
+                if (click || Input.GetKeyDown(Plugin.TeclaConfirmar.Value)) Pin();
             }
             else
             {
                 if (Time.time >= nextAnalysis)
                 {
                     nextAnalysis = Time.time + 1f;
-                    if (!previewInProgress) Plugin.Instance.StartCoroutine(ReviewPreview());
+                    if (!previewInProgress) Plugin.Instancia.StartCoroutine(ReviewPreview());
                 }
             }
         }
@@ -295,7 +295,7 @@ namespace Architect
 
         private static void SolicitPreview()
         {
-            if (!previewInProgress) Plugin.Instance.StartCoroutine(ReviewPreview());
+            if (!previewInProgress) Plugin.Instancia.StartCoroutine(ReviewPreview());
         }
 
         /// <summary>
@@ -364,7 +364,7 @@ namespace Architect
 
         internal static void InteractBench()
         {
-            if (Phase != Phase.Pinned || blueprintData == null) { Plugin.Notify("select a blueprint and confirm the area in Build before using the table"); return; }
+            if (Phase != Phase.Pinned || blueprintData == null) { Plugin.Avisar("select a blueprint and confirm the area in Build before using the table"); return; }
             // Ignored during the countdown or while a popup or confirmation is open.
             if (counting || UnifiedPopup.IsVisible() || VanillaConfirmation.IsOpenNow) return;
             UpdatePanelLight();
@@ -382,7 +382,7 @@ namespace Architect
             // The notice is spoken and logged each time the question is built.
             if (notice != null)
             {
-                Plugin.Say(notice);
+                Plugin.Dizer(notice);
                 Plugin.Log.LogInfo("build released with " + notice);
             }
             return question + " (" + (BlueprintSupport.ApprovedFlattening
@@ -410,11 +410,11 @@ namespace Architect
                     int all = Terrain.NHoeRaise + Terrain.NHoeLower + Terrain.NStone + Terrain.NPickaxe + Terrain.NRock + Terrain.NWater + Terrain.NLimit;
                     blocked = "ground: missing " + all + " m²";
                 }
-                Plugin.Say("not possible yet: " + blocked);
-                Plugin.Notify(blocked);
+                Plugin.Dizer("not possible yet: " + blocked);
+                Plugin.Avisar(blocked);
                 return false;
             }
-            VanillaConfirmation.Open(BuildQuestion(), () => Plugin.Instance.StartCoroutine(Countdown()), () => { });
+            VanillaConfirmation.Open(BuildQuestion(), () => Plugin.Instancia.StartCoroutine(Countdown()), () => { });
             return true;
         }
 
@@ -569,11 +569,11 @@ namespace Architect
 
         internal static void ConstructFromPanel()
         {
-            if (Net.AwaitingResponse()) { Plugin.Notify("Waiting for the current operation."); return; }
+            if (Net.AwaitingResponse()) { Plugin.Avisar("Waiting for the current operation."); return; }
             // Large plans go through the staged confirmation, started only once at a time.
             if (blueprintData != null && blueprintData.Pieces.Count > 64)
             {
-                if (!confirmingConstruction) Plugin.Instance.StartCoroutine(ConfirmConstructionInParts());
+                if (!confirmingConstruction) Plugin.Instancia.StartCoroutine(ConfirmConstructionInParts());
                 return;
             }
             Analyze();
@@ -582,10 +582,10 @@ namespace Architect
             {
                 var missing = new List<string>();
                 foreach (var kv in stations) if (!kv.Value) missing.Add(kv.Key);
-                Plugin.Notify(StationsMessageRule.Create("construir", missing, Name) ?? "You can't do that");
+                Plugin.Avisar(StationsMessageRule.Create("construir", missing, Name) ?? "You can't do that");
                 return;
             }
-            Plugin.Instance.StartCoroutine(Countdown());
+            Plugin.Instancia.StartCoroutine(Countdown());
         }
 
         private static IEnumerator Countdown()
@@ -609,7 +609,7 @@ namespace Architect
             seconds = 0;
             counting = false;
             // Construction starts only if the plan is still pinned after the 3 seconds.
-            if (Phase == Phase.Pinned) Plugin.Instance.StartCoroutine(Construct());
+            if (Phase == Phase.Pinned) Plugin.Instancia.StartCoroutine(Construct());
         }
 
     }

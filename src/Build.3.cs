@@ -37,7 +37,7 @@ namespace Architect
             if (!Net.Responded || !Net.IsActive || !Net.Assemble)
             {
                 Phase = Phase.TurnedOff;
-                Plugin.Notify("You can't do that");
+                Plugin.Avisar("You can't do that");
                 yield break;
             }
             // Move-build files come first and saved blueprints after. index points into this
@@ -47,7 +47,7 @@ namespace Architect
             if (files.Count == 0)
             {
                 Phase = Phase.TurnedOff;
-                Plugin.Notify("no .blueprint in " + BlueprintData.Folder);
+                Plugin.Avisar("no .blueprint in " + BlueprintData.Folder);
                 yield break;
             }
             Phase = Phase.Aiming;
@@ -116,13 +116,13 @@ namespace Architect
             repairKey = null;
             Terrain.Forget();
             try { blueprintData = BlueprintData.Load(files[index]); }
-            catch (Exception e) { Plugin.Notify("could not read " + Path.GetFileName(files[index]) + ": " + e.Message); return; }
+            catch (Exception e) { Plugin.Avisar("could not read " + Path.GetFileName(files[index]) + ": " + e.Message); return; }
             // A blueprint where no piece is known to the game is rejected outright.
-            if (blueprintData.Pieces.Count == 0) { Plugin.Notify(blueprintData.Name + ": no piece the game knows"); blueprintData = null; return; }
+            if (blueprintData.Pieces.Count == 0) { Plugin.Avisar(blueprintData.Name + ": no piece the game knows"); blueprintData = null; return; }
             if (!suppressGhost) CreateGhost();
             string msg = blueprintData.Name + ": " + blueprintData.Pieces.Count + " pieces";
             if (blueprintData.Unknown.Count > 0) msg += "\npieces the game does not know (left out): " + string.Join(", ", blueprintData.Unknown.ToArray());
-            Plugin.Say(msg);
+            Plugin.Dizer(msg);
         }
 
         private static void TakeAim()
@@ -470,7 +470,7 @@ namespace Architect
             List<Container> list = new List<Container>();
             if (blueprintData == null || Player.m_localPlayer == null) return list;
             List<Piece> pieces = new List<Piece>();
-            Piece.GetAllPiecesInRadius(BuildBench.Active != null ? BuildBench.Active.transform.position : anchor, Plugin.ChestRadius.Value, pieces);
+            Piece.GetAllPiecesInRadius(BuildBench.Active != null ? BuildBench.Active.transform.position : anchor, Plugin.RaioBau.Value, pieces);
             foreach (Piece p in pieces)
             {
                 Container c = p != null ? p.GetComponentInChildren<Container>() : null;
@@ -480,7 +480,7 @@ namespace Architect
                 if (c != null && (RepairMode || (ForUpgrade && BuildUpgrade.Repairing)) && (InZone(p.transform.position) || BuildBench.Active == null || Vector3.Distance(p.transform.position, BuildBench.Active.transform.position) > 5f)) continue;
                 // Owned chests near the bench that are not in use and not kept by the blueprint
                 // get marked automatically as build chests.
-                if (c != null && !BuildChest.Eh(c) && !c.IsInUse() && BuildBench.Active != null && Owner.Chest(p) && !keptContainers.Contains(p) && Vector3.Distance(p.transform.position, BuildBench.Active.transform.position) <= Plugin.ChestRadius.Value)
+                if (c != null && !BuildChest.Eh(c) && !c.IsInUse() && BuildBench.Active != null && Owner.Chest(p) && !keptContainers.Contains(p) && Vector3.Distance(p.transform.position, BuildBench.Active.transform.position) <= Plugin.RaioBau.Value)
                     BuildChest.Mark(c);
                 // Only marked, owned, accessible chests supply material, whether they were marked
                 // now or earlier.
@@ -661,7 +661,7 @@ namespace Architect
             if (blueprintData == null) return;
             ghost = new GameObject("Architect_Fantasma");
             ghost.transform.position = anchor; ghost.transform.rotation = Q;
-            Plugin.Instance.StartCoroutine(CreateGhostInParts(blueprintData, ghost, ghostVersion));
+            Plugin.Instancia.StartCoroutine(CreateGhostInParts(blueprintData, ghost, ghostVersion));
         }
         private static void DestroyGhost()
         {

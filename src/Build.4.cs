@@ -148,7 +148,7 @@ namespace Architect
             // The enlarged GUI.matrix is restored so the scaling does not leak into other OnGUI
             // drawing.
             Matrix4x4 previous = GUI.matrix;
-            Plugin.Enlarge();
+            Plugin.Ampliar();
             Draw();
             GUI.matrix = previous;
         }
@@ -170,8 +170,8 @@ namespace Architect
             }
             string text = Text.T(Dismantle.IsActive ? Dismantle.Line() : Line());
             if (string.IsNullOrEmpty(text)) { return; }
-            float width = Plugin.ScreenWidth();
-            float height = Plugin.ScreenHeight();
+            float width = Plugin.LarguraTela();
+            float height = Plugin.AlturaTela();
             // A band 70 high, 150 above the bottom edge, covering the middle 80% of the width.
             Rect rect = new Rect(width * 0.1f, height - 150f, width * 0.8f, 70f);
             // Rich-text tags are stripped for the shadow. Colour tags would otherwise override its
@@ -467,7 +467,7 @@ namespace Architect
             List<Container> result = new List<Container>();
             if (workbench == null || Player.m_localPlayer == null) { return result; }
             List<Piece> pieces = new List<Piece>();
-            Piece.GetAllPiecesInRadius(workbench.transform.position, Plugin.ChestRadius.Value, pieces);
+            Piece.GetAllPiecesInRadius(workbench.transform.position, Plugin.RaioBau.Value, pieces);
             foreach (Piece c in pieces)
             {
                 Container inventory = c != null ? c.GetComponentInChildren<Container>() : null;
@@ -513,7 +513,7 @@ namespace Architect
             Piece temporary = null;
             // Search radius is the blueprint radius plus the chest radius plus 10. The nearest
             // temporary bench to the anchor wins, and the anchor itself is the fallback.
-            foreach (Piece p in NearbyPieces(BlueprintRadius() + Plugin.ChestRadius.Value + 10f))
+            foreach (Piece p in NearbyPieces(BlueprintRadius() + Plugin.RaioBau.Value + 10f))
             {
                 if (BuildPost.TemporaryBench(p) &&
                     (temporary == null || (p.transform.position - anchor).sqrMagnitude <
@@ -524,7 +524,7 @@ namespace Architect
 
         private static List<Piece> BuildPiles()
         {
-            List<Piece> piles = MaterialPiles.Near(MaterialsCenter(), Plugin.ChestRadius.Value);
+            List<Piece> piles = MaterialPiles.Near(MaterialsCenter(), Plugin.RaioBau.Value);
             // Piles inside the build's area are left alone.
             piles.RemoveAll(p => InZone(p.transform.position));
             return piles;

@@ -246,7 +246,7 @@ namespace Architect
                         // The file records only what the level of the zones considered confirms. If the order was interrupted, the terrain may already have been changed; the bench keeps the hold but does not leave the use of the piece available.
                         readyTerrain = false;
                         Plugin.Log.LogError("Confirmation of already applied ground: " + ex);
-                        Plugin.Notify("The ground was changed, but the preparation could not be confirmed. Check the bench and try again.");
+                        Plugin.Avisar("The ground was changed, but the preparation could not be confirmed. Check the bench and try again.");
                         break;
                     }
                     if (next == false) break;
@@ -284,7 +284,7 @@ namespace Architect
                 }
                 if (completed == false)
                 {
-                    if (!RetryGround(key)) Plugin.Notify("The ground or the build changed; check the bench.");
+                    if (!RetryGround(key)) Plugin.Avisar("The ground or the build changed; check the bench.");
                     yield break;
                 }
             }
@@ -306,8 +306,8 @@ namespace Architect
                 else
                 {
                     var failure = PrepareBlock();
-                    if (failure != null) Plugin.Notify(failure);
-                    else Plugin.Instance.StartCoroutine(ProtectedPreparation());
+                    if (failure != null) Plugin.Avisar(failure);
+                    else Plugin.Instancia.StartCoroutine(ProtectedPreparation());
                 }
             }
         }
@@ -333,7 +333,7 @@ namespace Architect
                     bool next;
                     // Current is read inside the try so an exception from it is also caught.
                     try { next = work.MoveNext(); if (next) current = work.Current; }
-                    catch (Exception ex) { Plugin.Log.LogError("Prepare ground: " + ex); Plugin.Notify("Preparation interrupted; check the ground and the bench material."); break; }
+                    catch (Exception ex) { Plugin.Log.LogError("Prepare ground: " + ex); Plugin.Avisar("Preparation interrupted; check the ground and the bench material."); break; }
                     if (next == false) break;
                     yield return current;
                 }

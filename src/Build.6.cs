@@ -79,7 +79,7 @@ Plugin.Log.LogInfo("Prepare: ground check failed: " + (groundMatches ? planGroun
 // A retry is attempted only when the phase, bench and key are unchanged, so only a ground mismatch
 // or a plan error leads to it.
 if (Phase == Phase.Pinned && ws == (UnityEngine.Object)BuildBench.Active && key == PreparationKey() && RetryGround(key)) yield break;
-Plugin.Notify("The ground or the build changed; check the bench."); yield break;
+Plugin.Avisar("The ground or the build changed; check the bench."); yield break;
 }
 var need = new Dictionary<string, int>(); var prefabs = new Dictionary<string, GameObject>();
 // GroundMaterial finds the requirements in this very computation:
@@ -96,7 +96,7 @@ foreach (var c in sources)
 if (c.IsInUse() || !BuildChest.Net(c).IsOwner()) yield break;
 beforeChest[c] = SaveInventory(c.GetInventory());
 }
-foreach (var kv in need) if (TotalStored(kv.Key) < kv.Value) { Plugin.Notify("Not enough stones."); yield break; }
+foreach (var kv in need) if (TotalStored(kv.Key) < kv.Value) { Plugin.Avisar("Not enough stones."); yield break; }
 string app;
 var dto = ToBuild(pl, out var names);
 var piecesForLimit = WithAuthorizedPiles(new List<Piece>(), need);
@@ -108,13 +108,13 @@ while (!Gate.Responded(app) && Time.time < wait) { yield return null; }
 yield return Transit.CheckGroundInParts(plan, r => groundMatches = r);
 if (Phase != Phase.Pinned || ws != (UnityEngine.Object)BuildBench.Active || key != PreparationKey() || !BuildBench.Available() || !IntactChests(beforeChest) || !groundMatches)
 {
-Plugin.Notify("The build, the ground or the chests changed during authorization."); yield break;
+Plugin.Avisar("The build, the ground or the chests changed during authorization."); yield break;
 }
 foreach (var kv in need) if (TotalStored(kv.Key) < kv.Value) { yield break; }
-if (!Mold) { var nature = Transit.CleanupBlock(plan); if (nature != null) { Plugin.Notify(nature); yield break; } }
+if (!Mold) { var nature = Transit.CleanupBlock(plan); if (nature != null) { Plugin.Avisar(nature); yield break; } }
 // Material deduction, ownership and state recheck: no yield between
 // the last recheck and the application.
-if (!Gate.Consume(app, dto, piecesForLimit, out var why)) { Plugin.Notify("The server did not authorize the preparation of this build."); yield break; }
+if (!Gate.Consume(app, dto, piecesForLimit, out var why)) { Plugin.Avisar("The server did not authorize the preparation of this build."); yield break; }
 yield return ApplyPreparationInParts(plan, need, prefabs, sources, pl, ws, key);
 yield return null;
 yield return null;
@@ -141,7 +141,7 @@ if (ForUpgrade)
     Transit.ForgetPlan();
     ErasePlace(); Clear();
     Plugin.Log.LogInfo("Upgrade: ground prepared (" + upgradeKey + ")");
-    Plugin.Notify(Text.T("Ground ready."));
+    Plugin.Avisar(Text.T("Ground ready."));
     yield break;
 }
 // After the first time it has been prepared the place is confirmed even without startup:
@@ -158,8 +158,8 @@ while (true)
 yield return CheckInParts();
 if (ReadyToBuild())
 {
-Plugin.Notify("Ground prepared. Installing the moved build.");
-Plugin.Instance.StartCoroutine(Countdown());
+Plugin.Avisar("Ground prepared. Installing the moved build.");
+Plugin.Instancia.StartCoroutine(Countdown());
 yield break;
 }
 // The loop also ends when support reports ready but the build still is not; that case falls
@@ -171,9 +171,9 @@ if (Phase != Phase.Pinned) yield break;
 Plugin.Log.LogInfo("Moved build not installed after preparation: " + (CheckReason ?? "-") +
 " | active " + (BuildBench.Active != null ? BuildBench.Active.transform.position.ToString() : "-") +
 " | linked " + (BenchRequest.Assembly != null ? BenchRequest.Assembly.transform.position.ToString() : "-"));
-Plugin.Notify("Ground prepared, but the moved build was not installed: " + (VisibleBlock() ?? "check the bench."));
+Plugin.Avisar("Ground prepared, but the moved build was not installed: " + (VisibleBlock() ?? "check the bench."));
 }
-else Plugin.Notify("Ground ready, checking the build.");
+else Plugin.Avisar("Ground ready, checking the build.");
 }
 static IEnumerator ReviewPreview()
 {

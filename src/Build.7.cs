@@ -296,7 +296,7 @@ namespace Architect
             if (nearestChest == null && needStructure.Count > 0 && BuildPiles().Count == 0)
             {
                 foundProblems.Add(String.Format(System.Globalization.CultureInfo.InvariantCulture,
-                    "no material chest within {0:0} m of the bench", Plugin.ChestRadius.Value));
+                    "no material chest within {0:0} m of the bench", Plugin.RaioBau.Value));
             }
             else
             {

@@ -35,7 +35,7 @@ namespace Architect
                     // any error is kept to be handled after the catch.
                     try { stepped = flow.MoveNext(); if (stepped) yielded = flow.Current; }
                     catch (Exception exc) { stepError = exc; }
-                    if (stepError != null) { Holding = false; movingChests = false; Phase = Architect.Phase.Pinned; Plugin.Log.LogError($"Build interrupted: {stepError}"); Plugin.Notify("Build interrupted; check the bench."); yield break; }
+                    if (stepError != null) { Holding = false; movingChests = false; Phase = Architect.Phase.Pinned; Plugin.Log.LogError($"Build interrupted: {stepError}"); Plugin.Avisar("Build interrupted; check the bench."); yield break; }
                     if (!stepped)
                     {
                         yield break;

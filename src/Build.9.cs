@@ -20,7 +20,7 @@ namespace Architect {
 			while (!Net.Responded && Time.time < until) yield return null;
 			yield return CheckInParts();
 			if (problems.Count > 0) {
-				Plugin.Notify("cancelado: " + problems[0]);
+				Plugin.Avisar("cancelado: " + problems[0]);
 				yield break;
 			}
 
@@ -28,7 +28,7 @@ namespace Architect {
 			foreach (var container in chestList) {
 				var b = BuildChest.Net(container);
 				if (container.IsInUse() || b == null || !b.IsValid()) {
-					Plugin.Notify("Do not interact with the chests during the build.");
+					Plugin.Avisar("Do not interact with the chests during the build.");
 					yield break;
 				}
 				b.ClaimOwnership();
@@ -37,12 +37,12 @@ namespace Architect {
 			yield return null;
 			foreach (var container in chestList)
 				if (!BuildChest.Net(container).IsOwner() || container.IsInUse()) {
-					Plugin.Notify("could not get exclusive access to the chests");
+					Plugin.Avisar("could not get exclusive access to the chests");
 					yield break;
 				}
 			yield return CheckInParts();
 			if (problems.Count > 0 || !Net.Released()) {
-				Plugin.Notify("the build changed; check the bench again");
+				Plugin.Avisar("the build changed; check the bench again");
 				yield break;
 			}
 			var toBuild = ToBuild(player, out var diagnosisInput);
@@ -76,13 +76,13 @@ namespace Architect {
 			var missing = SplitDebt(chestList, debt);
 			if (Budget.Finished()) yield return null;
 			if (missing.Count > 0) {
-				Plugin.Notify("Not enough materials: " + Name(missing.Keys.First()) + ".");
+				Plugin.Avisar("Not enough materials: " + Name(missing.Keys.First()) + ".");
 				yield break;
 			}
 			chestList = LinkedChests();
 			foreach (var pair in debt)
 				if (TotalStored(pair.Key) < pair.Value) {
-					Plugin.Notify("Not enough materials: " + Name(pair.Key) + ".");
+					Plugin.Avisar("Not enough materials: " + Name(pair.Key) + ".");
 					yield break;
 				}
 			var removedPieces = WithAuthorizedPiles(demolish, debt);
@@ -93,19 +93,19 @@ namespace Architect {
 			while (!Gate.Responded(gateToken) && Time.time < gateTimeout) yield return null;
 			yield return CheckInParts();
 			if (problems.Count > 0 || !Net.Released()) {
-				Plugin.Notify("the build changed during authorization");
+				Plugin.Avisar("the build changed during authorization");
 				yield break;
 			}
 			// Up to eight seconds may have passed while waiting for the gate, so chest ownership
 			// and stock are verified again.
 			foreach (var container in chestList)
 				if (container == null || container.IsInUse() || !BuildChest.Net(container).IsOwner()) {
-					Plugin.Notify("baus mudaram durante autorizacao");
+					Plugin.Avisar("baus mudaram durante autorizacao");
 					yield break;
 				}
 			foreach (var pair in debt)
 				if (TotalStored(pair.Key) < pair.Value) {
-					Plugin.Notify("Material changed during authorization");
+					Plugin.Avisar("Material changed during authorization");
 					yield break;
 				}
 			int started = actionVersion;
@@ -115,14 +115,14 @@ namespace Architect {
 			// flow stops silently because the newer action now owns the state.
 			if (started != actionVersion || blueprintData != doneData) yield break;
 			if (!preparationChecked) {
-				Plugin.Notify("The ground changed; prepare again before building.");
+				Plugin.Avisar("The ground changed; prepare again before building.");
 				yield break;
 			}
 			// The gate token is consumed only after every check has passed, so a cancelled attempt
 			// never spends it.
 			if (!Gate.Consume(gateToken, toBuild, removedPieces, out var refused)) {
-				Plugin.Say("build refused: " + refused);
-				Plugin.Notify("You can't do that");
+				Plugin.Dizer("build refused: " + refused);
+				Plugin.Avisar("You can't do that");
 				yield break;
 			}
 			doneNow = 0;
@@ -185,7 +185,7 @@ namespace Architect {
 					var weeded = Transit.Weed(toBuild, anchor, rotation);
 					var grassed = Transit.GrassAround(toBuild, anchor.y + Terrain.GroundLevel);
 					Plugin.Log.LogInfo("Move build: weeded under the build over " + weeded + " m², grass restored around it at " + grassed + " pontos");
-					var molding = Transit.Mold(blueprintPath, anchor, rotation, ground, message => Plugin.Notify(message));
+					var molding = Transit.Mold(blueprintPath, anchor, rotation, ground, message => Plugin.Avisar(message));
 					while (molding.MoveNext()) yield return molding.Current;
 				}
 				int done = 0;
@@ -269,7 +269,7 @@ namespace Architect {
 				var note = failures.Count == 0 || !transit && completedInDestination == 0 ? "Build completed" : !transit
 					? "placed " + done + "/" + total + "; material for the rest returned"
 					: "placed " + done + "/" + total + "; the rest stays stored to be moved";
-				Plugin.Notify(note);
+				Plugin.Avisar(note);
 				BuildRepair.Repair(anchor, BlueprintRadius() + 2f, Owner.FromBuild(), BlueprintHeight());
 				if (completedInDestination == 0) PlanUpgrade.EndFromBench(BuildBench.Active);
 				if (completedInDestination > 0 && !transit) {
@@ -296,7 +296,7 @@ namespace Architect {
 		static IEnumerator CreateGhostInParts(BlueprintData target, GameObject root, int version) {
 			var ghost = LayerMask.NameToLayer("ghost");
 			// The ghost shows at most GhostMax parts; a negative setting shows none.
-			var max = Mathf.Min(target.Pieces.Count, Mathf.Max(0, Plugin.GhostMax.Value));
+			var max = Mathf.Min(target.Pieces.Count, Mathf.Max(0, Plugin.FantasmaMax.Value));
 			for (int i = 0; i < max; i++) {
 				if (Budget.Finished()) yield return null;
 				if (version != ghostVersion || root == null || blueprintData != target) yield break;

@@ -117,7 +117,7 @@ namespace Architect {
         // Matched by full path, ignoring case.
         return string.Equals(Path.GetFullPath(a), Path.GetFullPath(t.File), StringComparison.OrdinalIgnoreCase);
       });
-      if (index < 0) { Plugin.Notify(t.Name + ": " + Text.T("is not in the Build list.")); return false; }
+      if (index < 0) { Plugin.Avisar(t.Name + ": " + Text.T("is not in the Build list.")); return false; }
       LoadWithoutPreview();
       if (blueprintData == null) return false;
       anchor = t.Point;
@@ -135,12 +135,12 @@ namespace Architect {
       // Pin can leave the build unpinned; the place is unlocked again.
       if (Phase != Phase.Pinned) {
         lockedPlace = false;
-        Plugin.Notify(t.Name + ": " + Text.T("could not mark the build at the schedule spot."));
+        Plugin.Avisar(t.Name + ": " + Text.T("could not mark the build at the schedule spot."));
         return false;
       }
       Plugin.Log.LogInfo("Build schedule: " + t.Name + " marked at " + anchor + " rotation " + rotation
         + " (" + BuildSchedule.RampName(BuildSchedule.Sides(t), t.Rotation) + ")");
-      if (!BuildRoutine.Active) Plugin.Notify(t.Name + ": " + Text.T("marked. Put the stones in the chest and choose Run in the schedule."));
+      if (!BuildRoutine.Active) Plugin.Avisar(t.Name + ": " + Text.T("marked. Put the stones in the chest and choose Run in the schedule."));
       return true;
     }
 
@@ -156,9 +156,9 @@ namespace Architect {
       if (Net.AwaitingResponse()) return "Waiting for the current operation.";
       if (preparing || counting) return "Waiting for the current operation.";
       if (OverlapsOrigin(t) && Transit.StandingOriginal(blueprintData.File)) {
-        Plugin.Notify(t.Name + ": " + Text.T("the new house sits on top of the original; taking the original out first."));
+        Plugin.Avisar(t.Name + ": " + Text.T("the new house sits on top of the original; taking the original out first."));
         // null means a coroutine started; the entry runs again after the original is gone.
-        Plugin.Instance.StartCoroutine(TakeOriginalAndExecute(t));
+        Plugin.Instancia.StartCoroutine(TakeOriginalAndExecute(t));
         return null;
       }
       // The ramp marking comes from the schedule entry.
@@ -168,21 +168,21 @@ namespace Architect {
       if (!CurrentPreview && blueprintData != null && blueprintData.Pieces.Count > 64) return "Wait for the ground to be read.";
       string block = PrepareBlock();
       if (block != null) return block;
-      Plugin.Notify(t.Name + ": " + Text.T("preparing the ground") + " (" + BuildSchedule.RampName(BuildSchedule.Sides(t), t.Rotation) + ").");
-      Plugin.Instance.StartCoroutine(ProtectedPreparation());
+      Plugin.Avisar(t.Name + ": " + Text.T("preparing the ground") + " (" + BuildSchedule.RampName(BuildSchedule.Sides(t), t.Rotation) + ").");
+      Plugin.Instancia.StartCoroutine(ProtectedPreparation());
       return null;
     }
     // Takes the original out first, then runs the schedule entry again.
     private static IEnumerator TakeOriginalAndExecute(BuildSchedule.Task t) {
       string fileRef = blueprintData.File;
-      yield return Plugin.Instance.StartCoroutine(Transit.EraseOriginalFirst(fileRef));
+      yield return Plugin.Instancia.StartCoroutine(Transit.EraseOriginalFirst(fileRef));
       // If the original still stands, nothing further happens.
       if (!Transit.StandingOriginal(fileRef)) {
         Transit.ForgetPlan();
         Terrain.NewPlace();
         yield return new WaitForSeconds(1.5f);
         string done = ExecuteBySchedule(t);
-        if (done != null) Plugin.Notify(done);
+        if (done != null) Plugin.Avisar(done);
       }
     }
 
@@ -380,8 +380,8 @@ namespace Architect {
       // groundRetries only goes from 0 to 2, so at most two rereads per manual press.
       if (groundRetries >= 2) return false;
       groundRetries++;
-      Plugin.Notify(Text.T("Reading the ground again..."));
-      Plugin.Instance.StartCoroutine(ReadGroundAgain(key));
+      Plugin.Avisar(Text.T("Reading the ground again..."));
+      Plugin.Instancia.StartCoroutine(ReadGroundAgain(key));
       return true;
     }
 
@@ -441,10 +441,10 @@ namespace Architect {
       // An upgrade: ignore the pieces of the plan's own area, read the ground and prepare.
       if (ForUpgrade && PiecesOnTerrain.Ignore == null) {
         HashSet<Piece> area = PlanUpgrade.PlanAreaPieces();
-        if (area == null) { Plugin.Notify(Text.T("Plan the upgrade first.")); return; }
+        if (area == null) { Plugin.Avisar(Text.T("Plan the upgrade first.")); return; }
         PiecesOnTerrain.Ignore = area;
-        Plugin.Notify(Text.T("Reading the ground again..."));
-        Plugin.Instance.StartCoroutine(ReadGroundThenPrepare());
+        Plugin.Avisar(Text.T("Reading the ground again..."));
+        Plugin.Instancia.StartCoroutine(ReadGroundThenPrepare());
         return;
       }
       // Pieces under the build: read the ground again, or offer to dismantle them and prepare.
@@ -455,8 +455,8 @@ namespace Architect {
         // through so PrepareBlock reports the error.
         if (under.Count == 0 && groundRetries < 2) {
           groundRetries++;
-          Plugin.Notify(Text.T("Reading the ground again..."));
-          Plugin.Instance.StartCoroutine(ReadGroundThenPrepare());
+          Plugin.Avisar(Text.T("Reading the ground again..."));
+          Plugin.Instancia.StartCoroutine(ReadGroundThenPrepare());
           return;
         }
         if (under.Count > 0) {
@@ -466,7 +466,7 @@ namespace Architect {
             .Select(delegate(IGrouping<string, Piece> g) { return g.Count() + " " + g.Key; })
             .ToArray());
           string msg = string.Format(Text.T("There are {0} piece(s) under the build ({1}). Dismantle and prepare?"), under.Count, counts);
-          Action doIt = delegate { Plugin.Instance.StartCoroutine(DismantleBelowAndPrepare(under)); };
+          Action doIt = delegate { Plugin.Instancia.StartCoroutine(DismantleBelowAndPrepare(under)); };
           VanillaConfirmation.Open(msg, doIt, delegate { });
           return;
         }
@@ -474,21 +474,21 @@ namespace Architect {
       // The moved build falls on the original still standing: take the original out first.
       if (InTransit && blueprintData != null && Transit.StandingOriginal(blueprintData.File) &&
           Transit.FallsOnOriginal(blueprintData.File, blueprintData.Pieces.Select(delegate(BlueprintPart pc) { return pc.Pos; }))) {
-        Plugin.Notify(Text.T("the new house sits on top of the original; taking the original out first."));
-        Plugin.Instance.StartCoroutine(TakeOriginalAndPrepare());
+        Plugin.Avisar(Text.T("the new house sits on top of the original; taking the original out first."));
+        Plugin.Instancia.StartCoroutine(TakeOriginalAndPrepare());
         return;
       }
       Analyze();
       Verify();
       // whatever prohibits the preparation does not ask anything
       string refusal = PrepareBlock();
-      if (refusal != null) { Plugin.Notify(refusal); return; }
+      if (refusal != null) { Plugin.Avisar(refusal); return; }
       string reference = PreparationKey();
       Action<string> carry = delegate(string sides) {
         // The answer may come after the build changed; a stale key makes the choice do nothing.
         if (reference != PreparationKey()) return;
         Transit.RampSides = sides;
-        Plugin.Instance.StartCoroutine(PrepareAfterRead(reference));
+        Plugin.Instancia.StartCoroutine(PrepareAfterRead(reference));
       };
       // A repair keeps no ramps, so a single confirm.
       if (RepairMode || (ForUpgrade && BuildUpgrade.Repairing)) {
@@ -520,7 +520,7 @@ namespace Architect {
     // Takes the original out first and then, with the way free, prepares again.
     private static IEnumerator TakeOriginalAndPrepare() {
       string fileRef = blueprintData.File;
-      yield return Plugin.Instance.StartCoroutine(Transit.EraseOriginalFirst(fileRef));
+      yield return Plugin.Instancia.StartCoroutine(Transit.EraseOriginalFirst(fileRef));
       if (!Transit.StandingOriginal(fileRef)) {
         Transit.ForgetPlan();
         Terrain.NewPlace();

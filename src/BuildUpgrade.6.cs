@@ -16,16 +16,6 @@ namespace Architect
 {
   internal static partial class BuildUpgrade
   {
-    private struct Rotated
-    {
-      internal Vector3 Center;
-      internal Vector3 X;
-      internal Vector3 Y;
-      internal Vector3 Z;
-      internal Vector3 Half;
-      internal string Name;
-    }
-
     private static IEnumerator StoreBalance()
     {
       foreach (Box item in boxes.Where(c => !c.Recycle))

@@ -232,15 +232,15 @@ namespace Architect
         }
         internal float Keys(float step)
         {
-            if (UnityEngine.Input.GetKeyDown(Plugin.ShapeKey.Value))
+            if (UnityEngine.Input.GetKeyDown(Plugin.TeclaForma.Value))
             {
                 Type = SelectionShape.Following(Type);
                 Ring.Hide();
             }
             bool fine = UnityEngine.Input.GetKey(KeyCode.LeftShift) || UnityEngine.Input.GetKey(KeyCode.RightShift);
             // Shift turns by 90 degrees instead of 22.5, and the angle wraps within 0 to 360.
-            if (UnityEngine.Input.GetKeyDown(Plugin.RotateLeftKey.Value)) Angle = Mathf.Repeat(Angle - (fine ? 90 : 22.5F), 360);
-            if (UnityEngine.Input.GetKeyDown(Plugin.RotateRightKey.Value)) Angle = Mathf.Repeat(Angle + (fine ? 90 : 22.5F), 360);
+            if (UnityEngine.Input.GetKeyDown(Plugin.TeclaGirarEsq.Value)) Angle = Mathf.Repeat(Angle - (fine ? 90 : 22.5F), 360);
+            if (UnityEngine.Input.GetKeyDown(Plugin.TeclaGirarDir.Value)) Angle = Mathf.Repeat(Angle + (fine ? 90 : 22.5F), 360);
             // While Control is held, the step changes depth instead (minimum 1), and 0 is returned
             // so the caller's size stays put.
             if (UnityEngine.Input.GetKey(KeyCode.LeftControl) || UnityEngine.Input.GetKey(KeyCode.RightControl))

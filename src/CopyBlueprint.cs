@@ -46,12 +46,12 @@ internal static class CopyBlueprint
         Picker.Forget();
         if (Build.Busy || Dismantle.IsActive || Transit.IsBusy)
         {
-            Plugin.Notify("finish the build or dismantling before copying");
+            Plugin.Avisar("finish the build or dismantling before copying");
             return;
         }
         if (Player.m_localPlayer == null)
         {
-            Plugin.Notify("enter a world to copy a build");
+            Plugin.Avisar("enter a world to copy a build");
             return;
         }
         Selector.Close();
@@ -64,7 +64,7 @@ internal static class CopyBlueprint
         opened = Time.unscaledTime;
         center = Player.m_localPlayer.transform.position;
         Build.HideForCopy();
-        Plugin.Say("COPY: aim at the center, adjust the radius with the wheel and click to check and save");
+        Plugin.Dizer("COPY: aim at the center, adjust the radius with the wheel and click to check and save");
     }
 
     internal static void Close()
@@ -129,7 +129,7 @@ internal static class CopyBlueprint
     internal static void Update()
     {
         // Without the hammer the ring is hidden but the selection stays open.
-        if (IsActive && !Naming && !Plugin.WithHammer())
+        if (IsActive && !Naming && !Plugin.ComMartelo())
         {
             Ring.Hide();
             return;
@@ -147,15 +147,15 @@ internal static class CopyBlueprint
                 Close();
             return;
         }
-        if (!Plugin.UiFree())
+        if (!Plugin.UiLivre())
             return;
-        if (Input.GetKeyDown(Plugin.BackKey.Value) || Input.GetKeyDown(KeyCode.Escape))
+        if (Input.GetKeyDown(Plugin.TeclaVoltar.Value) || Input.GetKeyDown(KeyCode.Escape))
         {
             Close();
             return;
         }
         // Radius never goes below 1. The wheel step is doubled with Shift and halved without it.
-        radius = Mathf.Max(1f, radius + selection.Keys(Plugin.Wheel() * (Input.GetKey(KeyCode.LeftShift) ? 2f : 0.5f)));
+        radius = Mathf.Max(1f, radius + selection.Keys(Plugin.Roda() * (Input.GetKey(KeyCode.LeftShift) ? 2f : 0.5f)));
         if (GameCamera.instance != null)
         {
             Transform camera = GameCamera.instance.transform;
@@ -174,18 +174,18 @@ internal static class CopyBlueprint
         // it.
         if (Time.unscaledTime - opened <= 0.25f)
             return;
-        if (!Input.GetMouseButtonDown(0) && !Input.GetKeyDown(Plugin.ConfirmKey.Value))
+        if (!Input.GetMouseButtonDown(0) && !Input.GetKeyDown(Plugin.TeclaConfirmar.Value))
             return;
         // Rescans now so the checks below use the current pieces.
         Raise();
         if (pieces.Count == 0)
         {
-            Plugin.Notify("none of your pieces inside the area");
+            Plugin.Avisar("none of your pieces inside the area");
             return;
         }
         if (pieces.Count > 20000)
         {
-            Plugin.Notify("the area has too many pieces; reduce the radius");
+            Plugin.Avisar("the area has too many pieces; reduce the radius");
             return;
         }
         if (!BuildBench.CanLink())
@@ -222,7 +222,7 @@ internal static class CopyBlueprint
             return;
         if (Build.Busy || Dismantle.IsActive)
         {
-            Plugin.Notify("finish the build or dismantling before copying");
+            Plugin.Avisar("finish the build or dismantling before copying");
             return;
         }
         selection.Type = 2;
@@ -233,12 +233,12 @@ internal static class CopyBlueprint
         Raise();
         if (pieces.Count == 0)
         {
-            Plugin.Notify("none of your pieces inside the area");
+            Plugin.Avisar("none of your pieces inside the area");
             return;
         }
         if (pieces.Count > 20000)
         {
-            Plugin.Notify("the area has too many pieces; reduce the radius");
+            Plugin.Avisar("the area has too many pieces; reduce the radius");
             return;
         }
         if (!BuildBench.CanLink())
@@ -273,7 +273,7 @@ internal static class CopyBlueprint
         // A pipette request whose filter can no longer be rebuilt asks the player to select again.
         if (Picker.UnfilteredRequest(view.GetZDO(), center))
         {
-            Plugin.Notify("Select the build again with the pipette.");
+            Plugin.Avisar("Select the build again with the pipette.");
             return;
         }
         Raise();
@@ -306,7 +306,7 @@ internal static class CopyBlueprint
             // Persist calls Close on success, so IsActive is still true only after a failure.
             if (IsActive)
             {
-                Plugin.Notify(error);
+                Plugin.Avisar(error);
                 Close();
             }
         }
@@ -329,7 +329,7 @@ internal static class CopyBlueprint
         {
             if (Player.m_localPlayer == null || !Net.Released())
                 throw new InvalidOperationException("You can't do that.");
-            if (!Owner.Access(center, selection.Shape(center, radius).Reach))
+            if (!Owner.Access(center, selection.Shape(center, radius).Reach, false, false))
                 throw new InvalidOperationException("The area has another player's ward.");
             Raise();
             if (pieces.Count == 0 || pieces.Count > 20000)
@@ -346,7 +346,7 @@ internal static class CopyBlueprint
             Close();
             Picker.Forget();
             Build.UpdateList();
-            Plugin.Notify("saved: " + Path.GetFileName(file) + " — " + count + " pieces");
+            Plugin.Avisar("saved: " + Path.GetFileName(file) + " — " + count + " pieces");
         }
         catch (Exception e)
         {
@@ -391,7 +391,7 @@ internal static class CopyBlueprint
         {
             Vector3 position = inv * (piece.transform.position - origin);
             Quaternion rotation = inv * piece.transform.rotation;
-            if (!Gate.Finite(position))
+            if (!Gate.Finita(position))
                 throw new InvalidOperationException("Invalid position.");
             // Format: prefab;Building;x;y;z;qx;qy;qz;qw;;1;1;1, relative to the origin and
             // unrotated by yaw.

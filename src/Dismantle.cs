@@ -57,7 +57,7 @@ internal static class Dismantle
     internal static IEnumerator Open()
     {
         if (!BuildBench.PrepareSelection()) yield break;
-        if (Build.Phase != Phase.None && Build.Phase != Phase.Constructing)
+        if (Build.Phase != Phase.TurnedOff && Build.Phase != Phase.Constructing)
             Build.CancelOnSwitchFunction();
         Net.Ask();
         float ate = Time.time + 5f;
@@ -71,7 +71,7 @@ internal static class Dismantle
         radius = targetRadius = 3f;
         IsActive = true;
         locked = false;
-        Plugin.Say("DISMANTLE: aim at the center, scroll to change the radius, click to mark the area");
+        Plugin.Dizer("DISMANTLE: aim at the center, scroll to change the radius, click to mark the area");
     }
 
     /// <summary>The server turned the function off: an operation in flight is aborted; otherwise the
@@ -104,7 +104,7 @@ internal static class Dismantle
         {
             BenchRequest.BindDismantle(BuildBench.Active, center, radius);
             locked = true;
-            Plugin.Notify("Dismantle area linked.");
+            Plugin.Avisar("Dismantle area linked.");
         }
         finally { creatingRequest = false; }
     }
@@ -113,7 +113,7 @@ internal static class Dismantle
     internal static IEnumerator OpenWithArea(Vector3 c, float halfWidth, float middleDepth)
     {
         if (!BuildBench.PrepareSelection()) yield break;
-        if (Build.Phase != Phase.None && Build.Phase != Phase.Constructing) Build.CancelOnSwitchFunction();
+        if (Build.Phase != Phase.TurnedOff && Build.Phase != Phase.Constructing) Build.CancelOnSwitchFunction();
         Net.Ask();
         float ate = Time.time + 5f;
         while (!Net.Responded && Time.time < ate) yield return null;
@@ -126,7 +126,7 @@ internal static class Dismantle
         IsActive = true;
         locked = false;
         Analyze();
-        if (pieces.Count == 0 || !Net.Released() || !Net.Dismantle || !Owner.Access(center, Area().Reach))
+        if (pieces.Count == 0 || !Net.Released() || !Net.Dismantle || !Owner.Access(center, Area().Reach, false, false))
         { if (problems.Count > 0) Notify(problems[0]); yield break; }
         locked = true;
         yield return CreateRequest();
@@ -135,7 +135,7 @@ internal static class Dismantle
     internal static IEnumerator ConfirmWithArea(Vector3 c, float halfWidth, float middleDepth)
     {
         if (!BuildBench.PrepareSelection()) yield break;
-        if (Build.Phase != Phase.None && Build.Phase != Phase.Constructing) Build.CancelOnSwitchFunction();
+        if (Build.Phase != Phase.TurnedOff && Build.Phase != Phase.Constructing) Build.CancelOnSwitchFunction();
         Net.Ask();
         float ate = Time.time + 5f;
         while (!Net.Responded && Time.time < ate) yield return null;
@@ -148,7 +148,7 @@ internal static class Dismantle
         IsActive = true;
         locked = true;
         Analyze();
-        if (pieces.Count == 0 || !Net.Released() || !Net.Dismantle || !Owner.Access(center, Area().Reach))
+        if (pieces.Count == 0 || !Net.Released() || !Net.Dismantle || !Owner.Access(center, Area().Reach, false, false))
         {
             if (problems.Count > 0) Notify(problems[0]);
             Close();
@@ -164,7 +164,7 @@ internal static class Dismantle
         VanillaConfirmation.Open(question, () =>
         {
             Confirming = false;
-            Plugin.Instance.StartCoroutine(BindAndCount());
+            Plugin.Instancia.StartCoroutine(BindAndCount());
         }, () =>
         {
             Confirming = false;
@@ -239,7 +239,7 @@ internal static class Dismantle
     private static IEnumerator Countdown()
     {
         counting = true;
-        Plugin.Say($"Dismantle confirmed: {pieces.Count} pieces; 3-second countdown started.");
+        Plugin.Dizer($"Dismantle confirmed: {pieces.Count} pieces; 3-second countdown started.");
         seconds = 3;
         // Three one-second ticks. Closing the selection in between ends the countdown without
         // executing.
@@ -251,7 +251,7 @@ internal static class Dismantle
         }
         seconds = 0;
         counting = false;
-        if (IsActive) Plugin.Instance.StartCoroutine(Execute());
+        if (IsActive) Plugin.Instancia.StartCoroutine(Execute());
     }
 
     /// <summary>Seconds left in the countdown, or -1 when none is running.</summary>
@@ -272,9 +272,9 @@ internal static class Dismantle
         SynchronizeConfirmation();
         if (!IsActive || working || creatingRequest) return;
         if (Player.m_localPlayer == null) { Close(); return; }
-        if (!Plugin.WithHammer()) { Ring.Hide(); return; }
+        if (!Plugin.ComMartelo()) { Ring.Hide(); return; }
 
-        if (!counting && Plugin.UiFree() && (Input.GetKeyDown(Plugin.BackKey.Value) || Input.GetKeyDown(KeyCode.Escape)))
+        if (!counting && Plugin.UiLivre() && (Input.GetKeyDown(Plugin.TeclaVoltar.Value) || Input.GetKeyDown(KeyCode.Escape)))
         { bool wasLinked = locked; if (wasLinked) BenchRequest.CancelDismantleLink(); Close(); Tools.CancelSelection(); if (wasLinked) Notify("Dismantle area canceled."); return; }
         // Eases toward the target at max(20, 12 × gap) m/s. For example, a gap of 5 m closes at 60
         // m/s.
@@ -287,17 +287,17 @@ internal static class Dismantle
         // marked area: position and radius stay fixed
         if (locked) return;
 
-        if (!Plugin.UiFree()) return;
+        if (!Plugin.UiLivre()) return;
 
         bool shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
-        float wheelSlack = Plugin.Wheel();
+        float wheelSlack = Plugin.Roda();
         float step = shift ? 2f : 0.5f;
         // The wheel is passed in as plus or minus step; the sign of the result decides whether the
         // radius grows or shrinks.
         float area = Selection.Keys(wheelSlack > 0f ? step : (wheelSlack < 0f ? -step : 0f));
-        if (area > 0f || Input.GetKeyDown(Plugin.RaiseKey.Value)) targetRadius += step;
+        if (area > 0f || Input.GetKeyDown(Plugin.TeclaSubir.Value)) targetRadius += step;
         // The radius never goes below 1 m.
-        if (area < 0f || Input.GetKeyDown(Plugin.LowerKey.Value)) targetRadius = Mathf.Max(1f, targetRadius - step);
+        if (area < 0f || Input.GetKeyDown(Plugin.TeclaDescer.Value)) targetRadius = Mathf.Max(1f, targetRadius - step);
 
         if (!locked && GameCamera.instance != null)
         {
@@ -308,16 +308,16 @@ internal static class Dismantle
         // Analysis runs at most four times a second while aiming.
         if (Time.time >= next) { next = Time.time + 0.25f; Analyze(); }
 
-        if (Input.GetMouseButtonDown(0) || Input.GetKeyDown(Plugin.ConfirmKey.Value))
+        if (Input.GetMouseButtonDown(0) || Input.GetKeyDown(Plugin.TeclaConfirmar.Value))
         {
             // locks in exactly what the ring just showed: same frame, same target radius
             radius = targetRadius;
             Analyze();
             // The same checks as for a received area; a rejected click leaves the area unlocked.
-            if (pieces.Count == 0 || !Net.Released() || !Net.Dismantle || !Owner.Access(center, Area().Reach))
+            if (pieces.Count == 0 || !Net.Released() || !Net.Dismantle || !Owner.Access(center, Area().Reach, false, false))
             { if (problems.Count > 0) Notify(problems[0]); return; }
             locked = true;
-            Plugin.Instance.StartCoroutine(CreateRequest());
+            Plugin.Instancia.StartCoroutine(CreateRequest());
         }
     }
 
@@ -335,7 +335,7 @@ internal static class Dismantle
         VanillaConfirmation.Open($"Dismantle the {pieces.Count} selected pieces?", () =>
         {
             Confirming = false;
-            Plugin.Instance.StartCoroutine(Countdown());
+            Plugin.Instancia.StartCoroutine(Countdown());
         }, () => Confirming = false);
     }
 
@@ -349,7 +349,7 @@ internal static class Dismantle
     {
         lowerNotice = text;
         noticeUntil = Time.unscaledTime + 7f;
-        Plugin.Say(text);
+        Plugin.Dizer(text);
     }
 
     internal static void OnGUI()
@@ -471,7 +471,7 @@ internal static class Dismantle
         if (!Net.Released() || !Net.Dismantle) { problems.Add("server has not released it"); Net.Ask(); }
         // Analysis requires the player within 60 m, while removal only pauses beyond 80 m.
         if (Vector3.Distance(pl.transform.position, center) > 60f) problems.Add("get closer (within 60 m)");
-        if (!Owner.Access(center, Area().Reach)) problems.Add("the area has a ward that is not yours");
+        if (!Owner.Access(center, Area().Reach, false, false)) problems.Add("the area has a ward that is not yours");
         if (pieces.Count == 0) problems.Add("no player build in the circle");
         if (BenchAbsent(pieces) is { } ausente) problems.Add(ausente);
 
@@ -536,7 +536,7 @@ internal static class Dismantle
             if (!ChestLocationSearch.Outside(p.transform.position, chestVolumes, 1.5f)) continue;
             // Without an active bench there is no destination, and any chest farther from the
             // bench than ChestRadius is skipped.
-            if (BuildBench.Active == null || Vector3.Distance(c.transform.position, BuildBench.Active!.transform.position) > Plugin.ChestRadius.Value) continue;
+            if (BuildBench.Active == null || Vector3.Distance(c.transform.position, BuildBench.Active!.transform.position) > Plugin.RaioBau.Value) continue;
             if (BuildChest.Eh(c)) l.Add(c);
         }
         Vector3 eup = BuildBench.Active != null ? BuildBench.Active!.transform.position : pl.transform.position;
@@ -673,8 +673,8 @@ internal static class Dismantle
         var pl = Player.m_localPlayer;
         var result = new ChestLocationSearch.Result();
         yield return ChestLocationSearch.NearBench(ChestPiece(), BuildBench.Active != null ? BuildBench.Active.transform.position : center, center, chestVolumes, Build.Mar, n, places,
-            () => abort || Player.m_localPlayer != pl || !BuildBench.Available() || !Net.Dismantle, BuildPost.IsGood, result);
-        Plugin.Say($"Chest search: {places.Count}/{n} reserved; {result.Candidates} spots, up to {result.Distance.ToString("0.0", CultureInfo.InvariantCulture)} m from the center.");
+            () => abort || Player.m_localPlayer != pl || !BuildBench.Available() || !Net.Dismantle, PostoDaObra.Bom, result);
+        Plugin.Dizer($"Chest search: {places.Count}/{n} reserved; {result.Candidates} spots, up to {result.Distance.ToString("0.0", CultureInfo.InvariantCulture)} m from the center.");
     }
 
     /// <summary>Runs the dismantling; an error ends it with a notice instead of leaving it half done silently.</summary>
@@ -740,11 +740,11 @@ internal static class Dismantle
         var ordenadas = new List<Piece>(pieces);
         // The server confirms against exactly this list. Without an answer within 8 seconds,
         // ConsumeDismantle decides on what was received.
-        string orderKey = Gate.RequestDismantle(center, Area().Reach, ordenadas);
+        string orderKey = Gate.PedirDesmonte(center, Area().Reach, ordenadas);
         float answerUntil = Time.time + 8f;
-        while (!Gate.RespondedDismantle(orderKey) && Time.time < answerUntil) yield return null;
-        if (!Gate.ConsumeDismantle(orderKey, center, Area().Reach, ordenadas, out string reason))
-        { Plugin.Say("dismantle refused: " + reason); Notify("You can't do that"); yield break; }
+        while (!Gate.RespondeuDesmonte(orderKey) && Time.time < answerUntil) yield return null;
+        if (!Gate.ConsumirDesmonte(orderKey, center, Area().Reach, ordenadas, out string reason))
+        { Plugin.Dizer("dismantle refused: " + reason); Notify("You can't do that"); yield break; }
 
         if (BenchAbsent(ordenadas) is { } ausente) { Notify(ausente); yield break; }
 
@@ -763,7 +763,7 @@ internal static class Dismantle
         // A new chest goes on each reserved spot; it is looked for on the next frame.
         foreach (var d in destinos)
         {
-            var rot = BuildPost.Look(center, d);
+            var rot = PostoDaObra.Olhar(center, d);
             Owner.PlaceAs(() => pl.PlacePiece(chest, d, rot, false, false));
             // The placed chest is searched for on the next frame. It must be within 0.6 m, created
             // by this player, empty and not already reserved, so two nearby spots never claim the
@@ -908,7 +908,7 @@ internal static class Dismantle
         // This debt is paid first from recovered wood in StoreRecovered, and any rest at the end
         // from the player. For example, 2 chests at 10 wood each give a debt of 20.
         chestsDebt = chestsNeeded * cost; // the wood these new chests need
-        Plugin.Say($"dismantling {pecas.Count} pieces...");
+        Plugin.Dizer($"dismantling {pecas.Count} pieces...");
         // Highest pieces come first; a destroyed piece counts as height 0.
         pecas.Sort((a, b) => (b != null ? b.transform.position.y : 0).CompareTo(a != null ? a.transform.position.y : 0));
         Holding = true;
@@ -959,7 +959,7 @@ internal static class Dismantle
         novosIv.RemoveAll(iv => !realDestinations.Exists(c => c != null && !c.IsInUse() && c.GetInventory() == iv));
         if (abort)
         {
-            Plugin.Say($"dismantle stopped at {sairam.Count}/{pecas.Count} pieces; what already came out is in the chests");
+            Plugin.Dizer($"dismantle stopped at {sairam.Count}/{pecas.Count} pieces; what already came out is in the chests");
             Notify("You can't do that");
         }
         else
@@ -1042,7 +1042,7 @@ internal static class Dismantle
             if (abort || !Net.Released() || !Net.Dismantle) yield break;
 
             var pos = places[0];
-            Owner.PlaceAs(() => pl.PlacePiece(model, pos, BuildPost.Look(center, pos), false, false));
+            Owner.PlaceAs(() => pl.PlacePiece(model, pos, PostoDaObra.Olhar(center, pos), false, false));
             var around = new List<Piece>();
             Piece.GetAllPiecesInRadius(pos, .6f, around);
             Container? manager = null;

@@ -7,10 +7,10 @@ namespace Architect
     {
         private const float Step = 8;
         private static World world;
-        private static ArchitectServer.IslandMesh mesh;
+        private static ArchitectServidor.MalhaIlha mesh;
         private static Vector3 origin;
 
-        internal static bool Ready => mesh != null && mesh.Ready && !mesh.Failed;
+        internal static bool Ready => mesh != null && mesh.Pronta && !mesh.Falhou;
 
         /// <summary>
         /// A local host needs the reset tool in hand. Otherwise it needs IslandRule 1 with the
@@ -18,7 +18,7 @@ namespace Architect
         /// </summary>
         private static bool Needed()
             => Net.Local ? Tools.ResetInHand()
-            : Net.IslandRule == 1 && Plugin.WithHammer();
+            : Net.IslandRule == 1 && Plugin.ComMartelo();
 
         internal static void Update()
         {
@@ -33,13 +33,13 @@ namespace Architect
                 // Snap the lattice origin to the start temple's position.
                 origin = new Vector3(Mathf.Round(temple.x / Step) * Step, 0,
                     Mathf.Round(temple.z / Step) * Step);
-                mesh = new ArchitectServer.IslandMesh(0, 0, 512, 250000, Earth);
+                mesh = new ArchitectServidor.MalhaIlha(0, 0, 512, 250000, Earth);
             }
             var clock = Stopwatch.StartNew();
             // About 1.5 ms of building per call, spread over frames until the mesh is ready or
             // failed.
-            while (!mesh.Ready && !mesh.Failed && clock.Elapsed.TotalMilliseconds < 1.5)
-                mesh.Step();
+            while (!mesh.Pronta && !mesh.Falhou && clock.Elapsed.TotalMilliseconds < 1.5)
+                mesh.Passo();
         }
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace Architect
         {
             for (var dx = -margin; dx <= margin; dx++)
                 for (var dz = -margin; dz <= margin; dz++)
-                    if (mesh.Contains(x + dx, z + dz)) return true;
+                    if (mesh.Contem(x + dx, z + dz)) return true;
             return false;
         }
 
@@ -65,7 +65,7 @@ namespace Architect
                 origin.x, origin.z, (x, z) => {
                     var height = WorldGenerator.instance.GetHeight(
                         origin.x + x * Step, origin.z + z * Step, out _);
-                    return TerrainResetRule.Solo(mesh.Contains(x, z), height,
+                    return TerrainResetRule.Solo(mesh.Contem(x, z), height,
                         ZoneSystem.instance.m_waterLevel, m => Near(x, z, m));
                 });
         }
@@ -76,7 +76,7 @@ namespace Architect
             var cx = Mathf.RoundToInt((x - origin.x) / Step);
             var cz = Mathf.RoundToInt((z - origin.z) / Step);
             var height = WorldGenerator.instance.GetHeight(x, z, out _);
-            return ArchitectServer.BenchGroundRule.Accepted(mesh.Contains(cx, cz),
+            return ArchitectServer.BenchGroundRule.Accepted(mesh.Contem(cx, cz),
                 height, ZoneSystem.instance.m_waterLevel, y, m => Near(cx, cz, m));
         }
 

@@ -52,7 +52,7 @@ namespace Architect
                 if (structural[i] || !stationOk[i]) continue;
                 if (!Fits(recipes[i], work)) continue;
                 result.Add(i);
-                foreach (KeyValuePair<string, int> part in recipes[i]) work[part.Key] -= part.Value;
+                foreach (KeyValuePair<string, int> part in recipes[i]) work[part.Key] = work.GetValueOrDefault(part.Key) - part.Value;
             }
             result.Sort();
             return result;

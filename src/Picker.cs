@@ -91,7 +91,7 @@ namespace Architect
                 return;
             }
 
-            if (Plugin.UiFree() && Input.GetKeyDown(Plugin.ShapeKey.Value)) SwapMode();
+            if (Plugin.UiLivre() && Input.GetKeyDown(Plugin.TeclaForma.Value)) SwapMode();
 
             // The build's pieces are highlighted again every 0.15 s
             if (build.Count > 0 && Time.unscaledTime >= nextHighlight)
@@ -112,7 +112,7 @@ namespace Architect
             if (!buildMode) { Area(); return; }
 
             // Clicks are ignored while a UI window has focus.
-            if (!Plugin.UiFree() || !Input.GetMouseButtonDown(0)) return;
+            if (!Plugin.UiLivre() || !Input.GetMouseButtonDown(0)) return;
             Piece piece = Aimed();
             if (piece == null) return;
 
@@ -147,7 +147,7 @@ namespace Architect
             else if (shape.Type == 2) buildMode = true;
             else shape.Type = SelectionShape.Following(shape.Type);
             if (showing) { Ring.Hide(); showing = false; }
-            Plugin.Notify(Text.T(buildMode ? "Selecting: build"
+            Plugin.Avisar(Text.T(buildMode ? "Selecting: build"
                 : shape.Type == 0 ? "Selecting: circle"
                 : shape.Type == 1 ? "Selecting: square" : "Selecting: rectangle"));
         }
@@ -155,7 +155,7 @@ namespace Architect
         // Painted area: the parts that are there are marked
         static void Area()
         {
-            if (!Plugin.UiFree()) return;
+            if (!Plugin.UiLivre()) return;
             GameCamera cam = GameCamera.instance;
             if (cam == null) return;
 
@@ -167,18 +167,18 @@ namespace Architect
             bool shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
             bool alt = Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
             // Each wheel step is scaled by 0.5, or by 2 with shift.
-            float scroll = Plugin.Wheel() * (shift ? 2f : 0.5f);
+            float scroll = Plugin.Roda() * (shift ? 2f : 0.5f);
             if (alt) shape.Depth = Mathf.Clamp(shape.Depth + scroll, 1f, 30f);
             else size = Mathf.Clamp(size + scroll, 1f, 30f);
 
             // Each turn is 22.5 degrees, or 90 with shift, kept within 0 to 360.
-            if (Input.GetKeyDown(Plugin.RotateLeftKey.Value)) shape.Angle = Mathf.Repeat(shape.Angle - (shift ? 90f : 22.5f), 360f);
-            if (Input.GetKeyDown(Plugin.RotateRightKey.Value)) shape.Angle = Mathf.Repeat(shape.Angle + (shift ? 90f : 22.5f), 360f);
+            if (Input.GetKeyDown(Plugin.TeclaGirarEsq.Value)) shape.Angle = Mathf.Repeat(shape.Angle - (shift ? 90f : 22.5f), 360f);
+            if (Input.GetKeyDown(Plugin.TeclaGirarDir.Value)) shape.Angle = Mathf.Repeat(shape.Angle + (shift ? 90f : 22.5f), 360f);
 
             shape.Show(aim, size, false);
             showing = true;
 
-            if (Input.GetMouseButtonDown(0) || Input.GetKeyDown(Plugin.ConfirmKey.Value))
+            if (Input.GetMouseButtonDown(0) || Input.GetKeyDown(Plugin.TeclaConfirmar.Value))
                 MarkArea(shape.Shape(aim, size, 0f));
         }
 
@@ -399,7 +399,7 @@ namespace Architect
                 // was open.
                 Redo();
                 List<Piece> now = build.Where(p => p != null).ToList();
-                if (now.Count == 0) { Plugin.Notify(Text.T("The build is no longer here.")); return; }
+                if (now.Count == 0) { Plugin.Avisar(Text.T("The build is no longer here.")); return; }
                 // The action becomes 0 copy, 1 refresh or 2 dismantle, as Act expects.
                 int q = a == BuildAction.Copy ? 0 : a == BuildAction.Refresh ? 1 : 2;
                 Act(q, now);
@@ -439,12 +439,12 @@ namespace Architect
             if (qual == 0) { CopyBlueprint.CopyArea(center, rx, rz); return; }
             if (qual == 2)
             {
-                Plugin.Instance.StartCoroutine(Dismantle.ConfirmWithArea(center, rx, rz));
+                Plugin.Instancia.StartCoroutine(Dismantle.ConfirmWithArea(center, rx, rz));
                 return;
             }
 
             // Refresh needs PrepareView to succeed; otherwise nothing is captured.
-            if (!PlanUpgrade.PrepareView()) { Plugin.Notify(Text.T("Use a construction bench of yours.")); return; }
+            if (!PlanUpgrade.PrepareView()) { Plugin.Avisar(Text.T("Use a construction bench of yours.")); return; }
             if (PlanUpgrade.HasPlan) PlanUpgrade.DiscardPlan();
             // Type 2 is the rectangle. It carries the ids of the build's pieces, so the capture is
             // limited to them.

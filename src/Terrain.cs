@@ -76,7 +76,7 @@ namespace Architect
 
         private static float Tol
         {
-            get { return Plugin.Tolerance.Value; }
+            get { return Plugin.Tolerancia.Value; }
         }
 
         /// <summary>
