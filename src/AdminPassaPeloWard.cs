@@ -8,7 +8,7 @@ namespace Architect
         private static bool Prefix(ref bool __result)
         {
             // Non-admins fall through to the normal access check.
-            if (!Dono.Admin) return true;
+            if (!Owner.Admin) return true;
             __result = true; return false;
         }
     }

@@ -131,7 +131,7 @@ namespace Architect
             if (!Aberta) return;
             // Closes when the player is gone, the bench is no longer usable, or it is more than 5
             // units away.
-            if (Player.m_localPlayer == null || (mesa != null && (!BancadaObra.PodeUsar(mesa) || Vector3.Distance(Player.m_localPlayer.transform.position, mesa.transform.position) > 5f)))
+            if (Player.m_localPlayer == null || (mesa != null && (!BuildBench.CanUse(mesa) || Vector3.Distance(Player.m_localPlayer.transform.position, mesa.transform.position) > 5f)))
             { Fechar(); return; }
             if (Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(KeyCode.Tab)) { Fechar(); return; }
             float roda = Input.mouseScrollDelta.y;

@@ -25,9 +25,9 @@ namespace Architect
             internal bool ComTerreno;
 
             // A origem como forma de seleção.
-            internal FormaSelecao Origem
+            internal SelectionShape Origem
             {
-                get { return FormaSelecao.Nova(2, Ox, Oz, Olx, Olz, Oang); }
+                get { return SelectionShape.NewItem(SelectionShape.Rectangle, Ox, Oz, Olx, Olz, Oang); }
             }
         }
 
@@ -49,7 +49,7 @@ namespace Architect
 
         private static string ArquivoEscolhida()
         {
-            return Path.Combine(Planta.PastaEstado, "agenda-escolhida-" + Rede.IdMundo() + ".txt");
+            return Path.Combine(BlueprintData.StateFolder, "agenda-escolhida-" + Net.WorldId() + ".txt");
         }
 
         // A rampa em palavras, com os lados girados para os pontos cardeais.
@@ -87,7 +87,7 @@ namespace Architect
 
         private static string Arquivo()
         {
-            return Path.Combine(Planta.PastaEstado, "agenda-" + Rede.IdMundo() + ".txt");
+            return Path.Combine(BlueprintData.StateFolder, "agenda-" + Net.WorldId() + ".txt");
         }
 
         internal static List<Tarefa> Ler()
@@ -131,7 +131,7 @@ namespace Architect
                     // This fills the path only in memory. Gravar writes it out the next time the
                     // list is saved.
                     if (string.IsNullOrEmpty(atual.Arquivo) && (atual.Tipo == "mover" || atual.Tipo == "guardar"))
-                    { atual.Arquivo = Path.Combine(Transito.Pasta, atual.Nome + " (a ser movida).blueprint"); }
+                    { atual.Arquivo = Path.Combine(Transit.Folder, atual.Nome + " (a ser movida).blueprint"); }
                 }
             }
             catch (Exception e) { Plugin.Log.LogWarning("Agenda de obra: " + e.Message); }
@@ -142,7 +142,7 @@ namespace Architect
         {
             try
             {
-                Directory.CreateDirectory(Planta.PastaEstado);
+                Directory.CreateDirectory(BlueprintData.StateFolder);
                 // Column order must match the indices read in Ler. "R" writes floats so they parse
                 // back to the same value, and Mesma and Chave depend on that. A zero Reset or
                 // Pedras is written empty and read back as 0.
@@ -204,7 +204,7 @@ namespace Architect
         // A tarefa que o martelo marcou agora na área de trânsito, se ela está anotada (pelo arquivo e o ponto).
         internal static Tarefa DaObraAtual()
         {
-            Tarefa a = Obra.TarefaAtual();
+            Tarefa a = Build.CurrentTask();
             return a == null ? null : Ler().FirstOrDefault(t => Mesma(t, a));
         }
 
@@ -249,7 +249,7 @@ namespace Architect
             escolhidaLida = true; proximaPassos = 0f;
             try
             {
-                Directory.CreateDirectory(Planta.PastaEstado);
+                Directory.CreateDirectory(BlueprintData.StateFolder);
                 // Clearing removes the file instead of writing an empty key.
                 if (escolhida == null) { File.Delete(ArquivoEscolhida()); }
                 else File.WriteAllLines(ArquivoEscolhida(), mesaEscolha == null ? new[] { escolhida } : new[] { escolhida,
@@ -304,7 +304,7 @@ namespace Architect
         internal static void Abrir(Piece mesa)
         {
             List<Tarefa> l = Ler();
-            Tarefa atual = Obra.TarefaAtual();
+            Tarefa atual = Build.CurrentTask();
             var itens = new List<AgendaLista.Item>();
             Dictionary<AgendaLista.Item, Tarefa> tarefaDe = new Dictionary<AgendaLista.Item, Tarefa>();
             // While the automatic routine runs, checkboxes are disabled and the list gets no
@@ -335,13 +335,13 @@ namespace Architect
             // Give-up is offered only while the original still stands. Once Transito reports it
             // removed, nothing is left to restore.
             Func<Tarefa, bool> desmotaSer = m => m.Situacao == "" && File.Exists(m.Arquivo)
-                && !Transito.OriginalTirada(m.Arquivo) && NaOrigem(m, mesa);
+                && !Transit.OriginalTaken(m.Arquivo) && NaOrigem(m, mesa);
             foreach (Tarefa m in l.Where(desmotaSer))
             { Tarefa x = m; acao(T("Desistir de mover") + ": " + m.Nome, delegate
                 {
-                    ConfirmacaoVanilla.Abrir(T("Desistir de mover") + " " + x.Nome + "?", () =>
+                    VanillaConfirmation.Open(T("Desistir de mover") + " " + x.Nome + "?", () =>
                     {
-                        if (Transito.DesistirDe(x.Arquivo))
+                        if (Transit.GiveUpOn(x.Arquivo))
                         { Plugin.Log.LogInfo("Agenda de obra: desistiu de mover " + x.Nome); Plugin.Avisar(x.Nome + ": " + T("a original voltou.")); }
                         else { Plugin.Avisar(T("chegue mais perto (até 60 m do centro)")); }
                     }, () => { });
@@ -351,7 +351,7 @@ namespace Architect
 
             // Nothing listed and no actions: a notice is shown instead of an empty list.
             if (itens.Count == 0)
-            { ConfirmacaoVanilla.Escolher(T("Agenda de obra vazia.") + "\n" + T("Marque uma obra pelo martelo para anotar."), "Fechar", null, "Fechar", null); return; }
+            { VanillaConfirmation.Choose(T("Agenda de obra vazia.") + "\n" + T("Marque uma obra pelo martelo para anotar."), "Fechar", null, "Fechar", null); return; }
             Piece mesaRef = mesa;
             AgendaLista.Abrir(mesa, itens, "Executar", execA || mesaRef == null ? null
                 : new Action<List<AgendaLista.Item>>(fim =>
@@ -368,7 +368,7 @@ namespace Architect
         // O passo atual da tarefa, executado pela obra; avisa quando não deu.
         private static void Executar(Tarefa t)
         {
-            string m = Obra.ExecutarPelaAgenda(t);
+            string m = Build.ExecuteBySchedule(t);
             if (m != null) Plugin.Avisar(m);
             else
                 Plugin.Log.LogInfo("Agenda de obra: executar " + t.Nome + " (" + NomeRampa(Lados(t), t.Giro) + ")");
@@ -494,10 +494,10 @@ namespace Architect
             // The removal radius is the half-diagonal plus 2 m, to cover the border around the
             // footprint.
             yield return Plugin.Instancia.StartCoroutine(
-                Transito.TirarEResetar(t.Arquivo, Meia(t) + 2f));
+                Transit.TakeAndReset(t.Arquivo, Meia(t) + 2f));
             // The task closes only if the original is gone after the coroutine. Otherwise it stays
             // pending for another try.
-            if (Transito.OriginalDePe(t.Arquivo))
+            if (Transit.StandingOriginal(t.Arquivo))
                 Plugin.Avisar(t.Nome + ": " + T("não deu para tirar; chegue mais perto e tente de novo."));
             else
             {
@@ -519,7 +519,7 @@ namespace Architect
         // e passa os lados da rampa da tarefa ao trânsito enquanto o terreno não está preparado.
         internal static void Update()
         {
-            Architect.Fase fase = Obra.Fase;
+            Architect.Phase fase = Build.Phase;
             // Nothing runs outside a world with a local player.
             if (Player.m_localPlayer == null || ZNet.World == null) return;
             // unscaledTime keeps both timers running when the game's time scale changes.
@@ -530,14 +530,14 @@ namespace Architect
             }
             if (Time.unscaledTime < proxima) return;
             proxima = Time.unscaledTime + 2f;
-            Tarefa ativa = fase == Architect.Fase.Fixado ? DaObraAtual() : null;
+            Tarefa ativa = fase == Architect.Phase.Pinned ? DaObraAtual() : null;
             // This flag also moves the step panel in OnGUI.
             MarcadaNaAgenda = ativa != null && ativa.Situacao == "" && ativa.Tipo == "mover" && RotinaObra.Ativa;
             // The ramp sides are handed over only while the work is fixed and its ground is not
             // yet prepared.
-            if (fase != Architect.Fase.Fixado || Obra.TerrenoPreparado) return;
+            if (fase != Architect.Phase.Pinned || Build.PreparedTerrain) return;
             if (ativa != null && ativa.Situacao == "")
-                Transito.RampaLados = Lados(ativa);
+                Transit.RampSides = Lados(ativa);
         }
 
         private static void Add(string t, bool feito) { passos.Add(new Passo { Texto = t, Feito = feito }); }
@@ -576,12 +576,12 @@ namespace Architect
             }
             // Quais tarefas e onde o jogador está — amarra os passos a quem está bem na construção e em que ponto.
             bool anu = t.Situacao != "", ok = t.Situacao == "feita";
-            Tarefa marcada = Obra.TarefaAtual();
+            Tarefa marcada = Build.CurrentTask();
             bool casa = Mesma(marcada, t);
             Vector3 p = Player.m_localPlayer.transform.position;
             float dist = new Vector2(t.Ponto.x - p.x, t.Ponto.z - p.z).magnitude;
             // No local: a tarefa já andou ou o terreno da obra marcada está preparado.
-            bool noLocal = anu || (casa && Obra.TerrenoPreparado);
+            bool noLocal = anu || (casa && Build.PreparedTerrain);
             // An existing blueprint file counts as the original already stored.
             bool feita = anu || System.IO.File.Exists(t.Arquivo);
 
@@ -602,11 +602,11 @@ namespace Architect
 
             // Stones are computed only on site, while the marked work is this task and its ground
             // is not yet prepared.
-            bool aplanar = !noLocal && casa != false && Obra.PedrasDoPreparo(out int fe, out int fn);
+            bool aplanar = !noLocal && casa != false && Build.PrepStones(out int fe, out int fn);
             string pedras;
             if (aplanar)
             {
-                Obra.PedrasDoPreparo(out int cuh, out int cut);
+                Build.PrepStones(out int cuh, out int cut);
                 pedras = T("Forneça") + " " + cut + " " + T("pedras para aplanar") + " (" + cuh + "/" + cut + ")";
                 // The count computed on site is saved to the list so it can be shown later without
                 // recomputing.
@@ -623,7 +623,7 @@ namespace Architect
             // This step is done when the ground is prepared or the stones supplied reach the
             // number required.
             Add(pedras + " (" + NomeRampa(Lados(t), t.Giro) + ")",
-                noLocal || (casa != false && Obra.PedrasDoPreparo(out int ph, out int pn) && !(ph < pn)));
+                noLocal || (casa != false && Build.PrepStones(out int ph, out int pn) && !(ph < pn)));
             if (t.Tipo == "mover")
             {
                 Add(T("Na bancada, escolha Executar"), anu);
@@ -633,7 +633,7 @@ namespace Architect
 
             Add(T("Na agenda, escolha Executar para aplainar"), noLocal);
             // Material counts as supplied only after levelling, and only for the marked work.
-            Add(T("Forneça o material da obra (lista à direita)"), ok || (casa != false && noLocal && Obra.ProntaParaConstruir()));
+            Add(T("Forneça o material da obra (lista à direita)"), ok || (casa != false && noLocal && Build.ReadyToBuild()));
             Add(T("Na agenda, escolha Executar para construir"), ok);
         }
 
@@ -652,18 +652,18 @@ namespace Architect
         internal static void OnGUI()
         {
             // The panel stays hidden while any menu, map, dialog or hidden HUD is up.
-            if (tituloPassos == null || Player.m_localPlayer == null || Seletor.Aberto || VistaCima.Aberto
-                || ConfirmacaoVanilla.Modal || InventoryGui.IsVisible() || Menu.IsVisible() || Minimap.IsOpen() || Hud.IsUserHidden()) return;
+            if (tituloPassos == null || Player.m_localPlayer == null || Selector.IsOpen || VistaCima.Aberto
+                || VanillaConfirmation.Modal || InventoryGui.IsVisible() || Menu.IsVisible() || Minimap.IsOpen() || Hud.IsUserHidden()) return;
             // O título da lista do canto já traz o mesmo nome.
-            string constr = Obra.NomeNaTela;
+            string constr = Build.ScreenName;
             // The corner list already shows this name as its own title.
             if (constr != null && (tituloPassos == constr || tituloPassos.EndsWith(" " + constr, StringComparison.Ordinal))) return;
             // Styles are built on the first draw.
             if (estiloTitulo == null)
             {
-                estiloTitulo = ListaMateriaisHUD.Estilo(18, new Color(1f, 0.91f, 0.66f), TextAnchor.MiddleRight);
-                estiloFalta = ListaMateriaisHUD.Estilo(16, new Color(1f, 0.99f, 0.95f), TextAnchor.MiddleRight);
-                estiloFeito = ListaMateriaisHUD.Estilo(16, new Color(1f, 0.98f, 0.89f), TextAnchor.MiddleRight);
+                estiloTitulo = MaterialListHUD.Style(18, new Color(1f, 0.91f, 0.66f), TextAnchor.MiddleRight);
+                estiloFalta = MaterialListHUD.Style(16, new Color(1f, 0.99f, 0.95f), TextAnchor.MiddleRight);
+                estiloFeito = MaterialListHUD.Style(16, new Color(1f, 0.98f, 0.89f), TextAnchor.MiddleRight);
                 foreach (GUIStyle s in new[] { estiloTitulo, estiloFalta, estiloFeito })
                 { s.wordWrap = false; s.clipping = TextClipping.Overflow; }
             }
@@ -679,29 +679,29 @@ namespace Architect
                 float l = Screen.width / escalaG, h = Screen.height / escalaG;
                 // The panel moves 320 units left to leave room for the build list whenever the
                 // work is not queued and not marked on the agenda.
-                float righX = l - 12f - (Obra.Fase != Architect.Fase.Fila && !MarcadaNaAgenda ? 320f : 0f);
+                float righX = l - 12f - (Build.Phase != Architect.Phase.Idle && !MarcadaNaAgenda ? 320f : 0f);
                 float x = righX - 430f;
                 // The panel starts at least 30% down the screen and 6 units below the status
                 // lines.
-                float y = Mathf.Max(h * 0.30f, ListaMateriaisHUD.AbaixoDosStatus(escalaG) + 6f);
-                ListaMateriaisHUD.Rotulo(new Rect(x, y, 430f, 28f), T("Agenda") + ": " + tituloPassos, estiloTitulo); y += 32f;
+                float y = Mathf.Max(h * 0.30f, MaterialListHUD.BelowStatus(escalaG) + 6f);
+                MaterialListHUD.Label(new Rect(x, y, 430f, 28f), T("Agenda") + ": " + tituloPassos, estiloTitulo); y += 32f;
                 // The shortage list shows every line. Other lists show only the first step not
                 // done.
                 if (listaInteira)
                 {
                     foreach (Passo p in passos)
                     {
-                        ListaMateriaisHUD.Rotulo(new Rect(x, y, 430f, 27f), p.Texto, p.Feito ? estiloTitulo : estiloFalta); y += 27f;
+                        MaterialListHUD.Label(new Rect(x, y, 430f, 27f), p.Texto, p.Feito ? estiloTitulo : estiloFalta); y += 27f;
                     }
                     return;
                 }
                 Passo proximo = passos.FirstOrDefault(p => !p.Feito);
-                if (proximo != null) ListaMateriaisHUD.Rotulo(new Rect(x, y, 430f, 27f), proximo.Texto, estiloFalta);
+                if (proximo != null) MaterialListHUD.Label(new Rect(x, y, 430f, 27f), proximo.Texto, estiloFalta);
                 else
                 {
                     // The narrower 402 leaves room for the check mark drawn at the right edge.
-                    ListaMateriaisHUD.Rotulo(new Rect(x, y, 402f, 27f), T("Concluída"), estiloFeito);
-                    GUI.DrawTexture(new Rect(righX - 22f, y + 1f, 20f, 20f), ListaMateriaisHUD.Marcador());
+                    MaterialListHUD.Label(new Rect(x, y, 402f, 27f), T("Concluída"), estiloFeito);
+                    GUI.DrawTexture(new Rect(righX - 22f, y + 1f, 20f, 20f), MaterialListHUD.Marker());
                 }
             }
             finally { GUI.matrix = original; }

@@ -12,13 +12,16 @@ namespace Architect
     [HarmonyPatch(typeof(WearNTear), "Destroy")]
     internal static class CancelarPedidoNaDemolicao
     {
+        // Inerte: o gemeo CancelRequestOnDemolition (BenchRequest.cs) e o que age.
+        static bool Prepare() => false;
+
         private static void Prefix(WearNTear __instance)
         {
             var zNet = __instance.GetComponent<ZNetView>();
             // Only the owner of the network object cancels the order, so a demolition seen by
             // several clients does not cancel it once per client.
             if (zNet == null || !zNet.IsValid() || !zNet.IsOwner()) return;
-            BancadaPedido.Retirada(__instance.GetComponent<Piece>());
+            BenchRequest.Removal(__instance.GetComponent<Piece>());
         }
     }
 
@@ -202,7 +205,7 @@ namespace Architect
                     moved = true;
                 }
             }
-            if (moved) PilhaPegarTudo.Mudou(inv);
+            if (moved) PileTakeAll.Changed(inv);
 
             // Caixote fisico normal vizinho: quem e dono do bau da obra e a
             // propria obra. Ela cria o recipiente fisico via Build Hammer real.
@@ -300,8 +303,8 @@ namespace Architect
                     // removes items.
                     if (!destino.GetInventory().AddItem(clone)) return;
                     item.m_stack -= amount;
-                    PilhaPegarTudo.Mudou(inv);
-                    PilhaPegarTudo.Mudou(destino.GetInventory());
+                    PileTakeAll.Changed(inv);
+                    PileTakeAll.Changed(destino.GetInventory());
                 }
             }
         }
@@ -355,7 +358,7 @@ namespace Architect
                 if (PostoDaObra.MesaTemporaria(m))
                 {
                     mesasNovas.Add(m);
-                    if (!BancadaObra.Eh(m)) PostoDaObra.Assentar(m);
+                    if (!BuildBench.Eh(m)) PostoDaObra.Assentar(m);
                 }
             // Colegas sao varridos em TODAS as mesas.
             var meu = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
@@ -447,7 +450,7 @@ namespace Architect
             // Only the owner announces the change, so other clients do not overwrite the saved
             // state.
             if (mudou && zNet != null && zNet.IsValid() && zNet.IsOwner())
-                PilhaPegarTudo.Mudou(inv);
+                PileTakeAll.Changed(inv);
         }
 
         /// <summary>
@@ -511,7 +514,7 @@ namespace Architect
                 if (r.m_resItem == null || r.m_amount <= 0) continue;
                 if (pl.GetInventory().CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount)
                 {
-                    falta = Obra.Nome(r.m_resItem.m_itemData.m_shared.m_name) + " " + r.m_amount;
+                    falta = Build.Name(r.m_resItem.m_itemData.m_shared.m_name) + " " + r.m_amount;
                     return false;
                 }
             }
@@ -536,7 +539,7 @@ namespace Architect
             {
                 if (pc == null || !Marcado(pc)) continue;
                 // Site workbenches survive the removal even when marked.
-                if (BancadaObra.Eh(pc)) continue;
+                if (BuildBench.Eh(pc)) continue;
                 var wear = pc.GetComponent<WearNTear>();
                 if (wear != null) wear.Remove();
             }

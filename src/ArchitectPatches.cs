@@ -17,7 +17,7 @@ namespace Architect
                 return;
             }
             // Only workbenches that came from a build.
-            if (__instance.m_name != "$piece_workbench" || !BuildChest.FromBuild(__instance)) return;
+            if (__instance.m_name != "$piece_workbench" || !BauDaObra.DaObra(__instance)) return;
 
             if (BenchRequest.IsDismantle(__instance.GetComponent<Piece>()))
             {
@@ -31,7 +31,7 @@ namespace Architect
             if (line != null) { __result = Text.T(Localization.instance.Localize(line)); return; }
 
             // This only renames the workbench label and keeps the rest of the original text.
-            if (__instance.GetComponent<BuildVisual>() != null)
+            if (__instance.GetComponent<VisualDaObra>() != null)
                 __result = __result.Replace(
                     Localization.instance.Localize("$piece_workbench"), Text.T("Planning table"));
         }
@@ -55,7 +55,7 @@ namespace Architect
                 return false;
             }
 
-            if (BuildChest.FromBuild(__instance))
+            if (BauDaObra.DaObra(__instance))
             {
                 if (!repeat)
                 {
@@ -72,10 +72,17 @@ namespace Architect
                     }
                     else
                     {
-                        Plugin.Notify("Use the construction bench to open the actions.");
+                        Plugin.Avisar("Use the construction bench to open the actions.");
                     }
                 }
                 __result = !repeat;
+                return false;
+            }
+
+            // Any other workbench inside the pinned build's area also asks to build (J6).
+            if (!repeat && Build.Bench(false))
+            {
+                __result = true;
                 return false;
             }
             return true;
@@ -85,10 +92,13 @@ namespace Architect
     [HarmonyPatch(typeof(ZNetScene), "Awake")]
     internal static class RegisterChest
     {
+        // Inert: its twin RegistrarBau (Plugin.cs) registers the built chest copy, BauDaObra.
+        private static bool Prepare() => false;
+
         private static void Postfix()
         {
             // Runs after every ZNetScene Awake, so it repeats for each new scene.
-            BuildChest.Model();
+            BauDaObra.Modelo();
         }
     }
 

@@ -97,7 +97,7 @@ namespace Architect
             Piece assembly = null;
             foreach (Piece p in around)
             {
-                if (p == null || !Owner.Bench(p) || !BuildBench.Eh(p) || !BuildPost.TemporaryBench(p) || IsDismantle(p) || !CurrentAssembly(p))
+                if (p == null || !Owner.Bench(p) || !BuildBench.Eh(p) || !PostoDaObra.MesaTemporaria(p) || IsDismantle(p) || !CurrentAssembly(p))
                 {
                     continue;
                 }
@@ -253,7 +253,7 @@ namespace Architect
             BuildPins.Remove(p);
             // Bench cleanup and pin removal above run for every piece, null included, before this
             // return.
-            if (p == null || BuildPost.Removing(p))
+            if (p == null || PostoDaObra.Retirando(p))
             {
                 return;
             }
@@ -265,8 +265,8 @@ namespace Architect
             if (BuildBench.Eh(p))
             {
                 PendingComfort.ForgetNearby(p.transform.position);
-                BuildSchedule.BenchLeft(p.transform.position);
-                BuildRoutine.BenchLeft(p.transform.position);
+                AgendaObra.BancadaSaiu(p.transform.position);
+                RotinaObra.BancadaSaiu(p.transform.position);
             }
             // A dismantle is cancelled only when this bench holds the local job. An assembly is
             // cancelled when the bench holds the current request, or is the bound one while

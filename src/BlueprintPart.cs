@@ -47,7 +47,7 @@ namespace Architect
         {
             get
             {
-                try { return BlueprintCatalog.Folder(BepInEx.Paths.ConfigPath, BepInEx.Paths.GameRootPath); }
+                try { return CatalogoBlueprints.Pasta(BepInEx.Paths.ConfigPath, BepInEx.Paths.GameRootPath); }
                 catch (System.Exception ex)
                 {
                     Plugin.Log.LogWarning("blueprints folder: " + ex.Message);
@@ -68,7 +68,7 @@ namespace Architect
         {
             List<string> roots = new List<string>();
             roots.Add(Folder);
-            return BlueprintCatalog.Enumerate(roots, delegate (string notice) { Plugin.Log.LogWarning(notice); });
+            return CatalogoBlueprints.Listar(roots, delegate (string notice) { Plugin.Log.LogWarning(notice); });
         }
 
         // Dots and commas both, since a file may use either as the decimal separator.
@@ -181,7 +181,7 @@ namespace Architect
                         + part.LocationRot.z * part.LocationRot.z + part.LocationRot.w * part.LocationRot.w;
                     // NaN is checked separately because any comparison with NaN is false, and it
                     // would slip past the 0.02 test.
-                    if (!Gate.Finite(part.Local) || float.IsNaN(qq) || float.IsInfinity(qq) || Mathf.Abs(qq - 1f) > 0.02f)
+                    if (!Gate.Finita(part.Local) || float.IsNaN(qq) || float.IsInfinity(qq) || Mathf.Abs(qq - 1f) > 0.02f)
                         throw new System.FormatException("invalid transform");
                     part.Box = LocalBox(prefab);
                     p.Pieces.Add(part);

@@ -199,7 +199,7 @@ namespace Architect
         var rot = Quaternion.Euler(0f, Mathf.Round(bench.transform.eulerAngles.y / 22.5f) * 22.5f, 0f);
         bool IsGood(Piece model, Vector3 point, Quaternion rotation, Transform ignore, out Vector3 level)
         {
-          return BuildPost.IsGood(model, point, rot, item.P.transform, out level);
+          return PostoDaObra.Bom(model, point, rot, item.P.transform, out level);
         }
         var search = ChestLocationSearch.NearBench(item.P, bench.transform.position, anchor, occupied, Mar, 1,
           found, () => !Net.Released() || blueprintData != original || Phase != Phase.Pinned, IsGood, searchResult);
@@ -236,13 +236,13 @@ namespace Architect
         if (!CanMoveChest(item.P, item.C) || !item.P.GetComponent<ZNetView>().IsOwner() ||
             !Inventory(item.C).SequenceEqual(item.Content))
           throw new InvalidOperationException("A container was changed before building.");
-        if (!BuildPost.IsGood(item.P, item.Pos, item.Rot, item.P.transform, out _))
+        if (!PostoDaObra.Bom(item.P, item.Pos, item.Rot, item.P.transform, out _))
           throw new InvalidOperationException("The space reserved for the items was taken.");
       }
       foreach (var item in targets)
       {
         var znet = item.P.GetComponent<ZNetView>();
-        BuildPost.Synchronize(item.C);
+        PostoDaObra.Sincronizar(item.C);
         item.P.transform.SetPositionAndRotation(item.Pos, item.Rot);
         znet.GetZDO().SetPosition(item.Pos);
         znet.GetZDO().SetRotation(item.Rot);

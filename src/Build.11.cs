@@ -39,7 +39,7 @@ internal static partial class Build
         foreach (var chest in chests)
         {
             if (Budget.Finished()) yield return null;
-            var net = BuildChest.Net(chest);
+            var net = BauDaObra.Rede(chest);
             if (chest.IsInUse() || net == null || !net.IsValid())
             {
                 Plugin.Log.LogWarning("Chest settlement postponed: chest in use.");
@@ -60,7 +60,7 @@ internal static partial class Build
         {
             if (Budget.Finished()) yield return null;
             // A chest lost or not owned ends the settlement while nothing has been changed.
-            if (chest == null || !BuildChest.Net(chest).IsOwner()) yield break;
+            if (chest == null || !BauDaObra.Rede(chest).IsOwner()) yield break;
             saved[chest] = SaveInventory(chest.GetInventory());
             foreach (var item in chest.GetInventory().GetAllItems())
             {
@@ -227,7 +227,7 @@ internal static partial class Build
 
             // On a server the chests' state just written goes out before asking for the verdict.
             if (!Net.Local) foreach (var chest in chests)
-                ZDOMan.instance.ForceSendZDO(Net.ServerId(), BuildChest.Net(chest).GetZDO().m_uid);
+                ZDOMan.instance.ForceSendZDO(Net.ServerId(), BauDaObra.Rede(chest).GetZDO().m_uid);
 
             if (!Net.Local)
             {
@@ -236,14 +236,14 @@ internal static partial class Build
                 while (Time.realtimeSinceStartup < waited) yield return null;
             }
 
-            string quote = Gate.Ask(target, building);
+            string quote = Gate.Pedir(target, building);
             // The server has 8 s of real time to answer.
             float expiry = Time.realtimeSinceStartup + 8f;
-            while (!Gate.Responded(quote) && Time.realtimeSinceStartup < expiry) yield return null;
+            while (!Gate.Respondeu(quote) && Time.realtimeSinceStartup < expiry) yield return null;
 
             // Payment counts only if the chests still match the settled state and the server's
             // answer to this quote is consumed.
-            paid = IntactChests(settled) && Gate.Consume(quote, target, building, out _);
+            paid = IntactChests(settled) && Gate.Consumir(quote, target, building, out _);
             if (Net.Local) break;
         }
 

@@ -175,11 +175,11 @@ namespace Architect
         {
             if (Player.m_localPlayer == null)
             {
-                if (Phase != Phase.None) Clear();
+                if (Phase != Phase.Idle) Clear();
                 return;
             }
             if (preparing) return;
-            if (Phase == Phase.None || Phase == Phase.Opening) return;
+            if (Phase == Phase.Idle || Phase == Phase.Opening) return;
             if (Player.m_localPlayer == null) { Clear(); return; }
 
             // While pinned, the preview is refreshed at most once a second, and never during the
@@ -377,17 +377,17 @@ namespace Architect
         private static string BuildQuestion()
         {
             string question = "Construir " + blueprintData.Pieces.Count + " pieces?";
-            if (Terrain.AllAtLevel || !BlueprintSupport.WithNotice) return question;
-            string notice = BlueprintSupport.Notice;
+            if (Terrain.AllAtLevel || !SuporteDaPlanta.ComAviso) return question;
+            string notice = SuporteDaPlanta.Aviso;
             // The notice is spoken and logged each time the question is built.
             if (notice != null)
             {
                 Plugin.Dizer(notice);
                 Plugin.Log.LogInfo("build released with " + notice);
             }
-            return question + " (" + (BlueprintSupport.ApprovedFlattening
-                ? BlueprintSupport.Unsupported + " depend on the leveled ground"
-                : BlueprintSupport.FallAnyway + " podem cair") + ")";
+            return question + " (" + (SuporteDaPlanta.AprovadoAplainando
+                ? SuporteDaPlanta.SemApoio + " depend on the leveled ground"
+                : SuporteDaPlanta.CaemMesmoAssim + " podem cair") + ")";
         }
 
         internal static bool Bench(bool ofBuild)
@@ -402,8 +402,8 @@ namespace Architect
                 string blocked = problems[0];
                 // A ground problem is replaced by the most specific reason available, checked in
                 // this order.
-                if (blocked.StartsWith("ground") && !BlueprintSupport.IsReady) blocked = BlueprintSupport.Summary;
-                else if (blocked.StartsWith("ground") && BlueprintSupport.Error != null) blocked = BlueprintSupport.Summary;
+                if (blocked.StartsWith("ground") && !SuporteDaPlanta.Pronto) blocked = SuporteDaPlanta.Resumo;
+                else if (blocked.StartsWith("ground") && SuporteDaPlanta.Erro != null) blocked = SuporteDaPlanta.Resumo;
                 else if (blocked.StartsWith("ground") && Terrain.Obstruction != null) blocked = Terrain.Obstruction;
                 else if (blocked.StartsWith("ground"))
                 {
@@ -434,8 +434,8 @@ namespace Architect
                 if (p.StartsWith("missing materials:") || p.StartsWith("no material chest")) continue;
                 if (p.StartsWith("ground"))
                 {
-                    if (!BlueprintSupport.IsReady) return BlueprintSupport.Wait;
-                    if (BlueprintSupport.Error != null) return BlueprintSupport.Summary;
+                    if (!SuporteDaPlanta.Pronto) return SuporteDaPlanta.Aguarde;
+                    if (SuporteDaPlanta.Erro != null) return SuporteDaPlanta.Resumo;
                     if (Terrain.Obstruction != null) return Terrain.Obstruction;
                     return "Check the support of the pieces on the ground";
                 }
@@ -450,7 +450,7 @@ namespace Architect
                 if (p.Length > 95) return p.Substring(0, 92) + "…";
                 return p;
             }
-            string notice = Terrain.AllAtLevel ? null : BlueprintSupport.Notice;
+            string notice = Terrain.AllAtLevel ? null : SuporteDaPlanta.Aviso;
             if (notice != null && notice.Length > 140) return notice.Substring(0, 137) + "…";
             return notice;
         }
@@ -468,7 +468,7 @@ namespace Architect
 
         internal static string ScreenName
         {
-            get { return blueprintData != null && Phase != Phase.None ? blueprintData.Name : PendingComfort.VisibleBlueprint; }
+            get { return blueprintData != null && Phase != Phase.Idle ? blueprintData.Name : PendingComfort.VisibleBlueprint; }
         }
 
         internal static bool ReadyToBuild()
@@ -592,7 +592,7 @@ namespace Architect
         {
             // The countdown never starts while another build, upgrade, repair, chest move or
             // terrain reset is running.
-            if (counting || buildingNow || movingChests || BuildUpgrade.Busy || BuildRepair.Busy || TerrainResetAdmin.Busy || Phase != Phase.Pinned) yield break;
+            if (counting || buildingNow || movingChests || BuildUpgrade.Busy || ConsertoObra.Ocupada || TerrainResetAdmin.Busy || Phase != Phase.Pinned) yield break;
             int version = actionVersion;
             counting = true;
             seconds = 3;

@@ -57,7 +57,7 @@ namespace Architect
         /// <summary>
         /// Terrain reset is left out here so callers can ignore it.
         /// </summary>
-        internal static bool BusyWithoutReset { get { return Phase == Phase.Constructing || counting || buildingNow || preparing || movingChests || BuildUpgrade.Busy || BuildRepair.Busy; } }
+        internal static bool BusyWithoutReset { get { return Phase == Phase.Constructing || counting || buildingNow || preparing || movingChests || BuildUpgrade.Busy || ConsertoObra.Ocupada; } }
         internal static bool Busy { get { return BusyWithoutReset || TerrainResetAdmin.Busy; } }
 
         internal static void UpdateList()
@@ -149,7 +149,7 @@ namespace Architect
             // all of this.
             p.y = (Terrain.ReadHeight(blueprintData, p, rotation, out suggested) ? suggested : Ground(p) - Terrain.LowestFloor) + adjustY;
             float surface;
-            if (BlueprintSupport.Snap(blueprintData, p, rotation, out surface)) p.y = surface;
+            if (SuporteDaPlanta.Encaixe(blueprintData, p, rotation, out surface)) p.y = surface;
             // Only a move of more than 0.05 m (0.0025 = 0.05²) counts as a new place and resets
             // the terrain state.
             if ((p - anchor).sqrMagnitude > 0.0025f) Terrain.NewPlace();
@@ -249,7 +249,7 @@ namespace Architect
             // each name is checked once per call of ToBuild.
             if (cache.TryGetValue(pc.Name, out reason)) return reason;
             string blocked;
-            if (!Gate.AllowPiece(pc.Piece, out blocked))
+            if (!Gate.PermitirPeca(pc.Piece, out blocked))
             {
                 cache[pc.Name] = blocked;
                 return blocked;
@@ -480,11 +480,11 @@ namespace Architect
                 if (c != null && (RepairMode || (ForUpgrade && BuildUpgrade.Repairing)) && (InZone(p.transform.position) || BuildBench.Active == null || Vector3.Distance(p.transform.position, BuildBench.Active.transform.position) > 5f)) continue;
                 // Owned chests near the bench that are not in use and not kept by the blueprint
                 // get marked automatically as build chests.
-                if (c != null && !BuildChest.Eh(c) && !c.IsInUse() && BuildBench.Active != null && Owner.Chest(p) && !keptContainers.Contains(p) && Vector3.Distance(p.transform.position, BuildBench.Active.transform.position) <= Plugin.RaioBau.Value)
-                    BuildChest.Mark(c);
+                if (c != null && !BauDaObra.Eh(c) && !c.IsInUse() && BuildBench.Active != null && Owner.Chest(p) && !keptContainers.Contains(p) && Vector3.Distance(p.transform.position, BuildBench.Active.transform.position) <= Plugin.RaioBau.Value)
+                    BauDaObra.Marcar(c);
                 // Only marked, owned, accessible chests supply material, whether they were marked
                 // now or earlier.
-                if (c != null && BuildChest.Eh(c) && Owner.Chest(p) && !keptContainers.Contains(p) && Owner.Access(p.transform.position, 0f))
+                if (c != null && BauDaObra.Eh(c) && Owner.Chest(p) && !keptContainers.Contains(p) && Owner.Access(p.transform.position, 0f, false, false))
                     list.Add(c);
             }
             return list;

@@ -85,7 +85,7 @@ namespace Architect
             if (Phase == Phase.Constructing) { return; }
             if (Phase == Phase.Pinned)
             {
-                BuildPost.Cancel(anchor);
+                PostoDaObra.Cancelar(anchor);
                 BenchRequest.CancelAssemblyLink();
             }
             BuildPanel.Close();
@@ -117,12 +117,12 @@ namespace Architect
             lockedPlace = false;
             RepairMode = false;
             repairKey = null;
-            BuildPost.Interrupt();
+            PostoDaObra.Interromper();
             Selector.Close();
             DestroyGhost();
             ClearMarks();
             Terrain.Forget();
-            BlueprintSupport.Forget();
+            SuporteDaPlanta.Esquecer();
             blueprintData = null;
             if (Phase != Phase.Constructing) { Phase = Phase.TurnedOff; }
             problems.Clear();
@@ -139,10 +139,10 @@ namespace Architect
                 if (PendingComfort.Busy) { return; }
                 if (demolishing)
                 {
-                    BuildProgressUI.Draw(demolished, demolish.Count, "Dismantling");
+                    ProgressoObraUI.Desenhar(demolished, demolish.Count, "Dismantling");
                     return;
                 }
-                BuildProgressUI.Draw(doneNow, total, "Building");
+                ProgressoObraUI.Desenhar(doneNow, total, "Building");
                 return;
             }
             // The enlarged GUI.matrix is restored so the scaling does not leak into other OnGUI
@@ -421,7 +421,7 @@ namespace Architect
             foreach (KeyValuePair<Container, byte[]> original in state)
             {
                 Container container = original.Key;
-                ZNetView view = container != null ? BuildChest.Net(container) : null;
+                ZNetView view = container != null ? BauDaObra.Rede(container) : null;
                 if (container == null || container.IsInUse() ||
                     view == null || !view.IsValid() || !view.IsOwner() ||
                     !AllEqual(original.Value, SaveInventory(container.GetInventory()))) { return false; }
@@ -515,7 +515,7 @@ namespace Architect
             // temporary bench to the anchor wins, and the anchor itself is the fallback.
             foreach (Piece p in NearbyPieces(BlueprintRadius() + Plugin.RaioBau.Value + 10f))
             {
-                if (BuildPost.TemporaryBench(p) &&
+                if (PostoDaObra.MesaTemporaria(p) &&
                     (temporary == null || (p.transform.position - anchor).sqrMagnitude <
                         (temporary.transform.position - anchor).sqrMagnitude)) { temporary = p; }
             }
@@ -623,6 +623,9 @@ namespace Architect
 
         private static readonly Dictionary<BlueprintPart, Piece> keptChests = new Dictionary<BlueprintPart, Piece>();
         private static readonly HashSet<Piece> keptContainers = new HashSet<Piece>();
+        // Blueprint chests already standing ready in place (kept by CatalogChests): their storage
+        // is never placed again.
+        private static ICollection<BlueprintPart> storageReady { get { return keptChests.Keys; } }
         [Serializable] private sealed class DisplacedChest
         {
             public string uid;

@@ -213,7 +213,7 @@ namespace Architect
                 // Analysis is repeated once per second for at most 60 seconds while the plan is
                 // missing, still calculating, or the blueprint support is not ready.
                 var deadline = Time.unscaledTime + 60f;
-                while (Time.unscaledTime < deadline && (planGround == null || (planGround.Error != null && planGround.Error.StartsWith("Calculating")) || (!RepairMode && !BlueprintSupport.IsReady)))
+                while (Time.unscaledTime < deadline && (planGround == null || (planGround.Error != null && planGround.Error.StartsWith("Calculating")) || (!RepairMode && !SuporteDaPlanta.Pronto)))
                 {
                     yield return new WaitForSeconds(1f);
                     Analyze();

@@ -58,7 +58,7 @@ if (!Mold) yield return Transit.SearchNatureGradually(plan);
 var sources = LinkedChests();
 foreach (var c in sources)
 {
-var view = BuildChest.Net(c);
+var view = BauDaObra.Rede(c);
 // A single chest that is busy or has no valid network view ends the whole flow without a message.
 if (c.IsInUse() || view == null || !view.IsValid()) yield break;
 // Ownership is claimed here because the snapshot loop below aborts unless this client still owns
@@ -93,18 +93,18 @@ if (planGround.Stones != plan.Stones) yield break;
 var beforeChest = new Dictionary<Container, byte[]>();
 foreach (var c in sources)
 {
-if (c.IsInUse() || !BuildChest.Net(c).IsOwner()) yield break;
+if (c.IsInUse() || !BauDaObra.Rede(c).IsOwner()) yield break;
 beforeChest[c] = SaveInventory(c.GetInventory());
 }
 foreach (var kv in need) if (TotalStored(kv.Key) < kv.Value) { Plugin.Avisar("Not enough stones."); yield break; }
 string app;
 var dto = ToBuild(pl, out var names);
 var piecesForLimit = WithAuthorizedPiles(new List<Piece>(), need);
-app = Gate.Ask(dto, piecesForLimit);
+app = Gate.Pedir(dto, piecesForLimit);
 // Time.time is scaled game time. After 8 seconds the flow continues whether or not the server
-// answered, and Gate.Consume makes the final decision.
+// answered, and Gate.Consumir makes the final decision.
 float wait = Time.time + 8;
-while (!Gate.Responded(app) && Time.time < wait) { yield return null; }
+while (!Gate.Respondeu(app) && Time.time < wait) { yield return null; }
 yield return Transit.CheckGroundInParts(plan, r => groundMatches = r);
 if (Phase != Phase.Pinned || ws != (UnityEngine.Object)BuildBench.Active || key != PreparationKey() || !BuildBench.Available() || !IntactChests(beforeChest) || !groundMatches)
 {
@@ -114,7 +114,7 @@ foreach (var kv in need) if (TotalStored(kv.Key) < kv.Value) { yield break; }
 if (!Mold) { var nature = Transit.CleanupBlock(plan); if (nature != null) { Plugin.Avisar(nature); yield break; } }
 // Material deduction, ownership and state recheck: no yield between
 // the last recheck and the application.
-if (!Gate.Consume(app, dto, piecesForLimit, out var why)) { Plugin.Avisar("The server did not authorize the preparation of this build."); yield break; }
+if (!Gate.Consumir(app, dto, piecesForLimit, out var why)) { Plugin.Avisar("The server did not authorize the preparation of this build."); yield break; }
 yield return ApplyPreparationInParts(plan, need, prefabs, sources, pl, ws, key);
 yield return null;
 yield return null;
@@ -164,7 +164,7 @@ yield break;
 }
 // The loop also ends when support reports ready but the build still is not; that case falls
 // through to the log below.
-if (RepairMode || BlueprintSupport.IsReady || Time.unscaledTime > deadline) break;
+if (RepairMode || SuporteDaPlanta.Pronto || Time.unscaledTime > deadline) break;
 yield return new WaitForSeconds(1f);
 if (Phase != Phase.Pinned) yield break;
 }
@@ -197,7 +197,7 @@ while (stack.Count > 0)
 {
 if (graphBlueprint != blueprintData || graphAction != actionVersion ||
 graphAnchor != anchor || graphRotation != rotation ||
-graphRamp != Transit.RampSides || Phase == Phase.None)
+graphRamp != Transit.RampSides || Phase == Phase.Idle)
 { yield break; }
 var cur = stack.Peek();
 bool stepped = cur.MoveNext();
@@ -278,7 +278,7 @@ EnsureMats();
 if (Phase == Phase.Aiming && !lockedPlace && Terrain.ReadHeight(blueprintData, anchor, rotation, out var gh))
 {
 var v = new Vector3(anchor.x, gh + adjustY, anchor.z);
-anchor.y = BlueprintSupport.Snap(blueprintData, v, rotation, out float sy) ? sy : v.y;
+anchor.y = SuporteDaPlanta.Encaixe(blueprintData, v, rotation, out float sy) ? sy : v.y;
 if (ghost != null) ghost.transform.position = anchor;
 }
 // Once the plot hangs in the air over the ground, the new preview reveals an irregular
@@ -286,7 +286,7 @@ if (ghost != null) ghost.transform.position = anchor;
 // found the previous one, the climb would decide to go and look for the platform. While
 // the mover is idle -- the lock only releases with the old position present -- the plot
 // is brought down again to the new pieces' base.
-if (Phase == Phase.Pinned && !lockedPlace && BlueprintSupport.Snap(blueprintData, anchor, rotation,
+if (Phase == Phase.Pinned && !lockedPlace && SuporteDaPlanta.Encaixe(blueprintData, anchor, rotation,
     out gh) && Mathf.Abs(gh - anchor.y) > 0.01f)
 {
 anchor.y = gh;
@@ -330,6 +330,19 @@ pc.World = BlueprintData.Transform(pc.Box, pc.Pos, pc.Rot);
 if (!Mold) yield return Terrain.AnalyzeInParts(blueprintData, anchor, rotation, true);
 if (BuildBench.Active != null) BenchRequest.BindAssembly(BuildBench.Active, anchor);
 SavePlace();
+}
+// The ground application goes on only while the same build is still pinned, with the key the
+// preparation started with, and the bench is still available.
+static bool PreparationValid(string key)
+{
+return Phase == Phase.Pinned && blueprintData != null && key == PreparationKey() && BuildBench.Available();
+}
+// Charges the stones of the preparation to the linked chests (and the authorized piles), right
+// before the ground is written.
+static void SubtractFromState(Dictionary<string, int> need)
+{
+var chests = LinkedChests();
+foreach (var kv in need) RemoveExact(chests, kv.Key, kv.Value);
 }
 }
 }

@@ -58,13 +58,13 @@ namespace Architect
             else if (!Mold && !RepairMode)
             {
                 if (Infeasible(out string cannot)) foundProblems.Add("unfeasible ground: " + cannot);
-                else if (!Terrain.Released && (!BlueprintSupport.IsReady || BlueprintSupport.Error != null))
+                else if (!Terrain.Released && (!SuporteDaPlanta.Pronto || SuporteDaPlanta.Erro != null))
                 {
                     foundProblems.Add("ground: " + TerrainSummary());
                 }
                 else
                 {
-                    if (!Terrain.AllAtLevel && BlueprintSupport.Notice != null) foundInfo.Add(BlueprintSupport.Notice);
+                    if (!Terrain.AllAtLevel && SuporteDaPlanta.Aviso != null) foundInfo.Add(SuporteDaPlanta.Aviso);
                 }
             }
             if (Vector3.Distance(player.transform.position, anchor) > 60) foundProblems.Add("get closer (within 60 m of the center)");

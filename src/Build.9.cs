@@ -26,7 +26,7 @@ namespace Architect {
 
 			var chestList = LinkedChests();
 			foreach (var container in chestList) {
-				var b = BuildChest.Net(container);
+				var b = BauDaObra.Rede(container);
 				if (container.IsInUse() || b == null || !b.IsValid()) {
 					Plugin.Avisar("Do not interact with the chests during the build.");
 					yield break;
@@ -36,7 +36,7 @@ namespace Architect {
 			// One frame passes so the ownership claims can take effect before they are checked.
 			yield return null;
 			foreach (var container in chestList)
-				if (!BuildChest.Net(container).IsOwner() || container.IsInUse()) {
+				if (!BauDaObra.Rede(container).IsOwner() || container.IsInUse()) {
 					Plugin.Avisar("could not get exclusive access to the chests");
 					yield break;
 				}
@@ -87,10 +87,10 @@ namespace Architect {
 				}
 			var removedPieces = WithAuthorizedPiles(demolish, debt);
 			if (Budget.Finished()) yield return null;
-			var gateToken = Gate.Ask(toBuild, removedPieces);
+			var gateToken = Gate.Pedir(toBuild, removedPieces);
 			if (Budget.Finished()) yield return null;
 			var gateTimeout = Time.time + 8f;
-			while (!Gate.Responded(gateToken) && Time.time < gateTimeout) yield return null;
+			while (!Gate.Respondeu(gateToken) && Time.time < gateTimeout) yield return null;
 			yield return CheckInParts();
 			if (problems.Count > 0 || !Net.Released()) {
 				Plugin.Avisar("the build changed during authorization");
@@ -99,7 +99,7 @@ namespace Architect {
 			// Up to eight seconds may have passed while waiting for the gate, so chest ownership
 			// and stock are verified again.
 			foreach (var container in chestList)
-				if (container == null || container.IsInUse() || !BuildChest.Net(container).IsOwner()) {
+				if (container == null || container.IsInUse() || !BauDaObra.Rede(container).IsOwner()) {
 					Plugin.Avisar("baus mudaram durante autorizacao");
 					yield break;
 				}
@@ -120,7 +120,7 @@ namespace Architect {
 			}
 			// The gate token is consumed only after every check has passed, so a cancelled attempt
 			// never spends it.
-			if (!Gate.Consume(gateToken, toBuild, removedPieces, out var refused)) {
+			if (!Gate.Consumir(gateToken, toBuild, removedPieces, out var refused)) {
 				Plugin.Dizer("build refused: " + refused);
 				Plugin.Avisar("You can't do that");
 				yield break;
@@ -263,21 +263,21 @@ namespace Architect {
 				if (transit) Transit.Conclude(blueprintPath, failures.Select(f => f.Line));
 				else yield return PendingComfort.SaveInParts(blueprintData.Name, anchor, BlueprintRadius(),
 					toBuild.FindAll(p => !failures.Contains(p)), finalRemaining, null);
-				if (!transit && completedInDestination == 0) BuildSchedule.DidAssemble(blueprintData.File, anchor, rotation);
+				if (!transit && completedInDestination == 0) AgendaObra.Montou(blueprintData.File, anchor, rotation);
 				// Outside transit, the build counts as completed when no structural part failed,
 				// because the other failures are saved for furnishing.
 				var note = failures.Count == 0 || !transit && completedInDestination == 0 ? "Build completed" : !transit
 					? "placed " + done + "/" + total + "; material for the rest returned"
 					: "placed " + done + "/" + total + "; the rest stays stored to be moved";
 				Plugin.Avisar(note);
-				BuildRepair.Repair(anchor, BlueprintRadius() + 2f, Owner.FromBuild(), BlueprintHeight());
+				ConsertoObra.Consertar(anchor, BlueprintRadius() + 2f, Owner.FromBuild(), BlueprintHeight());
 				if (completedInDestination == 0) PlanUpgrade.EndFromBench(BuildBench.Active);
 				if (completedInDestination > 0 && !transit) {
 					Phase = Phase.Pinned; nextAnalysis = 0f; yield break;
 				}
 				if (!transit && finalRemaining.Count > 0) yield return PendingComfort.FurnishAfterConstruction(BuildBench.Active, anchor);
 				BenchRequest.CancelAssemblyLink();
-				BuildPost.ClearBenches(anchor);
+				PostoDaObra.LimparMesas(anchor);
 				ErasePlace();
 				Phase = Phase.TurnedOff;
 				blueprintData = null;

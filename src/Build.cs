@@ -79,14 +79,14 @@ namespace Architect {
     private static bool releasedChests;
 
     // Marking for the schedule: the selected build with its place and rotation
-    internal static BuildSchedule.Task CurrentTask() {
+    internal static AgendaObra.Tarefa CurrentTask() {
       // Only a pinned build can be saved; the name loses the " (to be moved)" suffix.
       if (blueprintData == null || Phase != Phase.Pinned) return null;
-      return new BuildSchedule.Task {
-        Type = InTransit ? "mover" : "montar",
-        Name = blueprintData.Name.Replace(" (to be moved)", ""),
-        File = blueprintData.File,
-        Point = anchor, Rotation = rotation
+      return new AgendaObra.Tarefa {
+        Tipo = InTransit ? "mover" : "montar",
+        Nome = blueprintData.Name.Replace(" (to be moved)", ""),
+        Arquivo = blueprintData.File,
+        Ponto = anchor, Giro = rotation
       };
     }
 
@@ -108,24 +108,24 @@ namespace Architect {
     }
 
     // Pinning by the schedule.
-    internal static bool PinToSchedule(BuildSchedule.Task t) {
+    internal static bool PinToSchedule(AgendaObra.Tarefa t) {
       if (t == null || Phase == Phase.Pinned || Busy || !BuildBench.Available()) return false;
       // Moved builds come first, then blueprints; index points into this combined list.
       files = Transit.Enumerate();
       files.AddRange(BlueprintData.Enumerate());
       index = files.FindIndex(delegate(string a) {
         // Matched by full path, ignoring case.
-        return string.Equals(Path.GetFullPath(a), Path.GetFullPath(t.File), StringComparison.OrdinalIgnoreCase);
+        return string.Equals(Path.GetFullPath(a), Path.GetFullPath(t.Arquivo), StringComparison.OrdinalIgnoreCase);
       });
-      if (index < 0) { Plugin.Avisar(t.Name + ": " + Text.T("is not in the Build list.")); return false; }
+      if (index < 0) { Plugin.Avisar(t.Nome + ": " + Text.T("is not in the Build list.")); return false; }
       LoadWithoutPreview();
       if (blueprintData == null) return false;
-      anchor = t.Point;
-      rotation = t.Rotation;
+      anchor = t.Ponto;
+      rotation = t.Giro;
       lockedPlace = true;
       Phase = Phase.Aiming;
       // The ramp marking comes from the schedule entry.
-      Transit.RampSides = BuildSchedule.Sides(t);
+      Transit.RampSides = AgendaObra.Lados(t);
       if (ghost != null) { ghost.transform.position = anchor; ghost.transform.rotation = Q; }
       // Only blueprints of up to 64 pieces are assembled here; larger ones wait for the ground
       // reading.
@@ -135,45 +135,45 @@ namespace Architect {
       // Pin can leave the build unpinned; the place is unlocked again.
       if (Phase != Phase.Pinned) {
         lockedPlace = false;
-        Plugin.Avisar(t.Name + ": " + Text.T("could not mark the build at the schedule spot."));
+        Plugin.Avisar(t.Nome + ": " + Text.T("could not mark the build at the schedule spot."));
         return false;
       }
-      Plugin.Log.LogInfo("Build schedule: " + t.Name + " marked at " + anchor + " rotation " + rotation
-        + " (" + BuildSchedule.RampName(BuildSchedule.Sides(t), t.Rotation) + ")");
-      if (!BuildRoutine.Active) Plugin.Avisar(t.Name + ": " + Text.T("marked. Put the stones in the chest and choose Run in the schedule."));
+      Plugin.Log.LogInfo("Build schedule: " + t.Nome + " marked at " + anchor + " rotation " + rotation
+        + " (" + AgendaObra.NomeRampa(AgendaObra.Lados(t), t.Giro) + ")");
+      if (!RotinaObra.Ativa) Plugin.Avisar(t.Nome + ": " + Text.T("marked. Put the stones in the chest and choose Run in the schedule."));
       return true;
     }
 
     // A moved build whose pieces fall inside the original's area.
-    private static bool OverlapsOrigin(BuildSchedule.Task t) {
+    private static bool OverlapsOrigin(AgendaObra.Tarefa t) {
       // Only x and z of each piece are tested against the original's area.
-      return blueprintData != null && t.HasOrigin && InTransit
-        && blueprintData.Pieces.Any(delegate(BlueprintPart pc) { return t.Origin.Contains(pc.Pos.x, pc.Pos.z); });
+      return blueprintData != null && t.TemOrigem && InTransit
+        && blueprintData.Pieces.Any(delegate(BlueprintPart pc) { return t.Origem.Contains(pc.Pos.x, pc.Pos.z); });
     }
 
     // Execution by the schedule. null if something starts, a reason otherwise.
-    internal static string ExecuteBySchedule(BuildSchedule.Task t) {
+    internal static string ExecuteBySchedule(AgendaObra.Tarefa t) {
       if (Net.AwaitingResponse()) return "Waiting for the current operation.";
       if (preparing || counting) return "Waiting for the current operation.";
       if (OverlapsOrigin(t) && Transit.StandingOriginal(blueprintData.File)) {
-        Plugin.Avisar(t.Name + ": " + Text.T("the new house sits on top of the original; taking the original out first."));
+        Plugin.Avisar(t.Nome + ": " + Text.T("the new house sits on top of the original; taking the original out first."));
         // null means a coroutine started; the entry runs again after the original is gone.
         Plugin.Instancia.StartCoroutine(TakeOriginalAndExecute(t));
         return null;
       }
       // The ramp marking comes from the schedule entry.
-      Transit.RampSides = BuildSchedule.Sides(t);
+      Transit.RampSides = AgendaObra.Lados(t);
       Analyze();
       Verify();
       if (!CurrentPreview && blueprintData != null && blueprintData.Pieces.Count > 64) return "Wait for the ground to be read.";
       string block = PrepareBlock();
       if (block != null) return block;
-      Plugin.Avisar(t.Name + ": " + Text.T("preparing the ground") + " (" + BuildSchedule.RampName(BuildSchedule.Sides(t), t.Rotation) + ").");
+      Plugin.Avisar(t.Nome + ": " + Text.T("preparing the ground") + " (" + AgendaObra.NomeRampa(AgendaObra.Lados(t), t.Giro) + ").");
       Plugin.Instancia.StartCoroutine(ProtectedPreparation());
       return null;
     }
     // Takes the original out first, then runs the schedule entry again.
-    private static IEnumerator TakeOriginalAndExecute(BuildSchedule.Task t) {
+    private static IEnumerator TakeOriginalAndExecute(AgendaObra.Tarefa t) {
       string fileRef = blueprintData.File;
       yield return Plugin.Instancia.StartCoroutine(Transit.EraseOriginalFirst(fileRef));
       // If the original still stands, nothing further happens.
@@ -312,7 +312,7 @@ namespace Architect {
         if (cleanup != null) return cleanup;
       }
       if (!Mold && !RepairMode) {
-        if (!BlueprintSupport.IsReady || BlueprintSupport.Error != null) return BlueprintSupport.Wait;
+        if (!SuporteDaPlanta.Pronto || SuporteDaPlanta.Erro != null) return SuporteDaPlanta.Aguarde;
       }
       string infeasible;
       if (!Mold && Infeasible(out infeasible)) return infeasible;
@@ -496,10 +496,10 @@ namespace Architect {
         return;
       }
       // A schedule build: propose its own ramps.
-      BuildSchedule.Task task = BuildSchedule.CurrentBuild();
-      if (task != null && task.Ramp != null) {
-        string sides = BuildSchedule.Sides(task);
-        VanillaConfirmation.Open(Text.T("Prepare ground?") + "\n(" + BuildSchedule.RampName(sides, task.Rotation) + ")",
+      AgendaObra.Tarefa task = AgendaObra.DaObraAtual();
+      if (task != null && task.Rampa != null) {
+        string sides = AgendaObra.Lados(task);
+        VanillaConfirmation.Open(Text.T("Prepare ground?") + "\n(" + AgendaObra.NomeRampa(sides, task.Giro) + ")",
           delegate { carry(sides); }, delegate { });
         return;
       }
@@ -510,7 +510,7 @@ namespace Architect {
     // All chests must be present, not in use, and owned.
     private static bool IntactChestsToPay(List<Container> sources) {
       foreach (Container s in sources) {
-        ZNetView nv = s != null ? BuildChest.Net(s) : null;
+        ZNetView nv = s != null ? BauDaObra.Rede(s) : null;
         // A missing, busy, invalid or unowned chest fails the whole list; an empty list passes.
         if (s == null || s.IsInUse() || nv == null || !nv.IsValid() || !nv.IsOwner()) return false;
       }

@@ -407,7 +407,7 @@ namespace Architect
             // The hint is shown only when no usable active bench exists either.
             if (!Available())
             {
-                Plugin.Notify("Place a construction bench to link the selection.");
+                Plugin.Avisar("Place a construction bench to link the selection.");
             }
             return false;
         }

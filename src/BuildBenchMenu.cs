@@ -185,7 +185,7 @@ internal static class BuildBenchMenu {
 			else PlanUpgrade.InteractUpgrade(self);
 		} else if (action == 2) BuildBench.InteractFurniture(self);
 		else if (action == 3) Picker.ByBench();
-		else if (action == 5) BuildSchedule.Open(self);
+		else if (action == 5) AgendaObra.Abrir(self);
 		else if (action == 4) CancelAll(self);
 	}
 
@@ -202,7 +202,7 @@ internal static class BuildBenchMenu {
 			if (viewRequest == "copiar" && viewPending != null) { viewPending.ClaimOwnership(); viewPending.GetZDO().Set("architect_pedido_tipo", ""); }
 			// An idle build or one under construction is left as it is.
 			if (Build.Phase != Phase.TurnedOff && Build.Phase != Phase.Constructing) Build.CancelOnSwitchFunction();
-			BenchRequest.CancelAllLinks(); if (TopView.IsOpen) TopView.Close(); Picker.Clear(); BuildBench.Active = p; Plugin.Avisar(Text.T("All cancelled."));
+			BenchRequest.CancelAllLinks(); if (VistaCima.Aberto) VistaCima.Fechar(); Picker.Clear(); BuildBench.Active = p; Plugin.Avisar(Text.T("All cancelled."));
 		}, () => {});
 	}
 

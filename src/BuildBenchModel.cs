@@ -376,8 +376,8 @@ namespace Architect {
 
     internal sealed class FurnitureAnnex : MonoBehaviour, Hoverable, Interactable {
         private Piece Workbench => GetComponentInParent<Piece>();
-        public string GetHoverText() => global::Text.T(Localization.instance.Localize(BuildBench.Text(Workbench)));
-        public string GetHoverName() => global::Text.T("Construction bench");
+        public string GetHoverText() => Architect.Text.T(Localization.instance.Localize(BuildBench.Text(Workbench)));
+        public string GetHoverName() => Architect.Text.T("Construction bench");
         public float GetHoverOffset() => 0f;
         public bool Interact(Humanoid user, bool hold, bool alt) {
             // Held presses, no user and other players' use are ignored; true means the use was

@@ -13,9 +13,9 @@ internal static class BuildPace
 	/// <summary>
 	/// Seconds per placed part: BuildSpeed 2 gives 0.2.
 	/// </summary>
-	internal static float Place => 0.4f / Plugin.BuildSpeed.Value;
+	internal static float Place => 0.4f / Plugin.VelocidadeObra.Value;
 
-	internal static float TakeOut => 0.25f / Plugin.BuildSpeed.Value;
+	internal static float TakeOut => 0.25f / Plugin.VelocidadeObra.Value;
 
 	// Dole out the bulldozer/hammer 'strikes'.
 	// The idea of this structure is to time the clock according to pre-defined steps while

@@ -81,6 +81,8 @@ namespace Architect
 
         internal static void Update()
         {
+            // Ctrl+I hides or shows the material list, here or in the furnishing HUD.
+            MaterialListHUD.Update();
             Player player = Player.m_localPlayer;
             if (player == null || Build.Phase != Phase.Pinned || Build.Busy
                 || CopyBlueprint.IsActive)
@@ -180,7 +182,7 @@ namespace Architect
                 || InventoryGui.IsVisible() || Menu.IsVisible()
                 || Minimap.IsOpen()) return;
 
-            if (BuildSchedule.MarkedInSchedule) return;
+            if (AgendaObra.MarcadaNaAgenda) return;
 
             // draws the material list of the build
             MaterialListHUD.Draw(Build.BlueprintLabel(), structure, noStock,

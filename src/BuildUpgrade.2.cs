@@ -82,10 +82,10 @@ namespace Architect
             var o = lastBudget;
             if (o == null || o.Workbench != workbench || o.Destination == null)
             {
-                Plugin.Notify(Text.T("Plan the upgrade first."));
+                Plugin.Avisar(Text.T("Plan the upgrade first."));
                 return;
             }
-            if (Busy || Build.Phase != Phase.Off) { Plugin.Notify(Text.T("Waiting for the current operation.")); return; }
+            if (Busy || Build.Phase != Phase.TurnedOff) { Plugin.Avisar(Text.T("Waiting for the current operation.")); return; }
             // Every piece the plan already accounts for. Null entries are skipped, which also
             // covers Unity objects destroyed since planning.
             var planned = new System.Collections.Generic.HashSet<Piece>();
@@ -94,8 +94,8 @@ namespace Architect
             PiecesOnTerrain.Ignore = planned;
             BuildBench.Active = workbench;
             if (!Build.PinForUpgrade(o.Destination.File, o.Anchor, o.Rotation))
-            { PiecesOnTerrain.Ignore = null; Plugin.Notify(Text.T("Could not mark the new house for the upgrade.")); return; }
-            Plugin.Notify(Text.T("Checking the new house..."));
+            { PiecesOnTerrain.Ignore = null; Plugin.Avisar(Text.T("Could not mark the new house for the upgrade.")); return; }
+            Plugin.Avisar(Text.T("Checking the new house..."));
         }
 
         /// The budgeted plan matches the given file, so it can be placed again without
@@ -117,15 +117,15 @@ namespace Architect
             cancel = false;
             benchOperation = workbench; operationVersion++; Owner.Use(workbench); Owner.UseArea(shape);
             silent = muted;
-            if (Build.Phase != Phase.Off || Dismantle.IsActive || CopyBlueprint.IsActive)
-            { Plugin.Notify("Finish or cancel the current operation."); return; }
+            if (Build.Phase != Phase.TurnedOff || Dismantle.IsActive || CopyBlueprint.IsActive)
+            { Plugin.Avisar("Finish or cancel the current operation."); return; }
             daily = Path.Combine(BlueprintData.StateFolder, "atualizacao-" + Key() + ".json");
             // The recovery record is per Key(). While it exists, no new update starts.
-            if (File.Exists(daily)) { if (!muted) Plugin.Notify("There is an interrupted update. Keep the recovery record before continuing."); return; }
-            if (!budgetOnly) Plugin.Notify("Checking update...");
+            if (File.Exists(daily)) { if (!muted) Plugin.Avisar("There is an interrupted update. Keep the recovery record before continuing."); return; }
+            if (!budgetOnly) Plugin.Avisar("Checking update...");
             // Busy is set before the coroutine starts, so a second Start is refused at once.
             Busy = true;
-            Plugin.Instance.StartCoroutine(IsProtected(Prepare(workbench, file, shape, budgetOnly)));
+            Plugin.Instancia.StartCoroutine(IsProtected(Prepare(workbench, file, shape, budgetOnly)));
         }
 
         private static List<BlueprintPart> MissingItems(List<BlueprintPart> add, List<Piece> frees)
@@ -510,7 +510,7 @@ namespace Architect
         private static string WhyChanged(Box c)
         {
             if (c.Removed) return null;
-            var nv = c.Real != null ? BuildChest.Net(c.Real) : null;
+            var nv = c.Real != null ? BauDaObra.Rede(c.Real) : null;
             if (c.Real == null) return "gone";
             if (c.Real.IsInUse()) return "in use";
             if (nv == null || !nv.IsValid()) return "no network";
@@ -548,7 +548,7 @@ namespace Architect
         {
             // A removed chest is never reported as changed.
             if (c.Removed) return false;
-            var nv = c.Real != null ? BuildChest.Net(c.Real) : null;
+            var nv = c.Real != null ? BauDaObra.Rede(c.Real) : null;
             if (c.Real != null && !c.Real.IsInUse() && nv != null && nv.IsValid() && Resume(nv))
                 return !Equal(c.After ?? c.Before, Bytes(c.Real.GetInventory()));
             // Any check that cannot be made counts as a change.

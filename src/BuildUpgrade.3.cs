@@ -83,6 +83,11 @@ namespace Architect
             internal Inventory Paid, Final;
             internal bool Recycle, Removed, Foreign;
             internal string Uid;
+            /// <summary>
+            /// A chest that may not be recycled to pay: someone else's, or one that cannot be
+            /// removed (see ChestCanRecycle, which also refuses every chest during a repair).
+            /// </summary>
+            internal bool Locked => Foreign || Real == null || !ChestCanRecycle(Real.GetComponent<Piece>());
         }
 
         sealed class TerrainUp
@@ -115,7 +120,7 @@ namespace Architect
         {
             HashSet<Piece> taken = new HashSet<Piece>(current.TakeOut);
             var near = new List<Piece>();
-            Piece.GetAllPiecesInRadius(current.Workbench.transform.position, Plugin.ChestRadius.Value, near);
+            Piece.GetAllPiecesInRadius(current.Workbench.transform.position, Plugin.RaioBau.Value, near);
             // A chest can be both in range and in a plan list. Distinct keeps it from being
             // counted, and drawn from, twice.
             near = near.Concat(current.Origin).Concat(current.TakeOut).Concat(current.Extras).Where(p => p != null).Distinct().ToList();
@@ -129,7 +134,7 @@ namespace Architect
                 // neither the player's own nor inside an admin area are skipped.
                 if (r == null || r.IsInUse() || (!Owner.Chest(c) && !foreign) || (taken.Contains(c) && !ChestCanRecycle(c)) || !Owner.Access(c.transform.position, 0, false, false))
                     continue;
-                ZNetView c0 = BuildChest.Net(r);
+                ZNetView c0 = BauDaObra.Rede(r);
                 if (c0 == null || !c0.IsValid())
                     continue;
                 // Ownership is claimed only when assume is set. Rebudget passes false, so a
@@ -195,7 +200,7 @@ namespace Architect
             operationVersion++;
             silent = true;
             Busy = true;
-            Plugin.Instance.StartCoroutine(IsProtected(Rebudget()));
+            Plugin.Instancia.StartCoroutine(IsProtected(Rebudget()));
             return true;
         }
 
@@ -239,7 +244,7 @@ namespace Architect
             recovering = true;
             silent = false;
             Busy = true;
-            Plugin.Instance.StartCoroutine(IsProtected(Recover(c)));
+            Plugin.Instancia.StartCoroutine(IsProtected(Recover(c)));
         }
 
         static void Release()
@@ -257,7 +262,7 @@ namespace Architect
             models.Clear();
             newOnes.Clear();
             planChests = null;
-            BlueprintSupport.Forget();
+            SuporteDaPlanta.Esquecer();
         }
 
         internal static void Update()
@@ -274,7 +279,7 @@ namespace Architect
         internal static void OnGUI()
         {
             if (executing && !VanillaConfirmation.IsOpenNow)
-                BuildProgressUI.Draw(doneItems, total, label);
+                ProgressoObraUI.Desenhar(doneItems, total, label);
         }
 
         internal static bool Checking => verifying;
@@ -287,12 +292,12 @@ namespace Architect
                 return;
             if (Busy || PendingComfort.Busy || Build.Phase != Phase.TurnedOff || Build.Busy || Dismantle.IsActive || Dismantle.Busy || CopyBlueprint.IsActive)
             {
-                Plugin.Notify("Waiting for the current operation.");
+                Plugin.Avisar("Waiting for the current operation.");
                 return;
             }
             verifying = true;
             Owner.Use(workbench);
-            Plugin.Instance.StartCoroutine(CheckProtected(workbench));
+            Plugin.Instancia.StartCoroutine(CheckProtected(workbench));
         }
 
         static Dictionary<string, int> CopyTally(Dictionary<string, int> a) => new Dictionary<string, int>(a);
@@ -344,6 +349,8 @@ namespace Architect
                 }
             return r;
         }
+
+        static Dictionary<string, int> Count(Inventory iv) => Count(new[] { iv });
 
         static int Has(Inventory iv, string token) => iv.GetAllItems().Where(it => UpgradeMaterial.Token(it) == token).Sum(it => it.m_stack);
 

@@ -217,7 +217,7 @@ namespace Architect
                     if (silent) { Plugin.Log.LogInfo("Upgrade budget: " + error.GetBaseException().Message);
                                   PlanUpgrade.BudgetFailed(); }
                     else { Plugin.Log.LogError("Update: " + error);
-                           Plugin.Notify(error.GetBaseException().Message); }
+                           Plugin.Avisar(error.GetBaseException().Message); }
                 }
                 // While recovering, the record is dropped rather than reverted.
                 if (recovering)
@@ -236,7 +236,7 @@ namespace Architect
                             bool hasRevertValue = false;
                             try { hasRevertValue = revert.MoveNext(); if (hasRevertValue) revertValue = revert.Current; }
                             catch (Exception e) { Plugin.Log.LogError("Pending recovery: " + e);
-                                Plugin.Notify("Update interrupted; keep the recovery record."); break; }
+                                Plugin.Avisar("Update interrupted; keep the recovery record."); break; }
                             if (!hasRevertValue) break;
                             yield return revertValue;
                         }

@@ -16,7 +16,7 @@ namespace Architect
         private static IEnumerator PlanRecycling(bool budgetOnly = false)
         {
             planChests = new ChestPlan();
-            planChests.Model = BuildChest.CommonPiece();
+            planChests.Model = BauDaObra.PecaComum();
             if (planChests.Model == null)
             {
                 throw new InvalidOperationException("Simple chest unavailable.");
@@ -25,7 +25,7 @@ namespace Architect
             HashSet<Piece> goingOut = new HashSet<Piece>(current.TakeOut);
             HashSet<Piece> keptOnes = new HashSet<Piece>(current.KeptItems);
             // Removed or kept boxes that hold no items are recycled from the start.
-            HashSet<Box> chosenItems = new HashSet<Box>(boxes.Where(delegate (Box c) { return (goingOut.Contains(((Component)c.Real).GetComponent<Piece>()) || keptOnes.Contains(((Component)c.Real).GetComponent<Piece>())) && !c.Real.GetInventory().HaveItemInInventory(); }));
+            HashSet<Box> chosenItems = new HashSet<Box>(boxes.Where(delegate (Box c) { return (goingOut.Contains(((Component)c.Real).GetComponent<Piece>()) || keptOnes.Contains(((Component)c.Real).GetComponent<Piece>())) && c.Real.GetInventory().NrOfItems() == 0; }));
             Dictionary<string, int> cost = Sum(current.Add.Select(delegate (BlueprintPart pc) { return pc.Piece; }), false, models);
             Dictionary<string, int> crafts = Sum(AbsentStations().Select(delegate (CraftingStation st) { return ((Component)st).GetComponent<Piece>(); }).Where(delegate (Piece p) { return p != null; }), false, models);
             More(cost, crafts, 1);
@@ -40,7 +40,7 @@ namespace Architect
             }
             Dictionary<string, int> removed = Sum(current.TakeOut, true, models);
             Dictionary<string, int> chestMade = Sum(new Piece[] { planChests.Model }, false, models);
-            List<Piece> Piles = MaterialPiles.Near(((Component)current.Workbench).transform.position, Plugin.ChestRadius.Value).Where(delegate (Piece p) { return !goingOut.Contains(p) && !keptOnes.Contains(p) && !IsPlan(p) && !(p.GetComponent<DungeonDB>() != null); }).ToList();
+            List<Piece> Piles = MaterialPiles.Near(((Component)current.Workbench).transform.position, Plugin.RaioBau.Value).Where(delegate (Piece p) { return !goingOut.Contains(p) && !keptOnes.Contains(p) && !IsPlan(p) && !(p.GetComponent<DungeonDB>() != null); }).ToList();
             HashSet<Box> inside = new HashSet<Box>(boxes.Where(delegate (Box c) { return InsideHouse(((Component)c.Real).GetComponent<Piece>()); }));
             // Movable boxes not already recycled; this list stays fixed while chosenItems grows.
             planChests.Mover.AddRange(boxes.Where(delegate (Box c) { return BoxCanMove(c) && !chosenItems.Contains(c); }));
@@ -120,7 +120,7 @@ namespace Architect
                     // with the larger credit, so at most one source is added per attempt.
                     if (left > 0)
                     {
-                        Piece freeChest = Piles.FirstOrDefault((Piece p) => Utils.GetPrefabName(((Component)p).gameObject) == Utils.GetPrefabName(((Component)planChests.Model).gameObject) && p.GetInventory() != null && p.GetInventory().GetEmptySlots() > 0);
+                        Piece freeChest = Piles.FirstOrDefault((Piece p) => Utils.GetPrefabName(((Component)p).gameObject) == Utils.GetPrefabName(((Component)planChests.Model).gameObject) && p.GetComponentInChildren<Container>()?.GetInventory() != null && p.GetComponentInChildren<Container>().GetInventory().GetEmptySlots() > 0);
                         if (freeChest != null)
                         {
                             planChests.Piles.Add(freeChest);
@@ -218,7 +218,7 @@ namespace Architect
             }
             if (planChests.Outputs.Count > 0)
             {
-                if (!Gate.AllowPiece(planChests.Model, out string why))
+                if (!Gate.PermitirPeca(planChests.Model, out string why))
                 {
                     throw new InvalidOperationException(why);
                 }
@@ -246,7 +246,7 @@ namespace Architect
             }
             List<Bounds> piecesNear = current.Destination.Pieces.Select(delegate (BlueprintPart pc) { return pc.World; }).ToList();
             ChestLocationSearch.Result found = new ChestLocationSearch.Result();
-            IEnumerator search = ChestLocationSearch.NearBench(planChests.Model, ((Component)current.Workbench).transform.position, current.Anchor, piecesNear, Build.Mar, planChests.Outputs.Count, planChests.Locations, delegate { return !Net.Released() || !BuildBench.Available(); }, delegate (Vector3 spot) { return !(DistantRoad(spot) && Authorized(spot)) ? false : (((Component)Player.m_localPlayer).GetComponentInChildren<Sign>() == null || !IsPlan(Player.m_localPlayer.PokeLocal(spot, 8))); }, found);
+            IEnumerator search = ChestLocationSearch.NearBench(planChests.Model, ((Component)current.Workbench).transform.position, current.Anchor, piecesNear, Build.Mar, planChests.Outputs.Count, planChests.Locations, delegate { return !Net.Released() || !BuildBench.Available(); }, delegate (Piece model, Vector3 spot, Quaternion rot, Transform ignore, out Vector3 level) { level = spot; return !(DistantRoad(spot) && Authorized(spot)) ? false : PostoDaObra.Bom(model, spot, rot, ignore, out level); }, found);
             while (search.MoveNext())
             {
                 yield return search.Current;

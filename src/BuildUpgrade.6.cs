@@ -46,7 +46,7 @@ namespace Architect
         if (!Net.Released() || !Net.Assemble || !Net.Dismantle)
           throw new InvalidOperationException("Update interrupted by the server.");
 
-        GameObject model = planChests.MoveModels[i];
+        Piece model = planChests.MoveModels[i];
         Vector3 position = planChests.LocationsInside[i];
         Quaternion rotation = planChests.MoveRotations[i];
         // Pieces already at the spot are remembered so the newly placed chest can be told apart
@@ -90,7 +90,7 @@ namespace Architect
         // Only outputs from OutputsInside onward are rechecked, and the check may hand back a
         // shifted position.
         if (i >= planChests.OutputsInside
-          && !BuildPost.IsGood(planChests.Model, reserved, Quaternion.identity, null, out position))
+          && !PostoDaObra.Bom(planChests.Model, reserved, Quaternion.identity, null, out position))
           throw new InvalidOperationException("The space reserved for leftovers changed.");
 
         HashSet<string> ids = new HashSet<string>();
@@ -315,6 +315,13 @@ namespace Architect
         if (a.r > lines[open].y) lines[open] = new Vector3(lines[open].x, a.r, lines[open].z);
       }
       return lines;
+    }
+
+    // An entry from Areas, packed as (x, radius, z), covers the point when the point lies inside
+    // its circle, measured horizontally.
+    internal static bool Covers(Vector3 area, Vector3 point)
+    {
+      return new Vector2(point.x - area.x, point.z - area.z).magnitude < area.y;
     }
 
     private static bool Inside(List<Area> areas, BlueprintData p, Vector3 anchor, Quaternion rot)

@@ -171,7 +171,7 @@ namespace Architect
             foreach (BlueprintPart part in add)
             {
                 // The first piece refused stops the whole plan with its message.
-                if (!Gate.AllowPiece(part.Piece, out string blocked))
+                if (!Gate.PermitirPeca(part.Piece, out string blocked))
                     throw new System.InvalidOperationException(blocked);
             }
             if (!budgetOnly)
@@ -229,18 +229,18 @@ namespace Architect
             {
                 if (current.MissingStation != null)
                     throw new System.InvalidOperationException(current.MissingStation);
-                yield return BlueprintSupport.CheckUpgrade(destination, anchor, rotation);
-                if (!BlueprintSupport.IsReady || BlueprintSupport.Error != null)
-                    throw new System.InvalidOperationException("Could not check the support of the new blueprint: " + BlueprintSupport.Summary);
-                if (BlueprintSupport.Notice != null)
+                yield return SuporteDaPlanta.ConferirAtualizacao(destination, anchor, rotation);
+                if (!SuporteDaPlanta.Pronto || SuporteDaPlanta.Erro != null)
+                    throw new System.InvalidOperationException("Could not check the support of the new blueprint: " + SuporteDaPlanta.Resumo);
+                if (SuporteDaPlanta.Aviso != null)
                 {
-                    Plugin.Notify(BlueprintSupport.Notice);
-                    Plugin.Log.LogInfo("Upgrade cleared with " + BlueprintSupport.Notice);
+                    Plugin.Avisar(SuporteDaPlanta.Aviso);
+                    Plugin.Log.LogInfo("Upgrade cleared with " + SuporteDaPlanta.Aviso);
                 }
             }
             if (current.Add.Count == 0 && current.TakeOut.Count == 0)
             {
-                Plugin.Notify(current.Repair ? "Nothing to repair." : "The build already matches the blueprint.");
+                Plugin.Avisar(current.Repair ? "Nothing to repair." : "The build already matches the blueprint.");
                 Release();
                 yield break;
             }
@@ -255,7 +255,7 @@ namespace Architect
                 if (!budgetOnly)
                 {
                     Plugin.Log.LogInfo("Upgrade: missing " + string.Join(", ", planChests.Lacking.Select(kv => kv.Key + " " + kv.Value).ToArray()) + "; chests that pay " + boxes.Count);
-                    Plugin.Notify("Missing materials.");
+                    Plugin.Avisar("Missing materials.");
                 }
                 Release();
             }
@@ -270,7 +270,7 @@ namespace Architect
                     {
                         if (cancel || !Busy || current != confirmed)
                             return;
-                        Plugin.Instance.StartCoroutine(IsProtected(Execute()));
+                        Plugin.Instancia.StartCoroutine(IsProtected(Execute()));
                     },
                     Release);
             }

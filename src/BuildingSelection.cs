@@ -336,7 +336,7 @@ namespace Architect
 
         static bool Prefix()
         {
-            if (!Selector.IsOpen && !CopyBlueprint.Naming && !Dismantle.Confirming && !BuildBench.OpenMenu && !VanillaConfirmation.Modal && !TopView.IsOpen && !ScheduleList.IsOpenNow) return true;
+            if (!Selector.IsOpen && !CopyBlueprint.Naming && !Dismantle.Confirming && !BuildBench.OpenMenu && !VanillaConfirmation.Modal && !VistaCima.Aberto && !AgendaLista.Aberta) return true;
             // A file selector closes itself when the assemble tool is not in hand and no upgrade
             // listing is shown. Normal mouse capture resumes unless another window still needs the
             // cursor.
@@ -370,6 +370,28 @@ namespace Architect
                 nativeHides--;
             }
         }
+
+        /// <summary>
+        /// While the game holds the cursor locked and hidden, the native cursor is hidden too; each
+        /// hide is counted for RestoreNative, at most 16 per call.
+        /// </summary>
+        internal static void SyncNative()
+        {
+            if (!Application.isFocused || ZCursor.IsVisible || Cursor.lockState != CursorLockMode.Locked)
+            {
+                RestoreNative();
+                return;
+            }
+            CursorInfo info = new CursorInfo { size = System.Runtime.InteropServices.Marshal.SizeOf<CursorInfo>() };
+            // Flag 1 is CURSOR_SHOWING; an already hidden cursor is left alone.
+            if (!GetCursorInfo(ref info) || (info.flags & 0x00000001) == 0) return;
+            for (int i = 0; i < 16; i++)
+            {
+                int shown = ShowCursor(false);
+                nativeHides++;
+                if (shown < 0) return;
+            }
+        }
     }
 
     [HarmonyPatch(typeof(PlayerController), "TakeInput")]
@@ -379,7 +401,7 @@ namespace Architect
         {
             // While any of these windows is open, player input is refused so the character does
             // not react to clicks or keys.
-            if (Selector.IsOpen || CopyBlueprint.Naming || Dismantle.Confirming || BuildBench.OpenMenu || VanillaConfirmation.Modal || TopView.Blocking || ScheduleList.IsOpenNow) __result = false;
+            if (Selector.IsOpen || CopyBlueprint.Naming || Dismantle.Confirming || BuildBench.OpenMenu || VanillaConfirmation.Modal || VistaCima.Bloqueando || AgendaLista.Aberta) __result = false;
         }
     }
 }

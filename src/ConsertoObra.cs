@@ -37,8 +37,8 @@ namespace Architect
         {
             ZNetView nv = mesa != null ? mesa.GetComponent<ZNetView>() : null;
             if (nv == null || !nv.IsValid()) return null;
-            return Path.Combine(Planta.PastaEstado,
-                "manutencao-" + Plugin.Hash(Rede.IdMundo() + "|" + nv.GetZDO().m_uid) + ".json");
+            return Path.Combine(BlueprintData.StateFolder,
+                "manutencao-" + Plugin.Hash(Net.WorldId() + "|" + nv.GetZDO().m_uid) + ".json");
         }
 
         internal static bool TemRegistro(Piece mesa)
@@ -47,29 +47,29 @@ namespace Architect
             return arquivo != null && File.Exists(arquivo);
         }
 
-        internal static void Registrar(Piece mesa, string nome, IEnumerable<Peca> pecas)
+        internal static void Registrar(Piece mesa, string nome, IEnumerable<BlueprintPart> pecas)
         {
-            TrabalhoObra.Terminar(RegistrarEmPartes(mesa, nome, pecas));
+            BuildWork.Finish(RegistrarEmPartes(mesa, nome, pecas));
         }
 
-        internal static System.Collections.IEnumerator RegistrarEmPartes(Piece mesa, string nome, IEnumerable<Peca> pecas)
+        internal static System.Collections.IEnumerator RegistrarEmPartes(Piece mesa, string nome, IEnumerable<BlueprintPart> pecas)
         {
             string arquivo = Arquivo(mesa);
             if (arquivo == null) yield break;
             Registro r = new Registro { Nome = nome };
-            foreach (Peca p in pecas)
+            foreach (BlueprintPart p in pecas)
             {
-                if (Orcamento.Acabou()) yield return null;
-                r.Pecas.Add(new Alvo { Nome = p.Nome, X = p.Pos.x, Y = p.Pos.y, Z = p.Pos.z,
+                if (Budget.Finished()) yield return null;
+                r.Pecas.Add(new Alvo { Nome = p.Name, X = p.Pos.x, Y = p.Pos.y, Z = p.Pos.z,
                     Qx = p.Rot.x, Qy = p.Rot.y, Qz = p.Rot.z, Qw = p.Rot.w });
             }
             // The coroutine polls every frame until serialization finishes, then writes the file
             // with a backup path.
-            Task<string> json = TrabalhoObra.Conta(() => Newtonsoft.Json.JsonConvert.SerializeObject(r));
+            Task<string> json = BuildWork.Tally(() => Newtonsoft.Json.JsonConvert.SerializeObject(r));
             while (!json.IsCompleted) yield return null;
             try
             {
-                Directory.CreateDirectory(Planta.PastaEstado);
+                Directory.CreateDirectory(BlueprintData.StateFolder);
                 RegraAcoesArquivo.Gravar(arquivo, json.Result, arquivo + ".bak");
             }
             catch (Exception e) { Plugin.Log.LogWarning("Registro de manutenção: " + e.Message); }
@@ -77,11 +77,11 @@ namespace Architect
 
         internal static void Interagir(Piece mesa)
         {
-            if (reparando || Obra.Ocupada || Desmontar.Ocupada || ConfortoPendente.Ocupada || AtualizacaoObra.Ocupada)
+            if (reparando || Build.Busy || Dismantle.Busy || PendingComfort.Busy || BuildUpgrade.Busy)
             {
                 Plugin.Avisar("Aguarde a operação atual terminar."); return;
             }
-            if (!BancadaObra.PodeUsar(mesa) || !Rede.Montar) return;
+            if (!BuildBench.CanUse(mesa) || !Net.Assemble) return;
             Registro r = null;
             try
             {
@@ -95,13 +95,13 @@ namespace Architect
             {
                 Plugin.Avisar("Esta bancada ainda não tem uma obra registrada para reparar."); return;
             }
-            ConfirmacaoVanilla.Abrir("Reparar as peças existentes de " + r.Nome + "? Peças ausentes não serão reconstruídas.",
+            VanillaConfirmation.Open("Reparar as peças existentes de " + r.Nome + "? Peças ausentes não serão reconstruídas.",
                 () =>
                 {
                     // State is checked again because another operation may have started, or the
                     // bench become unusable, while the dialog was open.
-                    if (!BancadaObra.PodeUsar(mesa) || Obra.Ocupada || Desmontar.Ocupada ||
-                        ConfortoPendente.Ocupada || AtualizacaoObra.Ocupada) return;
+                    if (!BuildBench.CanUse(mesa) || Build.Busy || Dismantle.Busy ||
+                        PendingComfort.Busy || BuildUpgrade.Busy) return;
                     reparando = true;
                     Plugin.Instancia.StartCoroutine(RepararRegistrada(mesa, r));
                 },
@@ -123,8 +123,8 @@ namespace Architect
             {
                 foreach (Alvo a in r.Pecas)
                 {
-                    if (Orcamento.Acabou()) yield return null;
-                    if (!BancadaObra.PodeUsar(mesa) || Player.m_localPlayer.IsDead() || !Rede.Montar)
+                    if (Budget.Finished()) yield return null;
+                    if (!BuildBench.CanUse(mesa) || Player.m_localPlayer.IsDead() || !Net.Assemble)
                     {
                         yield break;
                     }
@@ -140,7 +140,7 @@ namespace Architect
                         if (p == null || p.GetCreator() != dono || Utils.GetPrefabName(p.gameObject) != a.Nome) continue;
                         if (Vector3.Distance(p.transform.position, pos) > 0.04f ||
                             Quaternion.Angle(p.transform.rotation, rot) > 0.75f ||
-                            !Dono.Acesso(p.transform.position)) continue;
+                            !Owner.Access(p.transform.position, 0f, false, false)) continue;
                         WearNTear w = p.GetComponent<WearNTear>();
                         if (w != null) { try { if (w.Repair()) total++; } catch (Exception e) { Plugin.Log.LogWarning("Reparo: " + e.Message); } }
                         // At most one piece is repaired per record, even when several candidates
@@ -151,7 +151,7 @@ namespace Architect
                     if (++contadas % 100 == 0) yield return null;
                 }
                 Plugin.Avisar("Obra reparada: " + total + " peças.");
-                Rede.Registrar("reparo pela bancada: " + total + " peças de " + r.Nome);
+                Net.Register("reparo pela bancada: " + total + " peças de " + r.Nome);
             }
             finally
             {
@@ -174,7 +174,7 @@ namespace Architect
 
             foreach (Piece p in pecas)
             {
-                if (Orcamento.Acabou()) yield return null;
+                if (Budget.Finished()) yield return null;
                 if (p != null)
                 {
                     Vector2 d = new Vector2(p.transform.position.x - centro.x,
@@ -207,7 +207,7 @@ namespace Architect
                 if (++contadas % 150 == 0)
                     yield return null;
             }
-            Rede.Registrar("conserto no fim da obra: " + total + " de " + contadas + " peças");
+            Net.Register("conserto no fim da obra: " + total + " de " + contadas + " peças");
         }
     }
 }

@@ -365,7 +365,7 @@ internal static class Dismantle
 
     private static void DrawSmallProgress()
     {
-        BuildProgressUI.Draw(progress, totalProgress, "Dismantling");
+        ProgressoObraUI.Desenhar(progress, totalProgress, "Dismantling");
     }
 
     private static void DrawSmallNotice(string text)
@@ -441,7 +441,7 @@ internal static class Dismantle
     }
 
     /// <summary>The chest piece used for the new destination chests.</summary>
-    private static Piece? ChestPiece() => BuildChest.CommonPiece()?.gameObject.GetComponent<Piece>();
+    private static Piece? ChestPiece() => BauDaObra.PecaComum()?.gameObject.GetComponent<Piece>();
 
     /// <summary>Wood needed per chest and which item it is, read from the prefab itself.</summary>
     private static int WoodPerChest(Piece chest, out string woodName)
@@ -537,7 +537,7 @@ internal static class Dismantle
             // Without an active bench there is no destination, and any chest farther from the
             // bench than ChestRadius is skipped.
             if (BuildBench.Active == null || Vector3.Distance(c.transform.position, BuildBench.Active!.transform.position) > Plugin.RaioBau.Value) continue;
-            if (BuildChest.Eh(c)) l.Add(c);
+            if (BauDaObra.Eh(c)) l.Add(c);
         }
         Vector3 eup = BuildBench.Active != null ? BuildBench.Active!.transform.position : pl.transform.position;
         // Nearest to the bench first, or to the player when there is no bench.
@@ -779,7 +779,7 @@ internal static class Dismantle
                 if (c != null && c.GetInventory().NrOfItems() == 0 && !reservedChests.Contains(c)) { manager = c; break; }
             }
             if (manager == null) { Notify("Could not prepare all the chests; the build was preserved."); yield break; }
-            BuildChest.Mark(manager);
+            BauDaObra.Marcar(manager);
             reservedChests.Add(manager);
         }
         // Chests inside the selection are never destinations.
@@ -868,7 +868,7 @@ internal static class Dismantle
         foreach (var c in realDestinations)
         {
             var zc = c.GetComponentInParent<ZNetView>();
-            if (zc == null || !zc.IsValid() || !zc.IsOwner() || c.IsInUse() || !BuildChest.Eh(c)) continue; // never store into a chest in use or not owned here
+            if (zc == null || !zc.IsValid() || !zc.IsOwner() || c.IsInUse() || !BauDaObra.Eh(c)) continue; // never store into a chest in use or not owned here
             novosIv.Add(c.GetInventory());
         }
         foreach (var c in reservedChests)
@@ -1077,7 +1077,7 @@ internal static class Dismantle
             // The player's wood was counted in the available total above.
             if (custo > 0) pl.GetInventory().RemoveItem(wood, custo);   // whatever is missing comes from the player (was counted)
 
-            BuildChest.Mark(manager);
+            BauDaObra.Marcar(manager);
             // The new chest receives leftovers in this round and the next.
             destinations.Add(manager.GetInventory());
 

@@ -1,6 +1,10 @@
 namespace Architect
 {
-    internal enum Phase { TurnedOff, Opening, Aiming, Pinned, Constructing }
+    /// <summary>
+    /// Idle is the "no phase" name the callers use: the same value 0 as TurnedOff, the default of
+    /// every Phase field, and the one the build is set back to when it ends.
+    /// </summary>
+    internal enum Phase { TurnedOff, Idle = TurnedOff, Opening, Aiming, Pinned, Constructing }
 
     /// <summary>
     /// One counter per BuildAction value, alongside Total and Yours.

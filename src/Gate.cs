@@ -18,6 +18,8 @@ namespace Architect
 		const string RespObra = "Architect_ObraValidada_v2";
 		const string ReqDesmonte = "Architect_ValidarDesmonte_v1";
 		const string RespDesmonte = "Architect_DesmonteValidado_v1";
+		const string ReqReset = TerrainResetRule.Request;
+		const string RespReset = TerrainResetRule.Response;
 		/// <summary>
 		/// One pending request per kind; a new request overwrites the previous one, so only the
 		/// latest id can be consumed.
@@ -31,6 +33,7 @@ namespace Architect
 		}
 		static ZRoutedRpc rede;
 		static readonly Pedido obra = new Pedido(), desmonte = new Pedido();
+		static readonly Pedido reset = new Pedido();
 		static MethodInfo travarPeca, ligado;
 		static FieldInfo pronto;
 		static Assembly assembly;
@@ -77,11 +80,11 @@ namespace Architect
 		internal static bool PermitirPeca(Piece p, out string motivo)
 		{
 			motivo = null;
-			if (!Rede.Local && !Preparar(out motivo)) return false;
+			if (!Net.Local && !Preparar(out motivo)) return false;
 			try
 			{
-				if (p == null || (!Rede.Local && !p.m_enabled)) { motivo = "peca ausente ou desativada"; return false; }
-				if (!Rede.Local && (bool)travarPeca.Invoke(null, new object[] { p })) { motivo = "RecipeGate bloqueia " + p.gameObject.name; return false; }
+				if (p == null || (!Net.Local && !p.m_enabled)) { motivo = "peca ausente ou desativada"; return false; }
+				if (!Net.Local && (bool)travarPeca.Invoke(null, new object[] { p })) { motivo = "RecipeGate bloqueia " + p.gameObject.name; return false; }
 				if (p.m_resources == null) { motivo = "receita de materiais ausente"; return false; }
 				foreach (var r in p.m_resources)
 				{
@@ -102,9 +105,11 @@ namespace Architect
 			rede = ZRoutedRpc.instance;
 			rede.Register<ZPackage>(RespObra, (s, p) => Resposta(obra, s, p));
 			rede.Register<ZPackage>(RespDesmonte, (s, p) => Resposta(desmonte, s, p));
+			rede.Register<ZPackage>(RespReset, (s, p) => Resposta(reset, s, p));
 		}
 		internal static void Desregistrar()
 		{
+			reset.id = null;
 			if (rede != null)
 			{
 				// Handlers are removed straight from the private function table, keyed by the
@@ -113,6 +118,7 @@ namespace Architect
 				if (!(field?.GetValue(rede) is System.Collections.IDictionary functions)) { rede = null; obra.id = null; desmonte.id = null; return; }
 				functions.Remove(RespObra.GetStableHashCode());
 				functions.Remove(RespDesmonte.GetStableHashCode());
+				functions.Remove(RespReset.GetStableHashCode());
 			}
 			// Clearing the ids makes any pending request unconsumable after a network change.
 			rede = null; obra.id = null; desmonte.id = null;
@@ -129,14 +135,20 @@ namespace Architect
 			return z.GetZDO().m_uid.ToString();
 		}
 		// A fronteira carrega uids estáveis das peças e o hash é conferido nos dois lados.
-		static ZPackage PacoteObra(string id, System.Collections.Generic.List<Peca> pecas, System.Collections.Generic.List<Piece> demolir)
+		static ZPackage PacoteObra(string id, System.Collections.Generic.List<BlueprintPart> pecas, System.Collections.Generic.List<Piece> demolir)
 		{
 			var p = new ZPackage();
 			p.Write(id);
 			p.Write(pecas.Count);
-			foreach (var c in pecas) { p.Write(c.Nome); p.Write(c.Pos); p.Write(c.Rot); }
+			foreach (var c in pecas) { p.Write(c.Name); p.Write(c.Pos); p.Write(c.Rot); }
 			p.Write(demolir.Count);
 			foreach (var d in demolir) p.Write(Uid(d));
+			return p;
+		}
+		// O servidor (TerrainResetRequest) le exatamente id, centro e raio, nada depois.
+		static ZPackage PacoteReset(string id, Vector3 centro, float raio)
+		{
+			var p = new ZPackage(); p.Write(id); p.Write(centro); p.Write(raio);
 			return p;
 		}
 		static ZPackage PacoteDesmonte(string id, Vector3 centro, float raio, System.Collections.Generic.List<Piece> pecas)
@@ -153,14 +165,14 @@ namespace Architect
 		{
 			Registrar();
 			q.id = Guid.NewGuid().ToString("N"); q.recebeu = false; q.permitiu = false; q.erro = "servidor nao respondeu"; q.respostaDigest = null;
-			q.local = Rede.Local; q.validarLocal = validarLocal;
+			q.local = Net.Local; q.validarLocal = validarLocal;
 			try
 			{
 				var p = pacote(q.id); q.digest = Hash(p);
 				// Local sessions validate immediately and answer themselves, filling the same
 				// fields a server reply would.
 				if (q.local) { q.erro = validarLocal(); q.permitiu = q.erro == null; q.recebeu = true; q.respostaDigest = q.digest; q.respondeuEm = Time.time; }
-				else if (rede != null) rede.InvokeRoutedRPC(Rede.ServidorId(), req, p);
+				else if (rede != null) rede.InvokeRoutedRPC(Net.ServerId(), req, p);
 			}
 			catch (Exception e) { q.recebeu = true; q.erro = e.Message; }
 			return q.id;
@@ -172,7 +184,7 @@ namespace Architect
 		static bool Fechar(Pedido q, string id, Func<string, ZPackage> pacote, out string motivo)
 		{
 			motivo = q.erro ?? "autorizacao ausente"; bool ok = false;
-			try { ok = RegraSessao.MesmoModo(q.local, Rede.Local) && id == q.id && q.recebeu && q.permitiu && Time.time - q.respondeuEm <= 5f && q.respostaDigest == q.digest && Hash(pacote(id)) == q.digest && Rede.Liberado() && (!q.local || q.validarLocal() == null); }
+			try { ok = SessionRule.SameMode(q.local, Net.Local) && id == q.id && q.recebeu && q.permitiu && Time.time - q.respondeuEm <= 5f && q.respostaDigest == q.digest && Hash(pacote(id)) == q.digest && Net.Released() && (!q.local || q.validarLocal() == null); }
 			catch (Exception e) { motivo = e.Message; }
 			if (!ok && q.permitiu) motivo = "pedido mudou ou autorizacao expirou";
 			// Single-use: state is cleared whether or not approval succeeded.
@@ -183,7 +195,7 @@ namespace Architect
 		{
 			// Replies are ignored unless they come from the server while a remote request is
 			// pending.
-			if (Rede.Local || q.local || sender != Rede.ServidorId() || q.id == null) return;
+			if (Net.Local || q.local || sender != Net.ServerId() || q.id == null) return;
 			try
 			{
 				string rid = p.ReadString(), remoteDigest = p.ReadString();
@@ -198,9 +210,9 @@ namespace Architect
 			}
 			catch { q.permitiu = false; q.recebeu = true; q.erro = "resposta invalida do servidor"; }
 		}
-		static string ValidarLocal(System.Collections.Generic.List<Peca> construir, System.Collections.Generic.List<Piece> remover)
+		static string ValidarLocal(System.Collections.Generic.List<BlueprintPart> construir, System.Collections.Generic.List<Piece> remover)
 		{
-			if (!Rede.Local || Player.m_localPlayer == null) return "Sessão local indisponível";
+			if (!Net.Local || Player.m_localPlayer == null) return "Sessão local indisponível";
 			// An empty build list is rejected, unlike the removal list, which may be empty.
 			string problema; if (construir == null || construir.Count == 0 || construir.Count > MaxPecas) return "Lista de peças inválida";
 			foreach (var c in construir)
@@ -212,7 +224,7 @@ namespace Architect
 		}
 		static string ValidarRemocoesLocais(System.Collections.Generic.List<Piece> remover)
 		{
-			if (!Rede.Local || remover == null || remover.Count > MaxPecas) return "Lista de remoção inválida";
+			if (!Net.Local || remover == null || remover.Count > MaxPecas) return "Lista de remoção inválida";
 			var vistas = new System.Collections.Generic.HashSet<Piece>();
 			foreach (var d in remover)
 			{
@@ -227,17 +239,31 @@ namespace Architect
 		static string ValidarDesmonteLocal(Vector3 centro, float raio, System.Collections.Generic.List<Piece> pecas)
 		{
 			// The radius must be finite, positive and at most 200.
-			if (!Finita(centro) || float.IsNaN(raio) || float.IsInfinity(raio) || raio <= 0f || raio > 200f) return "Área inválida"; if (!Rede.Local || Player.m_localPlayer == null || pecas == null || pecas.Count > MaxPecas) return "Sessão local indisponível";
+			if (!Finita(centro) || float.IsNaN(raio) || float.IsInfinity(raio) || raio <= 0f || raio > 200f) return "Área inválida"; if (!Net.Local || Player.m_localPlayer == null || pecas == null || pecas.Count > MaxPecas) return "Sessão local indisponível";
 			var vistas = new System.Collections.Generic.HashSet<Piece>();
 			// Distance is measured on the horizontal plane only; height is ignored.
 			foreach (var d in pecas) { if (d == null || !vistas.Add(d) || !d.m_canBeRemoved || d.GetCreator() != Player.m_localPlayer.GetPlayerID()) return "Peça alheia ou não removível"; Vector3 q = d.transform.position - centro; q.y = 0f; if (q.magnitude > raio || !PrivateArea.CheckAccess(d.transform.position, 0f, false, false)) return "Peça fora da área ou protegida"; ZNetView z = d.GetComponent<ZNetView>(); if (z == null || !z.IsValid()) return "Peça inválida"; Container ch = d.GetComponentInChildren<Container>(); if (ch != null && ch.IsInUse()) return "Baú em uso"; }
-			return BancadasDesmonte.Mensagem(pecas, Obra.Nome);
+			return DismantleBenches.Message(pecas, Build.Name);
 		}
-		internal static string Pedir(System.Collections.Generic.List<Peca> pecas, System.Collections.Generic.List<Piece> demolir) { return Enviar(obra, ReqObra, id => PacoteObra(id, pecas, demolir), () => ValidarLocal(pecas, demolir)); }
+		/// <summary>
+		/// Local session: the same checks the server makes for a reset (admin, a valid circle within
+		/// reach of the player, the whole circle on the spawn island).
+		/// </summary>
+		static string ValidarResetLocal(Vector3 centro, float raio)
+		{
+			if (!Net.Local || !Net.Admin || Player.m_localPlayer == null) return "Reset exclusivo para admin";
+			if (!Finita(centro) || !TerrainResetRule.Valid(centro.x, centro.z, raio) || Vector3.Distance(Player.m_localPlayer.transform.position, centro) > TerrainResetRule.MaxDistance) return "Área inválida ou distante";
+			if (!LocalIsland.Allows(centro, raio)) return "Fora da ilha de spawn";
+			return null;
+		}
+		internal static string Pedir(System.Collections.Generic.List<BlueprintPart> pecas, System.Collections.Generic.List<Piece> demolir) { return Enviar(obra, ReqObra, id => PacoteObra(id, pecas, demolir), () => ValidarLocal(pecas, demolir)); }
 		internal static bool Respondeu(string id) { return id == obra.id && obra.recebeu; }
-		internal static bool Consumir(string id, System.Collections.Generic.List<Peca> pecas, System.Collections.Generic.List<Piece> demolir, out string motivo) { return Fechar(obra, id, i => PacoteObra(i, pecas, demolir), out motivo); }
+		internal static bool Consumir(string id, System.Collections.Generic.List<BlueprintPart> pecas, System.Collections.Generic.List<Piece> demolir, out string motivo) { return Fechar(obra, id, i => PacoteObra(i, pecas, demolir), out motivo); }
 		internal static string PedirDesmonte(Vector3 centro, float raio, System.Collections.Generic.List<Piece> pecas) { return Enviar(desmonte, ReqDesmonte, id => PacoteDesmonte(id, centro, raio, pecas), () => ValidarDesmonteLocal(centro, raio, pecas)); }
 		internal static bool RespondeuDesmonte(string id) { return id == desmonte.id && desmonte.recebeu; }
+		internal static string PedirReset(Vector3 centro, float raio) { return Enviar(reset, ReqReset, id => PacoteReset(id, centro, raio), () => ValidarResetLocal(centro, raio)); }
+		internal static bool RespondeuReset(string id) { return id == reset.id && reset.recebeu; }
+		internal static bool ConsumirReset(string id, Vector3 centro, float raio, out string motivo) { return Fechar(reset, id, i => PacoteReset(i, centro, raio), out motivo); }
 		internal static bool ConsumirDesmonte(string id, Vector3 centro, float raio, System.Collections.Generic.List<Piece> pecas, out string motivo) { return Fechar(desmonte, id, i => PacoteDesmonte(i, centro, raio, pecas), out motivo); }
 	}
 }

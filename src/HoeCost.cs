@@ -207,6 +207,15 @@ internal static class HoeCost
         return result;
     }
 
+    /// <summary>
+    /// The point as Calculate takes it: the same object, so the Base and Height that Calculate
+    /// works out come back to the caller's point.
+    /// </summary>
+    internal static Point Prepare(Point p, Tool f)
+    {
+        return p;
+    }
+
     internal static Result Calculate(List<Point> points, Tool f)
     {
         // Outside the finite, heightmap-representable range the simulated

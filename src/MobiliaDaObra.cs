@@ -23,9 +23,9 @@ internal static class MobiliaDaObra {
   /// check, so it never also receives a donor copy.
   /// </summary>
   internal static void MesaEm(Piece p) {
-    if (BancadaObra.Eh(p)) { ModeloMesaObra.Aplicar(p); return; }
+    if (BuildBench.Eh(p)) { BuildBenchModel.Apply(p); return; }
     if (p == null || Utils.GetPrefabName(p.gameObject) != "piece_workbench") return;
-    if (BancadaPedido.EhDesmonte(p))
+    if (BenchRequest.IsDismantle(p))
       Aplicar(p, "piece_workbench", Vector3.one, "Mesa de desconstrução");
     else
       Aplicar(p, "piece_cartographytable", new(0.65f, 1f, 0.5f), Mesa);

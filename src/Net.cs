@@ -33,13 +33,13 @@ namespace Architect
         private static void LocalState()
         {
             if (!stateWasLocal) {
-                Plugin.IncludeLegacyFolders.Value = false;
-                Plugin.Tolerance.Value = 0.3f;
-                Plugin.MaxHeight.Value = 8f;
-                Plugin.ChestRadius.Value = 20f;
-                Plugin.GhostMax.Value = 2500;
-                Plugin.PiecesPerFrame.Value = 20;
-                Plugin.BuildSpeed.Value = 30f;
+                Plugin.IncluirPlanBuild.Value = false;
+                Plugin.Tolerancia.Value = 0.3f;
+                Plugin.AlturaMaxima.Value = 8f;
+                Plugin.RaioBau.Value = 20f;
+                Plugin.FantasmaMax.Value = 2500;
+                Plugin.PecasPorQuadro.Value = 20;
+                Plugin.VelocidadeObra.Value = 30f;
             }
             stateWasLocal = true;
             IsActive = Responded = Assemble = Dismantle = Admin = true;
@@ -152,7 +152,7 @@ namespace Architect
             if (Local || Player.m_localPlayer == null) return;
             // Pings only while a build tool is busy or the hammer is out, so idle clients send no
             // requests.
-            if (Build.Phase != BuildPhase.Idle || BuildRoutine.Active || BuildUpgrade.Busy || Architect.Dismantle.IsActive || Architect.Dismantle.Busy || CopyBlueprint.IsActive || Plugin.WithHammer()) Ping();
+            if (Build.Phase != Phase.Idle || RotinaObra.Ativa || BuildUpgrade.Busy || Architect.Dismantle.IsActive || Architect.Dismantle.Busy || CopyBlueprint.IsActive || Plugin.ComMartelo()) Ping();
         }
 
         internal static bool AwaitingResponse()
@@ -198,14 +198,14 @@ namespace Architect
                     IsActive = p.ReadBool();
                     Assemble = p.ReadBool();
                     Dismantle = p.ReadBool();
-                    Plugin.IncludeLegacyFolders.Value = p.ReadBool();
-                    Plugin.Tolerance.Value = p.ReadSingle();
-                    Plugin.MaxHeight.Value = p.ReadSingle();
+                    Plugin.IncluirPlanBuild.Value = p.ReadBool();
+                    Plugin.Tolerancia.Value = p.ReadSingle();
+                    Plugin.AlturaMaxima.Value = p.ReadSingle();
                     // The radius is capped at 20 whatever the server sends.
-                    Plugin.ChestRadius.Value = Mathf.Min(p.ReadSingle(), 20f);
-                    Plugin.GhostMax.Value = p.ReadInt();
-                    Plugin.PiecesPerFrame.Value = p.ReadInt();
-                    Plugin.BuildSpeed.Value = p.GetPos() < p.Size() ? Mathf.Clamp(p.ReadSingle(), 1f, 100f) : 30f;
+                    Plugin.RaioBau.Value = Mathf.Min(p.ReadSingle(), 20f);
+                    Plugin.FantasmaMax.Value = p.ReadInt();
+                    Plugin.PecasPorQuadro.Value = p.ReadInt();
+                    Plugin.VelocidadeObra.Value = p.GetPos() < p.Size() ? Mathf.Clamp(p.ReadSingle(), 1f, 100f) : 30f;
                     bool isAdmin = p.GetPos() < p.Size() && p.ReadBool();
                     // Admin is granted only while the feature is active.
                     Admin = IsActive ? isAdmin : false;

@@ -116,7 +116,7 @@ namespace Architect
             if (BlueprintPart(p)) { return true; }
             // A container anywhere among the children makes the piece a chest.
             if (p != null
-                && (p.GetComponentInChildren<Container>() != null || MaterialPiles.Recipe(p) != null))
+                && (p.GetComponentInChildren<Container>() != null || PilhasMateriais.Receita(p) != null))
             { return Chest(p) || InAdminArea(p); }
             return false;
         }

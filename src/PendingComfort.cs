@@ -168,7 +168,7 @@ internal static class PendingComfort
             var d = r.Center - pos; d.y = 0f;
             // Inclusive, and widened by the chest radius, so lists reaching the bench's chest area
             // go with it.
-            if (d.magnitude <= r.Radius + Plugin.ChestRadius.Value)
+            if (d.magnitude <= r.Radius + Plugin.RaioBau.Value)
             {
                 Plugin.Log.LogInfo($"Pending: list of {r.BlueprintData} closed with the bench");
                 Erase(r);
@@ -189,14 +189,14 @@ internal static class PendingComfort
     // The list is gone, excluded or completed: containers scheduled for it leave the bench schedule with it.
     private static void CollectFromSchedule(Record r)
     {
-        foreach (var t in BuildSchedule.Read())
-            if (t.Situation == "feita" || t.Situation == "montada")
+        foreach (var t in AgendaObra.Ler())
+            if (t.Situacao == "feita" || t.Situacao == "montada")
             {
-                var d = t.Point - r.Center; d.y = 0f;
+                var d = t.Ponto - r.Center; d.y = 0f;
                 // Schedule entries in the "feita" or "montada" state belong to this list when
                 // their point lies within 5 cm of its center horizontally.
                 if (new Vector2(d.x, d.z).sqrMagnitude < .05f * .05f)
-                    BuildRoutine.CollectLeftover(t);
+                    RotinaObra.RecolherSobra(t);
             }
     }
 
@@ -327,7 +327,7 @@ internal static class PendingComfort
         // Starts a background capture when there is no index or it is older than 5 s. Capturing
         // keeps a second one from being started on top of it.
         if (r.Scene == null || Time.unscaledTime - r.SceneAt > 5f)
-            if (!r.Capturing) Plugin.Instance.StartCoroutine(UpdateIndex(r));
+            if (!r.Capturing) Plugin.Instancia.StartCoroutine(UpdateIndex(r));
         // Without an index the last cached answer is reused, and false when none was ever cached.
         if (r.Scene == null) return known && cached.Value;
         if (known && Time.unscaledTime - cached.Key < 5f) return cached.Value;
@@ -499,7 +499,7 @@ internal static class PendingComfort
         if (benchPos != Vector3.zero)
         {
             var fromBench = new List<Piece>();
-            Piece.GetAllPiecesInRadius(benchPos, Plugin.ChestRadius.Value, fromBench);
+            Piece.GetAllPiecesInRadius(benchPos, Plugin.RaioBau.Value, fromBench);
             var seen = new HashSet<Piece>(pieces);
             foreach (var p in fromBench)
             {
@@ -689,9 +689,9 @@ internal static class PendingComfort
         // Erase removes the file and the bench-schedule entries before the area is repaired.
         Erase(r);
         // The repair covers 2 m beyond the list's radius.
-        BuildRepair.Repair(r.Center, r.Radius + 2f, Owner.FromBuild(), r.SearchRadius);
+        ConsertoObra.Consertar(r.Center, r.Radius + 2f, Owner.FromBuild(), r.SearchRadius);
         Net.Register($"pending items of {r.BlueprintData} completed");
-        Plugin.Notify("Build completed");
+        Plugin.Avisar("Build completed");
     }
 
     // ---------- furnishing ----------
@@ -701,12 +701,12 @@ internal static class PendingComfort
     {
         var r = FromBench(workbench);
         if (r == null) return false;
-        if (working || Build.Phase != Build.State.Idle || Build.Busy || Dismantle.IsActive ||
+        if (working || Build.Phase != Phase.Idle || Build.Busy || Dismantle.IsActive ||
             Dismantle.Busy || BuildUpgrade.Busy || CopyBlueprint.IsActive)
-        { Plugin.Notify("Waiting for the current operation."); return true; }
+        { Plugin.Avisar("Waiting for the current operation."); return true; }
         if (!Net.Released() || !Net.Assemble)
-        { Plugin.Notify("You can't do that"); Net.Ask(); return true; }
-        Plugin.Instance.StartCoroutine(StartFurniture(r, workbench, false));
+        { Plugin.Avisar("You can't do that"); Net.Ask(); return true; }
+        Plugin.Instancia.StartCoroutine(StartFurniture(r, workbench, false));
         return true;
     }
 
@@ -745,7 +745,7 @@ internal static class PendingComfort
                 catch (System.Exception ex)
                 {
                     Plugin.Log.LogError("Mobiliar: " + ex);
-                    Plugin.Notify("Build interrupted; check the bench.");
+                    Plugin.Avisar("Build interrupted; check the bench.");
                     more = false;
                 }
 
@@ -780,7 +780,7 @@ internal static class PendingComfort
 
     internal static void Progress()
     {
-        if (working && total > 0) BuildProgressUI.Draw(doneItems, total, "Furnishing");
+        if (working && total > 0) ProgressoObraUI.Desenhar(doneItems, total, "Furnishing");
     }
 
     private static void TakeOut(List<Container> chests, string name, int n, System.Action<int> tookOut)
@@ -820,7 +820,7 @@ internal static class PendingComfort
             if (ready) break;
             yield return null;
         } while (Time.unscaledTime < deadline);
-        if (!ready) { Plugin.Notify("get closer (within 60 m of the center)"); yield break; }
+        if (!ready) { Plugin.Avisar("get closer (within 60 m of the center)"); yield break; }
 
         int token = r.Capture; // a new capture, not an older cache, must back the checks below
         yield return CaptureIndex(r);
@@ -858,11 +858,11 @@ internal static class PendingComfort
         foreach (var c in chests)
         {
             if (Budget.Finished()) yield return null;
-            var net = BuildChest.Net(c);
+            var net = BauDaObra.Rede(c);
             if (net != null && net.IsValid()) net.ClaimOwnership();
         }
         yield return null;
-        chests = chests.FindAll(c => c != null && !c.IsInUse() && BuildChest.Net(c) != null && BuildChest.Net(c).IsOwner());
+        chests = chests.FindAll(c => c != null && !c.IsInUse() && BauDaObra.Rede(c) != null && BauDaObra.Rede(c).IsOwner());
 
         // Validate every plan before taking the first stack.
         var stock = Stock(chests);
@@ -889,7 +889,7 @@ internal static class PendingComfort
             if (Budget.Finished()) yield return null;
             var item = pendingPart[part];
             var pc = part.Piece;
-            if (!BuildStations.Available(pc, workbench, lists) || !Gate.AllowPiece(pc, out _)) continue;
+            if (!BuildStations.Available(pc, workbench, lists) || !Gate.PermitirPeca(pc, out _)) continue;
             var recipe = Recipe(pc);
             // A piece that does not fit is skipped, so cheaper pieces can still be planned. need
             // keeps only the first missing material, for the message.
@@ -921,7 +921,7 @@ internal static class PendingComfort
             // pass are kept on disk.
             yield return StoreInParts(r);
             if (!automatic)
-                Plugin.Notify(need != null ? $"Not enough materials: {Build.Name(need)}." : "You can't do that");
+                Plugin.Avisar(need != null ? $"Not enough materials: {Build.Name(need)}." : "You can't do that");
             yield break;
         }
 
@@ -934,10 +934,10 @@ internal static class PendingComfort
         }
 
         var automaticTypes = new List<Piece>();
-        var requestId = Gate.Ask(automaticItems, automaticTypes);
+        var requestId = Gate.Pedir(automaticItems, automaticTypes);
         // Waits up to 8 s for the answer; Consume then gives the final decision.
         float requestAt = Time.unscaledTime + 8f;
-        while (!Gate.Responded(requestId) && Time.unscaledTime < requestAt)
+        while (!Gate.Respondeu(requestId) && Time.unscaledTime < requestAt)
         {
             if (Budget.Finished()) yield return null;
             yield return null;
@@ -947,9 +947,9 @@ internal static class PendingComfort
             Player.m_localPlayer != player || player == null || player.IsDead())
             yield break;
 
-        if (!Gate.Consume(requestId, automaticItems, automaticTypes, out var gateReason))
+        if (!Gate.Consumir(requestId, automaticItems, automaticTypes, out var gateReason))
         {
-            Plugin.Say($"build refused: {gateReason}"); Plugin.Notify("You can't do that");
+            Plugin.Dizer($"build refused: {gateReason}"); Plugin.Avisar("You can't do that");
             yield break;
         }
 
@@ -958,8 +958,8 @@ internal static class PendingComfort
         foreach (var c in chests)
         {
             if (Budget.Finished()) yield return null;
-            if (c == null || c.IsInUse() || !BuildChest.Net(c).IsOwner())
-            { Plugin.Notify("Do not interact with the chests during the build."); yield break; }
+            if (c == null || c.IsInUse() || !BauDaObra.Rede(c).IsOwner())
+            { Plugin.Avisar("Do not interact with the chests during the build."); yield break; }
         }
 
         var lacking = new Dictionary<string, int>();
@@ -980,7 +980,7 @@ internal static class PendingComfort
 
         // Revalidate the exact total before the first chest withdrawal.
         if (!PendingComfortRule.Fits(lacking, Stock(chests)))
-        { Plugin.Notify("Material changed during authorization"); yield break; }
+        { Plugin.Avisar("Material changed during authorization"); yield break; }
 
         var paid = new Dictionary<string, int>();
         Item last = null;
@@ -1050,7 +1050,7 @@ internal static class PendingComfort
             else
             {
                 yield return StoreInParts(r);
-                if (unplaced.Count > 0) Plugin.Notify($"placed {doneItems}/{total}; material for the rest returned");
+                if (unplaced.Count > 0) Plugin.Avisar($"placed {doneItems}/{total}; material for the rest returned");
             }
         }
         finally
@@ -1086,12 +1086,12 @@ internal static class PendingComfort
         var player = Player.m_localPlayer;
         if (player == null || records.Count == 0) return;
         // Only outside menus, building, upgrading or dismantling.
-        if (Build.Phase != Build.State.Idle || BuildPanel.IsOpen || BuildUpgrade.Busy ||
+        if (Build.Phase != Phase.Idle || BuildPanel.IsOpen || BuildUpgrade.Busy ||
             Dismantle.IsActive || PlanUpgrade.Listing || Selector.IsOpen || VanillaConfirmation.Modal ||
             InventoryGui.IsVisible() || Menu.IsVisible() || Minimap.IsOpen()) return;
         // One calculation at most every 2 s, never per frame.
         if (Time.unscaledTime - read > 2f && !assemblingList && !working)
-        { read = Time.unscaledTime; Plugin.Instance.StartCoroutine(BuildPrepareList(player)); }
+        { read = Time.unscaledTime; Plugin.Instancia.StartCoroutine(BuildPrepareList(player)); }
         // This returns when nothing is shown, or when requests and both station lists are all
         // empty.
         if (shown == null || requests.Count == 0 && structureStations.Count == 0 && furnitureStations.Count == 0) return;
@@ -1121,7 +1121,7 @@ internal static class PendingComfort
         try
         {
             // Stepping stops once furnishing starts, the player changes, or building leaves Idle.
-            while (!working && Player.m_localPlayer == player && Build.Phase == Build.State.Idle)
+            while (!working && Player.m_localPlayer == player && Build.Phase == Phase.Idle)
             {
                 bool more;
                 try { more = enumerator.MoveNext(); }

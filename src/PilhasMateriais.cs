@@ -156,7 +156,7 @@ namespace Architect
                 {
                     Piece.Requirement rc = PilhasMateriais.Receita(modelo);
                     // Stops if the player changed or the network no longer allows it.
-                    if (Player.m_localPlayer != jogador || !Rede.Liberado() || !Rede.Desmontar)
+                    if (Player.m_localPlayer != jogador || !Net.Released() || !Net.Dismantle)
                         yield break;
                     bool achou = false;
                     while (desde < lugar.Count)

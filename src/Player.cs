@@ -226,10 +226,10 @@ namespace Architect
             // With a local rule, no query is sent.
             if (LocalReady) return;
             Player player = Player.m_localPlayer;
-            if (Plugin.WithHammer() && Net.Released())
+            if (Plugin.ComMartelo() && Net.Released())
                 QueryPlayer(player.transform.position);
             Piece piece = player.GetSelectedPiece();
-            if (!Plugin.WithHammer() || !BuildBench.Model(piece) || !Net.Released()) return;
+            if (!Plugin.ComMartelo() || !BuildBench.Model(piece) || !Net.Released()) return;
             UnityEngine.Vector3? pos = Pose(player);
             if (pos.HasValue) RunQuery(pos.Value);
         }
@@ -247,7 +247,7 @@ namespace Architect
             if (local == 1) return true;
             if (local == 0)
             {
-                Plugin.Notify("The construction bench is only allowed on the spawn island.");
+                Plugin.Avisar("The construction bench is only allowed on the spawn island.");
                 return false;
             }
             // Squared distance between the ghost and the point the last answer was for.
@@ -262,7 +262,7 @@ namespace Architect
             Plugin.Log.LogInfo("Bench check: answer " + result + ", age " +
                 age.ToString("0.00") + " s, distance " +
                 UnityEngine.Mathf.Sqrt(distance).ToString("0.00") + " m");
-            Plugin.Notify(BenchQueryRule.Refused(result, UnityEngine.Time.unscaledTime,
+            Plugin.Avisar(BenchQueryRule.Refused(result, UnityEngine.Time.unscaledTime,
                 receivedItem, distance)
                 ? "The construction bench is only allowed on the spawn island."
                 : "Waiting for the server to confirm the area.");
@@ -299,7 +299,7 @@ namespace Architect
     {
         internal static bool IsChest(Inventory iv)
         {
-            return iv != null && iv.GetName() == "Construction crate";
+            return iv != null && iv.GetName() == BauDaObra.Nome;
         }
     }
 
@@ -339,7 +339,7 @@ namespace Architect
         static void Postfix(Inventory __instance, int stack, Vector2i pos, bool __result)
         {
             if (!__result ||
-                __instance.GetName() != "Construction crate")
+                __instance.GetName() != BauDaObra.Nome)
                 return;
             ItemDrop.ItemData it = __instance.GetItemAt(pos.x, pos.y);
             // Only stackable items are touched. The stack at pos is raised to the requested count
@@ -445,7 +445,7 @@ namespace Architect
                 // known to the local player.
                 if (need == null || need.m_amount > maximum ||
                     need.m_resItem.m_itemData.m_shared.m_name != resource ||
-                    !Gate.AllowPiece(p, out why) ||
+                    !Gate.PermitirPeca(p, out why) ||
                     Player.m_localPlayer == null ||
                     !Player.m_localPlayer.HaveRequirements(p,
                         Player.RequirementMode.IsKnown))

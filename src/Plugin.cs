@@ -273,6 +273,12 @@ public class Plugin : BaseUnityPlugin
     internal static readonly Valor<KeyCode> TeclaProxima = new Valor<KeyCode>(KeyCode.RightBracket);
     internal static readonly Valor<KeyCode> TeclaAuto = new Valor<KeyCode>(KeyCode.N);
     internal static readonly Valor<KeyCode> TeclaSoSubir = new Valor<KeyCode>(KeyCode.Home);
+    // Ctrl + esta tecla abre e fecha a vista de cima ("Ctrl+K fecha").
+    internal static readonly Valor<KeyCode> TeclaVistaCima = new Valor<KeyCode>(KeyCode.K);
+    // troca a forma da selecao ("Q troca para area").
+    internal static readonly Valor<KeyCode> TeclaForma = new Valor<KeyCode>(KeyCode.Q);
+    // ritmo da obra que o servidor manda (1 = ritmo do martelo do jogo).
+    internal static readonly Valor<float> VelocidadeObra = new Valor<float>(30f);
     private Harmony harmony;
 
     private void Awake()
@@ -280,60 +286,65 @@ public class Plugin : BaseUnityPlugin
         Instancia = this;
         Log = base.Logger;
 
-        try { Planta.PrepararPastas(); }
+        try { BlueprintData.PrepareFolders(); }
         catch (Exception e) { Log.LogWarning("pastas de blueprints: " + e.Message); }
 
         harmony = new Harmony(Guid);
         harmony.PatchAll(typeof(Plugin).Assembly);
-        Log.LogInfo("Architect " + Versao + " carregado; blueprints em " + Planta.Pasta);
+        Log.LogInfo("Architect " + Versao + " carregado; blueprints em " + BlueprintData.Folder);
     }
 
     private void OnDestroy()
     {
-        ConfirmacaoVanilla.Fechar();
-        BancadaObra.FecharMenu();
-        CopiarBlueprint.Fechar();
-        MouseSolto.RestaurarNativo();
-        Obra.Limpar();
-        Desmontar.Fechar();
-        Ferramentas.Remover();
+        VanillaConfirmation.Close();
+        BuildBench.CloseMenu();
+        CopyBlueprint.Close();
+        MouseReleased.RestoreNative();
+        Build.Clear();
+        Dismantle.Close();
+        Tools.Remove();
         MobiliaDaObra.RestaurarTudo();
         BauDaObra.Esquecer();
-        Terreno.Esquecer();
+        Terrain.Forget();
         Gate.Desregistrar();
-        Rede.Desregistrar();
-        Anel.Esconder();
-        Seletor.Fechar();
-        PainelObra.Fechar();
+        Net.Unregister();
+        Ring.Hide();
+        Selector.Close();
+        BuildPanel.Close();
         // Static state from every module is torn down first so nothing stays open or altered once
         // the patches are removed.
         if (harmony != null)
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
     }
 
     private void Update()
     {
-        Rede.GarantirRegistro();
+        Net.Update();
         Gate.Registrar();
-        PinsDaObra.Update();
-        BancadaObra.Atualizar();
-        Ferramentas.Update();
+        BuildPins.Update();
+        BuildBench.Refresh();
+        // Bancada fora do host: ilha local e consulta ao servidor (Architect_AreaBancada_v1).
+        LocalIsland.Update();
+        LocalBenchPermission.Update();
+        Tools.Update();
         // While copying a blueprint, the other per-frame modules are skipped so their input
         // handling cannot act at the same time.
-        if (CopiarBlueprint.Ativo)
+        if (CopyBlueprint.IsActive)
         {
-            CopiarBlueprint.Update();
+            CopyBlueprint.Update();
             return;
         }
-        Vigia.Update();
-        PainelObra.Update();
-        Obra.Update();
-        Desmontar.Update();
+        Watch.Update();
+        BuildPanel.Update();
+        Build.Update();
+        Dismantle.Update();
+        BuildUpgrade.Update();
+        PlanUpgrade.Update();
     }
 
     private void LateUpdate()
     {
-        MouseSolto.SincronizarNativo();
+        MouseReleased.SyncNative();
     }
 
     private void OnGUI()
@@ -343,17 +354,19 @@ public class Plugin : BaseUnityPlugin
         GUISkin old = GUI.skin;
         try
         {
-            GUI.skin = TemaObra.Obter();
-            if (!CopiarBlueprint.Ativo)
+            GUI.skin = BuildTheme.Get();
+            if (!CopyBlueprint.IsActive)
             {
-                Obra.OnGUI();
-                Seletor.OnGUI();
-                PainelObra.OnGUI();
-                Desmontar.OnGUI();
-                Contador.OnGUI();
+                Build.OnGUI();
+                Selector.OnGUI();
+                BuildPanel.OnGUI();
+                Dismantle.OnGUI();
+                BuildUpgrade.OnGUI();
+                PlanUpgrade.OnGUI();
+                Counter.OnGUI();
             }
-            CopiarBlueprint.OnGUI();
-            BancadaObra.OnGUI();
+            CopyBlueprint.OnGUI();
+            BuildBench.OnGUI();
         }
         finally
         {
@@ -379,15 +392,15 @@ public class Plugin : BaseUnityPlugin
     internal static bool UiLivre()
     {
         if (Player.m_localPlayer == null) return false;
-        if (BancadaObra.MenuAberto) return false;
+        if (BuildBench.OpenMenu) return false;
         if (Chat.instance != null && Chat.instance.HasFocus()) return false;
         if (Console.IsVisible() || Menu.IsVisible() ||
             InventoryGui.IsVisible() || TextInput.IsVisible()) return false;
         if (Minimap.IsOpen()) return false;
         if (Hud.IsPieceSelectionVisible()) return false;
-        if (UnifiedPopup.IsVisible() || ConfirmacaoVanilla.Modal) return false;
-        if (Seletor.Aberto || CopiarBlueprint.Nomeando) return false;
-        if (Desmontar.Confirmando) return false;
+        if (UnifiedPopup.IsVisible() || VanillaConfirmation.Modal) return false;
+        if (Selector.IsOpen || CopyBlueprint.Naming) return false;
+        if (Dismantle.Confirming) return false;
         return true;
     }
 
@@ -463,23 +476,26 @@ internal class Valor<T>
 [HarmonyPatch(typeof(CraftingStation), "GetHoverText")]
 internal static class TextoNaBancadaDaObra
 {
+    // Inerte: o gemeo em ArchitectPatches.cs (BuildBenchText) e o que age.
+    static bool Prepare() => false;
+
     private static void Postfix(CraftingStation __instance, ref string __result)
     {
-        if (BancadaObra.Eh(__instance.GetComponent<Piece>()))
+        if (BuildBench.Eh(__instance.GetComponent<Piece>()))
         {
             __result = Localization.instance.Localize(
-                BancadaObra.Texto(__instance.GetComponent<Piece>()));
+                BuildBench.Text(__instance.GetComponent<Piece>()));
             return;
         }
         if (__instance.m_name != "$piece_workbench" || !BauDaObra.DaObra(__instance))
             return;
-        if (BancadaPedido.EhDesmonte(__instance.GetComponent<Piece>()))
+        if (BenchRequest.IsDismantle(__instance.GetComponent<Piece>()))
         {
             __result = Localization.instance.Localize(
                 "Mesa de desconstrução\n[<color=yellow><b>$KEY_Use</b></color>] Conferir pedido de desconstrução");
             return;
         }
-        string t = Obra.TextoBancada();
+        string t = Build.BenchText();
         if (t != null)
             __result = Localization.instance.Localize(t);
         // so o VISUAL da obra chama "Mesa de planejamento"; bau/troco que
@@ -493,6 +509,9 @@ internal static class TextoNaBancadaDaObra
 [HarmonyPatch(typeof(CraftingStation), "Interact")]
 internal static class PerguntaNaBancada
 {
+    // Inerte: o gemeo em ArchitectPatches.cs (BenchQuestion) e o que age.
+    static bool Prepare() => false;
+
     private static bool Prefix(CraftingStation __instance, Humanoid user, bool repeat, ref bool __result)
     {
         // Only the local player's own use is intercepted; everyone else gets the normal bancada
@@ -500,9 +519,9 @@ internal static class PerguntaNaBancada
         if (user == null || user != Player.m_localPlayer) return true;
         if (__instance.m_name != "$piece_workbench") return true;
 
-        if (BancadaObra.Eh(__instance.GetComponent<Piece>()))
+        if (BuildBench.Eh(__instance.GetComponent<Piece>()))
         {
-            if (!repeat) BancadaObra.Interagir(__instance.GetComponent<Piece>());
+            if (!repeat) BuildBench.Interact(__instance.GetComponent<Piece>());
             // Returns true on the first press and false on a held repeat, and skips the original
             // Interact either way.
             __result = !repeat; return false;
@@ -513,17 +532,17 @@ internal static class PerguntaNaBancada
             if (!repeat)
             {
                 Piece pedido = __instance.GetComponent<Piece>();
-                if (BancadaPedido.EhDesmonte(pedido))
-                    BancadaPedido.Interagir(pedido);
+                if (BenchRequest.IsDismantle(pedido))
+                    BenchRequest.Interact(pedido);
                 else
-                    Obra.InteragirMesa();
+                    Build.InteractBench();
             }
             __result = !repeat; return false;
         }
 
         // If Obra.Bancada(false) returns true on a normal bancada, the original Interact is
         // skipped.
-        if (!repeat && Obra.Bancada(false))
+        if (!repeat && Build.Bench(false))
         {
             __result = true; return false;
         }
@@ -544,9 +563,12 @@ internal static class RegistrarBau
 [HarmonyPatch(typeof(Player), "TryPlacePiece")]
 internal static class NaoColocarFerramenta
 {
+    // Inerte: o gemeo em ArchitectPatches.cs (DoNotPlaceTool) e o que age.
+    static bool Prepare() => false;
+
     private static bool Prefix(Piece piece, ref bool __result)
     {
-        if (piece == null || !Ferramentas.EhFerramenta(piece.m_name)) return true;
+        if (piece == null || !Tools.IsTool(piece.m_name)) return true;
         // A tool "piece" reports failure and never reaches the original placement code.
         __result = false;
         return false;
@@ -556,9 +578,12 @@ internal static class NaoColocarFerramenta
 [HarmonyPatch(typeof(Player), "PlacePiece")]
 internal static class NuncaColoca
 {
+    // Inerte: o gemeo em ArchitectPatches.cs (NeverPlaces) e o que age.
+    static bool Prepare() => false;
+
     private static bool Prefix(Piece piece)
     {
-        return piece == null || !Ferramentas.EhFerramenta(piece.m_name);
+        return piece == null || !Tools.IsTool(piece.m_name);
     }
 }
 
@@ -566,13 +591,16 @@ internal static class NuncaColoca
 [HarmonyPatch(typeof(WearNTear), "HaveSupport")]
 internal static class SegurarObra
 {
+    // Inerte: o gemeo em ArchitectPatches.cs (HoldBuild) e o que age.
+    static bool Prepare() => false;
+
     private static void Postfix(WearNTear __instance, ref bool __result)
     {
         // Only turns a missing support into a present one, never the reverse, and only inside the
         // active obra area or dismantle circle.
         if (__result || __instance == null) return;
         Vector3 p = __instance.transform.position;
-        if ((Obra.Segurando && Obra.NaArea(p)) || (Desmontar.Segurando && Desmontar.NoCirculo(p)))
+        if ((Build.Holding && Build.InArea(p)) || (Dismantle.Holding && Dismantle.InCircle(p)))
             __result = true;
     }
 }
@@ -582,12 +610,15 @@ internal static class SegurarObra
 [HarmonyPatch(typeof(Player), "SetControls")]
 internal static class BloqueiaAtaque
 {
+    // Inerte: o gemeo em ArchitectPatches.cs (BlocksAttack) e o que age.
+    static bool Prepare() => false;
+
     private static void Prefix(ref bool attack, ref bool attackHold,
         ref bool secondaryAttack, ref bool secondaryAttackHold)
     {
         // Clearing all four flags before the game reads them keeps a click that aims or confirms
         // from swinging a weapon.
-        if (!Obra.Mirando && !CopiarBlueprint.Ativo && !Ferramentas.CopiarNaMao())
+        if (!Build.Aiming && !CopyBlueprint.IsActive && !Tools.CopyInHand())
             return;
         attack = false; attackHold = false;
         secondaryAttack = false; secondaryAttackHold = false;

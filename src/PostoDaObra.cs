@@ -36,13 +36,13 @@ namespace Architect
         internal static void LimparMesas(Vector3 centro)
         {
             Player jogador = Player.m_localPlayer;
-            if (jogador == null || !Rede.Liberado()) return;
+            if (jogador == null || !Net.Released()) return;
             List<Piece> pecas = new List<Piece>(); Piece.GetAllPiecesInRadius(centro, 80f, pecas);
             foreach (Piece pc in pecas)
             {
                 // Skips benches in use by other systems, benches made by other players, and
                 // benches on ground the player may not access.
-                if (!MesaTemporaria(pc) || BancadaObra.Eh(pc) || BancadaPedido.EhDesmonte(pc) || pc.GetCreator() != jogador.GetPlayerID() ||
+                if (!MesaTemporaria(pc) || BuildBench.Eh(pc) || BenchRequest.IsDismantle(pc) || pc.GetCreator() != jogador.GetPlayerID() ||
                     !PrivateArea.CheckAccess(pc.transform.position, 0f, false, false)) continue;
                 ZNetView z = pc.GetComponent<ZNetView>();
                 WearNTear desgaste = pc.GetComponent<WearNTear>();
@@ -58,7 +58,7 @@ namespace Architect
             ZNetView z = p.GetComponent<ZNetView>(); if (z == null || !z.IsValid() || !z.IsOwner()) return;
             // Samples ground height at a 3x3 grid over the footprint (corners, edge midpoints,
             // centre) and keeps the lowest point.
-            Bounds local = Planta.CaixaLocal(p.gameObject);
+            Bounds local = BlueprintData.LocalBox(p.gameObject);
             float menor = float.MaxValue;
             for (int i = 0; i <= 2; i++) for (int j = 0; j <= 2; j++)
             {
@@ -98,7 +98,7 @@ namespace Architect
         {
             nivel = ponto;
             if (modelo == null || ZoneSystem.instance == null) return false;
-            Bounds caixa = Planta.CaixaLocal(modelo.gameObject);
+            Bounds caixa = BlueprintData.LocalBox(modelo.gameObject);
             // Pads the footprint by 0.12 m and samples about every 0.35 m; a 2 m wide box becomes
             // 2.24 m, so ceil(6.4) = 7 cells and 8 sample columns.
             float xi = caixa.min.x - 0.12f, xf = caixa.max.x + 0.12f, zi = caixa.min.z - 0.12f, zf = caixa.max.z + 0.12f;
@@ -113,7 +113,7 @@ namespace Architect
                 if (float.IsNaN(nivelMar) || float.IsPositiveInfinity(nivelMar)) return false;
                 // Ground must be at least 1 m above Obra.Mar and 0.65 m above local water,
                 // whichever is higher.
-                float marMin = Mathf.Max(Obra.Mar + 1f, nivelMar + 0.65f);
+                float marMin = Mathf.Max(Build.Mar + 1f, nivelMar + 0.65f);
                 if (solo < marMin) return false;
                 menor = Mathf.Min(menor, solo); maior = Mathf.Max(maior, solo);
             }
@@ -172,7 +172,7 @@ namespace Architect
         }
         private static bool Mover(Container c, Player pl, Vector3 ponto, Quaternion q)
         {
-            if (!PodeMover(c, pl) || !Rede.Liberado()) return false;
+            if (!PodeMover(c, pl) || !Net.Released()) return false;
             Piece piece = c.GetComponentInParent<Piece>();
             if (!Bom(piece, ponto, q, piece.transform, out Vector3 nivel)) return false;
             Sincronizar(c);
@@ -207,7 +207,7 @@ namespace Architect
         internal static IEnumerator TrazerBaus(Vector3 ancora, float giro, Bounds total, Piece mesa)
         {
             Player pl = Player.m_localPlayer;
-            if (pl == null || mesa == null || !Rede.Liberado()) yield break;
+            if (pl == null || mesa == null || !Net.Released()) yield break;
             Quaternion q = Quaternion.Euler(0f, giro, 0f);
             Vector3 mesaPos = mesa.transform.position;
             List<Piece> pecas = new List<Piece>(); Piece.GetAllPiecesInRadius(ancora, 80f, pecas);
@@ -236,7 +236,7 @@ namespace Architect
             baus.Sort((a, b) => (a.transform.position - mesaPos).sqrMagnitude.CompareTo((b.transform.position - mesaPos).sqrMagnitude));
             foreach (Container host in baus)
             {
-                if (host == null || !PodeMover(host, pl) || Obra.Fase != Fase.Fixado) continue;
+                if (host == null || !PodeMover(host, pl) || Build.Phase != Phase.Pinned) continue;
                 bool fixado = false;
                 // Tries rings from 2.5 m to 12 m in 1.2 m steps, 24 angles of 15° each, keeping
                 // 1.6 m between chests.
@@ -287,7 +287,7 @@ namespace Architect
                     Inventory baú = c.GetInventory();
                     int daqui = Mathf.Min(faltando, baú.CountItems(nome, -1, true));
                     baú.RemoveItem(nome, daqui, -1, true); faltando -= daqui;
-                    PilhaPegarTudo.Mudou(baú);
+                    PileTakeAll.Changed(baú);
                 }
                 // Availability was checked before placing; a shortfall here means items moved in
                 // between, and the throw aborts the rest of the payment.
@@ -353,7 +353,7 @@ namespace Architect
 
         internal static Piece Criar(Piece pc, Vector3 ponto, Quaternion q, Player pl)
         {
-            if (!Rede.Liberado() || !PodePagar(pc, pl)) return null;
+            if (!Net.Released() || !PodePagar(pc, pl)) return null;
             // Every source chest must be owned and idle before building, or the payment after
             // placement could fail partway.
             foreach (Container c in fontesPosto) if (c == null || c.IsInUse() || !BauDaObra.Rede(c).IsValid() || !BauDaObra.Rede(c).IsOwner()) return null;
@@ -364,7 +364,7 @@ namespace Architect
                 GameObject base_ = ZNetScene.instance.GetPrefab("piece_chest_wood");
                 criado = base_ != null ? base_.GetComponent<Piece>() : null;
             }
-            if (criado == null || (!Rede.Local && !pl.HaveRequirements(criado, Player.RequirementMode.IsKnown))) return null;
+            if (criado == null || (!Net.Local && !pl.HaveRequirements(criado, Player.RequirementMode.IsKnown))) return null;
             if (!Bom(pc, ponto, q, null, out Vector3 nivel)) return null;
             pl.PlacePiece(pc, nivel, q, false, false);
             // PlacePiece returns nothing usable, so the new piece is found within 0.25 m by prefab

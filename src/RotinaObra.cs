@@ -77,7 +77,7 @@ namespace Architect
         private static string Arquivo()
         {
             // One state file per world.
-            return Path.Combine(Planta.PastaEstado, "rotina-" + Rede.IdMundo() + ".txt");
+            return Path.Combine(BlueprintData.StateFolder, "rotina-" + Net.WorldId() + ".txt");
         }
 
         private static float proxima, proximaFalta, proximaDevolucao;
@@ -180,7 +180,7 @@ namespace Architect
         {
             try
             {
-                Directory.CreateDirectory(Planta.PastaEstado);
+                Directory.CreateDirectory(BlueprintData.StateFolder);
                 var l = new List<string>();
                 // Active wins over waiting. "v1|espera" is written only when the agenda is stopped
                 // and tasks are waiting for material.
@@ -262,10 +262,10 @@ namespace Architect
             var c = ReceitaDoArquivo(t.Arquivo);
             // The cached list is shared between calls.
             if (c.Estacoes != null) return c.Estacoes;
-            Planta p;
-            try { p = Planta.Referencia(t.Arquivo); }
+            BlueprintData p;
+            try { p = BlueprintData.Reference(t.Arquivo); }
             catch { return r; }
-            foreach (var pc in p.Pecas)
+            foreach (var pc in p.Pieces)
             {
                 Piece pp = pc.Piece;
                 if (pp == null || pp.m_craftingStation == null) continue;
@@ -311,10 +311,10 @@ namespace Architect
             // Cached per file. A plan that cannot be read gives an empty map without caching it.
             if (c.Material != null) return c.Material;
             var r = new Dictionary<string, int>();
-            Planta p;
-            try { p = Planta.Referencia(arquivo); }
+            BlueprintData p;
+            try { p = BlueprintData.Reference(arquivo); }
             catch { return r; }
-            foreach (Peca pc in p.Pecas)
+            foreach (BlueprintPart pc in p.Pieces)
             {
                 if (pc.Piece == null || pc.Piece.m_resources == null) continue;
                 foreach (Piece.Requirement rec in pc.Piece.m_resources)
@@ -380,11 +380,11 @@ namespace Architect
                 // rights are left out. Distance is horizontal only.
                 if (d == null || d.GetInventory() == null || d.IsInUse()) continue;
                 var p = d.GetComponentInParent<Piece>();
-                if (p == null || BancadaObra.Eh(p)) continue;
-                if (!(Dono.Bau(p) || Dono.Admin)) continue;
+                if (p == null || BuildBench.Eh(p)) continue;
+                if (!(Owner.Chest(p) || Owner.Admin)) continue;
                 Vector3 q = d.transform.position;
                 if (new Vector2(q.x - c.x, q.z - c.z).magnitude > Plugin.RaioBau.Value) continue;
-                if (Dono.Acesso(q, 0f, false, false)) r.Add(d);
+                if (Owner.Access(q, 0f, false, false)) r.Add(d);
             }
             return r;
         }
@@ -447,7 +447,7 @@ namespace Architect
                     it.m_stack -= q; n -= q; tirado += q;
                     if (it.m_stack == 0) inv.RemoveItem(it);
                 }
-                PilhaPegarTudo.Mudou(inv);
+                PileTakeAll.Changed(inv);
             }
             foreach (Piece p in PilhasMateriais.Perto(c, Plugin.RaioBau.Value))
             {
@@ -476,12 +476,12 @@ namespace Architect
             if (nome == null) yield break;
             foreach (Container d in Baus(c))
             {
-                if (Orcamento.Acabou()) yield return null;
+                if (Budget.Finished()) yield return null;
                 if (n <= 0) break;
                 Inventory inv = d.GetInventory();
                 foreach (ItemDrop.ItemData it in new List<ItemDrop.ItemData>(inv.GetAllItems()))
                 {
-                    if (Orcamento.Acabou()) yield return null;
+                    if (Budget.Finished()) yield return null;
                     if (n <= 0) break;
                     // Stops when the chest is gone or someone opened it. It also stops if the
                     // agenda was stopped and the reserve is no longer set.
@@ -490,13 +490,13 @@ namespace Architect
                     int q = Mathf.Min(n, it.m_stack);
                     it.m_stack -= q; n -= q;
                     if (it.m_stack == 0) inv.RemoveItem(it);
-                    PilhaPegarTudo.Mudou(inv);
+                    PileTakeAll.Changed(inv);
                     retirou(q);
                 }
             }
             foreach (Piece p in PilhasMateriais.Perto(c, Plugin.RaioBau.Value))
             {
-                if (Orcamento.Acabou()) yield return null;
+                if (Budget.Finished()) yield return null;
                 if (n <= 0) break;
                 Piece.Requirement rec = PilhasMateriais.Receita(p);
                 if (rec == null || rec.m_resItem == null
@@ -521,7 +521,7 @@ namespace Architect
         }
         private static IEnumerator ComecarProtegido(Piece mesa, List<AgendaObra.Tarefa> so)
         {
-            try { yield return TrabalhoObra.Percorrer(ComecarEmPartes(mesa, so)); }
+            try { yield return BuildWork.Traverse(ComecarEmPartes(mesa, so)); }
             finally { iniciando = false; }
         }
         private static IEnumerator ComecarEmPartes(Piece mesa, List<AgendaObra.Tarefa> so)
@@ -545,14 +545,14 @@ namespace Architect
             // As plantas a montar vão à memória antes da conferência.
             foreach (AgendaObra.Tarefa t in pendentes)
             {
-                if (Orcamento.Acabou()) yield return null;
+                if (Budget.Finished()) yield return null;
                 if (t.Tipo == "montar")
-                    yield return Planta.PreCarregar(t.Arquivo);
+                    yield return BlueprintData.Preload(t.Arquivo);
             }
             // One task with an error cancels the whole start before anything leaves the base.
             foreach (AgendaObra.Tarefa t in pendentes)
             {
-                if (Orcamento.Acabou()) yield return null;
+                if (Budget.Finished()) yield return null;
                 string erro; Pede(t, out erro);
                 if (erro != null)
                 {
@@ -596,7 +596,7 @@ namespace Architect
             }
             foreach (var kv in levar)
             {
-                if (Orcamento.Acabou()) yield return null;
+                if (Budget.Finished()) yield return null;
                 // levar is the sum over all tasks that fit. Only the part the reserve does not
                 // already hold is taken from the base.
                 int q = Math.Max(0, kv.Value - Reserva(kv.Key));
@@ -615,14 +615,14 @@ namespace Architect
             novas.Clear();
             foreach (AgendaObra.Tarefa t in pendentes)
             {
-                if (Orcamento.Acabou()) yield return null;
+                if (Budget.Finished()) yield return null;
                 string erro;
                 Dictionary<string, int> d = PendenteDeEntrega(t, out erro);
                 if (d.Any(kv => kv.Value > 0 && (!saldo.ContainsKey(kv.Key)
                     || saldo[kv.Key] < kv.Value))) break;
                 foreach (var kv in d)
                 {
-                    if (Orcamento.Acabou()) yield return null;
+                    if (Budget.Finished()) yield return null;
                     if (kv.Value > 0) saldo[kv.Key] -= kv.Value;
                 }
                 novas.Add(AgendaObra.Chave(t));
@@ -768,7 +768,7 @@ namespace Architect
             // The start needs a work bench within 1.5 m of the central position. Without one the
             // agenda keeps waiting.
             Piece.GetAllPiecesInRadius(central.Value, 1.5f, L);
-            Piece mesa = L.FirstOrDefault(BancadaObra.Eh);
+            Piece mesa = L.FirstOrDefault(BuildBench.Eh);
             if (mesa == null) return;
             Plugin.Log.LogInfo("Agenda automática: o material chegou; começando "
                 + string.Join(", ", pendentes.Select(t => t.Nome).ToArray()));
@@ -889,7 +889,7 @@ namespace Architect
                     + string.Join(", ", reserva.Where(kv => kv.Value > 0).Select(kv => kv.Key + " " + kv.Value).ToArray()));
                 return;
             }
-            if (iniciando || entregando || Obra.Ocupada || Transito.Ocupado || Obra.Preparando) return;
+            if (iniciando || entregando || Build.Busy || Transit.IsBusy || Build.Preparing) return;
             Vector3 pl = Player.m_localPlayer.transform.position;
             Tarefa = t.Nome;
             // Obra já montada e casa a guardar não pedem material.
@@ -919,7 +919,7 @@ namespace Architect
             aquecendo = true;
             try
             {
-                yield return Planta.PreCarregar(arquivo);
+                yield return BlueprintData.Preload(arquivo);
                 MaterialDaPlanta(arquivo);
                 receitasAquecidas.Add(arquivo);
             }
@@ -944,7 +944,7 @@ namespace Architect
         private static void Andar(AgendaObra.Tarefa t, Vector3 pl)
         {
             // Um envio pendente mantém o estado local até o servidor responder.
-            if (Rede.AguardandoResposta()) { Aviso = Texto.T("Aguarde a operação atual terminar."); return; }
+            if (Net.AwaitingResponse()) { Aviso = Texto.T("Aguarde a operação atual terminar."); return; }
             // For moving and storing, the existence of the plan file decides whether the original
             // was already saved.
             bool original = (t.Tipo == "mover" || t.Tipo == "guardar") && File.Exists(t.Arquivo);
@@ -958,7 +958,7 @@ namespace Architect
                     Aviso = Texto.T(t.Tipo == "mover" ? "Vá até a obra a ser movida" : "Vá até a casa original para guardar") + Longe(pl, t.Ox, t.Oz);
                     Vector3 origem = new Vector3(t.Ox, 0, t.Oz);
                     if (Dist(pl, t.Ox, t.Oz) > 45f || !Carregado(origem) || !Pode("guardar" + t.Nome, 10f)) return;
-                    string avisoRetorno = Transito.GuardarPelaAgenda(t.Origem, t.Nome,
+                    string avisoRetorno = Transit.StoreBySchedule(t.Origem, t.Nome,
                         t.Reset > 0 ? Mathf.Max(t.Reset, AgendaObra.Meia(t) + 2f) : 0f, t.ComTerreno);
                     if (avisoRetorno != null)
                     {
@@ -975,7 +975,7 @@ namespace Architect
             {
                 // The original must come off its spot before the player is sent to the
                 // destination.
-                if (original && t.Situacao == "" && !Transito.OriginalTirada(t.Arquivo))
+                if (original && t.Situacao == "" && !Transit.OriginalTaken(t.Arquivo))
                 {
                     Aviso = Texto.T("Vá até a obra a ser movida") + Longe(pl, t.Ox, t.Oz);
                     if (!t.TemOrigem) return;
@@ -985,7 +985,7 @@ namespace Architect
                     Aviso = Texto.T("Tirando do lugar");
                     if (!Pode("tirar" + t.Nome, 15f)) return;
                     Plugin.Log.LogInfo("Agenda automática: tirando a original de " + t.Nome + " antes de ir ao destino");
-                    Plugin.Instancia.StartCoroutine(Transito.TirarEResetar(t.Arquivo,
+                    Plugin.Instancia.StartCoroutine(Transit.TakeAndReset(t.Arquivo,
                         t.Reset > 0 ? Mathf.Max(t.Reset, AgendaObra.Meia(t) + 2f) : 0));
                     return;
                 }
@@ -1010,12 +1010,12 @@ namespace Architect
             // The site is prepared only with the player within 60 m of the target and the area
             // loaded.
             if (Dist(pl, t.Ponto.x, t.Ponto.z) > 60f || !Carregado(t.Ponto)) return;
-            Planta destino; try { destino = Planta.Referencia(t.Arquivo); } catch { return; }
+            BlueprintData destino; try { destino = BlueprintData.Reference(t.Arquivo); } catch { return; }
             // Uma casa da agenda ainda por tirar embaixo da obra impede o preparo.
             foreach (AgendaObra.Tarefa mesma in AgendaObra.Ler())
                 if (AgendaObra.Chave(mesma) != AgendaObra.Chave(t) && mesma.Situacao != "feita" && mesma.TemOrigem
                     && (mesma.Tipo == "mover" || mesma.Tipo == "guardar")
-                    && !Transito.OriginalTirada(mesma.Arquivo)
+                    && !Transit.OriginalTaken(mesma.Arquivo)
                     && RegraAgenda.Sobrepoe(destino.Total, t.Ponto, t.Giro, mesma))
                 {
                     Aviso = Texto.T("Há construção existente embaixo da obra; tire-a antes de preparar.");
@@ -1028,7 +1028,7 @@ namespace Architect
             if (preparar)
             {
                 // While the work is fixed, no second delivery is started.
-                if (Obra.Fase == Fase.Fixado) return;
+                if (Build.Phase == Phase.Pinned) return;
                 if (!Pode("marcar" + t.Nome, 8f)) return;
                 Aviso = Texto.T("Pondo a bancada e o material");
                 // Only one delivery runs at a time. The 8 s throttle above spaces out new
@@ -1036,11 +1036,11 @@ namespace Architect
                 if (!entregando) Plugin.Instancia.StartCoroutine(EntregarNoLocal(t, pl));
                 return;
             }
-            if (!Obra.TerrenoPreparado)
+            if (!Build.PreparedTerrain)
             {
                 Aviso = Texto.T("Aplainando");
                 if (!Pode("preparar" + t.Nome, 6f)) return;
-                string erroPreparo = Obra.ExecutarPelaAgenda(t);
+                string erroPreparo = Build.ExecuteBySchedule(t);
                 if (erroPreparo != null)
                 {
                     Aviso = erroPreparo;
@@ -1049,7 +1049,7 @@ namespace Architect
                     // é tentado de novo sem esperar.
                     if (erroPreparo.Contains("construção existente embaixo da obra"))
                     {
-                        int n = Obra.QuebrarQueAtrapalha();
+                        int n = Build.BreakObstructing();
                         if (n > 0)
                         {
                             Aviso = Texto.T("Aplainando");
@@ -1065,15 +1065,15 @@ namespace Architect
             {
                 Aviso = Texto.T("Montando a casa");
                 if (!Pode("montar" + t.Nome, 15f)) return;
-                if (Obra.ProntaParaConstruir())
+                if (Build.ReadyToBuild())
                 {
                     Plugin.Log.LogInfo("Agenda automática: retomando a montagem de " + t.Nome);
-                    Obra.ConstruirPeloPainel();
+                    Build.ConstructFromPanel();
                 }
                 else
                 {
                     // A razão do bloqueio vai para a tela.
-                    string bloqueio = Obra.BloqueioVisivel();
+                    string bloqueio = Build.VisibleBlock();
                     if (bloqueio != null) Aviso = bloqueio;
                 }
                 return;
@@ -1082,14 +1082,14 @@ namespace Architect
             {
                 Aviso = Texto.T("Construindo");
                 if (!Pode("construir" + t.Nome, 10f)) return;
-                if (Obra.ProntaParaConstruir())
+                if (Build.ReadyToBuild())
                 {
                     Plugin.Log.LogInfo("Agenda automática: construindo " + t.Nome);
-                    Obra.ConstruirPeloPainel();
+                    Build.ConstructFromPanel();
                 }
                 else
                 {
-                    string bloqueio = Obra.BloqueioVisivel();
+                    string bloqueio = Build.VisibleBlock();
                     if (bloqueio != null) Aviso = bloqueio;
                 }
             }
@@ -1103,7 +1103,7 @@ namespace Architect
             try
             {
                 Piece mesa = null;
-                IEnumerator passos = TrabalhoObra.Percorrer(BancadaNoLocalEmPartes(t, pl, p => mesa = p));
+                IEnumerator passos = BuildWork.Traverse(BancadaNoLocalEmPartes(t, pl, p => mesa = p));
                 try
                 {
                     // The steps are driven here so the delivery stops as soon as the agenda is
@@ -1114,8 +1114,8 @@ namespace Architect
                 finally { ((IDisposable)passos).Dispose(); }
                 // The site is fixed only when the whole delivery finished with a bench.
                 if (!ativa || mesa == null) yield break;
-                BancadaObra.Ativa = mesa;
-                Obra.FixarNaAgenda(t);
+                BuildBench.Active = mesa;
+                Build.PinToSchedule(t);
             }
             finally { entregando = false; }
         }
@@ -1125,8 +1125,8 @@ namespace Architect
         // bancada só quando nada mais falta entregar.
         private static Piece BancadaNoLocal(AgendaObra.Tarefa t, Vector3 pl)
         {
-            Planta p;
-            try { p = Planta.Referencia(t.Arquivo); }
+            BlueprintData p;
+            try { p = BlueprintData.Reference(t.Arquivo); }
             catch { return null; }
             Bounds b = p.Total;
             float raio = new Vector2(
@@ -1137,11 +1137,11 @@ namespace Architect
             rumo.Normalize();
             float dist = Mathf.Min(raio + 5f, 47f);
             Vector3 pos = t.Ponto + rumo * dist;
-            pos.y = Obra.Chao(pos);
+            pos.y = Build.Ground(pos);
             var L = new List<Piece>();
             Piece.GetAllPiecesInRadius(t.Ponto, 50f, L);
             // Reutiliza uma bancada de obra do jogador que já esteja perto.
-            Piece bancada = L.Where(a => BancadaObra.Eh(a)
+            Piece bancada = L.Where(a => BuildBench.Eh(a)
                     && a.GetCreator() == Game.instance.GetPlayerProfile().GetPlayerID()
                     && Vector3.Distance(a.transform.position, pos) <= 20f)
                 .OrderBy(a => Vector3.Distance(a.transform.position, pos)).FirstOrDefault();
@@ -1152,14 +1152,14 @@ namespace Architect
             }
             else
             {
-                Piece modelo = BancadaObra.PecaModelo;
+                Piece modelo = BuildBench.PieceTemplate;
                 if (modelo == null) return null;
                 Quaternion rot = Quaternion.LookRotation(-rumo);
                 var anteriores = new HashSet<Piece>(L);
-                OperacaoSemEfeitos.Colocar(Player.m_localPlayer, modelo, pos, rot);
+                OperationWithoutEffects.Place(Player.m_localPlayer, modelo, pos, rot);
                 L.Clear();
                 Piece.GetAllPiecesInRadius(pos, 1f, L);
-                bancada = L.FirstOrDefault(a => !anteriores.Contains(a) && BancadaObra.Eh(a));
+                bancada = L.FirstOrDefault(a => !anteriores.Contains(a) && BuildBench.Eh(a));
                 if (bancada == null)
                 {
                     Plugin.Log.LogInfo("Agenda automática: não deu para pôr a bancada em " + pos);
@@ -1176,7 +1176,7 @@ namespace Architect
             Piece.GetAllPiecesInRadius(pos, 19.2f, perto);
             foreach (Piece a in perto)
             {
-                if (a == null || !EhAuxiliar(a) || BancadaObra.Eh(a)) continue;
+                if (a == null || !EhAuxiliar(a) || BuildBench.Eh(a)) continue;
                 Container q = a.GetComponentInChildren<Container>();
                 if (q == null) continue;
                 linha++;
@@ -1252,10 +1252,10 @@ namespace Architect
                     if (modelo == null) return null;
                     Vector3 ponto = pos + rumo * (4f + 3f * (postas / 2)) + lado * (postas % 2 == 0 ? 2.5f : -2.5f);
                     postas++;
-                    ponto.y = Obra.Chao(ponto);
+                    ponto.y = Build.Ground(ponto);
                     var antes = new List<Piece>();
                     Piece.GetAllPiecesInRadius(ponto, 1f, antes);
-                    OperacaoSemEfeitos.Colocar(Player.m_localPlayer, modelo, ponto, Quaternion.LookRotation(-rumo));
+                    OperationWithoutEffects.Place(Player.m_localPlayer, modelo, ponto, Quaternion.LookRotation(-rumo));
                     var depois = new List<Piece>();
                     Piece.GetAllPiecesInRadius(ponto, 1f, depois);
                     Piece nova = depois.FirstOrDefault(a => !antes.Contains(a)
@@ -1279,8 +1279,8 @@ namespace Architect
         private static IEnumerator BancadaNoLocalEmPartes(AgendaObra.Tarefa t, Vector3 pl,
             Action<Piece> concluir)
         {
-            Planta p;
-            try { p = Planta.Referencia(t.Arquivo); }
+            BlueprintData p;
+            try { p = BlueprintData.Reference(t.Arquivo); }
             catch { concluir(null); yield break; }
             Bounds b = p.Total;
             // Horizontal radius of the plan taken from the farthest extent on each axis. Example:
@@ -1298,12 +1298,12 @@ namespace Architect
             // Capped at 47 m, so the bench stays inside the 50 m search made around the site.
             float dist = Mathf.Min(raio + 5f, 47f);
             Vector3 pos = t.Ponto + rumo * dist;
-            pos.y = Obra.Chao(pos);
+            pos.y = Build.Ground(pos);
             var L = new List<Piece>();
             Piece.GetAllPiecesInRadius(t.Ponto, 50f, L);
             // A work bench of this player within 20 m of the computed spot is reused, and the
             // nearest one wins. Everything else is then laid out around it.
-            Piece bancada = L.Where(a => BancadaObra.Eh(a)
+            Piece bancada = L.Where(a => BuildBench.Eh(a)
                     && a.GetCreator() == Game.instance.GetPlayerProfile().GetPlayerID()
                     && Vector3.Distance(a.transform.position, pos) <= 20f)
                 .OrderBy(a => Vector3.Distance(a.transform.position, pos)).FirstOrDefault();
@@ -1314,16 +1314,16 @@ namespace Architect
             }
             else
             {
-                Piece modelo = BancadaObra.PecaModelo;
+                Piece modelo = BuildBench.PieceTemplate;
                 if (modelo == null) { concluir(null); yield break; }
                 Quaternion rot = Quaternion.LookRotation(-rumo);
                 // The new bench is found as the work bench near the spot that was not in the
                 // earlier list. A bench already standing there is not taken by mistake.
                 var anteriores = new HashSet<Piece>(L);
-                OperacaoSemEfeitos.Colocar(Player.m_localPlayer, modelo, pos, rot);
+                OperationWithoutEffects.Place(Player.m_localPlayer, modelo, pos, rot);
                 L.Clear();
                 Piece.GetAllPiecesInRadius(pos, 1f, L);
-                bancada = L.FirstOrDefault(a => !anteriores.Contains(a) && BancadaObra.Eh(a));
+                bancada = L.FirstOrDefault(a => !anteriores.Contains(a) && BuildBench.Eh(a));
                 if (bancada == null)
                 {
                     Plugin.Log.LogInfo("Agenda automática: não deu para pôr a bancada em " + pos);
@@ -1343,8 +1343,8 @@ namespace Architect
             Piece.GetAllPiecesInRadius(pos, 19.2f, perto);
             foreach (Piece a in perto)
             {
-                if (Orcamento.Acabou()) yield return null;
-                if (a == null || !EhAuxiliar(a) || BancadaObra.Eh(a)) continue;
+                if (Budget.Finished()) yield return null;
+                if (a == null || !EhAuxiliar(a) || BuildBench.Eh(a)) continue;
                 Container q = a.GetComponentInChildren<Container>();
                 if (q == null) continue;
                 linha++;
@@ -1361,7 +1361,7 @@ namespace Architect
             Dictionary<string, int> faltaEstacao = EstacoesPorEntregar(t);
             foreach (var req in pendente)
             {
-                if (Orcamento.Acabou()) yield return null;
+                if (Budget.Finished()) yield return null;
                 // The station material still to be placed is held back from the chests. That way
                 // the reserve can still pay for the stations further down. Example: 40 Wood
                 // pending, of which 10 are for an undelivered station: 30 go into chests.
@@ -1384,7 +1384,7 @@ namespace Architect
                 if (parou) break;
                 while (falta > 0)
                 {
-                    if (Orcamento.Acabou()) yield return null;
+                    if (Budget.Finished()) yield return null;
                     if (bau == null || !Cabe(bau))
                     {
                         // At most one new chest per call. When it fills, the delivery stops
@@ -1424,7 +1424,7 @@ namespace Architect
             int postas = 0;
             foreach (CraftingStation st in Estacoes(t))
             {
-                if (Orcamento.Acabou()) yield return null;
+                if (Budget.Finished()) yield return null;
                 Dictionary<string, int> receita = Receita(st.GetComponent<Piece>());
                 // A station of the same name already in range of the bench is used as is. Its cost
                 // is still written as delivered, so the task stops asking for it. The reserve
@@ -1447,10 +1447,10 @@ namespace Architect
                     // 3n m from the bench: 0 at 4 m right, 1 at 4 m left, 2 at 7 m right.
                     Vector3 ponto = pos + rumo * (4f + 3f * (postas / 2)) + lado * (postas % 2 == 0 ? 2.5f : -2.5f);
                     postas++;
-                    ponto.y = Obra.Chao(ponto);
+                    ponto.y = Build.Ground(ponto);
                     var antes = new List<Piece>();
                     Piece.GetAllPiecesInRadius(ponto, 1f, antes);
-                    OperacaoSemEfeitos.Colocar(Player.m_localPlayer, modelo, ponto, Quaternion.LookRotation(-rumo));
+                    OperationWithoutEffects.Place(Player.m_localPlayer, modelo, ponto, Quaternion.LookRotation(-rumo));
                     var depois = new List<Piece>();
                     Piece.GetAllPiecesInRadius(ponto, 1f, depois);
                     Piece nova = depois.FirstOrDefault(a => !antes.Contains(a)
@@ -1499,7 +1499,7 @@ namespace Architect
         internal static void RecolherSobra(AgendaObra.Tarefa t)
         {
             // Nothing is collected while comfort is still pending at the site.
-            if (t == null || ConfortoPendente.TemPendenciaEm(t.Ponto)) return;
+            if (t == null || PendingComfort.HasPendingAt(t.Ponto)) return;
             Ler();
             Dictionary<string, int> e;
             string chave = AgendaObra.Chave(t);
@@ -1511,7 +1511,7 @@ namespace Architect
 
         private static IEnumerator RecolherProtegido(AgendaObra.Tarefa t, string chave)
         {
-            IEnumerator passos = TrabalhoObra.Percorrer(RecolherSobraEmPartes(t));
+            IEnumerator passos = BuildWork.Traverse(RecolherSobraEmPartes(t));
             try
             {
                 while (true)
@@ -1556,7 +1556,7 @@ namespace Architect
             bool ocupado = false;
             foreach (Container bau in UnityEngine.Object.FindObjectsOfType<Container>())
             {
-                if (Orcamento.Acabou()) yield return null;
+                if (Budget.Finished()) yield return null;
                 if (bau == null || bau.GetInventory() == null) continue;
                 Piece p = bau.GetComponentInParent<Piece>();
                 if (p == null || !EhAuxiliar(p)) continue;
@@ -1569,15 +1569,15 @@ namespace Architect
                 Inventory inv = bau.GetInventory();
                 foreach (var kv in falta.ToList())
                 {
-                    if (Orcamento.Acabou()) yield return null;
+                    if (Budget.Finished()) yield return null;
                     if (bau == null || bau.IsInUse()) { ocupado = true; break; }
-                    if (ConfortoPendente.TemPendenciaEm(t.Ponto)) yield break;
+                    if (PendingComfort.HasPendingAt(t.Ponto)) yield break;
                     int resta = kv.Value;
                     string nome = NomeItem(kv.Key);
                     if (resta <= 0 || nome == null) continue;
                     foreach (ItemDrop.ItemData it in new List<ItemDrop.ItemData>(inv.GetAllItems()))
                     {
-                        if (Orcamento.Acabou()) yield return null;
+                        if (Budget.Finished()) yield return null;
                         if (bau == null || bau.IsInUse()) { ocupado = true; break; }
                         if (resta <= 0) break;
                         if (it.m_shared.m_name != nome) continue;
@@ -1589,12 +1589,12 @@ namespace Architect
                         // collection never takes the same material twice.
                         dados["@recolhido/" + kv.Key] = ja + n;
                         if (it.m_stack == 0) inv.RemoveItem(it);
-                        PilhaPegarTudo.Mudou(inv);
+                        PileTakeAll.Changed(inv);
                         Gravar();
                     }
                     falta[kv.Key] = resta;
                 }
-                PilhaPegarTudo.Mudou(inv);
+                PileTakeAll.Changed(inv);
             }
             // After collection the site is handed to cleanup.
             limpar[AgendaObra.Chave(t)] = t.Ponto;
@@ -1609,14 +1609,14 @@ namespace Architect
 
         private static void LimparAuxiliares(Vector3 pl)
         {
-            if (limpandoAuxiliares || iniciando || entregando || Obra.Ocupada || Transito.Ocupado || Obra.Preparando) return;
+            if (limpandoAuxiliares || iniciando || entregando || Build.Busy || Transit.IsBusy || Build.Preparing) return;
             limpandoAuxiliares = true;
             Plugin.Instancia.StartCoroutine(LimparAuxiliaresProtegido(pl));
         }
 
         private static IEnumerator LimparAuxiliaresProtegido(Vector3 pl)
         {
-            IEnumerator passos = TrabalhoObra.Percorrer(LimparAuxiliaresEmPartes(pl));
+            IEnumerator passos = BuildWork.Traverse(LimparAuxiliaresEmPartes(pl));
             try
             {
                 while (true)
@@ -1645,10 +1645,10 @@ namespace Architect
         // obra ainda por fazer fica.
         private static IEnumerator LimparAuxiliaresEmPartes(Vector3 pl)
         {
-            if (iniciando || entregando || Obra.Ocupada || Transito.Ocupado || Obra.Preparando) yield break;
+            if (iniciando || entregando || Build.Busy || Transit.IsBusy || Build.Preparing) yield break;
             foreach (AgendaObra.Tarefa t in AgendaObra.Ler().Where(a => a.Situacao == "feita" || a.Situacao == "montada"))
             {
-                if (Orcamento.Acabou()) yield return null;
+                if (Budget.Finished()) yield return null;
                 string k = AgendaObra.Chave(t);
                 // A site is queued for cleanup only when the task has delivery records and no
                 // cleanup-done marker.
@@ -1656,12 +1656,12 @@ namespace Architect
             }
             foreach (var kv in limpar.ToList())
             {
-                if (Orcamento.Acabou()) yield return null;
+                if (Budget.Finished()) yield return null;
                 float quando;
                 if (tentarLimpeza.TryGetValue(kv.Key, out quando) && Time.unscaledTime < quando) continue;
                 Vector3 lugar = kv.Value;
                 if (Dist(pl, lugar.x, lugar.z) > 60f || !Carregado(lugar)) continue;
-                if (ConfortoPendente.TemPendenciaEm(lugar))
+                if (PendingComfort.HasPendingAt(lugar))
                 {
                     tentarLimpeza[kv.Key] = Time.unscaledTime + 45f;
                     continue;
@@ -1679,8 +1679,8 @@ namespace Architect
                 Piece.GetAllPiecesInRadius(lugar, 55f, L);
                 foreach (Piece p in L)
                 {
-                    if (Orcamento.Acabou()) yield return null;
-                    if (iniciando || entregando || Obra.Ocupada || Transito.Ocupado || Obra.Preparando) yield break;
+                    if (Budget.Finished()) yield return null;
+                    if (iniciando || entregando || Build.Busy || Transit.IsBusy || Build.Preparing) yield break;
                     if (p == null) continue;
                     Vector3 q = p.transform.position;
                     if (Dist(q, lugar.x, lugar.z) > 55f) continue;
@@ -1709,7 +1709,7 @@ namespace Architect
                     if (bau != null)
                         desmontar = !bau.IsInUse() && bau.GetInventory() != null && bau.GetInventory().GetAllItems().Count <= 0;
                     else
-                        desmontar = BancadaObra.Eh(p) && BancadaObra.Ativa != p && !ComPedido(p) && !ConfortoPendente.TemPendencia(p)
+                        desmontar = BuildBench.Eh(p) && BuildBench.Active != p && !ComPedido(p) && !PendingComfort.HasPending(p)
                             && (!central.HasValue || !(Vector3.Distance(central.Value, q) < 1.5f))
                             && !outras.Any(a => Dist(q, a.Ponto.x, a.Ponto.z) <= 50f);
                     if (!desmontar) { presos++; continue; }
@@ -1780,7 +1780,7 @@ namespace Architect
                         if (!inv.AddItem(it)) break;
                         resto -= q;
                     }
-                    PilhaPegarTudo.Mudou(inv);
+                    PileTakeAll.Changed(inv);
                     if (resto <= 0) break;
                 }
                 if (resto < kv.Value) guardado.Add(kv.Key + " " + (kv.Value - resto));
@@ -1823,10 +1823,10 @@ namespace Architect
             GameObject go = ZNetScene.instance.GetPrefab("piece_chest_wood");
             Piece modelo = go != null ? go.GetComponent<Piece>() : null;
             if (modelo == null) return null;
-            pos.y = Obra.Chao(pos);
+            pos.y = Build.Ground(pos);
             var antes = new List<Piece>();
             Piece.GetAllPiecesInRadius(pos, 0.8f, antes);
-            OperacaoSemEfeitos.Colocar(Player.m_localPlayer, modelo, pos, Quaternion.identity);
+            OperationWithoutEffects.Place(Player.m_localPlayer, modelo, pos, Quaternion.identity);
             var depois = new List<Piece>();
             Piece.GetAllPiecesInRadius(pos, 0.8f, depois);
             // The new chest is the wood chest near the spot that was not there before.

@@ -15,7 +15,7 @@ namespace Architect {
         static readonly FieldInfo fGhost = AccessTools.Field(typeof(Player), "m_placementGhost");
 
         static bool Prefix(Player __instance) {
-            bool ativa = Ferramentas.AlgumaSelecionada() || Obra.Mirando || Obra.Fase == Fase.Construindo;
+            bool ativa = Tools.AnySelected() || Build.Aiming || Build.Phase == Phase.Constructing;
             // With no tool, aim or build phase active, the game's own placement update runs
             // unchanged.
             if (!ativa) return true;

@@ -11,10 +11,10 @@ internal static class SemCirculoDaBancada
 {
     private static bool Prefix(CraftingStation __instance)
     {
-        var ferramenta = Ferramentas.Selecionada();
-        var chrysalis = ferramenta == "Architect: Planejar upgrade" ||
-                        ferramenta == "Architect: Desmontar" ||
-                        ferramenta == "Architect: Copiar blueprint";
+        var ferramenta = Tools.Selected();
+        var chrysalis = ferramenta == Tools.PlanName ||
+                        ferramenta == Tools.DismantleName ||
+                        ferramenta == Tools.CopyName;
 
         if (chrysalis && __instance.m_areaMarker != null && __instance.m_areaMarker.activeSelf)
             __instance.m_areaMarker.SetActive(false);

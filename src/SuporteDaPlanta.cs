@@ -11,7 +11,7 @@ namespace Architect
 {
     internal static class SuporteDaPlanta
     {
-        private static Planta atual;
+        private static BlueprintData atual;
         private static List<No> nos;
         private static bool preparando;
         private static int grafoId;
@@ -27,6 +27,47 @@ namespace Architect
         private static float alturaPedida;
         internal static int SemApoio;
         internal static string Erro;
+
+        /// <summary>
+        /// A conferência terminou sem erro, mas há peças com apoio insuficiente: a obra segue com
+        /// este aviso. Nulo quando aprovada, ainda calculando ou com erro.
+        /// </summary>
+        internal static string Aviso => Pronto && Erro == null && !Aprovado ? TextoAviso() : null;
+
+        /// <summary>
+        /// A obra sai com aviso (ver Aviso).
+        /// </summary>
+        internal static bool ComAviso => Aviso != null;
+
+        /// <summary>
+        /// O que dizer enquanto a conferência não terminou (ou o erro dela).
+        /// </summary>
+        internal static string Aguarde => Erro != null ? Resumo : "Conferindo o apoio da obra";
+
+        /// <summary>
+        /// Previsão com o chão aplainado pelo preparo do terreno, feita quando a conferência termina
+        /// sem aprovação: AprovadoAplainando quando nenhuma peça cai assim; senão CaemMesmoAssim
+        /// peças, com os nomes em ListaQueda.
+        /// </summary>
+        internal static bool AprovadoAplainando;
+        internal static int CaemMesmoAssim;
+        internal static readonly List<string> ListaQueda = new List<string>();
+        // Peças sem apoio na última altura calculada, e na altura pedida.
+        private static readonly List<string> semApoioNomes = new List<string>();
+        private static List<string> semApoioLinha = new List<string>();
+
+        private static string TextoAviso()
+        {
+            return AprovadoAplainando
+                ? SemApoio + " peças só ficam apoiadas com o chão aplainado (quadrados coloridos): " + Nomes(semApoioLinha)
+                : CaemMesmoAssim + " peças podem cair mesmo com o chão aplainado: " + Nomes(ListaQueda);
+        }
+
+        // Os três primeiros nomes, e quantos mais.
+        private static string Nomes(List<string> l)
+        {
+            return string.Join(", ", l.GetRange(0, Mathf.Min(3, l.Count)).ToArray()) + (l.Count > 3 ? " e mais " + (l.Count - 3) : "");
+        }
 
         /// <summary>
         /// Bumping both counters invalidates any search and graph preparation still running.
@@ -146,7 +187,7 @@ namespace Architect
 
         private sealed class No
         {
-            internal Peca p;
+            internal BlueprintPart p;
             internal Modelo m;
             internal Vector3 pos;
             internal Vector3 com;
@@ -170,10 +211,10 @@ namespace Architect
         private static readonly int mascara = LayerMask.GetMask(
             "piece", "Default", "static_solid", "Default_small", "terrain");
 
-        private static Modelo Obter(Peca p)
+        private static Modelo Obter(BlueprintPart p)
         {
             Modelo cached;
-            if (modelos.TryGetValue(p.Nome, out cached))
+            if (modelos.TryGetValue(p.Name, out cached))
             {
                 return cached;
             }
@@ -202,7 +243,7 @@ namespace Architect
                 // treated as an error rather than a result.
                 if (m.max <= 0f)
                 {
-                    throw new InvalidOperationException("material sem regra de suporte: " + p.Nome);
+                    throw new InvalidOperationException("material sem regra de suporte: " + p.Name);
                 }
 
                 m.suporta = Flag(w, "m_supports");
@@ -287,7 +328,7 @@ namespace Architect
                 }
             }
 
-            modelos[p.Nome] = m;
+            modelos[p.Name] = m;
             return m;
         }
 
@@ -370,7 +411,7 @@ namespace Architect
             }
 
             Vector3 d = ponto - p.com;
-            float dir = RegraSuporte.Coeficiente(p.m.hl, p.m.vl, dist, d.normalized.y, ponto.y < p.com.y + 0.05f);
+            float dir = SupportRule.Coefficient(p.m.hl, p.m.vl, dist, d.normalized.y, ponto.y < p.com.y + 0.05f);
             d.y = 0f;
             return new Elo
             {
@@ -383,7 +424,7 @@ namespace Architect
 
         internal static bool ApoioDireto(Piece p, Vector3 pos, Quaternion rot)
         {
-            Modelo m = Obter(new Peca { Nome = p.gameObject.name, Prefab = p.gameObject, Piece = p });
+            Modelo m = Obter(new BlueprintPart { Name = p.gameObject.name, Prefab = p.gameObject, Piece = p });
             foreach (Caixa original in m.busca)
             {
                 Caixa b = Trans(original, pos, rot);
@@ -402,7 +443,7 @@ namespace Architect
         }
 
         // A prévia nova da mesma peça com a mesma posição e rotação herda o resultado.
-        internal static void Solicitar(Planta p, Vector3 a, float rot, int terreno)
+        internal static void Solicitar(BlueprintData p, Vector3 a, float rot, int terreno)
         {
             // A request identical to the current one within 0.015 units and 0.01 degrees, with the
             // same terrain signature, is ignored while it is running or already done, so per-frame
@@ -435,12 +476,22 @@ namespace Architect
             Plugin.Instancia.StartCoroutine(Protegido(Buscar(p, a, rot, id), id));
         }
 
-        internal static bool Confere(Planta p, Vector3 a, float rot)
+        internal static bool Confere(BlueprintData p, Vector3 a, float rot)
         {
             return atual == p && Vector3.Distance(a, ancora) < 0.015f && Mathf.Abs(Mathf.DeltaAngle(rot, giro)) < 0.01f;
         }
 
-        internal static bool Encaixe(Planta p, Vector3 a, float rot, out float y)
+        /// <summary>
+        /// A atualização fica onde a casa já está: pede a conferência do suporte nesse lugar e espera
+        /// o resultado (Pronto, Erro, Aviso).
+        /// </summary>
+        internal static IEnumerator ConferirAtualizacao(BlueprintData p, Vector3 a, float rot)
+        {
+            Solicitar(p, a, rot, 0);
+            while (!Pronto) yield return null;
+        }
+
+        internal static bool Encaixe(BlueprintData p, Vector3 a, float rot, out float y)
         {
             y = AlturaEncaixada;
             // The snapped height is honoured when the preview is at either the height originally
@@ -451,7 +502,7 @@ namespace Architect
                 && (Mathf.Abs(a.y - alturaPedida) < 0.015f || Mathf.Abs(a.y - y) < 0.015f);
         }
 
-        private static IEnumerator Buscar(Planta p, Vector3 a, float rot, int id)
+        private static IEnumerator Buscar(BlueprintData p, Vector3 a, float rot, int id)
         {
             bool achou = false;
             int sem = 0;
@@ -459,9 +510,9 @@ namespace Architect
             // Candidate heights are tried in the order RegraEncaixe gives. The requested height is
             // always computed so its result can be reported, even when the height is not free; the
             // first free height that passes wins and moves the anchor.
-            foreach (float nivel in RegraEncaixe.Alturas(a.y))
+            foreach (float nivel in FitRule.Heights(a.y))
             {
-                bool livre = Terreno.AlturaLivre(nivel, out erro);
+                bool livre = Terrain.FreeHeight(nivel, out erro);
                 bool linha = Mathf.Abs(nivel - a.y) < 0.001f;
                 if (!livre && !linha)
                 {
@@ -496,6 +547,7 @@ namespace Architect
                 {
                     achou = ap;
                     sem = falta;
+                    semApoioLinha = new List<string>(semApoioNomes);
                 }
 
                 if (livre && ap)
@@ -505,6 +557,17 @@ namespace Architect
                     TemEncaixe = true;
                     Aprovado = Pronto = true;
                     ocupado = false;
+                    yield break;
+                }
+            }
+
+            // Sem altura aprovada, a previsão com o chão aplainado completa o aviso.
+            IEnumerator plano = Aplainar(id);
+            while (plano.MoveNext())
+            {
+                yield return plano.Current;
+                if (id != versao)
+                {
                     yield break;
                 }
             }
@@ -597,11 +660,11 @@ namespace Architect
             }
         }
 
-        private static IEnumerator PrepararGrafo(Planta p, int token)
+        private static IEnumerator PrepararGrafo(BlueprintData p, int token)
         {
             List<No> tmp = new List<No>();
             int feitos = 0;
-            foreach (Peca q in p.Pecas)
+            foreach (BlueprintPart q in p.Pieces)
             {
                 Modelo m = Obter(q);
                 No n = new No
@@ -609,16 +672,16 @@ namespace Architect
                     p = q,
                     m = m,
                     pos = q.Local,
-                    com = q.Local + q.LocalRot * m.com
+                    com = q.Local + q.LocationRot * m.com
                 };
                 foreach (Caixa c in m.busca)
                 {
-                    n.busca.Add(Trans(c, q.Local, q.LocalRot));
+                    n.busca.Add(Trans(c, q.Local, q.LocationRot));
                 }
 
                 foreach (Caixa c in m.solidas)
                 {
-                    n.solidas.Add(Trans(c, q.Local, q.LocalRot));
+                    n.solidas.Add(Trans(c, q.Local, q.LocationRot));
                 }
 
                 tmp.Add(n);
@@ -727,7 +790,7 @@ namespace Architect
             }
         }
 
-        private static IEnumerator Calcular(Planta p, Vector3 a, float rot, int id)
+        private static IEnumerator Calcular(BlueprintData p, Vector3 a, float rot, int id)
         {
             // The graph is built once per build in local coordinates. Only the anchoring overlap
             // checks depend on where the build is placed and how it is rotated.
@@ -843,7 +906,7 @@ namespace Architect
 
                         foreach (Par s in p2.pares)
                         {
-                            v = Mathf.Max(v, RegraSuporte.Par(atual[s.a], s.ca, atual[s.b], s.cb));
+                            v = Mathf.Max(v, SupportRule.Par(atual[s.a], s.ca, atual[s.b], s.cb));
                         }
                     }
 
@@ -884,19 +947,122 @@ namespace Architect
             }
 
             SemApoio = 0;
+            semApoioNomes.Clear();
             for (int i = 0; i < tmp.Count; i++)
             {
                 // Only pieces that take wear from missing support are counted, and each is judged
                 // against its material minimum.
-                if (tmp[i].m.confere && !RegraSuporte.Suficiente(atual[i], tmp[i].m.min))
+                if (tmp[i].m.confere && !SupportRule.Sufficient(atual[i], tmp[i].m.min))
                 {
                     SemApoio++;
+                    semApoioNomes.Add(tmp[i].p.Name);
                 }
             }
 
             Aprovado = SemApoio == 0;
             Pronto = true;
             ocupado = false;
+        }
+
+        /// <summary>
+        /// The same relaxation as Calcular, anchored as the prepared ground would be: static pieces
+        /// and every piece whose search box reaches the leveled floor (Terrain.GroundLevel, relative
+        /// to the anchor). The graph is local, so this does not depend on the height tried.
+        /// </summary>
+        private static IEnumerator Aplainar(int id)
+        {
+            List<No> tmp = nos;
+            ListaQueda.Clear();
+            CaemMesmoAssim = 0;
+            AprovadoAplainando = false;
+            if (tmp == null)
+            {
+                yield break;
+            }
+
+            float chao = Terrain.GroundLevel;
+            bool[] fixo = new bool[tmp.Count];
+            float[] atual = new float[tmp.Count];
+            float[] proximo = new float[tmp.Count];
+            for (int i = 0; i < tmp.Count; i++)
+            {
+                fixo[i] = tmp[i].m.estatico;
+                foreach (Caixa c in tmp[i].busca)
+                {
+                    if (c.Aabb.min.y <= chao)
+                    {
+                        fixo[i] = true;
+                    }
+                }
+
+                atual[i] = tmp[i].m.max;
+            }
+
+            bool conv = false;
+            for (int passo = 0; passo < 1800; passo++)
+            {
+                float dif = 0f;
+                for (int i = 0; i < tmp.Count; i++)
+                {
+                    No p2 = tmp[i];
+                    float v = fixo[i] ? p2.m.max : 0f;
+                    if (!fixo[i])
+                    {
+                        foreach (Elo e in p2.elos)
+                        {
+                            if (tmp[e.outro].m.estatico)
+                            {
+                                v = p2.m.max;
+                                break;
+                            }
+
+                            v = Mathf.Max(v, e.direto * atual[e.outro]);
+                        }
+
+                        foreach (Par s in p2.pares)
+                        {
+                            v = Mathf.Max(v, SupportRule.Par(atual[s.a], s.ca, atual[s.b], s.cb));
+                        }
+                    }
+
+                    proximo[i] = Mathf.Min(v, p2.m.max);
+                    dif = Mathf.Max(dif, Mathf.Abs(proximo[i] - atual[i]));
+                }
+
+                float[] troca = atual;
+                atual = proximo;
+                proximo = troca;
+                if (dif < 0.0001f)
+                {
+                    conv = true;
+                    break;
+                }
+
+                if (passo % 8 == 0)
+                {
+                    yield return null;
+                    if (id != versao)
+                    {
+                        yield break;
+                    }
+                }
+            }
+
+            if (!conv)
+            {
+                throw new InvalidOperationException("previsao de suporte nao convergiu");
+            }
+
+            for (int i = 0; i < tmp.Count; i++)
+            {
+                if (tmp[i].m.confere && !SupportRule.Sufficient(atual[i], tmp[i].m.min))
+                {
+                    ListaQueda.Add(tmp[i].p.Name);
+                }
+            }
+
+            CaemMesmoAssim = ListaQueda.Count;
+            AprovadoAplainando = CaemMesmoAssim == 0;
         }
 
         internal static string Resumo

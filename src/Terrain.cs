@@ -1252,13 +1252,13 @@ namespace Architect
             Obstruction = null;
 
             // ask for the support check of the build at this site
-            BlueprintSupport.Solicit(p, anchor, rotation, edits);
-            AllAtLevel = BlueprintSupport.IsReady && BlueprintSupport.Approved &&
-                BlueprintSupport.Checks(p, anchor, rotation);
+            SuporteDaPlanta.Solicitar(p, anchor, rotation, edits);
+            AllAtLevel = SuporteDaPlanta.Pronto && SuporteDaPlanta.Aprovado &&
+                SuporteDaPlanta.Confere(p, anchor, rotation);
             // Released also lets the site through when no tool work is left and the support check
             // carries a notice.
-            Released = AllAtLevel || (PendingItems() == 0 && BlueprintSupport.WithNotice &&
-                BlueprintSupport.Checks(p, anchor, rotation));
+            Released = AllAtLevel || (PendingItems() == 0 && SuporteDaPlanta.ComAviso &&
+                SuporteDaPlanta.Confere(p, anchor, rotation));
 
             // enough already: nothing will be done to the ground, so there is nothing
             // that stops placing the frame on it — and nothing to display
@@ -1344,11 +1344,11 @@ namespace Architect
             }
             if (Released)
             {
-                return BlueprintSupport.Notice;
+                return SuporteDaPlanta.Aviso;
             }
-            if (!BlueprintSupport.IsReady || BlueprintSupport.Error != null)
+            if (!SuporteDaPlanta.Pronto || SuporteDaPlanta.Erro != null)
             {
-                return BlueprintSupport.Summary;
+                return SuporteDaPlanta.Resumo;
             }
             if (Obstruction != null)
             {
@@ -1383,10 +1383,10 @@ namespace Architect
             {
                 txt.Add("INFEASIBLE: " + why);
             }
-            if (BlueprintSupport.IsReady && BlueprintSupport.Error == null && !BlueprintSupport.ApprovedFlattening && BlueprintSupport.FallAnyway > 0)
+            if (SuporteDaPlanta.Pronto && SuporteDaPlanta.Erro == null && !SuporteDaPlanta.AprovadoAplainando && SuporteDaPlanta.CaemMesmoAssim > 0)
             {
-                txt.Add("even leveled, " + BlueprintSupport.FallAnyway + " pieces may fall (the build is made anyway): " +
-                    string.Join(", ", BlueprintSupport.FallList.GetRange(0, Mathf.Min(3, BlueprintSupport.FallList.Count)).ToArray()));
+                txt.Add("even leveled, " + SuporteDaPlanta.CaemMesmoAssim + " pieces may fall (the build is made anyway): " +
+                    string.Join(", ", SuporteDaPlanta.ListaQueda.GetRange(0, Mathf.Min(3, SuporteDaPlanta.ListaQueda.Count)).ToArray()));
             }
             return string.Join("\n", txt.ToArray());
         }

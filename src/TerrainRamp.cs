@@ -278,6 +278,31 @@ namespace Architect
 
         }
 
+        /// <summary>
+        /// The ramp around the nucleus at the active slope: Cone, with each reference cell's squared
+        /// distance taken to the nearest edge cell of the nucleus, the cells that seeded the
+        /// references (a cell missing one of its four neighbours).
+        /// </summary>
+        internal static Dictionary<Vector2Int, float> Plan(Dictionary<Vector2Int, float> nucleus, Dictionary<Vector2Int, float> before, Dictionary<Vector2Int, float> naturals, Dictionary<Vector2Int, float> origins, Dictionary<Vector2Int, float> references, Dictionary<Vector2Int, float> fixedValues)
+        {
+
+            List<Vector2Int> edge = new List<Vector2Int>();
+            foreach (Vector2Int k in nucleus.Keys) {
+                if (!nucleus.ContainsKey(k + Vector2Int.left) || !nucleus.ContainsKey(k + Vector2Int.right) || !nucleus.ContainsKey(k + Vector2Int.up) || !nucleus.ContainsKey(k + Vector2Int.down)) edge.Add(k);
+            }
+            Dictionary<Vector2Int, float> distances = new Dictionary<Vector2Int, float>();
+            foreach (Vector2Int k in references.Keys) {
+                float best = float.MaxValue;
+                foreach (Vector2Int e in edge) {
+                    float dx = k.x - e.x, dz = k.y - e.y;
+                    best = Math.Min(best, dx * dx + dz * dz);
+                }
+                distances[k] = best;
+            }
+            return Cone(nucleus, before, naturals, origins, distances, references, fixedValues);
+
+        }
+
         internal static bool Calculate(Dictionary<Vector2Int, float> nucleus, Dictionary<Vector2Int, float> naturals, Dictionary<Vector2Int, float> origins, Dictionary<Vector2Int, float> distances, Dictionary<Vector2Int, float> references, float width, out Dictionary<Vector2Int, float> targets)
         {
 

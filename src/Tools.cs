@@ -268,7 +268,7 @@ namespace Architect
 
       // Outside place mode, without the hammer, or with a tool the server hides, this counts as no
       // tool.
-      if (pl == null || !pl.InPlaceMode() || !Plugin.WithHammer())
+      if (pl == null || !pl.InPlaceMode() || !Plugin.ComMartelo())
         return "";
 
       var sel = pl.GetSelectedPiece();
@@ -281,6 +281,8 @@ namespace Architect
 
       return "";
     }
+
+    internal static bool AnySelected() => Selected() != "";
 
     internal static bool CopyInHand()
     {
@@ -496,7 +498,7 @@ namespace Architect
 
       if (Choose(name))
       {
-        Plugin.Notify(Text.T(notice));
+        Plugin.Avisar(Text.T(notice));
         return;
       }
 
@@ -530,7 +532,7 @@ namespace Architect
       }
 
       if (also == null)
-        Plugin.Notify(Text.T(noHammer));
+        Plugin.Avisar(Text.T(noHammer));
     }
 
     static void InHandPending()
@@ -546,7 +548,7 @@ namespace Architect
       if (Choose(inHand))
       {
         inHand = null;
-        Plugin.Notify(Text.T(inHandNotice));
+        Plugin.Avisar(Text.T(inHandNotice));
       }
     }
 
@@ -586,7 +588,7 @@ namespace Architect
       if (BuildUpgrade.Busy)
         return;
 
-      var hammerHeld = Plugin.WithHammer() && pl.InPlaceMode();
+      var hammerHeld = Plugin.ComMartelo() && pl.InPlaceMode();
 
       Prompt();
 
@@ -618,7 +620,7 @@ namespace Architect
       {
         playerSession = pl;
         Build.Clear();
-        Plugin.Instance.StartCoroutine(Build.Resume());
+        Plugin.Instancia.StartCoroutine(Build.Resume());
 
         // A new session starts with no tool remembered in its slot, and previousSel is set so
         // nothing opens on this first frame.
@@ -629,14 +631,14 @@ namespace Architect
         return;
       }
 
-      BuildChest.Model();
-      BuildChest.AdjustNear(pl.transform.position);
+      BauDaObra.Modelo();
+      BauDaObra.AjustarPerto(pl.transform.position);
 
       var selected = Selected();
       var assemble = selected == AssembleName;
       var plan = selected == PlanName;
 
-      if (!plan && !TopView.IsOpen && (PlanUpgrade.Selecting || PlanUpgrade.Listing && selected != PickerName))
+      if (!plan && !VistaCima.Aberto && (PlanUpgrade.Selecting || PlanUpgrade.Listing && selected != PickerName))
         PlanUpgrade.CloseSelection();
 
       if (!assemble && !PlanUpgrade.Listing && Selector.IsOpen && !Selector.NamesOnly)
@@ -660,13 +662,13 @@ namespace Architect
         openPendingAssemble = false;
 
       // Clicking with a tool already in hand raises no equip event, so open its menu here too.
-      if (selected == CopyName && !CopyBlueprint.IsActive && Plugin.UiFree() && Input.GetMouseButtonDown(0))
+      if (selected == CopyName && !CopyBlueprint.IsActive && Plugin.UiLivre() && Input.GetMouseButtonDown(0))
       {
         CopyBlueprint.Open();
         return;
       }
 
-      if (plan && selected == previousSel && PlanUpgrade.CanReopen() && Plugin.UiFree() && Input.GetMouseButtonDown(0))
+      if (plan && selected == previousSel && PlanUpgrade.CanReopen() && Plugin.UiLivre() && Input.GetMouseButtonDown(0))
       {
         PlanUpgrade.Open();
         return;
@@ -674,11 +676,11 @@ namespace Architect
 
       // A repeated click with Build or Dismantle reopens its menu, but only when no build or
       // dismantle is running.
-      if (selected == previousSel && Plugin.UiFree() && Input.GetMouseButtonDown(0)
+      if (selected == previousSel && Plugin.UiLivre() && Input.GetMouseButtonDown(0)
         && Build.Phase == Phase.Idle && !Build.Busy && !Dismantle.IsActive && !Dismantle.Busy)
       {
-        if (assemble) { Plugin.Instance.StartCoroutine(Build.Open()); return; }
-        if (selected == DismantleName) { Plugin.Instance.StartCoroutine(Dismantle.Open()); return; }
+        if (assemble) { Plugin.Instancia.StartCoroutine(Build.Open()); return; }
+        if (selected == DismantleName) { Plugin.Instancia.StartCoroutine(Dismantle.Open()); return; }
       }
 
       if (selected == previousSel)
@@ -686,7 +688,7 @@ namespace Architect
         if (openPendingAssemble && Build.Phase == Phase.Idle)
         {
           openPendingAssemble = false;
-          Plugin.Instance.StartCoroutine(Build.Open());
+          Plugin.Instancia.StartCoroutine(Build.Open());
         }
 
         return;
@@ -725,12 +727,12 @@ namespace Architect
       if (openPendingAssemble && Build.Phase == Phase.Idle)
       {
         openPendingAssemble = false;
-        Plugin.Instance.StartCoroutine(Build.Open());
+        Plugin.Instancia.StartCoroutine(Build.Open());
         return;
       }
 
       if (selected == DismantleName && !Dismantle.IsActive && Build.Phase != Phase.Constructing)
-        Plugin.Instance.StartCoroutine(Dismantle.Open());
+        Plugin.Instancia.StartCoroutine(Dismantle.Open());
     }
   }
 }

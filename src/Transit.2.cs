@@ -748,23 +748,23 @@ namespace Architect
             if (IsBusy || Build.Busy || Dismantle.Busy || BuildUpgrade.Busy
                 || PendingComfort.Busy)
             {
-                Plugin.Notify("Waiting for the current operation.");
+                Plugin.Avisar("Waiting for the current operation.");
                 return;
             }
             if (!Net.Released() || !Net.Assemble || !Net.Dismantle)
             {
-                Plugin.Notify("You can't do that");
+                Plugin.Avisar("You can't do that");
                 Net.Ask();
                 return;
             }
 
             // When the recalled file already has a saved move, the player is offered to cancel
             // that move instead of starting a new one.
-            State thisOne = States().FirstOrDefault(e => e.File == Plugin.RecalledFile);
+            State thisOne = States().FirstOrDefault(e => e.File == RecalledFile);
             if (thisOne != null)
             {
                 VanillaConfirmation.Open("Cancel moving the build?",
-                    () => Ask(thisOne.Pieces), VAbort);
+                    () => GiveUp(thisOne), VAbort);
                 return;
             }
 
@@ -773,13 +773,13 @@ namespace Architect
 
             if (pieces.Count == 0)
             {
-                Plugin.Notify("None of your pieces are inside the area.");
+                Plugin.Avisar("None of your pieces are inside the area.");
                 return;
             }
             // Selections over 20000 pieces are refused outright.
             if (pieces.Count > 20000)
             {
-                Plugin.Notify("Reduce the selection area.");
+                Plugin.Avisar("Reduce the selection area.");
                 return;
             }
             if (!had)
@@ -788,12 +788,12 @@ namespace Architect
                     "Move build: pieces that cannot go along: " +
                     string.Join(", ", stuck.GroupBy(BuildSalvage.Key).Select(g => $"{g.Key} x{g.Count()}")
                         .ToArray()));
-                Plugin.Notify("The area has " + stuck.Count
+                Plugin.Avisar("The area has " + stuck.Count
                     + " piece(s) that cannot go along (from another player or the construction bench). Adjust the area.");
                 return;
             }
 
-            VanillaConfirmation.Open("Move the build?", () => Ask(pieces), VAbort);
+            VanillaConfirmation.Open("Move the build?", () => Ask(c, shape), VAbort);
         }
 
         private static void Kickoff(Vector3 c, SelectionShape shape, float rx, float rz, float radius)
@@ -820,7 +820,7 @@ namespace Architect
             // Set before the coroutine starts, so a second Store in the meantime sees IsBusy and
             // waits.
             IsBusy = true;
-            Plugin.Instance.StartCoroutine(IsProtected(Storing(c, shape)));
+            Plugin.Instancia.StartCoroutine(IsProtected(Storing(c, shape)));
         }
     }
 }

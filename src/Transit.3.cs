@@ -79,14 +79,14 @@ namespace Architect
             // scroll clamp also keeps.
             resetChoice = Mathf.Max(2f, shape.Reach);
             resetOpened = Time.unscaledTime;
-            Plugin.Notify("click to mark and confirm");
-            Plugin.Notify("scroll: radius (Shift: faster)");
+            Plugin.Avisar("click to mark and confirm");
+            Plugin.Avisar("scroll: radius (Shift: faster)");
         }
 
         internal static void UpdateReset()
         {
             if (!choosingReset) return;
-            if (Player.m_localPlayer == null || Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(Plugin.BackKey.Value)
+            if (Player.m_localPlayer == null || Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(Plugin.TeclaVoltar.Value)
                 || choiceBench == null || !BuildBench.CanUse(choiceBench))
             {
                 CancelFromBench(null);
@@ -101,7 +101,7 @@ namespace Architect
             Ring.Show(pos, resetChoice, false);
             // The 0.25 s delay keeps the click that opened the choice from confirming it at once.
             if (Time.unscaledTime - resetOpened > 0.25f
-                && (Input.GetMouseButtonDown(0) || Input.GetKeyDown(Plugin.ConfirmKey.Value)))
+                && (Input.GetMouseButtonDown(0) || Input.GetKeyDown(Plugin.TeclaConfirmar.Value)))
             {
                 choosingReset = false;
                 Ring.Hide();
@@ -128,7 +128,7 @@ namespace Architect
             // stay hidden.
             if (LoadedAll(s.Token).Count < s.Pieces)
             {
-                Plugin.Notify("get closer (within 60 m of the center)");
+                Plugin.Avisar("get closer (within 60 m of the center)");
                 return;
             }
             foreach (var go in LoadedAll(s.Token))
@@ -226,7 +226,7 @@ namespace Architect
                 {
                     s.Phase = "montada";
                     SaveState(s);
-                    BuildSchedule.Assembled(file, s.X, s.Z, false);
+                    AgendaObra.Montada(file, s.X, s.Z, false);
                     Plugin.Log.LogInfo("Move build: " + Path.GetFileName(file) + " fully built; the original had already left");
                     End(s);
                     Build.UpdateList();
@@ -236,7 +236,7 @@ namespace Architect
                 {
                     s.Phase = "montada";
                     SaveState(s);
-                    BuildSchedule.Assembled(file, s.X, s.Z, true);
+                    AgendaObra.Montada(file, s.X, s.Z, true);
                 }
                 // Clearing the timer lets Update look for the original on its very next call
                 // instead of after 3 s.
@@ -294,7 +294,7 @@ namespace Architect
                 // runs at a time, because IsBusy is set before it starts.
                 if (!Net.Released() || !Net.Dismantle) return;
                 IsBusy = true;
-                Plugin.Instance.StartCoroutine(IsProtected(Erasing(s)));
+                Plugin.Instancia.StartCoroutine(IsProtected(Erasing(s)));
                 return;
             }
         }
@@ -350,7 +350,7 @@ namespace Architect
 
         static void End(State s)
         {
-            BuildSchedule.OriginalLeft(s.File);
+            AgendaObra.OriginalSaiu(s.File);
             Archive(s.File);
             Archive(Data(s.File));
             Archive(PlacesFile(s.File));

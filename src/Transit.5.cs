@@ -233,6 +233,18 @@ namespace Architect
       internal string zdo;
       internal string inv;
     }
+    /// <summary>
+    /// One line of the nature file while EraseNature runs: its fields, and in w the world position
+    /// the object had when it was saved (fields 8 to 10).
+    /// </summary>
+    private sealed class ll
+    {
+      internal string[] t;
+      internal Vector3 w;
+      // The object still standing where the line was saved: the same prefab, within 0.1 m.
+      internal bool dhq(ZNetView v) =>
+        Utils.GetPrefabName(v.gameObject) == t[0] && Vector3.Distance(v.transform.position, w) < 0.1f;
+    }
     private sealed class State
     {
       internal string File;
@@ -287,7 +299,7 @@ namespace Architect
         try { name = CopyFile.SafeName(amount); }
         catch (Exception e)
         {
-          Plugin.Notify(e.Message);
+          Plugin.Avisar(e.Message);
           return;
         }
         moveName = name;

@@ -50,7 +50,7 @@ namespace Architect
                 for(int i = 0; i < records.Length; i++)
                 {
                     string record = records[i];
-                    if(!Budget.Finished()) yield return null;
+                    if(Budget.Finished()) yield return null;
                     string[] part = record.Split('|');
                     int first = part.Length == 3 ? 0 : 1;
                     // Three fields are x|z|height. Longer records carry a tag first, and only "h"
@@ -69,8 +69,8 @@ namespace Architect
             {
                 foreach(Terrain.Cell c in Terrain.Cells)
                 {
-                    if(!Budget.Finished()) yield return null;
-                    if(c.Type != Terrain.Square) continue;
+                    if(Budget.Finished()) yield return null;
+                    if(c.Type != Terrain.OK) continue;
                     if(!c.WasRead)
                     {
                         finish(new GroundPlan { Error = "Ground not loaded yet." });
@@ -121,8 +121,8 @@ namespace Architect
             var protectedHeights = new Dictionary<Vector2Int, float>();
             foreach(Terrain.Cell c in Terrain.Cells)
             {
-                if(!Budget.Finished()) yield return null;
-                if(c.Type != Terrain.Square) continue;
+                if(Budget.Finished()) yield return null;
+                if(c.Type != Terrain.OK) continue;
                 Vector2Int k = new Vector2Int((int) Math.Round(c.L.x), (int) Math.Round(c.L.y));
                 protectedHeights[k] = protectedHeights.TryGetValue(k, out float kept) ? Math.Min(kept, c.Base) : c.Base;
             }
@@ -130,7 +130,7 @@ namespace Architect
             int left = int.MaxValue, right = int.MinValue, bottom = int.MaxValue, top = int.MinValue;
             foreach(Vector2Int k in targets.Keys)
             {
-                if(!Budget.Finished()) yield return null;
+                if(Budget.Finished()) yield return null;
                 left = Math.Min(left, k.x);
                 right = Math.Max(right, k.x);
                 bottom = Math.Min(bottom, k.y);
@@ -141,10 +141,10 @@ namespace Architect
             var rotated = new Dictionary<Vector2Int, float>();
             for(int wx = left; wx <= right; wx++)
             {
-                if(!Budget.Finished()) yield return null;
+                if(Budget.Finished()) yield return null;
                 for(int wz = bottom; wz <= top; wz++)
                 {
-                    if(!Budget.Finished()) yield return null;
+                    if(Budget.Finished()) yield return null;
                     var v = new Vector2Int(wx, wz);
                     if(!protectedHeights.TryGetValue(toGrid(wx, wz), out float kept)) continue;
                     // Vertices already within 0.001 of the cell height are not counted as
@@ -155,7 +155,7 @@ namespace Architect
             }
             foreach(var entry in rotated)
             {
-                if(!Budget.Finished()) yield return null;
+                if(Budget.Finished()) yield return null;
                 // This also adds vertices that were not targets but fall inside a cell within the
                 // bounds.
                 targets[entry.Key] = entry.Value;   // The heights in the ground win!
@@ -170,7 +170,7 @@ namespace Architect
             float minX = float.MaxValue, maxX = float.MinValue, minZ = float.MaxValue, maxZ = float.MinValue;
             foreach(Vector2Int k in targets.Keys)
             {
-                if(!Budget.Finished()) yield return null;
+                if(Budget.Finished()) yield return null;
                 Vector3 c = localCenter(k);
                 minX = Mathf.Min(minX, c.x); maxX = Mathf.Max(maxX, c.x);
                 minZ = Mathf.Min(minZ, c.z); maxZ = Mathf.Max(maxZ, c.z);
@@ -180,7 +180,7 @@ namespace Architect
             // The keys are copied because ramp is written to inside the loop.
             foreach(Vector2Int r in new List<Vector2Int>(ramp.Keys))
             {
-                if(!Budget.Finished()) yield return null;
+                if(Budget.Finished()) yield return null;
                 if(targets.ContainsKey(r)) continue;
                 Vector3 c = localCenter(r);
                 // "-" opens no side. A point beyond the build keeps its ramp height only if every

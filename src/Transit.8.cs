@@ -122,11 +122,12 @@ namespace Architect
     }
 
     /// <summary>
-    /// Advances e one step and yields its current value. Both an exception and the end of e clear
+    /// Advances e one step at a time and yields each value. Both an exception and the end of e clear
     /// IsBusy, and an exception is logged and shown to the player.
     /// </summary>
     static IEnumerator IsProtected( IEnumerator e )
     {
+      for (;;) {
       bool has = false;
       object current = null;
       try {
@@ -136,7 +137,7 @@ namespace Architect
       }
       catch (Exception ex) {
         Plugin.Log.LogError("Move build: " + ex);
-        Plugin.Notify(ex.GetBaseException().Message);
+        Plugin.Avisar(ex.GetBaseException().Message);
         has = false;
       }
 
@@ -145,6 +146,7 @@ namespace Architect
         yield break;
       }
       yield return current;
+      }
     }
 
     internal static IEnumerator PrepareRestore( string file, Dictionary<int, object> cache )
@@ -209,7 +211,7 @@ namespace Architect
         DismantleBenches.Dismiss = true;
         Owner.UseArea( shape );
         try {
-          request = Gate.RequestDismantle(new Vector3(former.X, 0f, former.Z), shape.Reach, pieces);
+          request = Gate.PedirDesmonte(new Vector3(former.X, 0f, former.Z), shape.Reach, pieces);
         }
         finally {
           Owner.UseArea(null);
@@ -218,7 +220,7 @@ namespace Architect
 
         // Waits up to 8 s of real time for answers, then reads whatever has arrived.
         float deadline = Time.realtimeSinceStartup + 8f;
-        while (!Gate.RespondedDismantle( request ) && Time.realtimeSinceStartup < deadline)
+        while (!Gate.RespondeuDesmonte( request ) && Time.realtimeSinceStartup < deadline)
           yield return null;
 
         string message;
@@ -226,7 +228,7 @@ namespace Architect
         DismantleBenches.Dismiss = true;
         Owner.UseArea( shape );
         try {
-          answered = Gate.ConsumeDismantle(request, new Vector3(former.X, 0f, former.Z), shape.Reach, pieces, out message);
+          answered = Gate.ConsumirDesmonte(request, new Vector3(former.X, 0f, former.Z), shape.Reach, pieces, out message);
         }
         finally {
           Owner.UseArea(null);
@@ -235,7 +237,7 @@ namespace Architect
         if (!answered)
         {
           Plugin.Log.LogInfo("Move build: removing the original first was refused: " + message);
-          Plugin.Notify("Could not remove the original: " + message);
+          Plugin.Avisar("Could not remove the original: " + message);
           yield break;
         }
 
@@ -275,7 +277,7 @@ namespace Architect
     internal static IEnumerator TakeAndReset( string file, float radius )
     {
       // Removal must finish before checking whether the original still stands.
-      yield return ((MonoBehaviour) Plugin.Instance).StartCoroutine( Transit.EraseOriginalFirst(file) );
+      yield return ((MonoBehaviour) Plugin.Instancia).StartCoroutine( Transit.EraseOriginalFirst(file) );
 
       if (!Transit.StandingOriginal( file ))
       {

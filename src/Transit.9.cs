@@ -51,7 +51,7 @@ namespace Architect
             // exception cannot leave them in place.
             try
             {
-                request = Gate.RequestDismantle(new Vector3(e.X, 0f, e.Z), shape.Reach, pieces);
+                request = Gate.PedirDesmonte(new Vector3(e.X, 0f, e.Z), shape.Reach, pieces);
             }
             finally
             {
@@ -62,7 +62,7 @@ namespace Architect
             // Waits at most 8 seconds of real time, unaffected by time scale; the consume step
             // runs even when no answer came.
             float deadline = Time.realtimeSinceStartup + 8f;
-            while (!Gate.RespondedDismantle(request) && Time.realtimeSinceStartup < deadline)
+            while (!Gate.RespondeuDesmonte(request) && Time.realtimeSinceStartup < deadline)
             {
                 yield return null;
             }
@@ -73,7 +73,7 @@ namespace Architect
             string why;
             try
             {
-                consumed = Gate.ConsumeDismantle(request, new Vector3(e.X, 0f, e.Z), shape.Reach, pieces, out why);
+                consumed = Gate.ConsumirDesmonte(request, new Vector3(e.X, 0f, e.Z), shape.Reach, pieces, out why);
             }
             finally
             {

@@ -285,7 +285,7 @@ namespace Architect
             Directory.CreateDirectory(folder);
             // The UTC timestamp is only to the second. The GUID keeps two backups made in the same
             // second from overwriting each other.
-            string file = Path.Combine(folder, "reset-" + Net.WorldId() + "-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N") + ".bin");
+            string file = Path.Combine(folder, "reset-" + Net.WorldId() + "-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + System.Guid.NewGuid().ToString("N") + ".bin");
             File.WriteAllBytes(file, z.GetArray()); return file;
         }
 
@@ -485,7 +485,7 @@ namespace Architect
                 loaded++;
                 // Only base-type cells cap the top of the band. Every loaded cell raises its
                 // floor.
-                if (c.Type == CellRule.Base) upper = Mathf.Min(upper, Mathf.Min(baseAbsolute, origin) - c.Base + 8f);
+                if (c.Type == Terrain.OK) upper = Mathf.Min(upper, Mathf.Min(baseAbsolute, origin) - c.Base + 8f);
                 lower = Mathf.Max(lower, Mathf.Max(baseAbsolute, origin) - c.Base - 8f);
             }
             // No loaded cell, or a floor above the cap, leaves y unchanged and reports false.

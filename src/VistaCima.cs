@@ -37,9 +37,9 @@ internal static class VistaCima
   static Rect area; // onde o mapa aparece na janela
 
   // a obra que está sendo posicionada no mapa
-  static Planta planta;
+  static BlueprintData planta;
   static string arquivo;
-  static int pecasArea;
+  static List<Piece> pecasArea;
   static Vector3 centroObra;
   static Vector3 inicioObra;
   static float giroObra;
@@ -103,7 +103,7 @@ internal static class VistaCima
     if (!Aberto)
     {
       if (!Atalho()) return;
-      if (Plugin.ComMartelo() && Plugin.UiLivre() && !PlanejarUpgrade.Listando) Abrir();
+      if (Plugin.ComMartelo() && Plugin.UiLivre() && !PlanUpgrade.Listing) Abrir();
       return;
     }
 
@@ -114,7 +114,7 @@ internal static class VistaCima
     if (mapaSumiu != null && mapaSumiu.activeSelf) mapaSumiu.SetActive(false);
 
     // While the library or the selector is open, Escape and the shortcut belong to them.
-    if (PlanejarUpgrade.Listando || Seletor.Aberto) return;
+    if (PlanUpgrade.Listing || Selector.IsOpen) return;
 
     if (Input.GetKeyDown(KeyCode.Escape) || Atalho()) Fechar();
   }
@@ -123,20 +123,20 @@ internal static class VistaCima
 
   static void Abrir()
   {
-    if (BancadaObra.Ativa == null && !BancadaObra.PrepararSelecao())
+    if (BuildBench.Active == null && !BuildBench.PrepareSelection())
     {
       Plugin.Log.LogInfo("Mapa de cima: sem bancada de obra por perto");
       return;
     }
-    PlanejarUpgrade.FecharSelecao();
+    PlanUpgrade.CloseSelection();
     centro = Player.m_localPlayer.transform.position;
     etapa = Etapa.Navegar;
     replanejar = false;
     // com um plano já orçado, o desenho dele abre onde a obra está, pronto para ser movido
-    if (PlanejarUpgrade.TemPlano && AtualizacaoObra.LugarOrcado(PlanejarUpgrade.ArquivoPlano, out _, out var lugar, out var giro))
+    if (PlanUpgrade.HasPlan && BuildUpgrade.BudgetedPlace(PlanUpgrade.PlanFile, out _, out var lugar, out var giro))
     {
-      arquivo = PlanejarUpgrade.ArquivoPlano;
-      planta = Planta.Carregar(arquivo);
+      arquivo = PlanUpgrade.PlanFile;
+      planta = BlueprintData.Load(arquivo);
       giroObra = giro;
       var meio = planta.Total.center;
       // y is zeroed so the blueprint's height never moves centroObra up or down.
@@ -373,11 +373,11 @@ internal static class VistaCima
     // Pass 0 paints floors and pass 1 everything else, so walls always land on top of floors.
     for (int passada = 0; passada < 2; passada++)
     {
-      foreach (var peca in planta.Pecas)
+      foreach (var peca in planta.Pieces)
       {
-        var nome = peca.Nome ?? "";
+        var nome = peca.Name ?? "";
         if (nome.Contains("roof")) continue;
-        var caixa = Planta.Transformar(peca.Caixa, peca.Local, peca.LocalRot);
+        var caixa = BlueprintData.Transform(peca.Box, peca.Local, peca.LocationRot);
         // Pieces starting more than 2.5 m above the lowest point of the blueprint are left out of
         // the ground floor.
         if (caixa.min.y > total.min.y + 2.5f) continue;
@@ -481,19 +481,19 @@ internal static class VistaCima
   // Os botões e o painel usam o fundo e a letra do inventário.
   static bool Botao( Rect r, string t )
   {
-    return InventarioVisualUI.Botao(r, Texto.T(t), estiloBotao);
+    return InventoryVisualUI.Button(r, Texto.T(t), estiloBotao);
   }
 
   static void Painel( Rect r )
   {
-    if (!InventarioVisualUI.Painel(r)) GUI.Box(r, GUIContent.none);
+    if (!InventoryVisualUI.Panel(r)) GUI.Box(r, GUIContent.none);
   }
 
   internal static void OnGUI()
   {
     if (!Aberto) return;
     // a biblioteca e o seletor de ferramentas abrem por cima deste mapa
-    bool estantes = PlanejarUpgrade.Listando || Seletor.Aberto;
+    bool estantes = PlanUpgrade.Listing || Selector.IsOpen;
     Estilos();
     var esc = Esc;
     area = new Rect(0, 0, Screen.width, Screen.height);
@@ -514,7 +514,7 @@ internal static class VistaCima
 
     if (estantes)
     {
-      if (Seletor.Aberto) Seletor.OnGUI();
+      if (Selector.IsOpen) Selector.OnGUI();
       return;
     }
 
@@ -595,46 +595,46 @@ internal static class VistaCima
     Plugin.Log.LogInfo($"Mapa de cima: ação {qual} na área {cx:F1}, {cz:F1} ({lx * 2f:F1} x {lz * 2f:F1} m)");
     if (qual == 0)
     {
-      Ferramentas.Escolher("Architect: Planejar upgrade");
-      if (!PlanejarUpgrade.PrepararVista())
+      Tools.Choose(Tools.PlanName);
+      if (!PlanUpgrade.PrepareView())
       {
-        Plugin.Log.LogInfo($"Mapa de cima: Planejar upgrade não pôde abrir (bancada {BancadaObra.Ativa != null}, ocupada {AtualizacaoObra.Ocupada})");
+        Plugin.Log.LogInfo($"Mapa de cima: Planejar upgrade não pôde abrir (bancada {BuildBench.Active != null}, ocupada {BuildUpgrade.Busy})");
         return;
       }
       // An existing plan is discarded before the new capture replaces it.
-      if (PlanejarUpgrade.TemPlano) PlanejarUpgrade.DescartarPlano();
+      if (PlanUpgrade.HasPlan) PlanUpgrade.DiscardPlan();
       replanejar = false;
       // o blueprint capturado da área volta como desenho, para escolher onde a obra vai
-      PlanejarUpgrade.CapturarRetanguloParaMapa(c, lx, lz, (arq, pecas) =>
+      PlanUpgrade.CaptureRectangleForMap(c, lx, lz, (arq, pecas) =>
       {
         arquivo = arq;
         pecasArea = pecas;
-        planta = Planta.Carregar(arq);
+        planta = BlueprintData.Load(arq);
         GerarDesenho();
         centroObra = new(cx, centro.y, cz);
         giroObra = 0f;
         etapa = Etapa.Desenho;
-        Plugin.Log.LogInfo("Mapa de cima: desenho de " + planta.Nome + " pronto para posicionar");
+        Plugin.Log.LogInfo("Mapa de cima: desenho de " + planta.Name + " pronto para posicionar");
       });
       return;
     }
     if (qual == 1)
     {
-      Ferramentas.Escolher("Architect: Desmontar");
+      Tools.Choose(Tools.DismantleName);
       Fechar();
-      Plugin.Instancia.StartCoroutine(Desmontar.AbrirComArea(c, lx, lz));
+      Plugin.Instancia.StartCoroutine(Dismantle.OpenWithArea(c, lx, lz));
       return;
     }
     if (qual == 2)
     {
       // The map closes before the copy-or-move dialog shows up.
       Fechar();
-      var forma = FormaSelecao.Nova(2, cx, cz, lx, lz, 0f);
-      ConfirmacaoVanilla.Escolher("Copiar ou mover a obra?", "Copiar blueprint", () =>
+      var forma = SelectionShape.NewItem(2, cx, cz, lx, lz, 0f);
+      VanillaConfirmation.Choose("Copiar ou mover a obra?", "Copiar blueprint", () =>
       {
-        Ferramentas.Escolher("Architect: Copiar blueprint");
-        CopiarBlueprint.CopiarArea(c, lx, lz);
-      }, "Mover obra", () => Transito.Guardar(forma));
+        Tools.Choose(Tools.CopyName);
+        CopyBlueprint.CopyArea(c, lx, lz);
+      }, "Mover obra", () => Transit.Store(forma));
     }
   }
 
@@ -649,23 +649,23 @@ internal static class VistaCima
     Plugin.Log.LogInfo($"Mapa de cima: lugar confirmado {origem.x:F2}, {origem.z:F2} giro {giroObra}");
     // replanejar moves the plan that is already budgeted; otherwise a fixed-position shape anchors
     // the captured file at the chosen spot.
-    if (replanejar) PlanejarUpgrade.ReposicionarNoMapa(origem.x, origem.z, giroObra);
+    if (replanejar) PlanUpgrade.RepositionOnMap(origem.x, origem.z, giroObra);
     else
     {
       var cx = (selA.x + selB.x) * 0.5f;
       var cz = (selA.z + selB.z) * 0.5f;
       var lx = Mathf.Max(0.5f, Mathf.Abs(selA.x - selB.x) * 0.5f);
       var lz = Mathf.Max(0.5f, Mathf.Abs(selA.z - selB.z) * 0.5f);
-      var forma = FormaSelecao.Nova(2, cx, cz, lx, lz, 0f);
-      forma.posFixa = true;
-      forma.ancX = origem.x;
-      forma.ancZ = origem.z;
-      forma.ancGiro = giroObra;
-      PlanejarUpgrade.VincularNoLugar(forma, arquivo, pecasArea);
+      var forma = SelectionShape.NewItem(2, cx, cz, lx, lz, 0f);
+      forma.fixedPos = true;
+      forma.anchorX = origem.x;
+      forma.anchorZ = origem.z;
+      forma.anchorRotation = giroObra;
+      PlanUpgrade.LinkInPlace(forma, arquivo, pecasArea);
     }
     Fechar();
-    if (Ferramentas.Selecionada() != "Architect: Planejar upgrade")
-      Ferramentas.Escolher("Architect: Planejar upgrade");
+    if (Tools.Selected() != Tools.PlanName)
+      Tools.Choose(Tools.PlanName);
   }
 
   // Botão direito (ou o esquerdo, com nada marcado) arrasta o mapa e a roda dá zoom; no Desenho
@@ -788,10 +788,10 @@ internal static class VistaCima
   // obra no lugar e no giro em que vai ficar.
   static void Desenhar()
   {
-    foreach (var a in AreaProtegida.Areas(centro, lado * Aspecto))
+    foreach (var a in ProtectedArea.Areas(centro, lado * Aspecto))
       Mancha(new Vector3(a.x, 0f, a.z), a.y);
 
-    var bancada = BancadaObra.Ativa;
+    var bancada = BuildBench.Active;
     if (bancada != null)
     {
       var pb = ParaTela(bancada.transform.position);

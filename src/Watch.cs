@@ -11,7 +11,7 @@ namespace Architect
     private static float nextItem;
 
     private static bool AssembleOpen() =>
-      Build.Phase != Phase.None && Build.Phase != Phase.Opening;
+      Build.Phase != Phase.TurnedOff && Build.Phase != Phase.Opening;
 
     private static bool IsOpen() =>
       AssembleOpen() || Dismantle.IsActive || CopyBlueprint.IsActive;
@@ -48,21 +48,21 @@ namespace Architect
       Dismantle.TurnedOffByServer();
       CopyBlueprint.Close();
       VanillaConfirmation.Close();
-      if (estava) Plugin.Notify("You can't do that");
+      if (estava) Plugin.Avisar("You can't do that");
     }
 
     internal static void TurnOffAssemble()
     {
       if (!AssembleOpen()) return;
       Build.TurnedOffByServer();
-      Plugin.Notify("You can't do that");
+      Plugin.Avisar("You can't do that");
     }
 
     internal static void TurnOffDismantle()
     {
       if (!Dismantle.IsActive) return;
       Dismantle.TurnedOffByServer();
-      Plugin.Notify("You can't do that");
+      Plugin.Avisar("You can't do that");
     }
   }
 }

@@ -20,7 +20,7 @@ namespace ArchitectServer
 
         static readonly string[] names = {
             RpcAsks, RpcRecord, RpcBuild, RpcDismantle,
-            "Architect_ValidarResetTerreno_v1"
+            "Architect_ValidarResetTerreno_v1", BenchArea.RpcArea
         };
 
         static readonly Dictionary<long, float> loggedRefusal = new Dictionary<long, float>();
@@ -53,6 +53,7 @@ namespace ArchitectServer
             current.Register<ZPackage>(RpcBuild, new Action<long, ZPackage>(Validation.Build));
             current.Register<ZPackage>(RpcDismantle, new Action<long, ZPackage>(Validation.DismantleJob));
             current.Register<ZPackage>("Architect_ValidarResetTerreno_v1", new Action<long, ZPackage>(TerrainResetRequest.Receive));
+            current.Register<ZPackage>(BenchArea.RpcArea, new Action<long, ZPackage>(BenchArea.Receive));
         }
 
         // Who sent it: name + stable id (Steam64 or Steam_xxx) + whether it is the host

@@ -354,6 +354,8 @@ public partial class InventoryGui : MonoBehaviour
     void Update()
     {
         if (!m_visible) return;
+        // The inventory key closes the window (host: `key Tab`).
+        if (Input.GetKeyDown(KeyCode.Tab)) { Hide(); return; }
         Player player = Player.m_localPlayer;
         if (player == null || player.IsDead()) { Hide(); return; }
         if (m_playerGrid != null) m_playerGrid.UpdateInventory(player.GetInventory(), player, null);

@@ -33,6 +33,7 @@ public partial class ZNet : MonoBehaviour
     public bool IsServer() { return isServer; }
     public bool IsDedicated() { return isDedicated; }
     public ZNetPeer GetPeer(long uid) { return peers.Find(p => p.m_uid == uid); }
+    public List<ZNetPeer> GetPeers() { return peers; }
     public ZNetPeer GetServerPeer() { return isServer ? null : peers.Find(p => p.m_server); }
 
     // Host controls of the session.

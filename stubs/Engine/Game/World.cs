@@ -283,6 +283,9 @@ public partial class TerrainComp : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         if (!s_instances.Contains(this)) s_instances.Add(this);
+        // A compiler spawned from its ZDO (e.g. after a reload) applies its saved edits to its heightmap at once.
+        Heightmap hm = m_nview != null && m_nview.IsValid() ? Heightmap.FindHeightmap(transform.position) : null;
+        if (hm != null) Initialize(hm);
     }
 
     void OnDestroy()

@@ -66,6 +66,13 @@ namespace UnityEngine
             Input.HostEndFrame();
         }
 
+        // Host-facing: a scene change (leaving a world): every root GameObject not kept by DontDestroyOnLoad is destroyed now.
+        public static void UnloadScene()
+        {
+            foreach (var go in GameObject.Live())
+                if (go.m_transform.m_parent == null && !go.m_dontDestroyOnLoad) DestroyNow(go);
+        }
+
         internal static void Register(MonoBehaviour b) => s_behaviours.Add(b);
 
         static MethodInfo Find(Type type, Msg msg)
