@@ -43,6 +43,9 @@ namespace Host
                 if (args[i] == "--root" && i + 1 < args.Length) root = args[++i];
                 else script = args[i];
             Directory.CreateDirectory(root);
+            // The mod calls user32.dll for the native cursor: the host hands it libuser32.so (user32.c).
+            System.Runtime.InteropServices.NativeLibrary.SetDllImportResolver(Assembly.Load("Architect"), (lib, asm, path) =>
+                lib == "user32.dll" ? System.Runtime.InteropServices.NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, "libuser32.so")) : IntPtr.Zero);
             Paths.HostSetRoot(Path.GetFullPath(root));
             MessageHud.HostShown = t =>
             {
