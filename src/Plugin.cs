@@ -286,7 +286,8 @@ public class Plugin : BaseUnityPlugin
         Instancia = this;
         Log = base.Logger;
 
-        try { BlueprintData.PrepareFolders(); }
+        // O estado mudou de config/Architect para a pasta do jogo: copia o que havia la.
+        try { GameFolder.Migrate(Paths.ConfigPath, Paths.GameRootPath); BlueprintData.PrepareFolders(); }
         catch (Exception e) { Log.LogWarning("pastas de blueprints: " + e.Message); }
 
         harmony = new Harmony(Guid);
@@ -311,6 +312,7 @@ public class Plugin : BaseUnityPlugin
         Ring.Hide();
         Selector.Close();
         BuildPanel.Close();
+        ArchitectServer.Plugin.Stop();
         // Static state from every module is torn down first so nothing stays open or altered once
         // the patches are removed.
         if (harmony != null)
@@ -319,6 +321,8 @@ public class Plugin : BaseUnityPlugin
 
     private void Update()
     {
+        // O lado do servidor embutido so age quando ZNet.IsServer().
+        ArchitectServer.Plugin.Tick(Log);
         Net.Update();
         Gate.Registrar();
         BuildPins.Update();
@@ -340,6 +344,14 @@ public class Plugin : BaseUnityPlugin
         Dismantle.Update();
         BuildUpgrade.Update();
         PlanUpgrade.Update();
+        Transit.Update();
+        Transit.UpdateReset();
+        TerrainResetAdmin.Update();
+        Picker.Update();
+        VistaCima.Update();
+        AgendaObra.Update();
+        RotinaObra.Update();
+        PendingComfort.Update();
     }
 
     private void LateUpdate()
@@ -363,6 +375,10 @@ public class Plugin : BaseUnityPlugin
                 Dismantle.OnGUI();
                 BuildUpgrade.OnGUI();
                 PlanUpgrade.OnGUI();
+                VistaCima.OnGUI();
+                AgendaObra.OnGUI();
+                PendingComfort.OnGUI();
+                PendingComfort.Progress();
                 Counter.OnGUI();
             }
             CopyBlueprint.OnGUI();
