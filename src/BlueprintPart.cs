@@ -68,6 +68,7 @@ namespace Architect
         {
             List<string> roots = new List<string>();
             roots.Add(Folder);
+            roots.Add(StateFolder);
             return CatalogoBlueprints.Listar(roots, delegate (string notice) { Plugin.Log.LogWarning(notice); });
         }
 

@@ -328,6 +328,8 @@ pc.World = BlueprintData.Transform(pc.Box, pc.Pos, pc.Rot);
 // Outside this place the step would go through land the solid-land sounding did not
 // call wall: left as the last mapping, listing the neighbors could fail or go searching.
 if (!Mold) yield return Terrain.AnalyzeInParts(blueprintData, anchor, rotation, true);
+// Only a pinned build is linked to the bench and saved; aiming links nothing.
+if (Phase != Phase.Pinned) yield break;
 if (BuildBench.Active != null) BenchRequest.BindAssembly(BuildBench.Active, anchor);
 SavePlace();
 }

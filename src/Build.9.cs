@@ -53,10 +53,10 @@ namespace Architect {
 			if (InTransit) {
 				answered = new List<BlueprintPart>();
 			} else {
-				// Outside transit, parts in the structure group or already ready in storage skip
+				// Outside transit, parts outside the structure group or already ready in storage skip
 				// placement and go straight to the remaining list.
-				answered = toBuild.FindAll(p => structureGroup.Contains(p) || storageReady.Contains(p));
-				toBuild = BuildStations.Sort(toBuild.FindAll(p => !structureGroup.Contains(p) && !storageReady.Contains(p)), center);
+				answered = toBuild.FindAll(p => !structureGroup.Contains(p) || storageReady.Contains(p));
+				toBuild = BuildStations.Sort(toBuild.FindAll(p => structureGroup.Contains(p) && !storageReady.Contains(p)), center);
 			}
 			if (Budget.Finished()) yield return null;
 			var transit = InTransit;

@@ -157,9 +157,9 @@ internal static class BuildBenchMenu {
 		buttons[5].interactable = free;
 		Label(buttons[5], "Build\nschedule");
 		buttons[3].interactable = free && Build.Phase == Phase.TurnedOff;
-		Label(buttons[3], "Selecionar\nobra");
+		Label(buttons[3], "Select\nbuild");
 		buttons[4].interactable = free && Build.Phase != Phase.Constructing;
-		Label(buttons[4], "Cancelar\ntudo");
+		Label(buttons[4], "Cancel\nall");
 		state.text = Text.T(Assembly
 			? (prepared
 				? (Build.ReadyToBuild()

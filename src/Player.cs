@@ -472,8 +472,6 @@ namespace Architect
         {
             ZNetView nv = p != null ? p.GetComponent<ZNetView>() : null;
             if (nv == null || !nv.IsValid()) return null;
-            // Pieces flagged architect_mesa_obra never get a pin.
-            if (nv.GetZDO().GetBool("architect_mesa_obra", false)) return null;
             // Only the order kinds "montar" and "desmontar" map to a pin name. Any other value, or
             // none, gives no pin.
             string k = nv.GetZDO().GetString("architect_pedido_tipo", "");

@@ -88,7 +88,7 @@ namespace Architect
       // swap, so a flag left set would swallow a later real one.
       ignoreSwap = Selected() != name;
 
-      try { pl.SetSelectedPiece(shared); return true; }
+      try { pl.SetSelectedPiece(shared); if (pl.GetSelectedPiece() != shared) ignoreSwap = false; return true; }
       catch (Exception ex) { Plugin.Log.LogWarning("Choose function: " + ex.Message); }
       return false;
     }
@@ -472,7 +472,7 @@ namespace Architect
     {
       // A short signature of what is shown. For example, bench menu plus visible Build and
       // Dismantle gives "BMD", and only a change of it triggers a refresh.
-      var now = (BuildBench.InMenu ? "B" : "") + (Show(goBlueprint) ? "M" : "") + (Show(goDismantle) ? "D" : "") + (Show(goCopy) ? "C" : "") + (Show(goPlan) ? "P" : "") + (Show(goReset) ? "R" : "");
+      var now = (BuildBench.InMenu ? "B" : "") + (Show(goBlueprint) ? "M" : "") + (Show(goDismantle) ? "D" : "") + (Show(goCopy) ? "C" : "") + (Show(goPlan) ? "P" : "") + (Show(goReset) ? "R" : "") + (Show(goPicker) ? "S" : "");
 
       if (now == showing) return;
       showing = now;

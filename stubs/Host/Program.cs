@@ -1,6 +1,6 @@
 // Host example that stands in for the game + the BepInEx chainloader: loads the plug-ins (RecipeGate, Architect) as
 // BepInEx would, runs the game's frames and reads commands (a script file or stdin), printing what a player sees.
-// Run: dotnet run --project stubs/Host -- [--root DIR] [SCRIPT]
+// Run: dotnet run --project stubs/Host -- [--root DIR] [--server PORT | --connect PORT] [SCRIPT]
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -25,8 +25,13 @@ namespace Host
         static readonly CultureInfo C = CultureInfo.InvariantCulture;
         static GameObject manager;
         static Vector3? aim;
+        static Vector3? mouse;   // the cursor while a drag moves it (else the screen centre)
         static bool attackNext;
         static float centreTime = -1f;
+        // --server PORT: a dedicated server (no local player); --connect PORT: a player on that server (Network.cs).
+        static int serverPort, connectPort;
+        static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+        static double nextFrameAt;
         static readonly BindingFlags Inst = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
         static void Out(string s) => System.Console.WriteLine(s);
@@ -41,6 +46,8 @@ namespace Host
             string root = "run", script = null;
             for (int i = 0; i < args.Length; i++)
                 if (args[i] == "--root" && i + 1 < args.Length) root = args[++i];
+                else if (args[i] == "--server" && i + 1 < args.Length) serverPort = int.Parse(args[++i], C);
+                else if (args[i] == "--connect" && i + 1 < args.Length) connectPort = int.Parse(args[++i], C);
                 else script = args[i];
             Directory.CreateDirectory(root);
             // The mod calls user32.dll for the native cursor: the host hands it libuser32.so (user32.c).
@@ -56,9 +63,9 @@ namespace Host
             HostWorld.BuildPrefabs();
             HostWorld.AddWords();
             LoadPlugins("RecipeGate", "Architect");
-            StartSession();
+            if (serverPort > 0) StartServer(); else StartSession();
             using (TextReader input = script != null ? new StreamReader(script) : System.Console.In)
-                for (string line; (line = input.ReadLine()) != null;)
+                for (string line; (line = NextLine(input)) != null;)
                 {
                     string cmd = StripComment(line);
                     if (cmd.Length == 0) continue;
@@ -68,16 +75,46 @@ namespace Host
                     catch (Exception e) when (e is ArgumentException || e is FormatException || e is InvalidOperationException) { Out("error: " + e.Message); }
                     catch (Exception e) { Out("error: " + e); }
                 }
+            HostNet.Close();
             return 0;
+        }
+
+        static System.Collections.Concurrent.BlockingCollection<string> pending;
+
+        // The next command. A server keeps running frames on its clock while none is pending, also after the end
+        // of its input (it stops with `quit`).
+        static string NextLine(TextReader input)
+        {
+            if (serverPort == 0) return input.ReadLine();
+            if (pending == null)
+            {
+                pending = new System.Collections.Concurrent.BlockingCollection<string>();
+                new System.Threading.Thread(() => { for (string l; (l = input.ReadLine()) != null;) pending.Add(l); }) { IsBackground = true }.Start();
+            }
+            for (string line; ;)
+            {
+                if (pending.TryTake(out line)) return line;
+                Frame();
+            }
+        }
+
+        // A dedicated server: the world scene without a local player, the plug-ins ticked as on a server.
+        static void StartServer()
+        {
+            HostWorld.Enter(HostNet.ServerSessionID, true);
+            ZNet.instance.HostSetRole(true, true);
+            HostNet.Listen(serverPort);
+            Frame();
         }
 
         // A host game: the world scene and the local player near the origin, then a first frame.
         static void StartSession()
         {
-            HostWorld.Enter(HostWorld.SessionID, true);
+            HostWorld.Enter(HostWorld.SessionID, connectPort == 0);
             float h = HostWorld.Height(0f, 0f);
-            HostWorld.SpawnPlayer(PlayerName, new Vector3(0f, h, 0f), 0f,
+            Player p = HostWorld.SpawnPlayer(PlayerName, new Vector3(0f, h, 0f), 0f,
                 new[] { ("Hammer", 1), ("Hoe", 1), ("Wood", 100), ("Stone", 50), ("FineWood", 20) }, "Hammer");
+            if (connectPort > 0) HostNet.Connect(connectPort, PlayerName, p.GetComponent<ZNetView>().GetZDO().m_uid);
             Frame();
         }
 
@@ -127,7 +164,14 @@ namespace Host
                 attackNext = false;
             }
             AimView();
+            HostNet.Poll();
             HostLoop.Frame(Dt);
+            HostNet.Flush();
+            // Between processes a frame takes its 1/30 s of real time, so that both sides keep the same clock.
+            if (!HostNet.Active) return;
+            nextFrameAt = Math.Max(nextFrameAt + Dt, clock.Elapsed.TotalSeconds - Dt);
+            double ahead = nextFrameAt - clock.Elapsed.TotalSeconds;
+            if (ahead > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(ahead));
         }
 
         static void Frames(int n) { for (int i = 0; i < n; i++) Frame(); }
@@ -145,7 +189,7 @@ namespace Host
             if (dir.sqrMagnitude < 1e-4f) return;
             cam.transform.rotation = Quaternion.LookRotation(dir);
             cam.transform.position = eye - cam.transform.forward * cam.m_distance;
-            Input.HostMousePosition = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
+            Input.HostMousePosition = mouse ?? new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
         }
 
         static Vector3 Vec(string[] a, int i) => new Vector3(F(a[i]), F(a[i + 1]), F(a[i + 2]));
@@ -176,6 +220,7 @@ namespace Host
                     Frame();
                     break;
                 case "wheel": Input.HostScroll(F(a[1])); Frame(); break;
+                case "drag": Drag(F(a[1]), F(a[2]), F(a[3]), F(a[4])); break;
                 case "aim":
                     aim = Vec(a, 1);
                     Face(p, aim.Value);
@@ -205,6 +250,7 @@ namespace Host
                     Frame();
                     break;
                 }
+                case "put": Put(p, a[1], int.Parse(a[2], C)); break;
                 case "ground": Out("ground at (" + a[1] + ", " + a[2] + "): " + Ground(F(a[1]), F(a[2]))); break;
                 case "level": Level(F(a[1]), F(a[2]), F(a[3]), F(a[4])); break;
                 case "destroy": DestroyAt(Vec(a, 1)); break;
@@ -217,11 +263,28 @@ namespace Host
                 case "quit":
                     Object.Destroy(manager);
                     Frame();
+                    HostNet.Close();
+                    ShowScreen();   // what the player sees once the plug-ins are gone
                     Out("plug-ins unloaded; bye");
                     return false;
                 default: Out("error: unknown verb '" + a[0] + "'"); break;
             }
             return true;
+        }
+
+        // Left button down at the first screen point (pixels from the top left), moved in steps to the second, released.
+        static void Drag(float x1, float y1, float x2, float y2)
+        {
+            const int steps = 4;
+            for (int i = 0; i <= steps + 1; i++)
+            {
+                float t = Math.Min(i, steps) / (float)steps;
+                mouse = new Vector3(x1 + (x2 - x1) * t, Screen.height - (y1 + (y2 - y1) * t), 0f);
+                Input.HostSetMouseButton(0, i <= steps);
+                Frame();
+            }
+            mouse = null;
+            Out("dragged from (" + N(x1) + ", " + N(y1) + ") to (" + N(x2) + ", " + N(y2) + ")");
         }
 
         static void Face(Player p, Vector3 target)
@@ -389,6 +452,16 @@ namespace Host
             }
             foreach (string l in GUIRecorder.Lines) Out("gui " + l);
             if (MessageHud.instance != null && centreTime >= 0f && Time.time - centreTime < 4f) Out("centre: " + MessageHud.instance.m_lastCenter);
+            // Shown models that are no networked object nor ground (ghosts, previews, marks), by their root object.
+            foreach (var g in Object.FindObjectsOfType<Renderer>()
+                .Where(r => r.enabled && !(r.GetComponentInParent<ZNetView>() is ZNetView v && v.IsValid()) && r.GetComponentInParent<Heightmap>() == null)
+                .GroupBy(r => r.transform.root).GroupBy(g => g.Key.name))
+            {
+                Transform t = g.First().Key;
+                int verts = g.SelectMany(x => x).Sum(r => r.GetComponent<MeshFilter>()?.sharedMesh?.vertices.Length ?? 0);
+                Out("shown " + g.Key + (g.Count() > 1 ? " x" + g.Count() + ", first" : "") + " at " + V(t.position) + " yaw " + N(t.eulerAngles.y)
+                    + ": " + g.First().Count() + " models, " + verts + " vertices");
+            }
             var tabs = Tabs(p);
             if (tabs != null)
             {
@@ -462,6 +535,21 @@ namespace Host
             Out(shown + " objects" + (circle is Vector3 cc ? " within " + N(cc.z) + " m of (" + N(cc.x) + ", " + N(cc.y) + ")" : ""));
         }
 
+        // Moves N of an item from the player's inventory into the chest open in the inventory window (as a drag).
+        static void Put(Player p, string item, int n)
+        {
+            var ch = InventoryGui.IsVisible() ? typeof(InventoryGui).GetField("m_currentContainer", Inst).GetValue(InventoryGui.instance) as Container : null;
+            if (ch == null) throw new InvalidOperationException("no chest open");
+            GameObject prefab = ObjectDB.instance.m_items.Find(i => string.Equals(i.name, item, StringComparison.OrdinalIgnoreCase));
+            if (prefab == null) throw new ArgumentException("no item '" + item + "'");
+            string name = prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+            if (p.GetInventory().CountItems(name) < n) { Out("not enough " + prefab.name); return; }
+            if (!ch.GetInventory().AddItem(prefab, n)) { Out("no room for " + n + " " + prefab.name); return; }
+            p.GetInventory().RemoveItem(name, n);
+            Out("put " + n + " " + prefab.name + " into " + Loc(ch.m_name) + " at " + V(ch.transform.position));
+            Frame();
+        }
+
         static void ShowInventory(Vector3? near)
         {
             Inventory inv;
@@ -525,7 +613,8 @@ namespace Host
             ZNetScene.instance.Destroy(p.gameObject);
             HostLoop.UnloadScene();
             Frame();
-            HostWorld.Enter(HostWorld.SessionID, true);
+            HostWorld.Enter(HostWorld.SessionID, connectPort == 0);
+            HostNet.Join();
             HostWorld.SpawnPlayer(PlayerName, pos, yaw, items, equip);
             Frames(2);
             Out("relogged: " + Object.FindObjectsOfType<ZNetView>().Count(v => v.IsValid()) + " objects in the scene");

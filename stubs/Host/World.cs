@@ -116,6 +116,13 @@ namespace Host
             Item("Hammer", "$item_hammer", 1, WoodColor).m_itemData.m_shared.m_buildPieces = hammerTable;
             Item("Hoe", "$item_hoe", 1, WoodColor).m_itemData.m_shared.m_buildPieces = hoeTable;
 
+            // The game's hammer starts with its repair tool, shown first in every tab (the default selection).
+            var repair = Prefab("piece_repair", "piece", false, new Vector3(0.2f, 0.2f, 0.2f), Vector3.zero, WoodColor).AddComponent<Piece>();
+            repair.m_name = "$piece_repair";
+            repair.m_category = Piece.PieceCategory.All;
+            repair.m_repairPiece = true;
+            hammerTable.m_pieces.Add(repair.gameObject);
+
             const WearNTear.MaterialType W = WearNTear.MaterialType.Wood, S = WearNTear.MaterialType.Stone;
             var bench = MakePiece("piece_workbench", "$piece_workbench", Piece.PieceCategory.Crafting, new Vector3(1.8f, 1.1f, 1f), W, null, (wood, 10));
             var station = bench.gameObject.AddComponent<CraftingStation>();
@@ -126,13 +133,29 @@ namespace Host
             container.m_name = "$piece_chestwood";
             container.m_width = 5;
             container.m_height = 2;
-            MakePiece("wood_floor", "$piece_woodfloor", Piece.PieceCategory.Building, new Vector3(2f, 0.2f, 2f), W, station, (wood, 1));
-            MakePiece("woodwall", "$piece_woodwall", Piece.PieceCategory.Building, new Vector3(2f, 2f, 0.2f), W, station, (wood, 2));
-            MakePiece("wood_roof", "$piece_woodroof", Piece.PieceCategory.Building, new Vector3(2f, 0.2f, 2f), W, station, (wood, 2));
-            MakePiece("wood_beam", "$piece_woodbeam", Piece.PieceCategory.Building, new Vector3(2f, 0.2f, 0.2f), W, station, (wood, 1));
-            MakePiece("stone_floor_2x2", "$piece_stonefloor", Piece.PieceCategory.Building, new Vector3(2f, 0.5f, 2f), S, station, (stone, 6));
+            MakePiece("wood_floor", "$piece_woodfloor", Piece.PieceCategory.BuildingWorkbench, new Vector3(2f, 0.2f, 2f), W, station, (wood, 1));
+            MakePiece("woodwall", "$piece_woodwall", Piece.PieceCategory.BuildingWorkbench, new Vector3(2f, 2f, 0.2f), W, station, (wood, 2));
+            MakePiece("wood_roof", "$piece_woodroof", Piece.PieceCategory.BuildingWorkbench, new Vector3(2f, 0.2f, 2f), W, station, (wood, 2));
+            MakePiece("wood_beam", "$piece_woodbeam", Piece.PieceCategory.BuildingWorkbench, new Vector3(2f, 0.2f, 0.2f), W, station, (wood, 1));
+            MakePiece("stone_floor_2x2", "$piece_stonefloor", Piece.PieceCategory.BuildingStonecutter, new Vector3(2f, 0.5f, 2f), S, station, (stone, 6));
+            var bed = MakePiece("bed", "$piece_bed", Piece.PieceCategory.Furniture, new Vector3(1f, 0.5f, 2f), W, station, (wood, 8));
+            bed.m_comfort = 1;
+            bed.m_comfortGroup = Piece.ComfortGroup.Bed;
             var ward = MakePiece("guard_stone", "$piece_guardstone", Piece.PieceCategory.Misc, new Vector3(0.6f, 1.6f, 0.6f), S, station, (fine, 5), (stone, 5));
             ward.gameObject.AddComponent<PrivateArea>().m_radius = 32f;
+            // Its area marker: a CircleProjector (hidden until shown) laying small segments, without colliders, on the ground.
+            var segment = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            segment.name = "areamarker_segment";
+            segment.transform.SetParent(root.transform, false);
+            segment.transform.localScale = new Vector3(0.5f, 0.05f, 0.1f);
+            Object.DestroyImmediate(segment.GetComponent<Collider>());
+            var marker = new GameObject("AreaMarker");
+            marker.transform.SetParent(ward.transform, false);
+            marker.SetActive(false);
+            var projector = marker.AddComponent<CircleProjector>();
+            projector.m_prefab = segment;
+            projector.m_mask = LayerMask.GetMask("terrain");
+            ward.GetComponent<PrivateArea>().m_areaMarker = projector;
 
             HoeTool("raise_v2", "$piece_raise", new TerrainOp.Settings { m_raise = true, m_raiseRadius = 1.5f, m_raiseDelta = 0.5f,
                 m_raisePower = 3f, m_square = false, m_paintCleared = false }, (stone, 1));
@@ -161,10 +184,10 @@ namespace Host
         {
             var words = new (string key, string en, string pt)[]
             {
-                ("piece_workbench", "Workbench", "Bancada de trabalho"), ("piece_chestwood", "Chest", "Baú"),
+                ("piece_repair", "Repair", "Reparar"), ("piece_workbench", "Workbench", "Bancada de trabalho"), ("piece_chestwood", "Chest", "Baú"),
                 ("piece_woodfloor", "Wood floor 2x2", "Piso de madeira 2x2"), ("piece_woodwall", "Wood wall", "Parede de madeira"),
                 ("piece_woodroof", "Wood roof", "Telhado de madeira"), ("piece_woodbeam", "Wood beam 2m", "Viga de madeira 2m"),
-                ("piece_stonefloor", "Stone floor 2x2", "Piso de pedra 2x2"), ("piece_guardstone", "Ward", "Pedra de guarda"),
+                ("piece_stonefloor", "Stone floor 2x2", "Piso de pedra 2x2"), ("piece_bed", "Bed", "Cama"), ("piece_guardstone", "Ward", "Pedra de guarda"),
                 ("piece_raise", "Raise ground", "Elevar terreno"), ("piece_mud_road", "Level ground", "Nivelar terreno"),
                 ("item_wood", "Wood", "Madeira"), ("item_stone", "Stone", "Pedra"), ("item_finewood", "Fine wood", "Madeira nobre"),
                 ("item_hammer", "Hammer", "Martelo"), ("item_hoe", "Hoe", "Enxada"), ("piece_use", "Use", "Usar"), ("KEY_Use", "E", "E"),

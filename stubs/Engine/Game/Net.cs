@@ -1,6 +1,7 @@
 // Stand-in for the Valheim game (assembly_valheim): the network session. ZNet holds this peer's role
 // (server/client, dedicated), the peers the host connects and the loaded World; its Awake starts the
-// ZDO table and the routed RPC of this peer. In-process for now: one process = one peer.
+// ZDO table and the routed RPC of this peer. One process = one peer; the host's network layer
+// (stubs/Host/Network.cs) adds the peers of other processes.
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -6,7 +6,7 @@ using UnityEngine;
 
 public partial class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc, Crafting, Building, Furniture, All = 100 }
+    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture, All = 100 }
     public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
 
     [System.Serializable]

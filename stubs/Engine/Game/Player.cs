@@ -127,7 +127,8 @@ public partial class Player : Humanoid
         UpdatePlacementGhost(false);
         if (!takeInput) return;
         Piece selected = GetSelectedPiece();
-        if (m_attack && selected != null) TryPlacePiece(selected);
+        // The repair tool places nothing.
+        if (m_attack && selected != null && !selected.m_repairPiece) TryPlacePiece(selected);
         if (m_secondaryAttack && m_placementGhost != null) RemovePiece(m_placementGhost.transform.position);
     }
 
@@ -136,7 +137,7 @@ public partial class Player : Humanoid
     void UpdatePlacementGhost(bool flashGuardStone)
     {
         Piece selected = GetSelectedPiece();
-        if (selected == null) { DestroyGhost(); return; }
+        if (selected == null || selected.m_repairPiece) { DestroyGhost(); return; }
         if (m_placementGhost == null || m_ghostSource != selected)
         {
             DestroyGhost();

@@ -179,6 +179,14 @@ public partial class ZDOMan
         zdo.destroyed = true;
     }
 
+    // Network layer (host): the ZDOs here, a ZDO received from another peer, and one that peer removed.
+    public IEnumerable<ZDO> HostAll => objects.Values;
+    public void HostPut(ZDO zdo) { objects[zdo.m_uid] = zdo; }
+    public void HostRemove(ZDOID id)
+    {
+        if (objects.Remove(id, out ZDO zdo)) zdo.destroyed = true;
+    }
+
     public void ForceSendZDO(long peerID, ZDOID id)
     {
         ZDO zdo = GetZDO(id);

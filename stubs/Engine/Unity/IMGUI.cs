@@ -114,6 +114,7 @@ namespace UnityEngine
     {
         static Event current_ = new Event();
         static bool hostSet;
+        static Vector2 lastMouse;
         // Set by the host before a frame, it is the event of the next OnGUI pass; otherwise the pass's event comes from Input.
         public static Event current { get => current_; set { current_ = value ?? new Event(); hostSet = true; } }
 
@@ -124,6 +125,11 @@ namespace UnityEngine
                 shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift),
                 control = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl) };
             for (int b = 2; b >= 0; b--) if (Input.GetMouseButtonDown(b)) { e.type = EventType.MouseDown; e.button = b; }
+            // A button released this frame is a MouseUp; moving with a button held, a MouseDrag.
+            for (int b = 2; b >= 0; b--)
+                if (e.type == EventType.Repaint && Input.MouseUp(b)) { e.type = EventType.MouseUp; e.button = b; }
+                else if (e.type == EventType.Repaint && Input.MouseHeld(b) && e.screenMouse != lastMouse) { e.type = EventType.MouseDrag; e.button = b; e.delta = e.screenMouse - lastMouse; }
+            lastMouse = e.screenMouse;
             // Wheel up is a negative delta in GUI space.
             if (e.type == EventType.Repaint && Input.mouseScrollDelta.y != 0) { e.type = EventType.ScrollWheel; e.delta = new Vector2(0f, -Input.mouseScrollDelta.y); }
             current_ = e;

@@ -38,13 +38,16 @@ namespace UnityEngine
     public static partial class Input
     {
         static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>(), s_releaseNext = new HashSet<KeyCode>();
-        static readonly bool[] s_mouseHeld = new bool[3], s_mouseDown = new bool[3], s_mouseReleaseNext = new bool[3];
+        static readonly bool[] s_mouseHeld = new bool[3], s_mouseDown = new bool[3], s_mouseReleaseNext = new bool[3], s_mouseUp = new bool[3];
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
         public static bool GetMouseButtonDown(int button) => button >= 0 && button < 3 && s_mouseDown[button];
         public static Vector2 mouseScrollDelta { get; private set; }
         public static Vector3 mousePosition => HostMousePosition;
+        // For the IMGUI events (MouseUp, MouseDrag): released this frame, held.
+        internal static bool MouseUp(int button) => s_mouseUp[button];
+        internal static bool MouseHeld(int button) => s_mouseHeld[button];
 
         // ---- host side ----
         public static Vector3 HostMousePosition { get; set; }
@@ -58,6 +61,7 @@ namespace UnityEngine
         public static void HostSetMouseButton(int button, bool held)
         {
             if (held && !s_mouseHeld[button]) s_mouseDown[button] = true;
+            if (!held && s_mouseHeld[button]) s_mouseUp[button] = true;
             s_mouseHeld[button] = held;
         }
         public static void HostClick(int button) { HostSetMouseButton(button, true); s_mouseReleaseNext[button] = true; }
@@ -71,6 +75,7 @@ namespace UnityEngine
             for (int i = 0; i < 3; i++)
             {
                 s_mouseDown[i] = false;
+                s_mouseUp[i] = s_mouseReleaseNext[i];
                 if (s_mouseReleaseNext[i]) { s_mouseHeld[i] = false; s_mouseReleaseNext[i] = false; }
             }
             mouseScrollDelta = Vector2.zero;
