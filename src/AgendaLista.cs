@@ -58,6 +58,7 @@ namespace Architect
             // Title is the first text outside both buttons.
             foreach (var t in janela.GetComponentsInChildren<TMP_Text>(true))
                 if (!t.transform.IsChildOf(executar.transform) && !t.transform.IsChildOf(fechar.transform)) { titulo = t; break; }
+            linhas.Clear();
             for (int i = 0; i < Visiveis; i++)
             {
                 int slot = i;

@@ -12,7 +12,7 @@ namespace Architect
             // Build bench pieces get their own text and skip every other rule below.
             if (BuildBench.Eh(__instance.GetComponent<Piece>()))
             {
-                __result = Text.T(Localization.instance.Localize(
+                __result = Localization.instance.Localize(Text.T(
                     BuildBench.Text(__instance.GetComponent<Piece>())));
                 return;
             }
@@ -21,14 +21,14 @@ namespace Architect
 
             if (BenchRequest.IsDismantle(__instance.GetComponent<Piece>()))
             {
-                __result = Text.T(Localization.instance.Localize(
+                __result = Localization.instance.Localize(Text.T(
                     "Deconstruction bench\n[<color=yellow><b>$KEY_Use</b></color>] Check deconstruction request"));
                 return;
             }
 
             string line = Build.BenchText();
             // A pending build's text replaces the hover text entirely.
-            if (line != null) { __result = Text.T(Localization.instance.Localize(line)); return; }
+            if (line != null) { __result = Localization.instance.Localize(Text.T(line)); return; }
 
             // This only renames the workbench label and keeps the rest of the original text.
             if (__instance.GetComponent<VisualDaObra>() != null)

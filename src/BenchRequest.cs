@@ -160,9 +160,9 @@ namespace Architect
             {
                 return;
             }
+            BuildPins.Remove(p);
             n.ClaimOwnership();
             n.GetZDO().Set(Type, "");
-            BuildPins.Remove(p);
             if (BuildBench.Eh(p))
             {
                 BuildPins.Register(p);
@@ -182,10 +182,10 @@ namespace Architect
             {
                 return;
             }
+            BuildPins.Remove(p);
             n.ClaimOwnership();
             n.GetZDO().Set(Type, "");
             n.GetZDO().Set("architect_pedido_nome", "");
-            BuildPins.Remove(p);
             if (BuildBench.Eh(p))
             {
                 BuildPins.Register(p);
@@ -214,10 +214,10 @@ namespace Architect
                 {
                     continue;
                 }
+                BuildPins.Remove(p);
                 n.ClaimOwnership();
                 n.GetZDO().Set(Type, "");
                 n.GetZDO().Set("architect_pedido_nome", "");
-                BuildPins.Remove(p);
                 // Removing and registering again refreshes the pin for the cleared request.
                 BuildPins.Register(p);
             }

@@ -376,7 +376,7 @@ namespace Architect
 
         private static string BuildQuestion()
         {
-            string question = "Construir " + blueprintData.Pieces.Count + " pieces?";
+            string question = "Build " + blueprintData.Pieces.Count + " pieces?";
             if (Terrain.AllAtLevel || !SuporteDaPlanta.ComAviso) return question;
             string notice = SuporteDaPlanta.Aviso;
             // The notice is spoken and logged each time the question is built.

@@ -146,7 +146,7 @@ namespace Architect {
 				Dictionary<BlueprintPart, int> finalOrder = null;
 				foreach (var pair in debt) {
 					var name = pair.Key;
-					RemoveExact(chestList, name, pair.Value, taken => paid[name] = taken);
+					RemoveExact(chestList, name, pair.Value, taken => paid[name] = (paid.TryGetValue(name, out var sum) ? sum : 0) + taken);
 				}
 				demolishing = true;
 				demolished = 0;

@@ -157,7 +157,7 @@ internal static class BuildBenchMenu {
 		buttons[5].interactable = free;
 		Label(buttons[5], "Build\nschedule");
 		buttons[3].interactable = free && Build.Phase == Phase.TurnedOff;
-		Label(buttons[3], "Select\nbuild");
+		Label(buttons[3], ConsertoObra.TemRegistro(workbench) ? "Reparar\nobra" : "Select\nbuild");
 		buttons[4].interactable = free && Build.Phase != Phase.Constructing;
 		Label(buttons[4], "Cancel\nall");
 		state.text = Text.T(Assembly
@@ -184,7 +184,7 @@ internal static class BuildBenchMenu {
 			else if (Build.Phase == Phase.Pinned && BuildBench.Request(self) == "montar") Build.InteractBench();
 			else PlanUpgrade.InteractUpgrade(self);
 		} else if (action == 2) BuildBench.InteractFurniture(self);
-		else if (action == 3) Picker.ByBench();
+		else if (action == 3) { if (ConsertoObra.TemRegistro(self)) ConsertoObra.Interagir(self); else Picker.ByBench(); }
 		else if (action == 5) AgendaObra.Abrir(self);
 		else if (action == 4) CancelAll(self);
 	}

@@ -376,7 +376,7 @@ namespace Architect {
 
     internal sealed class FurnitureAnnex : MonoBehaviour, Hoverable, Interactable {
         private Piece Workbench => GetComponentInParent<Piece>();
-        public string GetHoverText() => Architect.Text.T(Localization.instance.Localize(BuildBench.Text(Workbench)));
+        public string GetHoverText() => Localization.instance.Localize(Architect.Text.T(BuildBench.Text(Workbench)));
         public string GetHoverName() => Architect.Text.T("Construction bench");
         public float GetHoverOffset() => 0f;
         public bool Interact(Humanoid user, bool hold, bool alt) {

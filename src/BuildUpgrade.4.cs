@@ -225,7 +225,8 @@ namespace Architect
                     if (error != null) Plugin.Log.LogError("Pending recovery: " + error);
                     record = null; recovering = false;
                 }
-                else if (record != null && record.paid)
+                // A logout leaves the journal for Recover, once the player is back and the area loaded.
+                else if (record != null && record.paid && Player.m_localPlayer != null)
                 {
                     var revert = Revert();
                     try

@@ -71,6 +71,8 @@ namespace Architect
         static void Prepare()
         {
             if (window != null) return;
+            // The rows of a window lost with the scene (a relog) go with it.
+            lines.Clear();
             Menu menu = UnityEngine.Object.FindFirstObjectByType<Menu>();
             Transform source = (Transform)AccessTools.Field(typeof(Menu), "m_logoutDialog").GetValue(menu);
             Canvas canvas = source.GetComponentInParent<Canvas>(true);

@@ -303,6 +303,8 @@ public class Plugin : BaseUnityPlugin
         MouseReleased.RestoreNative();
         Build.Clear();
         Dismantle.Close();
+        BuildActionsPanel.Destroy();
+        BuildBench.Remove();
         Tools.Remove();
         MobiliaDaObra.RestaurarTudo();
         BauDaObra.Esquecer();

@@ -51,7 +51,7 @@ namespace Architect {
         Rect mesa = new Rect((w - tam) / 2f, h - tam / 1.5f - 12f, tam, tam / 1.5f);
         MesaArquiteturaUI.DesenharMesa(mesa);
         float x = mesa.center.x - 147f * k, y = mesa.y + 78f * k, wm = 294f * k;
-        GUI.Label(new Rect(x, y, wm, 42f * k), acao, titulo);
+        GUI.Label(new Rect(x, y, wm, 42f * k), Text.T(acao), titulo);
         // Floor keeps the label from reading 100% until every piece is placed, so 199 of 200 shows
         // 99%.
         GUI.Label(new Rect(x, y + 51f * k, wm, 42f * k), Mathf.FloorToInt(pct * 100f) + "%", porcentagem);
@@ -59,7 +59,7 @@ namespace Architect {
         Cor(barra, new Color(0.30f, 0.24f, 0.16f, .80f));
         Cor(new Rect(barra.x + 2, barra.y + 2, barra.width - 4, barra.height - 4), new Color(0.55f, 0.45f, 0.29f, .50f));
         if (pct > 0) Cor(new Rect(barra.x + 2, barra.y + 2, (barra.width - 4) * pct, barra.height - 4), new Color(0.34f, 0.44f, 0.25f));
-        GUI.Label(new Rect(x - 12f * k, y + 147f * k, wm + 24f * k, 35f * k), colocadas.ToString("N0", CultureInfo.GetCultureInfo("pt-BR")) + " / " + total.ToString("N0", CultureInfo.GetCultureInfo("pt-BR")) + " peças", contador);
+        GUI.Label(new Rect(x - 12f * k, y + 147f * k, wm + 24f * k, 35f * k), Text.T(colocadas.ToString("N0", Text.Numbers) + " / " + total.ToString("N0", Text.Numbers) + " pieces"), contador);
       } finally { GUI.matrix = antes; }
     }
   }

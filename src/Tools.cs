@@ -560,11 +560,12 @@ namespace Architect
       {
         // Sessions are closed once, on the first frame without a live player, because
         // playerSession is then cleared.
-        if (playerSession != null)
+        if ((object)playerSession != null)
         {
           BuildUpgrade.CancelFromBench(null);
           Build.Clear();
           Dismantle.CancelRequest();
+          Picker.Clear();
           CopyBlueprint.Close();
           PlanUpgrade.ClearSession();
           Transit.CancelFromBench(null);
@@ -644,8 +645,9 @@ namespace Architect
       if (!assemble && !PlanUpgrade.Listing && Selector.IsOpen && !Selector.NamesOnly)
         Selector.Close();
 
-      // Switching to another tool ends a build in progress, unless it is already being constructed.
-      if (selected.Length > 0 && !assemble && Build.Phase != Phase.Idle && Build.Phase != Phase.Constructing)
+      // Switching to another tool ends a build in progress, unless it is already being constructed
+      // or is the upgrade's new house, pinned from the bench while the eyedropper or plan tool is in hand.
+      if (selected.Length > 0 && !assemble && !Build.ForUpgrade && Build.Phase != Phase.Idle && Build.Phase != Phase.Constructing)
         Build.CancelOnSwitchFunction();
 
       if (selected.Length > 0 && selected != DismantleName && selected != PickerName && Dismantle.IsActive)

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using ArchitectServer;
 using BepInEx;
 using BepInEx.Logging;
@@ -13,25 +15,212 @@ namespace Architect.Tests
 {
     public class ServerTests
     {
+        // ---- a dedicated server and a player on it, each a host process started as the README says ----
+        sealed class Pair : IDisposable
+        {
+            readonly HostRun dir = new HostRun();
+            readonly int port;
+            Process server, client;
+            readonly StringBuilder serverOut = new StringBuilder(), clientOut = new StringBuilder();
+
+            internal Pair(string cfg, string blueprint = null)
+            {
+                var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                l.Start();
+                port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+                l.Stop();
+                // The server's Fire area (BraleRex): x and z from -16 to 16, where the bench may stand.
+                Write("server/BepInEx/config/BraleRex/HostWorld-424242.areas", "bralerex 1\narea fire Spawn\nr -2 -2-1\nr -1 -2-1\nr 0 -2-1\nr 1 -2-1\nend\n");
+                Write("server/BepInEx/config/" + cfg.Substring(0, cfg.IndexOf('\n')), cfg.Substring(cfg.IndexOf('\n') + 1));
+                if (blueprint != null) Write("client/BepInEx/config/PlanBuild/blueprints/Casinha.blueprint", blueprint);
+            }
+
+            internal string Cfg => Path.Combine(dir.Root, "server/BepInEx/config/renritix.architect.servidor.cfg");
+            internal string ServerLog { get { lock (serverOut) return serverOut.ToString(); } }
+            internal string ClientLog { get { lock (clientOut) return clientOut.ToString(); } }
+
+            void Write(string rel, string text)
+            {
+                string path = Path.Combine(dir.Root, rel);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, text);
+            }
+
+            Process Start(StringBuilder output, params string[] args)
+            {
+                string bin = AppContext.BaseDirectory.TrimEnd('/', '\\');
+                string host = Path.GetFullPath(Path.Combine(bin, "..", "..", "..", "..", "stubs", "Host", "bin",
+                    Path.GetFileName(Path.GetDirectoryName(bin)), Path.GetFileName(bin), "Host.dll"));
+                var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false };
+                foreach (string a in new[] { host }.Concat(args)) info.ArgumentList.Add(a);
+                Process p = Process.Start(info);
+                DataReceivedEventHandler add = (o, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+                p.OutputDataReceived += add;
+                p.ErrorDataReceived += add;
+                p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
+                return p;
+            }
+
+            internal void StartServer()
+            {
+                server = Start(serverOut, "--root", Path.Combine(dir.Root, "server"), "--server", port.ToString());
+                WaitFor(() => ServerLog, "server: listening");
+            }
+
+            internal void StartClient(string script)
+            {
+                Write("script.txt", script);
+                client = Start(clientOut, "--root", Path.Combine(dir.Root, "client"), "--connect", port.ToString(), Path.Combine(dir.Root, "script.txt"));
+            }
+
+            internal static void WaitFor(Func<string> log, string text)
+            {
+                var clock = Stopwatch.StartNew();
+                while (!log().Contains(text))
+                {
+                    if (clock.Elapsed.TotalSeconds > 120) throw new TimeoutException("no \"" + text + "\" in:\n" + log());
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
+
+            internal void WaitClient(string text) => WaitFor(() => ClientLog, text);
+
+            internal void StopServer()
+            {
+                server.StandardInput.WriteLine("quit");
+                server.StandardInput.Close();
+                if (!server.WaitForExit(60000)) throw new TimeoutException("the server did not stop:\n" + ServerLog);
+                server.WaitForExit();
+            }
+
+            // Waits for the player's script to end, then stops the server.
+            internal void Finish()
+            {
+                if (!client.WaitForExit(240000)) throw new TimeoutException("the client did not finish:\n" + ClientLog);
+                client.WaitForExit();
+                if (!server.HasExited) StopServer();
+            }
+
+            public void Dispose()
+            {
+                foreach (Process p in new[] { client, server })
+                    if (p != null && !p.HasExited) p.Kill(true);
+                dir.Dispose();
+            }
+        }
+
+        const string Allowed = "renritix.architect.servidor.cfg\n[2 - Players]\nAllowed = Builder\n";
+        // The player stands a construction bench in the server's Fire area (the first try goes before the server's
+        // answer).
+        const string Bench = "frames 30\nplace Construction bench 3 34.74 3\nwait 1\nplace Construction bench 3 34.74 3\n";
+
+        // J32: the server takes the old Portuguese cfg over, refuses a player not on its Allowed list and lets him in
+        // once the list, changed while it runs, names him; it answers the state with its flags (Dismantle off) and
+        // validates an admin's terrain reset.
+        [Fact]
+        public void J32_ServerConfigMigratedRefusesThenAllowsAfterAChangeWhileRunning()
+        {
+            using var run = new Pair("bridator.architect.servidor.cfg\n[1 - Geral]\nDesmontar = false\n[2 - Jogadores]\nHabilitados = Astrid\nAdministradores = Builder\n");
+            run.StartServer();
+            run.StartClient("frames 60\nlevel 3 3 3 36\nwait 3\nscreen\nwait 8\nscreen\nselect Architect: Reset terrain\nframes 5\n"
+                + "aim 3 36 3\nframes 5\nclick left\nframes 5\nbutton Yes\nwait 5\nground 3 3\nquit\n");
+            run.WaitClient("> wait 8");
+            string cfg = File.ReadAllText(run.Cfg);
+            Assert.Matches(@"(?s)\[1 - General\].*Dismantle = false.*\[2 - Players\].*Admins = Builder\n.*Allowed = Astrid\n.*KnownPlayers = Builder \(Steam_76561197960270729\).*\[3 - Areas\].*\[4 - Clients\]", cfg);
+            File.WriteAllText(run.Cfg, cfg.Replace("Allowed = Astrid", "Allowed = Astrid, Builder"));
+            run.Finish();
+            string s = run.ServerLog, c = run.ClientLog;
+            Assert.Contains("Previous configuration migrated to renritix.", s);
+            Assert.Contains("Configuration: 3 setting(s) moved from the old Portuguese keys.", s);
+            Assert.Contains("refused (not on the Habilitados list): Builder (Steam_76561197960270729)", s);
+            Assert.Contains("cfg reloaded (on, without Dismantle; no area limit)", s);
+            string[] parts = c.Split("> wait 8");
+            Assert.DoesNotContain("Architect", parts[0].Substring(parts[0].IndexOf("> screen")));
+            Assert.Matches("build menu Misc.*Architect: Reset terrain, Construction bench", parts[1]);
+            Assert.Contains("terrain reset authorized for admin at 0.9,0.9, radius 3.0", s);
+            Assert.Contains("ground at (3, 3): 34.74", parts[1]);
+        }
+
+        // J14: the hammer's tools follow the server's flags (Build off, then on), and an open tool closes once the
+        // server stops answering.
+        [Fact]
+        public void J14_ToolsFollowTheServerFlagsAndCloseWhenItStops()
+        {
+            using var run = new Pair("renritix.architect.servidor.cfg\n[1 - General]\nBuild = false\n[2 - Players]\nAllowed = Builder\n",
+                "#Name:Casinha\n#Pieces\nwood_floor;Building;0;0;0;0;0;0;1\n");
+            run.StartServer();
+            run.StartClient(Bench + "wait 3\nscreen\nwait 6\nselect Architect: Build\nframes 10\nscreen\nwait 14\nscreen\nquit\n");
+            run.WaitClient("> wait 6");
+            File.WriteAllText(run.Cfg, File.ReadAllText(run.Cfg).Replace("Build = false", "Build = true"));
+            run.WaitClient("> wait 14");
+            run.StopServer();
+            run.Finish();
+            string[] parts = run.ClientLog.Split("> screen");
+            Assert.Contains("build menu Misc (open): Repair, Architect: Select build, *Construction bench", parts[1]);
+            Assert.Contains("button [Casinha]", parts[2]);
+            Assert.Contains("build menu Misc (open): Repair, *Architect: Build, Architect: Select build", parts[2]);
+            Assert.Contains("message: You can't do that", parts[2]);
+            Assert.DoesNotContain("Casinha", parts[3]);
+            Assert.DoesNotContain("Architect:", parts[3]);
+        }
+
+        // J2, J6, J8, J15 off the host: the bench stands only once the server allowed its place (and is not offered
+        // outside the Fire area); a build and a dismantle go through the server's validation, their ends are in its log.
+        [Fact]
+        public void J2_J6_J8_J15_ClientBuildsAndDismantlesThroughTheServer()
+        {
+            using var run = new Pair(Allowed, "#Name:Cabana\n#Pieces\nwood_floor;Building;0;0;0;0;0;0;1\nwood_floor;Building;2;0;0;0;0;0;1\n"
+                + "woodwall;Building;0;0.2;-1;0;0;0;1\nwoodwall;Building;2;0.2;-1;0;0;0;1\n");
+            run.StartServer();
+            run.StartClient("frames 30\nlevel 0 8 9 35\nplace Construction bench -4 35 3\nwait 1\nplace Construction bench -4 35 3\n"
+                + "place Chest -6 35 3\nuse -6 35 3\nput Wood 20\ngive Stone 100\nput Stone 150\nkey Tab\n"
+                + "goto 2 35 2\nselect Architect: Build\nframes 30\nbutton Preview\naim 0 35 9\nframes 20\nclick left\nframes 40\n"
+                + "goto -3 35 1\nuse -4 35 3\nframes 5\nbutton Prepare | terrain\nframes 5\nbutton No ramp\nwait 20\n"
+                + "use -4 35 3\nframes 5\nbutton Build\nframes 5\nbutton Yes\nwait 8\nworld 0 8 6\n"
+                + "select Architect: Select build\nkey Q\naim 1 35 8.5\nwheel 1\nwheel 1\nkey Return\nframes 3\nbutton Dismantle | 4 pieces\nbutton Yes\nwait 8\n"
+                + "world 0 8 6\ngoto 60 36 60\nwait 2\nscreen\nquit\n");
+            run.Finish();
+            string s = run.ServerLog, c = run.ClientLog;
+            Assert.Contains("message: Waiting for the server to confirm the area.", c);
+            Assert.Contains("placed Construction bench at (-4, 35, 3)", c);
+            Assert.Contains("obra of Builder: allowed — server authorized all pieces", s);
+            Assert.Contains("[Builder Steam_76561197960270729] build in stages: 4/4 pecas; falhas 0", s);
+            Assert.Contains("dismantle of Builder: allowed — server authorized the dismantle", s);
+            Assert.Contains("[Builder Steam_76561197960270729] dismantled at (1.0; 8.5) radius 2: 4 pieces, 1 chests", s);
+            string[] worlds = c.Split("> world 0 8 6");
+            Assert.Contains("4 objects within 6 m", worlds[1]);
+            Assert.Contains("0 objects within 6 m", worlds[2]);
+            Assert.DoesNotContain("Construction bench", worlds[2].Substring(worlds[2].IndexOf("> screen")));
+        }
+
         // ---- the embedded server in this process: a dedicated server whose replies are caught where they leave ----
         static readonly List<bool> replies = new List<bool>();
-        static bool started;
 
-        static void StartServer()
+        sealed class InProcess : IDisposable
         {
-            if (started) return;
-            started = true;
-            Paths.HostSetRoot(Path.Combine(Path.GetTempPath(), "architect-server-" + Guid.NewGuid().ToString("N")));
-            new GameObject("_ZNet").AddComponent<ZNet>().HostSetRole(true, true);
-            ZRoutedRpc.HostForward = (peer, method, args) =>
+            readonly GameObject net = new GameObject("_ZNet");
+
+            internal InProcess()
             {
-                var p = new ZPackage(((ZPackage)args[0]).GetArray());
-                p.ReadString();
-                p.ReadString();
-                replies.Add(p.ReadBool());
-            };
-            ServerPlugin.Tick(new ManualLogSource("server"));
-            Assert.True(ServerPlugin.Running);
+                if (ServerPlugin.Config == null) Paths.HostSetRoot(Path.Combine(Path.GetTempPath(), "architect-server-" + Guid.NewGuid().ToString("N")));
+                net.AddComponent<ZNet>().HostSetRole(true, true);
+                ZRoutedRpc.HostForward = (peer, method, args) =>
+                {
+                    var p = new ZPackage(((ZPackage)args[0]).GetArray());
+                    p.ReadString();
+                    p.ReadString();
+                    replies.Add(p.ReadBool());
+                };
+                ServerPlugin.Tick(new ManualLogSource("server"));
+                Assert.True(ServerPlugin.Running);
+            }
+
+            public void Dispose()
+            {
+                ZRoutedRpc.HostForward = null;
+                UnityEngine.Object.DestroyImmediate(net);
+            }
         }
 
         // A dismantle request of the circle (x, 0, r) from the peer, as a client sends it; the server's yes or no.
@@ -51,7 +240,7 @@ namespace Architect.Tests
         [Fact]
         public void Rules_WhoIsAllowedAndWhereTheyMayBuild()
         {
-            StartServer();
+            using var server = new InProcess();
             ServerPlugin.EnabledItems.Value = "Bjorn, steam_76561190000000001";
             Assert.True(Rules.Enabled(false, "bjorn", ""));
             Assert.True(Rules.Enabled(false, "Other", "Steam_76561190000000001"));
@@ -95,7 +284,7 @@ namespace Architect.Tests
         [Fact]
         public void Validation_DismantleChecksAndTheRateLimit()
         {
-            StartServer();
+            using var server = new InProcess();
             ServerPlugin.Areas.Value = "";
             Rules.Read();
             ServerPlugin.EnabledItems.Value = "";

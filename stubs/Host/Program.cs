@@ -59,12 +59,14 @@ namespace Host
                 Out("message: " + t);
                 if (MessageHud.instance != null && MessageHud.instance.m_lastCenter == t) centreTime = Time.time;
             };
-            Out("host: game root " + Paths.GameRootPath + ", session " + HostWorld.SessionID + ", player " + HostWorld.PlayerID);
+            Out("host: game root " + Paths.GameRootPath + ", session " + (serverPort > 0 ? HostNet.ServerSessionID : HostWorld.SessionID) + ", player " + HostWorld.PlayerID);
             HostWorld.BuildPrefabs();
             HostWorld.AddWords();
             LoadPlugins("RecipeGate", "Architect");
             if (serverPort > 0) StartServer(); else StartSession();
-            using (TextReader input = script != null ? new StreamReader(script) : System.Console.In)
+            // A server reads its standard input on a thread of its own (NextLine): a reader of its own, so that closing it
+            // at the end does not wait for that thread.
+            using (TextReader input = script != null ? new StreamReader(script) : serverPort > 0 ? new StreamReader(System.Console.OpenStandardInput()) : System.Console.In)
                 for (string line; (line = NextLine(input)) != null;)
                 {
                     string cmd = StripComment(line);
@@ -159,8 +161,8 @@ namespace Host
             Player p = Player.m_localPlayer;
             if (p != null)
             {
-                bool attack = Input.GetMouseButtonDown(0) || attackNext, secondary = Input.GetMouseButtonDown(1);
-                p.SetControls(Vector3.zero, attack, attack, secondary, secondary, Input.GetKey(KeyCode.LeftShift));
+                // The game's player controller turns the keys and mouse into the character's controls.
+                p.GetComponent<PlayerController>()?.HostControls(attackNext);
                 attackNext = false;
             }
             AimView();
@@ -253,7 +255,7 @@ namespace Host
                 case "put": Put(p, a[1], int.Parse(a[2], C)); break;
                 case "ground": Out("ground at (" + a[1] + ", " + a[2] + "): " + Ground(F(a[1]), F(a[2]))); break;
                 case "level": Level(F(a[1]), F(a[2]), F(a[3]), F(a[4])); break;
-                case "destroy": DestroyAt(Vec(a, 1)); break;
+                case "destroy": DestroyAt(Vec(a, 1), a.Length > 4 ? F(a[4]) : 1e9f); break;
                 case "relog": Relog(); break;
                 case "lang":
                     Localization.HostSetLanguage(a[1]);
@@ -264,7 +266,8 @@ namespace Host
                     Object.Destroy(manager);
                     Frame();
                     HostNet.Close();
-                    ShowScreen();   // what the player sees once the plug-ins are gone
+                    Frame();
+                    ShowScreen();   // what the player sees on the next frame, the plug-ins gone
                     Out("plug-ins unloaded; bye");
                     return false;
                 default: Out("error: unknown verb '" + a[0] + "'"); break;
@@ -428,6 +431,8 @@ namespace Host
                 Out("player " + p.GetPlayerName() + " at " + V(p.transform.position) + " yaw " + N(p.transform.eulerAngles.y)
                     + ", holding " + (item != null ? Loc(item.m_shared.m_name) : "nothing") + (p.InPlaceMode() ? ", place mode" : ""));
             }
+            if (GameCamera.instance != null)
+                Out("camera distance " + N(GameCamera.instance.m_distance) + ", cursor " + (ZCursor.IsVisible && Cursor.lockState == CursorLockMode.None ? "free" : "locked"));
             if (Menu.IsVisible()) Out("menu open");
             if (InventoryGui.IsVisible()) Out("inventory window open");
             if (TextInput.IsVisible()) Out("text input: " + Loc(TextInput.instance.m_topic));
@@ -529,6 +534,10 @@ namespace Host
                 if (v.GetComponent<Container>() is Container ch && ch.GetInventory() != null) line += " items " + ch.GetInventory().NrOfItems();
                 if (v.GetComponent<Player>() is Player pl) line += " player \"" + pl.GetPlayerName() + "\"";
                 foreach (string k in ZdoKeys()) if (ZdoValue(z, k) is string val) line += " " + k + "=" + val;
+                // Its look: the child objects with a shown model (a plain piece shows its "model").
+                var looks = new List<string>();
+                foreach (Transform t in v.transform) if (t.GetComponentsInChildren<Renderer>().Any(r => r.enabled)) looks.Add(t.name);
+                if (looks.Count > 0) line += " shows " + string.Join(", ", looks);
                 Out("  " + line);
                 shown++;
             }
@@ -587,18 +596,19 @@ namespace Host
             Out("levelled r " + N(r) + " at (" + N(x) + ", " + N(z) + ") to " + N(h) + "; ground there " + Ground(x, z));
         }
 
-        // The piece nearest the point takes a deadly hit (WearNTear.Damage → RPC to its owner → Destroy).
-        static void DestroyAt(Vector3 at)
+        // The piece nearest the point takes a deadly hit, or one of the given damage (WearNTear.Damage → RPC to its
+        // owner → Destroy when its health is gone).
+        static void DestroyAt(Vector3 at, float damage)
         {
             Piece piece = Object.FindObjectsOfType<Piece>().Where(Placed)
                 .OrderBy(x => Vector3.Distance(x.transform.position, at)).FirstOrDefault();
             if (piece == null || Vector3.Distance(piece.transform.position, at) > 2f) { Out("no piece near " + V(at)); return; }
             string what = Utils.GetPrefabName(piece.gameObject) + " at " + V(piece.transform.position);
             var wear = piece.GetComponent<WearNTear>();
-            if (wear != null) wear.Damage(new HitData { m_point = at, m_damage = new HitData.DamageTypes { m_damage = 1e9f } });
+            if (wear != null) wear.Damage(new HitData { m_point = at, m_damage = new HitData.DamageTypes { m_damage = damage } });
             else ZNetScene.instance.Destroy(piece.gameObject);
             Frame();
-            Out(piece == null ? "destroyed " + what : "still standing: " + what);
+            Out(piece == null ? "destroyed " + what : "still standing: " + what + (wear != null ? ", health " + N(wear.GetHealthPercentage() * 100f) + "%" : ""));
         }
 
         // The player leaves the world (its character goes, the scene is unloaded) and joins again: the scene comes
@@ -615,6 +625,8 @@ namespace Host
             Frame();
             HostWorld.Enter(HostWorld.SessionID, connectPort == 0);
             HostNet.Join();
+            // As the game's respawn: the player comes in once the objects around the spawn point are in the scene.
+            for (int i = 0; i < 300 && !ZNetScene.instance.IsAreaReady(pos); i++) Frame();
             HostWorld.SpawnPlayer(PlayerName, pos, yaw, items, equip);
             Frames(2);
             Out("relogged: " + Object.FindObjectsOfType<ZNetView>().Count(v => v.IsValid()) + " objects in the scene");

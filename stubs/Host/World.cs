@@ -19,8 +19,10 @@ namespace Host
         static GameObject root, playerPrefab;
         static PieceTable hammerTable, hoeTable;
 
-        // Generated ground: a gentle slope with hills, above the sea level (30).
-        public static float Height(float x, float z) => 34f + 2f * Mathf.Sin(x * 0.12f) * Mathf.Cos(z * 0.09f) + 0.02f * x;
+        // Generated ground: the spawn island, a gentle slope with hills above the sea level (30) that sinks under the
+        // sea beyond 96 m from the origin (outside the loaded zones).
+        public static float Height(float x, float z) => 34f + 2f * Mathf.Sin(x * 0.12f) * Mathf.Cos(z * 0.09f) + 0.02f * x
+            - 0.5f * Mathf.Max(0f, Mathf.Sqrt(x * x + z * z) - 96f);
 
         static readonly Color WoodColor = new Color(0.55f, 0.35f, 0.2f, 1f), StoneColor = new Color(0.5f, 0.5f, 0.5f, 1f);
 
@@ -71,6 +73,8 @@ namespace Host
         {
             Color color = mat == WearNTear.MaterialType.Stone ? StoneColor : WoodColor;
             var go = Prefab(name, "piece", true, size, new Vector3(0f, size.y * 0.5f, 0f), color);
+            // The game's wooden pieces share its "woodwall" material.
+            if (mat == WearNTear.MaterialType.Wood) go.GetComponentInChildren<MeshRenderer>(true).sharedMaterial.name = "woodwall";
             var p = go.AddComponent<Piece>();
             p.m_name = token;
             p.m_category = cat;
@@ -141,6 +145,8 @@ namespace Host
             var bed = MakePiece("bed", "$piece_bed", Piece.PieceCategory.Furniture, new Vector3(1f, 0.5f, 2f), W, station, (wood, 8));
             bed.m_comfort = 1;
             bed.m_comfortGroup = Piece.ComfortGroup.Bed;
+            // A material pile: its whole cost comes back when it is torn down.
+            MakePiece("wood_stack", "$piece_woodstack", Piece.PieceCategory.Misc, new Vector3(2f, 1f, 1f), W, station, (wood, 10));
             var ward = MakePiece("guard_stone", "$piece_guardstone", Piece.PieceCategory.Misc, new Vector3(0.6f, 1.6f, 0.6f), S, station, (fine, 5), (stone, 5));
             ward.gameObject.AddComponent<PrivateArea>().m_radius = 32f;
             // Its area marker: a CircleProjector (hidden until shown) laying small segments, without colliders, on the ground.
@@ -187,7 +193,7 @@ namespace Host
                 ("piece_repair", "Repair", "Reparar"), ("piece_workbench", "Workbench", "Bancada de trabalho"), ("piece_chestwood", "Chest", "Baú"),
                 ("piece_woodfloor", "Wood floor 2x2", "Piso de madeira 2x2"), ("piece_woodwall", "Wood wall", "Parede de madeira"),
                 ("piece_woodroof", "Wood roof", "Telhado de madeira"), ("piece_woodbeam", "Wood beam 2m", "Viga de madeira 2m"),
-                ("piece_stonefloor", "Stone floor 2x2", "Piso de pedra 2x2"), ("piece_bed", "Bed", "Cama"), ("piece_guardstone", "Ward", "Pedra de guarda"),
+                ("piece_stonefloor", "Stone floor 2x2", "Piso de pedra 2x2"), ("piece_bed", "Bed", "Cama"), ("piece_woodstack", "Wood stack", "Pilha de madeira"), ("piece_guardstone", "Ward", "Pedra de guarda"),
                 ("piece_raise", "Raise ground", "Elevar terreno"), ("piece_mud_road", "Level ground", "Nivelar terreno"),
                 ("item_wood", "Wood", "Madeira"), ("item_stone", "Stone", "Pedra"), ("item_finewood", "Fine wood", "Madeira nobre"),
                 ("item_hammer", "Hammer", "Martelo"), ("item_hoe", "Hoe", "Enxada"), ("piece_use", "Use", "Usar"), ("KEY_Use", "E", "E"),
@@ -228,6 +234,8 @@ namespace Host
             Make<Game>("_Game", g => g.HostSetProfile(Profile));
             Make<ZoneSystem>("_ZoneSystem");
             Make<ClutterSystem>("_ClutterSystem");
+            // The start temple (the spawn, where building is allowed) at the origin of the island.
+            Make<Location>("StartTemple", l => { l.m_noBuild = false; l.transform.position = new Vector3(0f, Height(0f, 0f), 0f); });
             Make<Hud>("Hud");
             Make<MessageHud>("MessageHud");
             Make<Minimap>("Minimap");

@@ -27,8 +27,12 @@ public partial class Humanoid : Character
     {
         if (item == null || !GetInventory().GetAllItems().Contains(item)) return false;
         m_rightItem = item;
+        // A building tool puts the character in place mode at once, as the game does.
+        if (item.m_shared.m_buildPieces != null) SetPlaceMode(item.m_shared.m_buildPieces);
         return true;
     }
+
+    protected virtual void SetPlaceMode(PieceTable buildPieces) { }
 }
 
 public partial interface Interactable

@@ -89,6 +89,12 @@ public partial class Player : Humanoid
 
     public bool InPlaceMode() { return m_buildPieces != null; }
 
+    protected override void SetPlaceMode(PieceTable buildPieces)
+    {
+        m_buildPieces = buildPieces;
+        UpdateAvailablePiecesList();
+    }
+
     void UpdateAvailablePiecesList()
     {
         if (m_buildPieces != null) m_buildPieces.UpdateAvailable(m_knownRecipes, this, false, m_noPlacementCost);
@@ -183,10 +189,15 @@ public partial class Player : Humanoid
             return false;
         }
         PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, false, false);
+        // The player's own placement pays the cost; PlacePiece itself (also called by mods) pays nothing.
+        if (!m_noPlacementCost)
+            foreach (Piece.Requirement r in piece.m_resources)
+                if (r != null && r.m_resItem != null)
+                    GetInventory().RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.GetAmount(1));
         return true;
     }
 
-    // Spawns the networked piece (its ZNetView makes the ZDO), sets this player as creator and pays the cost.
+    // Spawns the networked piece (its ZNetView makes the ZDO) and sets this player as creator.
     // A fake placement only plays the place effect. This stand-in has no eitr, so noEitrCost changes nothing.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool fake, bool noEitrCost)
@@ -197,10 +208,6 @@ public partial class Player : Humanoid
             GameObject go = Object.Instantiate(piece.gameObject, pos, rot);
             Piece placed = go.GetComponent<Piece>();
             if (placed != null) placed.SetCreator(GetPlayerID());
-            if (!m_noPlacementCost)
-                foreach (Piece.Requirement r in piece.m_resources)
-                    if (r != null && r.m_resItem != null)
-                        GetInventory().RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.GetAmount(1));
         }
         if (piece.m_placeEffect != null) piece.m_placeEffect.Create(pos, rot);
     }

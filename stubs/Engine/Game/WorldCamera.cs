@@ -65,6 +65,21 @@ public partial class PlayerController : MonoBehaviour
 
     void Update() { m_inputAllowed = TakeInput(); }
 
+    // The game's FixedUpdate: the character's controls from the keys (W A S D walk, Shift runs) and the mouse
+    // buttons, plus an attack the host makes for the player (`place`); none of them while TakeInput refuses.
+    public void HostControls(bool attack)
+    {
+        Player p = GetComponent<Player>();
+        if (p == null) return;
+        m_inputAllowed = TakeInput();
+        if (!m_inputAllowed) { p.SetControls(Vector3.zero, false, false, false, false, false); return; }
+        Vector3 move = p.transform.forward * ((Input.GetKey(KeyCode.W) ? 1f : 0f) - (Input.GetKey(KeyCode.S) ? 1f : 0f))
+            + p.transform.right * ((Input.GetKey(KeyCode.D) ? 1f : 0f) - (Input.GetKey(KeyCode.A) ? 1f : 0f));
+        attack |= Input.GetMouseButtonDown(0);
+        bool secondary = Input.GetMouseButtonDown(1);
+        p.SetControls(move.normalized, attack, attack, secondary, secondary, Input.GetKey(KeyCode.LeftShift));
+    }
+
     // The player takes keys and mouse only while no window has focus.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     bool TakeInput() { return !UiHasFocus(); }

@@ -8,7 +8,7 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Comma = 44, Period = 46,
-        LeftBracket = 91, RightBracket = 93, I = 105, K = 107, N = 110, Q = 113,
+        LeftBracket = 91, RightBracket = 93, A = 97, D = 100, I = 105, K = 107, N = 110, Q = 113, S = 115, W = 119,
         Home = 278, PageUp = 280, PageDown = 281,
         RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
     }
