@@ -321,7 +321,7 @@ namespace Architect {
       if (InTransit) {
         foreach (string e in problems) {
           if (e.StartsWith("Ground needs preparing") || e.StartsWith("ground")
-              || e.StartsWith("missing materials:") || e.StartsWith("put a chest")) continue;
+              || e.StartsWith("missing materials:") || e.StartsWith("no material chest")) continue;
           return e;
         }
       }
