@@ -142,7 +142,7 @@ namespace Architect
                 return;
             }
             Plugin.Log.LogInfo("Build pinned at the saved location of " + blueprintData.Name + " at " + anchor + " rotation " + rotation);
-            Plugin.Avisar(blueprintData.Name + (RepairMode ? ": consertando." : ": at the saved location."));
+            Plugin.Avisar(blueprintData.Name + Text.T(RepairMode ? ": repairing." : ": at the saved location."));
         }
 
         internal static bool Aiming => ((Phase == Phase.Aiming || Phase == Phase.Pinned) && Tools.AssembleInHand()) || (Dismantle.IsActive && Plugin.ComMartelo());
@@ -582,7 +582,7 @@ namespace Architect
             {
                 var missing = new List<string>();
                 foreach (var kv in stations) if (!kv.Value) missing.Add(kv.Key);
-                Plugin.Avisar(StationsMessageRule.Create("construir", missing, Name) ?? "You can't do that");
+                Plugin.Avisar(StationsMessageRule.Create(Texto.T("construir"), missing, Name) ?? "You can't do that");
                 return;
             }
             Plugin.Instancia.StartCoroutine(Countdown());

@@ -228,7 +228,7 @@ namespace Architect
                     if (!ready) structure[station.m_name] = 0;
                 }
             }
-            string stationsMessage = StationsMessageRule.Create("construir",
+            string stationsMessage = StationsMessageRule.Create(Texto.T("construir"),
                                                                 structure.Keys,
                                                                 Name);
             if (stationsMessage != null && !InTransit) foundProblems.Add(stationsMessage);

@@ -206,6 +206,7 @@ namespace Architect
             Plugin.Avisar(current.Repair ? Text.T("Repair done.") : Text.T("Update done."));
             ForgetTerrainUp();
             PlanUpgrade.EndFromBench(current.Workbench);
+            BenchRequest.CancelAssemblyLink();
             record = null;
             lastBudget = null;
             Release();

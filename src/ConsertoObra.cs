@@ -95,7 +95,7 @@ namespace Architect
             {
                 Plugin.Avisar("Esta bancada ainda não tem uma obra registrada para reparar."); return;
             }
-            VanillaConfirmation.Open("Reparar as peças existentes de " + r.Nome + "? Peças ausentes não serão reconstruídas.",
+            VanillaConfirmation.Open(Texto.T("Reparar as peças existentes de " + r.Nome + "? Peças ausentes não serão reconstruídas."),
                 () =>
                 {
                     // State is checked again because another operation may have started, or the
@@ -150,7 +150,7 @@ namespace Architect
                     // Yields every 100 records even when the budget is not exhausted.
                     if (++contadas % 100 == 0) yield return null;
                 }
-                Plugin.Avisar("Obra reparada: " + total + " peças.");
+                Plugin.Avisar(Texto.T("Obra reparada: " + total + " peças."));
                 Net.Register("reparo pela bancada: " + total + " peças de " + r.Nome);
             }
             finally

@@ -58,7 +58,7 @@ namespace Architect
             }
             List<string> absent = Absent(pieces, (key, pos) =>
                 CraftingStation.HaveBuildStationInRange(key, BuildBench.Available() ? BuildBench.Active.transform.position : pos) != null);
-            return StationsMessageRule.Create("desconstruir", absent, name);
+            return StationsMessageRule.Create(Texto.T("desconstruir"), absent, name);
         }
     }
 }

@@ -62,6 +62,7 @@ namespace Architect.Tests
             string[] built = done.Split('\n').Where(l => l.StartsWith("  wood")).ToArray();
             Assert.Contains("upgrade casaB: removed 1, placed 7", done);
             Assert.Contains("Update done.", done);
+            Assert.DoesNotContain("architect_pedido_tipo=\"montar\"", done);   // the bench's request ends with the upgrade
             Assert.DoesNotContain("woodwall (2, 34.02, -7)", done);
             Assert.Equal(6, built.Count(l => l.Contains("architect_upgrade_tx")));
             Assert.Equal(11, built.Count(l => !l.Contains("architect_upgrade_tx")));
