@@ -82,12 +82,15 @@ namespace Architect {
     internal static AgendaObra.Tarefa CurrentTask() {
       // Only a pinned build can be saved; the name loses the " (to be moved)" suffix.
       if (blueprintData == null || Phase != Phase.Pinned) return null;
-      return new AgendaObra.Tarefa {
+      AgendaObra.Tarefa t = new AgendaObra.Tarefa {
         Tipo = InTransit ? "mover" : "montar",
         Nome = blueprintData.Name.Replace(" (to be moved)", ""),
         Arquivo = blueprintData.File,
         Ponto = anchor, Giro = rotation
       };
+      // A move keeps where its original stands, from the move's own state.
+      if (InTransit) t.TemOrigem = Transit.Origin(blueprintData.File, out t.Ox, out t.Oz, out t.Reset);
+      return t;
     }
 
     /// <summary>

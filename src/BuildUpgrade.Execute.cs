@@ -64,7 +64,8 @@ namespace Architect
             // now, with places for the leftover chests.
             CollectBoxes(true);
             yield return null;
-            yield return PlanRecycling();
+            var recycling = PlanRecycling();
+            while (recycling.MoveNext()) yield return recycling.Current;
             foreach (var c in boxes)
                 if (Changed(c)) { LogChanged(); throw new InvalidOperationException("A chest changed during the check. Nothing was consumed."); }
 
@@ -191,7 +192,8 @@ namespace Architect
             record.phase = "store";
             Save();
             label = "Storing";
-            yield return StoreBalance();
+            var storing = StoreBalance();
+            while (storing.MoveNext()) yield return storing.Current;
 
             // What was put off waits at the bench for furnishing.
             if (current.PendingItems.Count > 0)

@@ -13,11 +13,11 @@ namespace Architect
         internal static bool Ready => mesh != null && mesh.Pronta && !mesh.Falhou;
 
         /// <summary>
-        /// A local host needs the reset tool in hand. Otherwise it needs IslandRule 1 with the
-        /// hammer.
+        /// A local host needs the reset tool in hand, or a dismantle that may offer the reset and
+        /// that reset. Otherwise it needs IslandRule 1 with the hammer.
         /// </summary>
         private static bool Needed()
-            => Net.Local ? Tools.ResetInHand()
+            => Net.Local ? Tools.ResetInHand() || Dismantle.Busy || TerrainResetAdmin.Busy
             : Net.IslandRule == 1 && Plugin.ComMartelo();
 
         internal static void Update()

@@ -39,6 +39,18 @@ namespace Architect.Tests
             Assert.Contains("Wood x30 [Wood]", After(o, "inventory\n"));   // 100 less the bench and the chest
         }
 
+        // J28 after J8: the terrain reset offered at the end of a dismantle is accepted, the Reset tool never in hand.
+        [Fact]
+        public void Dismantle_OfferedTerrainResetRestoresTheGround()
+        {
+            using var host = new HostRun();
+            string o = host.Run("level 9 8 4 37\n" + Linked + "wait 6\nscreen\nbutton Yes\nwait 3\nground 9 8\n");
+            Assert.Contains("text: Reset the area's terrain (2 m) too?", After(o, "wait 6"));
+            string reset = o.Substring(o.LastIndexOf("> button Yes"));
+            Assert.Contains("Ground restored to natural.", reset);
+            Assert.Contains("ground at (9, 8): 35.51", reset);   // the host's natural ground there, not the raised 37
+        }
+
         // J9: the eyedropper picks a build, Copy blueprint asks for a name; the same name twice gives a second,
         // numbered file; the blueprint list offers both and loads the copy.
         [Fact]

@@ -50,6 +50,23 @@ namespace Architect.Tests
             Assert.Contains("Casa movida (a ser movida).estado.concluida-", string.Join("|", Directory.GetFiles(Moves(host))));
         }
 
+        // J27 from the schedule: the stored move, fixed 40 m west and added to the bench's schedule, is run; the
+        // routine takes the original off its spot, then builds the house at the destination.
+        [Fact]
+        public void Move_RunFromTheScheduleTakesTheOriginalOffThenBuilds()
+        {
+            using var host = new HostRun();
+            string o = host.Run(House + Store + "goto -20 35 -6\nselect Architect: Build\nframes 10\nbutton Preview\nframes 5\n"
+                + "aim -30 34.3 0\nframes 5\nclick left\nframes 30\ngoto -9 32.1 -1\nuse -9 32.06 1\nbutton Build | schedule\n"
+                + "button Add marked build: Casa movida\nuse -9 32.06 1\nbutton Build | schedule\n"
+                + "button [  ]  Move Casa movida (-30, 0)\nbutton Run (1)\nwait 30\nworld\n");
+            string run = After(o, "button Run (1)");
+            Assert.Contains("original of Casa movida (a ser movida) removed before building", run);
+            Assert.Contains("Casa movida: finished.", run);
+            Assert.Matches(@"wood_roof \(-30\.0\d, 36\.49, 0\.0\d\)", run);
+            Assert.DoesNotContain("(10, 35", After(run, "world"));
+        }
+
         // J27, giving up: the same area sent to move again asks to cancel the stored move; the original is
         // unmarked and its files archived.
         [Fact]

@@ -108,6 +108,23 @@ namespace Architect.Tests
             Assert.Contains("still standing: woodwall at (1, 34.02, -10), health 99%", o);
         }
 
+        // J24 refused: casaC lays stone where house A has its floor at (1, 1), lacks its east wall at z 1 and adds a
+        // floor outside; a chest of wood stands on the replaced floor with no safe ground for it; Yes at the bench is refused with a notice, nothing consumed, and the
+        // bench's actions open again.
+        [Fact]
+        public void J24_RefusedUpgradeNotifiesAndReleasesTheBench()
+        {
+            using var host = new HostRun();
+            string setup = Setup(host, 60);
+            File.WriteAllText(host.File_("BepInEx/config/PlanBuild/blueprints/casaC.blueprint"), "#Name:casaC\n#Pieces\n"
+                + A.Replace("wood_floor;Building;1;0;1;", "stone_floor_2x2;Building;1;0;1;") + Floor(1, -3));
+            string o = host.Run(setup + "place Chest 1 34.02 -6.6 0\nuse 1 34.02 -6.6\nput Wood 5\nkey Tab\ngoto 5 34 -8\n"
+                + Upgrade.Replace("casaB", "casaC").Replace("12 pieces", "13 pieces") + "frames 60\nuse 7 34 -8\nframes 5\nscreen\nquit\n");
+            string refused = After(o, "> button Yes");
+            Assert.Contains("message: No safe ground loaded for all leftover chests. Nothing was consumed.", refused);
+            Assert.Contains("text: Construction bench", After(refused, "> screen"));
+        }
+
         static Piece At(string name, float x)
         {
             var p = new GameObject(name).AddComponent<Piece>();
