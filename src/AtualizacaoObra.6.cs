@@ -8,7 +8,7 @@ using UnityEngine.UI;
 
 namespace Architect;
 
-internal static partial class AtualizacaoObra
+internal static partial class BuildUpgrade
 {
     /// <summary>
     /// C# forbids a yield inside a try with a catch, so this steps Conferir by hand to catch each
@@ -34,7 +34,7 @@ internal static partial class AtualizacaoObra
 
             // Runs on normal end and after an exception alike, so conferindo and Dono are always
             // reset.
-            if (!avancou) { conferindo = false; Dono.Usar(null); yield break; }
+            if (!avancou) { verifying = false; Owner.Use(null); yield break; }
             yield return atual;
         }
     }
@@ -43,38 +43,38 @@ internal static partial class AtualizacaoObra
     {
         Vector3 centro = mesa.transform.position;
 
-        List<Piece> origem = PecasDaArea(FormaSelecao.Nova(0, centro.x, centro.z, 50f, 0f, 0f));
+        List<Piece> origem = AreaPieces(SelectionShape.NewItem(0, centro.x, centro.z, 50f, 0f, 0f));
         if (origem.Count == 0)
         {
-            Plugin.Avisar("Nenhuma peça sua dentro da área.");
+            Plugin.Avisar(Texto.T("Nenhuma peça sua dentro da área."));
             yield break;
         }
 
-        Alinhamento escolhido = new Alinhamento();
-        IEnumerator reconhecer = Reconhecer(origem, null, null, escolhido);
+        Alignment escolhido = new Alignment();
+        IEnumerator reconhecer = Recognize(origem, null, null, escolhido);
         while (reconhecer.MoveNext()) yield return reconhecer.Current;
-        if (escolhido.Planta == null)
+        if (escolhido.BlueprintData == null)
         {
-            Plugin.Avisar("Não foi possível confirmar um alinhamento único com a obra existente.");
+            Plugin.Avisar(Texto.T("Não foi possível confirmar um alinhamento único com a obra existente."));
             yield break;
         }
 
-        Planta planta = escolhido.Planta;
-        planta.Posicionar(escolhido.Ancora, escolhido.Giro);
+        BlueprintData planta = escolhido.BlueprintData;
+        planta.Position(escolhido.Anchor, escolhido.Rotation);
 
-        RegraUpgradeDiferencial.Resultado desenho = RegraUpgradeDiferencial.Comparar(
-            Pontos(origem), planta.Pecas.Select(pc => Ponto(pc.Nome, pc.Pos, pc.Rot)).ToList());
-        HashSet<int> desenhar = new HashSet<int>(desenho.Adicionar);
+        DifferentialUpgradeRule.Result desenho = DifferentialUpgradeRule.Compare(
+            Points(origem), planta.Pieces.Select(pc => Point(pc.Name, pc.Pos, pc.Rot)).ToList());
+        HashSet<int> desenhar = new HashSet<int>(desenho.Add);
 
-        List<Peca> estruturais = new List<Peca>();
-        List<Peca> decoracao = new List<Peca>();
-        List<Peca> faltando = new List<Peca>();
-        List<Peca> penduradas = new List<Peca>();
+        List<BlueprintPart> estruturais = new List<BlueprintPart>();
+        List<BlueprintPart> decoracao = new List<BlueprintPart>();
+        List<BlueprintPart> faltando = new List<BlueprintPart>();
+        List<BlueprintPart> penduradas = new List<BlueprintPart>();
         int faltamEstrutura = 0;
-        for (int i = 0; i < planta.Pecas.Count; i++)
+        for (int i = 0; i < planta.Pieces.Count; i++)
         {
-            Peca peca = planta.Pecas[i];
-            bool estrutural = Estrutural(peca);
+            BlueprintPart peca = planta.Pieces[i];
+            bool estrutural = Structural(peca);
             if (!desenhar.Contains(i))
             {
                 (estrutural ? estruturais : decoracao).Add(peca);
@@ -86,32 +86,32 @@ internal static partial class AtualizacaoObra
         }
 
         // Indices past the end of origem are skipped.
-        List<Piece> retiradas = desenho.Retirar.Where(i => i < origem.Count).Select(i => origem[i]).ToList();
+        List<Piece> retiradas = desenho.TakeOut.Where(i => i < origem.Count).Select(i => origem[i]).ToList();
 
         int rodadas = 0;
         // Iterates over a copy because matching pieces are removed from faltando. A missing piece
         // that overlaps one marked for removal is dropped.
-        foreach (Peca peca in faltando.ToList())
+        foreach (BlueprintPart peca in faltando.ToList())
         {
-            List<Peca> um = new List<Peca> { peca };
-            if (retiradas.Any(p => Obra.InterfereCom(p, um))) faltando.Remove(peca);
+            List<BlueprintPart> um = new List<BlueprintPart> { peca };
+            if (retiradas.Any(p => Build.InterferesWith(p, um))) faltando.Remove(peca);
             // The counter is shared with the later loop, so the coroutine gives up a frame every
             // 16 overlap checks in total.
             if (++rodadas % 16 == 0) yield return null;
         }
 
-        Plugin.Log.LogInfo($"Conferir obra {planta.Nome}: {desenho.Manter.Count} de {planta.Pecas.Count} no lugar; faltam {faltamEstrutura} de estrutura e {faltando.Count} de decoração.");
-        if (!RegraConfortoPendente.EstruturaInteira(estruturais.Count, estruturais.Count + faltamEstrutura))
+        Plugin.Log.LogInfo($"Conferir obra {planta.Name}: {desenho.Keep.Count} de {planta.Pieces.Count} no lugar; faltam {faltamEstrutura} de estrutura e {faltando.Count} de decoração.");
+        if (!PendingComfortRule.WholeStructure(estruturais.Count, estruturais.Count + faltamEstrutura))
         {
-            Plugin.Avisar("Essa blueprint já está completa.");
+            Plugin.Avisar(Texto.T("Essa blueprint já está completa."));
             yield break;
         }
 
-        ConsertoObra.Registrar(mesa, planta.Nome, planta.Pecas);
-        foreach (Peca peca in penduradas.ToList())
+        ConsertoObra.Registrar(mesa, planta.Name, planta.Pieces);
+        foreach (BlueprintPart peca in penduradas.ToList())
         {
-            List<Peca> um = new List<Peca> { peca };
-            if (retiradas.Any(p => Obra.InterfereCom(p, um))) penduradas.Remove(peca);
+            List<BlueprintPart> um = new List<BlueprintPart> { peca };
+            if (retiradas.Any(p => Build.InterferesWith(p, um))) penduradas.Remove(peca);
             if (++rodadas % 16 == 0) yield return null;
         }
 
@@ -119,7 +119,7 @@ internal static partial class AtualizacaoObra
         faltando.InsertRange(0, penduradas);
         if (faltando.Count == 0)
         {
-            Plugin.Avisar("Essa blueprint já está completa.");
+            Plugin.Avisar(Texto.T("Essa blueprint já está completa."));
             yield break;
         }
 
@@ -127,6 +127,6 @@ internal static partial class AtualizacaoObra
         // Example: a largest |x| of 4 and a largest |z| of 3 give sqrt(16 + 9) + 1 = 6.
         float alcance = new Vector2(Mathf.Max(Mathf.Abs(forma.min.x), Mathf.Abs(forma.max.x)),
             Mathf.Max(Mathf.Abs(forma.min.z), Mathf.Abs(forma.max.z))).magnitude + 1f;
-        ConfortoPendente.Gravar(planta.Nome, escolhido.Ancora, alcance, estruturais, faltando, decoracao);
+        PendingComfort.Save(planta.Name, escolhido.Anchor, alcance, estruturais, faltando, decoracao);
     }
 }

@@ -110,7 +110,7 @@ internal static class BuildBenchMenu {
 			Prepare();
 			workbench = p;
 			if (Build.Phase == Phase.Pinned && !Assembly) Build.SwapBench(p);
-			if (Build.Phase == Phase.TurnedOff || Assembly) BuildBench.Active = p;
+			if (Build.Phase == Phase.Idle || Assembly) BuildBench.Active = p;
 			window.transform.SetAsLastSibling(); window.SetActive(true); Read(); next = Time.unscaledTime + 0.5f;
 		} catch (Exception e) {
 			Close();
@@ -150,9 +150,9 @@ internal static class BuildBenchMenu {
 			|| !Assembly && upgrade && !upgradeReady && Build.Phase == Phase.TurnedOff);
 		Label(buttons[0], prepared || upgradeReady ? "Ground\nprepared" : "Preparar\nterreno");
 		buttons[1].interactable = free && (Assembly && Build.ReadyToBuild()
-			|| !Assembly && upgrade && upgradeReady && Build.Phase == Phase.TurnedOff || dismantle && Build.Phase == Phase.TurnedOff);
+			|| !Assembly && upgrade && upgradeReady && Build.Phase == Phase.Idle || dismantle && Build.Phase == Phase.TurnedOff);
 		Label(buttons[1], dismantle ? "Dismantle" : upgrade && !Assembly ? "Atualizar\nobra" : "Construir\nobra");
-		buttons[2].interactable = free && Build.Phase == Phase.TurnedOff && !CopyBlueprint.IsActive && !Dismantle.IsActive;
+		buttons[2].interactable = free && Build.Phase == Phase.Idle && !CopyBlueprint.IsActive && !Dismantle.IsActive;
 		Label(buttons[2], "Furnish");
 		buttons[5].interactable = free;
 		Label(buttons[5], "Build\nschedule");
@@ -201,7 +201,7 @@ internal static class BuildBenchMenu {
 			// Only a copy request is cleared. Ownership is claimed before the ZDO is written.
 			if (viewRequest == "copiar" && viewPending != null) { viewPending.ClaimOwnership(); viewPending.GetZDO().Set("architect_pedido_tipo", ""); }
 			// An idle build or one under construction is left as it is.
-			if (Build.Phase != Phase.TurnedOff && Build.Phase != Phase.Constructing) Build.CancelOnSwitchFunction();
+			if (Build.Phase != Phase.Idle && Build.Phase != Phase.Constructing) Build.CancelOnSwitchFunction();
 			BenchRequest.CancelAllLinks(); if (VistaCima.Aberto) VistaCima.Fechar(); Picker.Clear(); BuildBench.Active = p; Plugin.Avisar(Text.T("All cancelled."));
 		}, () => {});
 	}

@@ -297,7 +297,7 @@ namespace Architect
             }
             verifying = true;
             Owner.Use(workbench);
-            Plugin.Instancia.StartCoroutine(CheckProtected(workbench));
+            Plugin.Instancia.StartCoroutine(ConferirProtegido(workbench));
         }
 
         static Dictionary<string, int> CopyTally(Dictionary<string, int> a) => new Dictionary<string, int>(a);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Braretec;
 using HarmonyLib;
 using UnityEngine;
 

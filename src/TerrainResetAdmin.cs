@@ -48,7 +48,7 @@ namespace Architect {
     internal static void Close() { resetVersion++; if (working) cancel = true; if (isActive) Ring.Hide(); isActive = false; }
 
     static bool Interrupted() { return cancel || Player.m_localPlayer == null || Player.m_localPlayer.IsDead(); }
-    static bool OtherOperation() { return Build.BusyWithoutReset || Build.Phase != Phase.TurnedOff || Dismantle.IsActive || Dismantle.Busy || BuildUpgrade.Busy || PendingComfort.Busy || ConsertoObra.Ocupada || Transit.IsBusy || Transit.ChoosingReset; }
+    static bool OtherOperation() { return Build.BusyWithoutReset || Build.Phase != Phase.Idle || Dismantle.IsActive || Dismantle.Busy || BuildUpgrade.Busy || PendingComfort.Busy || ConsertoObra.Ocupada || Transit.IsBusy || Transit.ChoosingReset; }
 
     static bool LoadedArea(Vector3 c, float r) {
       if (ZNetScene.instance == null) return false;

@@ -153,35 +153,42 @@ namespace Architect.Tests
                 + "wait 3\nworld\ninventory -6 35 3\ninventory\n");
             string end = After(o, "world");
             Assert.Contains("stopping the build; the material of the missing pieces goes back to the chest", o);
-            int placed = Regex.Matches(end, @"  (wood_floor|wood_beam) \(0, ").Count;
-            Assert.InRange(placed, 0, 60);
+            // The stop lands as the build starts, paid and before its first piece: all 61 pieces are refunded.
+            Assert.Equal(0, Regex.Matches(end, @"  (wood_floor|wood_beam) \(0, ").Count);
             Assert.DoesNotContain("wood_stack", end);             // the pile was taken
             string chest = After(end, "inventory -6 35 3");
             int wood = Regex.Matches(chest.Substring(0, chest.IndexOf("> inventory\n")), @"Wood x(\d+) \[Wood\]").Sum(m => int.Parse(m.Groups[1].Value));
-            Assert.Equal(55 + 10 - placed, wood);
+            Assert.Equal(55 + 10, wood);
             Assert.Contains("Wood x15 [Wood]", After(end, "inventory\n"));   // 100 − bench, chest, stack, 55
         }
 
-        // J11: the material list shows the stone the pinned build's ground lacks; Ctrl+I hides it (and remembers it in the state
-        // folder) and shows it again; while building, the progress panel counts the pieces.
+        // J11: the material list shows the stone the pinned build's ground lacks; Ctrl+I hides it, which the state folder
+        // remembers across a relog and into the next session, where Ctrl+I shows it again; while building, the progress
+        // panel counts the pieces.
         [Fact]
         public void Hud_MaterialListTogglesAndProgressCountsPieces()
         {
             using var host = new HostRun();
             Write(host, Plans + "Pilar.blueprint", Pillar());
             string toggle = "hold LeftControl\nkey I\nrelease LeftControl\n";
-            string o = host.Run(Site + "use -6 35 3\nput Wood 70\nkey Tab\n" + Pin + "screen\n" + toggle + "screen\n" + toggle + "screen\n"
+            string o = host.Run(Site + "use -6 35 3\nput Wood 70\nkey Tab\n" + Pin + "screen\n" + toggle + "screen\nrelog\nframes 60\nscreen\n"
                 + "goto -5 35 1\nuse -6 35 3\n" + Stone + "key Tab\n" + Prepare + "use -4 35 3\nframes 5\nbutton Build\nframes 5\nbutton Yes\nwait 3\n"
                 + Repeat("frames 2\nscreen\n", 60) + "wait 3\n");
             string[] s = o.Split("> screen");
             Assert.Contains("gui label: Build: Pilar", s[1]);
             Assert.Matches(@"gui label: Stone\n(.*\n)*gui label: × \d+", s[1]);
             Assert.DoesNotContain("gui label", s[2]);
-            Assert.Contains("gui label: Build: Pilar", s[3]);
+            Assert.Contains("saved area of Pilar restored", s[2]);   // after the relog the build is pinned again, its list hidden
+            Assert.DoesNotContain("gui label: Build: Pilar", s[3]);
             Assert.Contains("Build completed", o);
             string progress = string.Join("", s.Skip(4));
             Assert.Contains("gui label: Building", progress);
             Assert.Matches(@"gui label: [1-9]\d* / 61 pieces", progress);
+            Assert.True(File.Exists(host.File_("Architect/lista-oculta.txt")));
+            string next = host.Run(Site + Pin + "screen\n" + toggle + "screen\n");
+            string[] n = next.Split("> screen");
+            Assert.DoesNotContain("gui label: Build: Pilar", n[1]);
+            Assert.Contains("gui label: Build: Pilar", n[2]);
             Assert.False(File.Exists(host.File_("Architect/lista-oculta.txt")));
         }
 

@@ -52,7 +52,7 @@ namespace Architect.Tests
             Assert.DoesNotContain("text: Construction bench", After(o, "screen", 1));
             Assert.DoesNotContain("text: Construction bench", After(o, "screen", 2));
             Assert.DoesNotContain("menu open", After(o, "screen", 2));   // the same Esc does not open the game menu
-            Assert.Contains("None of your pieces are inside the area.", After(o, "button Furnish", 0));
+            Assert.Contains("None of your pieces are in the area.", After(o, "button Furnish", 0));
             Assert.Contains("Work schedule is empty.", After(o, "screen", 3));
             Assert.Contains("All cancelled.", After(o, "button Yes", 0));
             Assert.Contains("Click a piece of the build.", After(o, "button Select | build", 0));
@@ -78,7 +78,7 @@ namespace Architect.Tests
             Assert.Equal(2, After(o, "world", 0).Split('\n').Count(l => l.Contains("wood_floor (")));
             Assert.Equal(2, After(o, "world", 0).Split('\n').Count(l => l.Contains("woodwall (")));
             int stones = After(o, "inventory", 0).Split('\n').Where(l => l.Contains("Stone x")).Sum(l => int.Parse(l.Split('x')[1].Split(' ')[0]));
-            Assert.InRange(stones, 1, 99);
+            Assert.Equal(85, stones);   // 100 less the 15 that the ground took
         }
 
         // J22: fixed builds are added from the bench, listed with their state, marked, kept across a relog; Run and Stop.

@@ -97,7 +97,7 @@ namespace Architect.Tests
                 + "destroy 1 35 -10 40\nuse 7 34 -8\nbutton Repair | build\nbutton Yes\nframes 30\ndestroy 1 35 -10 1\nquit\n");
             Assert.Contains("destroyed woodwall at (-2, 34.02, -9)", o);
             // The bench checks the build against its blueprint, records it and lists the missing wall, then places it.
-            Assert.Contains("Check build casaA: 11 of 12 in place; missing 1 of structure", o);
+            Assert.Contains("Conferir obra casaA: 11 de 12 no lugar; faltam 1 de estrutura", o);
             Assert.Single(Directory.GetFiles(host.File_("Architect"), "manutencao-*.json"));
             Assert.Contains("mobiliar casaA: 1/1 placed", o);
             Assert.Matches(@"woodwall \(-2, 34.02, -9\) yaw 90.\d+ creator 5001", o);
