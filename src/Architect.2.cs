@@ -57,7 +57,7 @@ namespace Architect
             // In-range means the game found a build station of that name near the piece's
             // position.
             var ausentes = Ausentes(pecas, (chave, pos) => CraftingStation.HaveBuildStationInRange(chave, pos) != null);
-            return RegraMensagemEstacoes.Criar("desconstruir", ausentes, nome);
+            return StationsMessageRule.Create("desconstruir", ausentes, nome);
         }
     }
 

@@ -70,7 +70,7 @@ namespace Architect
             try
             {
                 Directory.CreateDirectory(BlueprintData.StateFolder);
-                RegraAcoesArquivo.Gravar(arquivo, json.Result, arquivo + ".bak");
+                FileActionsRule.Save(arquivo, json.Result, arquivo + ".bak");
             }
             catch (Exception e) { Plugin.Log.LogWarning("Registro de manutenção: " + e.Message); }
         }

@@ -174,17 +174,17 @@ namespace Architect.Tests
         }
 
         [Fact]
-        public void RegraMensagemEstacoes_CleansSortsAndJoinsNames()
+        public void StationsMessageRule_CleansSortsAndJoinsNames()
         {
             var names = D("forge", 0, "work", 0, "FORGE2", 0, "blank", 0, "mill", 0, "null", 0);
-            Func<string, string> label = k => k switch { "forge" => "  forja ", "FORGE2" => "FORJA", "work" => "bancada",
-                "blank" => "  ", "mill" => "moinho", _ => null };
-            Assert.Equal("Estações necessárias para construir: Bancada, Forja e Moinho.",
-                RegraMensagemEstacoes.Criar("construir", names.Keys, label));
-            Assert.Equal("Estação necessária para reparar: Forja.", RegraMensagemEstacoes.Criar("reparar", new[] { "forge", "FORGE2" }, label));
-            Assert.Equal("Estações necessárias para x: Bancada e Forja.", RegraMensagemEstacoes.Criar("x", new[] { "forge", "work" }, label));
-            Assert.Null(RegraMensagemEstacoes.Criar("x", new[] { "blank", "null" }, label));
-            Assert.Null(RegraMensagemEstacoes.Criar("x", new string[0], label));
+            Func<string, string> label = k => k switch { "forge" => "  forge ", "FORGE2" => "FORGE", "work" => "workbench",
+                "blank" => "  ", "mill" => "mill", _ => null };
+            Assert.Equal("Stations required for build: Forge, Mill and Workbench.",
+                StationsMessageRule.Create("build", names.Keys, label));
+            Assert.Equal("Station required for repair: Forge.", StationsMessageRule.Create("repair", new[] { "forge", "FORGE2" }, label));
+            Assert.Equal("Stations required for x: Forge and Workbench.", StationsMessageRule.Create("x", new[] { "forge", "work" }, label));
+            Assert.Null(StationsMessageRule.Create("x", new[] { "blank", "null" }, label));
+            Assert.Null(StationsMessageRule.Create("x", new string[0], label));
         }
 
         [Fact]
@@ -328,19 +328,19 @@ namespace Architect.Tests
         }
 
         [Fact]
-        public void RegraAcoesArquivo_FirstSaveMovesLaterSavesReplaceWithBackup()
+        public void FileActionsRule_FirstSaveMovesLaterSavesReplaceWithBackup()
         {
             string dir = Path.Combine(Path.GetTempPath(), "architect-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             try
             {
                 string file = Path.Combine(dir, "obra.txt"), bak = file + ".bak";
-                RegraAcoesArquivo.Gravar(file, "um");
+                FileActionsRule.Save(file, "um");
                 Assert.Equal("um", File.ReadAllText(file));
-                RegraAcoesArquivo.Gravar(file, "dois", bak);
+                FileActionsRule.Save(file, "dois", bak);
                 Assert.Equal("dois", File.ReadAllText(file));
                 Assert.Equal("um", File.ReadAllText(bak));
-                RegraAcoesArquivo.Gravar(file, "tres");
+                FileActionsRule.Save(file, "tres");
                 Assert.Equal("tres", File.ReadAllText(file));
                 Assert.False(File.Exists(file + ".tmp"));
             }
