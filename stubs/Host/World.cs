@@ -144,7 +144,6 @@ namespace Host
             MakePiece("stone_floor_2x2", "$piece_stonefloor", Piece.PieceCategory.BuildingStonecutter, new Vector3(2f, 0.5f, 2f), S, station, (stone, 6));
             var bed = MakePiece("bed", "$piece_bed", Piece.PieceCategory.Furniture, new Vector3(1f, 0.5f, 2f), W, station, (wood, 8));
             bed.m_comfort = 1;
-            bed.m_comfortGroup = Piece.ComfortGroup.Bed;
             // A material pile: its whole cost comes back when it is torn down.
             MakePiece("wood_stack", "$piece_woodstack", Piece.PieceCategory.Misc, new Vector3(2f, 1f, 1f), W, station, (wood, 10));
             var ward = MakePiece("guard_stone", "$piece_guardstone", Piece.PieceCategory.Misc, new Vector3(0.6f, 1.6f, 0.6f), S, station, (fine, 5), (stone, 5));

@@ -1,5 +1,5 @@
 // Stand-in for the RecipeGate mod (plug-in id "aldarix.recipegate"): only the members that Architect reaches by
-// reflection (Gate.cs, BenchInRecipeGate.cs, BancadaNoRecipeGate.cs, ArchitectServer/Validation.cs).
+// reflection (Gate.cs, BenchInRecipeGate.cs, ArchitectServer/Validation.cs).
 // Its own config decides: "Enabled" switches it on, "Locked pieces" lists the prefab names that stay locked.
 using System;
 using System.Collections.Generic;

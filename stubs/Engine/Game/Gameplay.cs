@@ -38,13 +38,11 @@ public partial class Humanoid : Character
 public partial interface Interactable
 {
     bool Interact(Humanoid user, bool hold, bool alt);
-    bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
 
 public partial interface Hoverable
 {
     string GetHoverText();
-    string GetHoverName();
 }
 
 public partial class HitData
@@ -135,7 +133,6 @@ public partial class ItemStand : MonoBehaviour
         return nview != null && nview.IsValid() && nview.GetZDO().GetString("item", "") != "";
     }
 }
-public partial class Sign : MonoBehaviour { }
 public partial class Ship : MonoBehaviour { }
 public partial class Vagon : MonoBehaviour { }
 public partial class TreeLog : MonoBehaviour { }

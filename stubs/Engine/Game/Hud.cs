@@ -177,7 +177,6 @@ public partial class Menu : MonoBehaviour
 
 public partial interface TextReceiver
 {
-    string GetText();
     void SetText(string text);
 }
 
@@ -229,35 +228,10 @@ public abstract class PopupBase
     public readonly List<KeyValuePair<string, PopupButtonCallback>> m_buttons = new List<KeyValuePair<string, PopupButtonCallback>>();
 }
 
-public class YesNoPopup : PopupBase
-{
-    public YesNoPopup(string header, string text, PopupButtonCallback yes, PopupButtonCallback no)
-    {
-        m_header = header;
-        m_text = text;
-        m_buttons.Add(new KeyValuePair<string, PopupButtonCallback>("$menu_yes", yes));
-        m_buttons.Add(new KeyValuePair<string, PopupButtonCallback>("$menu_no", no));
-    }
-}
-
-public class WarningPopup : PopupBase
-{
-    public WarningPopup(string header, string text, PopupButtonCallback ok)
-    {
-        m_header = header;
-        m_text = text;
-        m_buttons.Add(new KeyValuePair<string, PopupButtonCallback>("$menu_ok", ok));
-    }
-}
-
 // A stack of open popups; the top one is shown. The host reads it and presses its buttons.
 public partial class UnifiedPopup : MonoBehaviour
 {
     static readonly List<PopupBase> s_stack = new List<PopupBase>();
-
-    public static void Push(PopupBase popup) { s_stack.Add(popup); }
-
-    public static void Pop() { if (s_stack.Count > 0) s_stack.RemoveAt(s_stack.Count - 1); }
 
     public static bool IsVisible() { return s_stack.Count > 0; }
 

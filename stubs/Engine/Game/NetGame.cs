@@ -23,5 +23,4 @@ public partial class PlayerProfile
     public long GetPlayerID() { return playerID; }
     public bool HaveCustomSpawnPoint() { return customSpawnPoint.HasValue; }
     public Vector3 GetCustomSpawnPoint() { return customSpawnPoint ?? Vector3.zero; }
-    public void SetCustomSpawnPoint(Vector3 point) { customSpawnPoint = point; }
 }

@@ -7,7 +7,6 @@ using UnityEngine;
 public partial class Piece : MonoBehaviour
 {
     public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture, All = 100 }
-    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
 
     [System.Serializable]
     public partial class Requirement
@@ -39,7 +38,6 @@ public partial class Piece : MonoBehaviour
     public int m_minStationLevel = 1;
     public Requirement[] m_resources = new Requirement[0];
     public int m_comfort;
-    public ComfortGroup m_comfortGroup;
     public EffectList m_placeEffect = new EffectList();
     public long m_creator;
     int m_creatorPlatformUserIDIndex = -1;

@@ -24,8 +24,6 @@ public partial struct Vector2i : System.IEquatable<Vector2i>
     public bool Equals(Vector2i other) { return x == other.x && y == other.y; }
     public override bool Equals(object obj) { return obj is Vector2i v && Equals(v); }
     public override int GetHashCode() { return x * 73856093 ^ y * 19349663; }
-    public static bool operator ==(Vector2i a, Vector2i b) { return a.Equals(b); }
-    public static bool operator !=(Vector2i a, Vector2i b) { return !a.Equals(b); }
     public override string ToString() { return "(" + x + ", " + y + ")"; }
 }
 

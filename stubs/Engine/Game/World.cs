@@ -539,7 +539,6 @@ public partial class TerrainModifier : MonoBehaviour
     public float m_smoothPower = 3f;
     public bool m_paintCleared = true;
     public float m_paintRadius = 2f;
-    public PaintType m_paintType;
 
     public static List<TerrainModifier> GetAllInstances() { return s_instances; }
 

@@ -29,8 +29,6 @@ public partial struct ZDOID : System.IEquatable<ZDOID>
     public bool Equals(ZDOID other) { return UserID == other.UserID && ID == other.ID; }
     public override bool Equals(object obj) { return obj is ZDOID o && Equals(o); }
     public override int GetHashCode() { return System.HashCode.Combine(UserID, ID); }
-    public static bool operator ==(ZDOID a, ZDOID b) { return a.Equals(b); }
-    public static bool operator !=(ZDOID a, ZDOID b) { return !a.Equals(b); }
     public override string ToString() { return UserID + ":" + ID; }
 }
 
@@ -74,7 +72,6 @@ public partial class ZDO
     public void SetRotation(Quaternion r) { rotation = r; }
     public long GetOwner() { return owner; }
     public void SetOwner(long uid) { owner = uid; }
-    public bool HasOwner() { return owner != 0L; }
     public bool IsOwner() { return owner != 0L && owner == ZDOMan.GetSessionID(); }
 
     static T Get<T>(Dictionary<int, T> d, int key, T def) { return d.TryGetValue(key, out T v) ? v : def; }
@@ -85,16 +82,11 @@ public partial class ZDO
     public void Set(int hash, bool v) { ints[hash] = v ? 1 : 0; }
     public void Set(int hash, string v) { strings[hash] = v ?? ""; }
     public void Set(int hash, Vector3 v) { vec3s[hash] = v; }
-    public void Set(int hash, Quaternion v) { quats[hash] = v; }
-    public void Set(int hash, byte[] v) { bytes[hash] = v; }
     public void Set(string name, int v) { Set(name.GetStableHashCode(), v); }
-    public void Set(string name, long v) { Set(name.GetStableHashCode(), v); }
     public void Set(string name, float v) { Set(name.GetStableHashCode(), v); }
     public void Set(string name, bool v) { Set(name.GetStableHashCode(), v); }
     public void Set(string name, string v) { Set(name.GetStableHashCode(), v); }
     public void Set(string name, Vector3 v) { Set(name.GetStableHashCode(), v); }
-    public void Set(string name, Quaternion v) { Set(name.GetStableHashCode(), v); }
-    public void Set(string name, byte[] v) { Set(name.GetStableHashCode(), v); }
 
     public int GetInt(int hash, int defaultValue = 0) { return Get(ints, hash, defaultValue); }
     public long GetLong(int hash, long defaultValue = 0L) { return Get(longs, hash, defaultValue); }
@@ -105,13 +97,10 @@ public partial class ZDO
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) { return Get(quats, hash, defaultValue); }
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) { return Get(bytes, hash, defaultValue); }
     public int GetInt(string name, int defaultValue = 0) { return GetInt(name.GetStableHashCode(), defaultValue); }
-    public long GetLong(string name, long defaultValue = 0L) { return GetLong(name.GetStableHashCode(), defaultValue); }
     public float GetFloat(string name, float defaultValue = 0f) { return GetFloat(name.GetStableHashCode(), defaultValue); }
     public bool GetBool(string name, bool defaultValue = false) { return GetBool(name.GetStableHashCode(), defaultValue); }
     public string GetString(string name, string defaultValue = "") { return GetString(name.GetStableHashCode(), defaultValue); }
     public Vector3 GetVec3(string name, Vector3 defaultValue) { return GetVec3(name.GetStableHashCode(), defaultValue); }
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) { return GetQuaternion(name.GetStableHashCode(), defaultValue); }
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) { return GetByteArray(name.GetStableHashCode(), defaultValue); }
 
     // Prefab, position, rotation and all data; ownership is a session matter and is not carried.
     public void Serialize(ZPackage pkg)
@@ -191,16 +180,5 @@ public partial class ZDOMan
     {
         ZDO zdo = GetZDO(id);
         if (zdo != null && peerID != sessionID) HostSend?.Invoke(peerID, zdo);
-    }
-
-    // Walks the ZDOs in id order, one block of 64 per call; returns true when the walk is finished.
-    public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
-    {
-        int hash = prefab.GetStableHashCode();
-        List<ZDO> block = objects.Values.OrderBy(z => z.m_uid.UserID).ThenBy(z => z.m_uid.ID).Skip(index * 64).Take(64).ToList();
-        if (block.Count == 0) return true;
-        foreach (ZDO z in block) if (z.GetPrefab() == hash) zdos.Add(z);
-        index++;
-        return false;
     }
 }

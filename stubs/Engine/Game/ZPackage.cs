@@ -20,14 +20,10 @@ public partial class ZPackage
     public string GetBase64() { return System.Convert.ToBase64String(GetArray()); }
     public int Size() { return (int)stream.Length; }
     public int GetPos() { return (int)stream.Position; }
-    public void SetPos(int pos) { stream.Position = pos; }
 
     public void Write(int v) { writer.Write(v); }
-    public void Write(uint v) { writer.Write(v); }
     public void Write(long v) { writer.Write(v); }
-    public void Write(ulong v) { writer.Write(v); }
     public void Write(float v) { writer.Write(v); }
-    public void Write(double v) { writer.Write(v); }
     public void Write(bool v) { writer.Write(v); }
     public void Write(string v) { writer.Write(v ?? ""); }
     public void Write(byte[] v) { writer.Write(v.Length); writer.Write(v); }
@@ -39,9 +35,7 @@ public partial class ZPackage
     public int ReadInt() { return reader.ReadInt32(); }
     public uint ReadUInt() { return reader.ReadUInt32(); }
     public long ReadLong() { return reader.ReadInt64(); }
-    public ulong ReadULong() { return reader.ReadUInt64(); }
     public float ReadSingle() { return reader.ReadSingle(); }
-    public double ReadDouble() { return reader.ReadDouble(); }
     public bool ReadBool() { return reader.ReadBoolean(); }
     public string ReadString() { return reader.ReadString(); }
     public byte[] ReadByteArray()

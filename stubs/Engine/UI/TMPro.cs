@@ -6,13 +6,11 @@ namespace TMPro
 {
     public enum TextAlignmentOptions { Center, MidlineLeft }
     public enum TextOverflowModes { Overflow }
-    public partial class TMP_FontAsset : Object { }
 
     public partial class TMP_Text : Graphic
     {
         // A property, as src sets it by reflection (GetProperty("text")).
         public string text { get; set; } = "";
-        public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; } = 36f;
         public float fontSizeMin { get; set; } = 18f;
         public float fontSizeMax { get; set; } = 72f;

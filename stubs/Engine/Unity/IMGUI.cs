@@ -259,7 +259,6 @@ namespace UnityEngine
             if (!string.IsNullOrEmpty(content.text)) Record("box", content.text, position);
         }
 
-        public static bool Button(Rect position, string text) => Button(position, new GUIContent(text), skin.button);
         public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
 
         public static bool Button(Rect position, GUIContent content, GUIStyle style)

@@ -62,7 +62,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, parent, worldPositionStays, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, false, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, (position, rotation));
 
         // Scene queries: only objects in active GameObjects, as Unity does; Resources.FindObjectsOfTypeAll sees everything.
         public static T[] FindObjectsOfType<T>() where T : Object => Collect<T>(typeof(T), false).ToArray();
@@ -104,7 +103,6 @@ namespace UnityEngine
         [NonSerialized] internal bool m_activeSelf = true;
         int m_layer;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Array.Empty<Type>()) { }
         public GameObject(string name, params Type[] components)
         {
@@ -268,7 +266,6 @@ namespace UnityEngine
             HostLoop.StartRoutine(co);
             return co;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) HostLoop.StopRoutine(routine); }
         public void StopAllCoroutines() { foreach (var c in m_coroutines.ToArray()) HostLoop.StopRoutine(c); }
     }
 }

@@ -199,14 +199,11 @@ namespace UnityEngine
 
     public partial class Font : Object
     {
-        public Font(string name) { this.name = name; }
     }
 
     public partial struct LOD
     {
-        public float screenRelativeTransitionHeight;
         public Renderer[] renderers;
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; }
     }
 
     public partial class LODGroup : Component
@@ -214,7 +211,6 @@ namespace UnityEngine
         LOD[] m_lods = Array.Empty<LOD>();
         public bool enabled { get; set; } = true;
         public LOD[] GetLODs() => (LOD[])m_lods.Clone();
-        public void SetLODs(LOD[] lods) => m_lods = (LOD[])lods.Clone();
     }
 
     public static partial class QualitySettings
@@ -231,8 +227,6 @@ namespace UnityEngine
     public static partial class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Collect<T>(typeof(T), true).ToArray();
-        // Assets nobody references any more are collected by the runtime; this drops them from the registry.
-        public static void UnloadUnusedAssets() { GC.Collect(); Object.Collect<Object>(typeof(Texture), true); }
     }
 
     public partial class Camera : Behaviour

@@ -30,20 +30,6 @@ namespace UnityEngine
             m_pixels = new Color32[width * height];
         }
 
-        static Texture2D s_white;
-        public static Texture2D whiteTexture
-        {
-            get
-            {
-                if (s_white == null)
-                {
-                    s_white = new Texture2D(4, 4) { name = "UnityWhite" };
-                    for (int i = 0; i < s_white.m_pixels.Length; i++) s_white.m_pixels[i] = new Color32(255, 255, 255, 255);
-                }
-                return s_white;
-            }
-        }
-
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= m_width || y >= m_height) return;
