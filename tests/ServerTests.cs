@@ -23,19 +23,22 @@ namespace Architect.Tests
             Process server, client;
             readonly StringBuilder serverOut = new StringBuilder(), clientOut = new StringBuilder();
 
-            internal Pair(string cfg, string blueprint = null)
+            // The server's Fire area (BraleRex): x and z from -16 to 16, where the bench may stand.
+            internal const string Fire = "bralerex 1\narea fire Spawn\nr -2 -2-1\nr -1 -2-1\nr 0 -2-1\nr 1 -2-1\nend\n";
+
+            internal Pair(string cfg, string blueprint = null, bool fire = true)
             {
                 var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
                 l.Start();
                 port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
                 l.Stop();
-                // The server's Fire area (BraleRex): x and z from -16 to 16, where the bench may stand.
-                Write("server/BepInEx/config/BraleRex/HostWorld-424242.areas", "bralerex 1\narea fire Spawn\nr -2 -2-1\nr -1 -2-1\nr 0 -2-1\nr 1 -2-1\nend\n");
+                if (fire) Write(Areas, Fire);
                 Write("server/BepInEx/config/" + cfg.Substring(0, cfg.IndexOf('\n')), cfg.Substring(cfg.IndexOf('\n') + 1));
                 if (blueprint != null) Write("client/BepInEx/config/PlanBuild/blueprints/Casinha.blueprint", blueprint);
             }
 
             internal string Cfg => Path.Combine(dir.Root, "server/BepInEx/config/renritix.architect.servidor.cfg");
+            internal string Areas => Path.Combine(dir.Root, "server/BepInEx/config/BraleRex/HostWorld-424242.areas");
             internal string ServerLog { get { lock (serverOut) return serverOut.ToString(); } }
             internal string ClientLog { get { lock (clientOut) return clientOut.ToString(); } }
 
@@ -192,6 +195,30 @@ namespace Architect.Tests
             Assert.Contains("4 objects within 6 m", worlds[1]);
             Assert.Contains("0 objects within 6 m", worlds[2]);
             Assert.DoesNotContain("Construction bench", worlds[2].Substring(worlds[2].IndexOf("> screen")));
+        }
+
+        // J33 through the server's bench check: with no areas file the server seeds its Fire area with the spawn
+        // island, where the client places a bench by itself at (40, 0); once the file is edited to the Fire area
+        // around the origin, the bench is offered only inside it, and placed there once the server confirmed the spot.
+        [Fact]
+        public void J33_BenchCheckFollowsTheFireAreaOfTheAreasFile()
+        {
+            using var run = new Pair(Allowed, fire: false);
+            run.StartServer();
+            run.StartClient("frames 30\nlevel 40 0 3 36\nplace Construction bench 40 36 0\nwait 8\ngoto 40 36 5\nwait 3\nscreen\n"
+                + "goto 3 34.74 0\nwait 3\nscreen\nplace Construction bench 3 34.74 3\nwait 1\nplace Construction bench 3 34.74 3\nquit\n");
+            run.WaitClient("> wait 8");
+            Assert.StartsWith("bralerex 1\narea fire Spawn island\n", File.ReadAllText(run.Areas));
+            File.WriteAllText(run.Areas, Pair.Fire);
+            run.Finish();
+            string c = run.ClientLog;
+            Assert.Contains("Areas: started layer fire with Spawn island (528 cells).", run.ServerLog);
+            Assert.Contains("Areas loaded: 1 fire", run.ServerLog);
+            Assert.Contains("placed Construction bench at (40, 36, 0)", c);
+            string[] screens = c.Split("> screen");
+            Assert.DoesNotMatch("build menu Misc.*Construction bench", screens[1]);
+            Assert.Matches("build menu Misc.*Construction bench", screens[2]);
+            Assert.Contains("placed Construction bench at (3, 34.74, 3)", screens[2]);
         }
 
         // ---- the embedded server in this process: a dedicated server whose replies are caught where they leave ----
