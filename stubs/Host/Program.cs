@@ -605,7 +605,7 @@ namespace Host
             if (piece == null || Vector3.Distance(piece.transform.position, at) > 2f) { Out("no piece near " + V(at)); return; }
             string what = Utils.GetPrefabName(piece.gameObject) + " at " + V(piece.transform.position);
             var wear = piece.GetComponent<WearNTear>();
-            if (wear != null) wear.Damage(new HitData { m_point = at, m_damage = new HitData.DamageTypes { m_damage = damage } });
+            if (wear != null) wear.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = damage } });
             else ZNetScene.instance.Destroy(piece.gameObject);
             Frame();
             Out(piece == null ? "destroyed " + what : "still standing: " + what + (wear != null ? ", health " + N(wear.GetHealthPercentage() * 100f) + "%" : ""));

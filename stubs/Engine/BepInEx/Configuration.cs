@@ -57,14 +57,13 @@ namespace BepInEx.Configuration
     public abstract partial class ConfigEntryBase
     {
         public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
         protected ConfigEntryBase(ConfigFile file, ConfigDefinition def, Type type, object defaultValue, ConfigDescription description)
         {
-            ConfigFile = file; Definition = def; SettingType = type; DefaultValue = defaultValue;
+            ConfigFile = file; SettingType = type; DefaultValue = defaultValue;
             Description = description ?? new ConfigDescription("");
         }
         public string GetSerializedValue() => ConfigConvert.ToText(BoxedValue);

@@ -34,8 +34,7 @@ namespace BepInEx
     [System.AttributeUsage(System.AttributeTargets.Class, AllowMultiple = true)]
     public partial class BepInIncompatibility : System.Attribute
     {
-        public string IncompatibilityGUID { get; }
-        public BepInIncompatibility(string guid) { IncompatibilityGUID = guid; }
+        public BepInIncompatibility(string guid) { }
     }
 
     public static partial class Paths
@@ -43,7 +42,6 @@ namespace BepInEx
         public static string GameRootPath { get; private set; }
         public static string BepInExRootPath { get; private set; }
         public static string ConfigPath { get; private set; }
-        public static string PluginPath { get; private set; }
         static Paths() { HostSetRoot(Directory.GetCurrentDirectory()); }
 
         // Called by the host to place the game folder.
@@ -52,13 +50,11 @@ namespace BepInEx
             GameRootPath = root;
             BepInExRootPath = Path.Combine(root, "BepInEx");
             ConfigPath = Path.Combine(BepInExRootPath, "config");
-            PluginPath = Path.Combine(BepInExRootPath, "plugins");
         }
     }
 
     public partial class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 }
@@ -74,7 +70,7 @@ namespace BepInEx.Bootstrap
         {
             BepInPlugin meta = plugin.GetType().GetCustomAttribute<BepInPlugin>();
             if (meta == null) throw new System.ArgumentException(plugin.GetType() + " has no [BepInPlugin]");
-            PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Instance = plugin };
+            PluginInfos[meta.GUID] = new PluginInfo { Instance = plugin };
         }
     }
 }

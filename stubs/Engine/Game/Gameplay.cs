@@ -64,7 +64,6 @@ public partial class HitData
     }
 
     public DamageTypes m_damage;
-    public Vector3 m_point;
 
     public float GetTotalDamage() { return m_damage.m_damage + m_damage.m_chop + m_damage.m_pickaxe; }
 }

@@ -42,7 +42,6 @@ public partial class MessageHud : MonoBehaviour
     public static MessageHud instance;
     public static Action<string> HostShown;     // host: called with every message shown
     public string m_lastCenter;
-    public string m_lastTopLeft;
 
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
@@ -52,7 +51,6 @@ public partial class MessageHud : MonoBehaviour
         text = Localization.instance.Localize(text);
         if (amount > 1) text += " x" + amount;
         if (type == MessageType.Center) m_lastCenter = text;
-        else m_lastTopLeft = text;
         HostShown?.Invoke(text);
     }
 }
@@ -64,12 +62,8 @@ public partial class Minimap : MonoBehaviour
     public class PinData
     {
         public string m_name;
-        public PinType m_type;
         public Vector3 m_pos;
-        public bool m_save;
-        public bool m_checked;
         public long m_ownerID;
-        public Splatform.PlatformUserID m_author;
     }
 
     public static Minimap instance;
@@ -93,7 +87,7 @@ public partial class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, Splatform.PlatformUserID author = default)
     {
-        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID, m_author = author };
+        var pin = new PinData { m_pos = pos, m_name = name, m_ownerID = ownerID };
         m_pins.Add(pin);
         return pin;
     }

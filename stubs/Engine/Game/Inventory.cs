@@ -93,7 +93,6 @@ public partial class ObjectDB : MonoBehaviour
 public partial class Inventory
 {
     string m_name;
-    Sprite m_bkg;
     int m_width;
     int m_height;
     List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
@@ -102,7 +101,7 @@ public partial class Inventory
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name; m_bkg = bkg; m_width = w; m_height = h;
+        m_name = name; m_width = w; m_height = h;
     }
 
     public string GetName() { return m_name; }

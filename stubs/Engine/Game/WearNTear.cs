@@ -234,14 +234,12 @@ public partial class HitData
     internal void Write(ZPackage pkg)
     {
         pkg.Write(m_damage.m_damage); pkg.Write(m_damage.m_chop); pkg.Write(m_damage.m_pickaxe);
-        pkg.Write(m_point);
     }
 
     internal static HitData Read(ZPackage pkg)
     {
         var hit = new HitData();
         hit.m_damage.m_damage = pkg.ReadSingle(); hit.m_damage.m_chop = pkg.ReadSingle(); hit.m_damage.m_pickaxe = pkg.ReadSingle();
-        hit.m_point = pkg.ReadVector3();
         return hit;
     }
 }

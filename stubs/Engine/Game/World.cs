@@ -12,7 +12,6 @@ public partial class Heightmap : MonoBehaviour
     public int m_width = 32;          // cells per side; vertices per side = m_width + 1
     public float m_scale = 1f;        // metres per cell
     public List<float> m_heights = new List<float>();   // current local heights, row-major (z rows)
-    public Color[] m_clearedMask;     // paint per mask vertex, filled by the terrain compiler
     Func<float, float, float> m_generator;
     List<float> m_baseHeights = new List<float>();      // generated heights, local
     List<float> m_unmodified = new List<float>();       // generated + legacy modifiers, before the compiler
@@ -163,7 +162,6 @@ public partial class Heightmap : MonoBehaviour
         TerrainComp tc = TerrainComp.FindTerrainCompiler(transform.position);
         if (tc != null) tc.ApplyToHeightmap(cleared, heights, baseHeights, levelOnly, this);
         m_heights = heights;
-        m_clearedMask = cleared;
     }
 
     public TerrainComp GetAndCreateTerrainCompiler()
@@ -224,7 +222,6 @@ public partial class HeightmapCollider : Collider
                 m_heightmap.GetWorldHeight(p, out float y);
                 p.y = y;
                 hit.point = p;
-                hit.normal = Normal(p);
                 hit.distance = z;
                 hit.collider = this;
                 return true;
@@ -233,16 +230,6 @@ public partial class HeightmapCollider : Collider
             if (t >= t1) return false;
         }
     }
-
-    Vector3 Normal(Vector3 p)
-    {
-        float e = m_heightmap.m_scale * 0.5f;
-        float hx0 = Height(p + Vector3.left * e, p.y), hx1 = Height(p + Vector3.right * e, p.y);
-        float hz0 = Height(p + Vector3.back * e, p.y), hz1 = Height(p + Vector3.forward * e, p.y);
-        return new Vector3(hx0 - hx1, 2f * e, hz0 - hz1).normalized;
-    }
-
-    float Height(Vector3 p, float fallback) { return m_heightmap.GetWorldHeight(p, out float h) ? h : fallback; }
 
     // Slab clip of the ray against the bounds, within [0, maxDistance].
     static bool Clip(Ray ray, Bounds b, float maxDistance, out float t0, out float t1)
@@ -268,7 +255,6 @@ public partial class TerrainComp : MonoBehaviour
     const string DataKey = "TCData";
 
     public int m_width;
-    public float m_size;
     public int m_operations;
     public bool[] m_modifiedHeight;
     public float[] m_levelDelta;      // clamped to +-8 around the unmodified height
@@ -301,7 +287,6 @@ public partial class TerrainComp : MonoBehaviour
         if (m_nview == null) m_nview = GetComponent<ZNetView>();
         m_hmap = hm;
         m_width = hm.m_width;
-        m_size = hm.m_width * hm.m_scale;
         int n = (m_width + 1) * (m_width + 1);
         m_modifiedHeight = new bool[n];
         m_levelDelta = new float[n];

@@ -58,16 +58,15 @@ public partial class WorldGenerator
     }
 }
 
-// No grass is drawn; the system records the areas asked to be re-seeded.
+// No grass is drawn.
 public partial class ClutterSystem : MonoBehaviour
 {
     public static ClutterSystem instance;
-    public readonly List<KeyValuePair<Vector3, float>> m_resetAreas = new List<KeyValuePair<Vector3, float>>();
 
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
 
-    public void ResetGrass(Vector3 center, float radius) { m_resetAreas.Add(new KeyValuePair<Vector3, float>(center, radius)); }
+    public void ResetGrass(Vector3 center, float radius) { }
 }
 
 public partial class Location : MonoBehaviour

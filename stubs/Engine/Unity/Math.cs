@@ -267,10 +267,6 @@ namespace UnityEngine
         public Vector4 GetColumn(int i) => new Vector4(this[0, i], this[1, i], this[2, i], this[3, i]);
         public Vector3 lossyScale => new Vector3(Column(0).magnitude, Column(1).magnitude, Column(2).magnitude);
         public Quaternion rotation => Quaternion.FromBasis(Column(0).normalized, Column(1).normalized, Column(2).normalized);
-        internal Matrix4x4 Transposed3x3() => new Matrix4x4
-        {
-            m00 = m00, m01 = m10, m02 = m20, m10 = m01, m11 = m11, m12 = m21, m20 = m02, m21 = m12, m22 = m22, m33 = 1f
-        };
         // Gauss-Jordan inverse; a singular matrix gives the zero matrix.
         public Matrix4x4 inverse
         {

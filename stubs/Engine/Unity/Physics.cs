@@ -41,7 +41,6 @@ namespace UnityEngine
     public partial struct RaycastHit
     {
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
     }
@@ -174,22 +173,18 @@ namespace UnityEngine
             hit = default;
             var inv = localToWorld.inverse;
             Vector3 o = inv.MultiplyPoint3x4(ray.origin), d = inv.MultiplyVector(ray.direction);
-            float tmin = 0f, tmax = maxDistance; int axis = -1; float sign = 0f;
+            float tmin = 0f, tmax = maxDistance; int axis = -1;
             for (int i = 0; i < 3; i++)
             {
                 if (Math.Abs(d[i]) < 1e-12f) { if (o[i] < min[i] || o[i] > max[i]) return false; continue; }
                 float t1 = (min[i] - o[i]) / d[i], t2 = (max[i] - o[i]) / d[i];
-                float s = -1f;
-                if (t1 > t2) { (t1, t2) = (t2, t1); s = 1f; }
-                if (t1 > tmin) { tmin = t1; axis = i; sign = s; }
+                if (t1 > t2) { (t1, t2) = (t2, t1); }
+                if (t1 > tmin) { tmin = t1; axis = i; }
                 if (t2 < tmax) tmax = t2;
                 if (tmin > tmax) return false;
             }
             if (axis < 0 && !insideHits) return false; // the ray starts inside: Unity reports no hit
-            var n = Vector3.zero;
-            if (axis >= 0) n[axis] = sign;
             hit.point = ray.origin + ray.direction * tmin;
-            hit.normal = localToWorld.inverse.Transposed3x3().MultiplyVector(n).normalized;
             hit.distance = tmin;
             hit.collider = this;
             return true;
@@ -228,7 +223,7 @@ namespace UnityEngine
             if (disc < 0f) return false;
             float t = -b - (float)Math.Sqrt(disc);
             if (t > maxDistance) return false;
-            hit.point = ray.GetPoint(t); hit.normal = (hit.point - c).normalized; hit.distance = t; hit.collider = this;
+            hit.point = ray.GetPoint(t); hit.distance = t; hit.collider = this;
             return true;
         }
         internal override bool HostOverlaps(Obb box)
@@ -269,7 +264,7 @@ namespace UnityEngine
             if (!HostBoxHit(ray, maxDistance, Matrix4x4.identity, b.min, b.max, out _, true)) return false;
             var m = transform.localToWorldMatrix;
             var v = sharedMesh.vertices; var tris = sharedMesh.triangles;
-            float best = maxDistance; bool found = false; Vector3 bestN = Vector3.zero;
+            float best = maxDistance; bool found = false;
             for (int i = 0; i + 2 < tris.Length; i += 3)
             {
                 Vector3 a = m.MultiplyPoint3x4(v[tris[i]]), e1 = m.MultiplyPoint3x4(v[tris[i + 1]]) - a, e2 = m.MultiplyPoint3x4(v[tris[i + 2]]) - a;
@@ -284,10 +279,10 @@ namespace UnityEngine
                 if (w < 0f || u + w > 1f) continue;
                 float t = Vector3.Dot(e2, q) * inv;
                 if (t < 0f || t > best) continue;
-                best = t; found = true; bestN = Vector3.Cross(e1, e2).normalized;
+                best = t; found = true;
             }
             if (!found) return false;
-            hit.point = ray.GetPoint(best); hit.normal = bestN; hit.distance = best; hit.collider = this;
+            hit.point = ray.GetPoint(best); hit.distance = best; hit.collider = this;
             return true;
         }
     }

@@ -54,9 +54,7 @@ namespace UnityEngine
     public partial class Mesh : Object
     {
         Vector3[] m_vertices = Array.Empty<Vector3>();
-        Vector3[] m_normals = Array.Empty<Vector3>();
         Vector2[] m_uv = Array.Empty<Vector2>();
-        Color[] m_colors = Array.Empty<Color>();
         int[] m_triangles = Array.Empty<int>();
         Bounds m_bounds;
 
@@ -74,10 +72,10 @@ namespace UnityEngine
                 m_triangles = (int[])value.Clone(); RecalculateBounds();
             }
         }
-        public void Clear() { m_vertices = Array.Empty<Vector3>(); m_normals = Array.Empty<Vector3>(); m_uv = Array.Empty<Vector2>(); m_colors = Array.Empty<Color>(); m_triangles = Array.Empty<int>(); m_bounds = default; }
+        public void Clear() { m_vertices = Array.Empty<Vector3>(); m_uv = Array.Empty<Vector2>(); m_triangles = Array.Empty<int>(); m_bounds = default; }
         public void SetVertices(List<Vector3> v) { m_vertices = v.ToArray(); RecalculateBounds(); }
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) m_uv = uvs.ToArray(); }
-        public void SetColors(List<Color> c) => m_colors = c.ToArray();
+        public void SetColors(List<Color> c) { }
         public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
         public void RecalculateBounds()
         {
@@ -86,19 +84,7 @@ namespace UnityEngine
             foreach (var v in m_vertices) b.Encapsulate(v);
             m_bounds = b;
         }
-        // Area-weighted vertex normals.
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[m_vertices.Length];
-            for (int i = 0; i + 2 < m_triangles.Length; i += 3)
-            {
-                int a = m_triangles[i], b = m_triangles[i + 1], c = m_triangles[i + 2];
-                var f = Vector3.Cross(m_vertices[b] - m_vertices[a], m_vertices[c] - m_vertices[a]);
-                n[a] += f; n[b] += f; n[c] += f;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            m_normals = n;
-        }
+        public void RecalculateNormals() { }
         // Tangents only feed normal mapping on a GPU; this stand-in draws no shading.
         public void RecalculateTangents() { }
 
@@ -174,7 +160,6 @@ namespace UnityEngine
     {
         readonly Dictionary<string, Color> m_colors = new Dictionary<string, Color>();
         readonly Dictionary<string, Texture> m_textures = new Dictionary<string, Texture>();
-        readonly HashSet<string> m_keywords = new HashSet<string>();
 
         public Material(Shader shader) { this.shader = shader; }
         public Material(Material source)
@@ -183,7 +168,6 @@ namespace UnityEngine
             mainTextureOffset = source.mainTextureOffset; mainTextureScale = source.mainTextureScale;
             foreach (var kv in source.m_colors) m_colors[kv.Key] = kv.Value;
             foreach (var kv in source.m_textures) m_textures[kv.Key] = kv.Value;
-            m_keywords.UnionWith(source.m_keywords);
         }
 
         public Shader shader { get; set; }
@@ -194,7 +178,7 @@ namespace UnityEngine
         public Texture mainTexture { get => m_textures.TryGetValue("_MainTex", out var t) ? t : null; set => m_textures["_MainTex"] = value; }
         public bool HasProperty(string name) => (shader != null && shader.m_properties.Contains(name)) || m_colors.ContainsKey(name) || m_textures.ContainsKey(name);
         public void SetColor(string name, Color value) => m_colors[name] = value;
-        public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
+        public void EnableKeyword(string keyword) { }
     }
 
     public partial class Font : Object
