@@ -1,5 +1,5 @@
-// Stand-in for Unity's rendering objects: Renderer/MeshRenderer/MeshFilter, Mesh (stored geometry, computed bounds and
-// normals), Material/Shader (stored properties), Font, LOD/LODGroup, Camera (Render paints renderer boxes into its
+// Stand-in for Unity's rendering objects: Renderer/MeshRenderer/MeshFilter, Mesh (stored geometry, computed bounds),
+// Material/Shader (stored properties), Font, LOD/LODGroup, Camera (Render paints renderer boxes into its
 // RenderTexture), QualitySettings, RenderSettings, Resources, UnityEngine.Rendering enums.
 using System;
 using System.Collections.Generic;
