@@ -154,7 +154,7 @@ namespace Architect.Tests
             string end = After(o, "world");
             Assert.Contains("stopping the build; the material of the missing pieces goes back to the chest", o);
             // The stop lands as the build starts, paid and before its first piece: all 61 pieces are refunded.
-            Assert.Equal(0, Regex.Matches(end, @"  (wood_floor|wood_beam) \(0, ").Count);
+            Assert.Empty(Regex.Matches(end, @"  (wood_floor|wood_beam) \(0, "));
             Assert.DoesNotContain("wood_stack", end);             // the pile was taken
             string chest = After(end, "inventory -6 35 3");
             int wood = Regex.Matches(chest.Substring(0, chest.IndexOf("> inventory\n")), @"Wood x(\d+) \[Wood\]").Sum(m => int.Parse(m.Groups[1].Value));
