@@ -364,23 +364,7 @@ internal static class CopyBlueprint
     {
         // The filtered list replaces the argument, so the logged count excludes piles.
         pieces = pieces.FindAll(p => !MaterialPiles.IsPile(p));
-        float h = float.PositiveInfinity;
-        float floor = float.PositiveInfinity;
-        foreach (Piece piece in pieces)
-        {
-            string code = Utils.GetPrefabName(piece.gameObject);
-            GameObject pattern = ZNetScene.instance.GetPrefab(code);
-            if (pattern == null || pattern.GetComponent<Piece>() == null)
-                throw new InvalidOperationException("Piece without model: " + code);
-            if (Vector3.Distance(piece.transform.lossyScale, pattern.transform.lossyScale) > 0.001f)
-                throw new InvalidOperationException("Piece with changed scale: " + code);
-            h = Mathf.Min(h, BlueprintData.Transform(BlueprintData.LocalBox(pattern), piece.transform.position, piece.transform.rotation).min.y);
-            // Counts as level when the piece's up vector is within about 2.6° of vertical (dot >
-            // 0.999).
-            if (code.IndexOf("floor", StringComparison.OrdinalIgnoreCase) >= 0 && Vector3.Dot(piece.transform.up, Vector3.up) > 0.999f)
-                floor = Mathf.Min(floor, piece.transform.position.y);
-        }
-        Vector3 origin = new(center.x, float.IsInfinity(floor) ? h : floor, center.z);
+        Vector3 origin = Origin(pieces, center);
         Quaternion inv = Quaternion.Inverse(Quaternion.Euler(0f, yaw, 0f));
         List<string> lines = new();
         List<Piece> ordered = new(pieces);
@@ -425,6 +409,30 @@ internal static class CopyBlueprint
         }
         Plugin.Log.LogInfo("Blueprint copied: " + file + " (" + pieces.Count + " pieces, " + nature_ + " trees/rocks, ground at " + terrain + " points)");
         return file;
+    }
+
+    /// <summary>
+    /// The origin of a blueprint of these pieces, as Save describes it; a stored move takes it too.
+    /// </summary>
+    internal static Vector3 Origin(List<Piece> pieces, Vector3 center)
+    {
+        float h = float.PositiveInfinity;
+        float floor = float.PositiveInfinity;
+        foreach (Piece piece in pieces)
+        {
+            string code = Utils.GetPrefabName(piece.gameObject);
+            GameObject pattern = ZNetScene.instance.GetPrefab(code);
+            if (pattern == null || pattern.GetComponent<Piece>() == null)
+                throw new InvalidOperationException("Piece without model: " + code);
+            if (Vector3.Distance(piece.transform.lossyScale, pattern.transform.lossyScale) > 0.001f)
+                throw new InvalidOperationException("Piece with changed scale: " + code);
+            h = Mathf.Min(h, BlueprintData.Transform(BlueprintData.LocalBox(pattern), piece.transform.position, piece.transform.rotation).min.y);
+            // Counts as level when the piece's up vector is within about 2.6° of vertical (dot >
+            // 0.999).
+            if (code.IndexOf("floor", StringComparison.OrdinalIgnoreCase) >= 0 && Vector3.Dot(piece.transform.up, Vector3.up) > 0.999f)
+                floor = Mathf.Min(floor, piece.transform.position.y);
+        }
+        return new(center.x, float.IsInfinity(floor) ? h : floor, center.z);
     }
 
     /// <summary>

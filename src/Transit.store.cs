@@ -78,24 +78,8 @@ namespace Architect
                 yield break;
             }
 
-            // The origin is the centre at the lowest level floor, or at the lowest bottom of the
-            // pieces, as for a copied blueprint; the build keeps its world rotation.
-            float low = float.PositiveInfinity, floor = float.PositiveInfinity;
-            foreach (Piece p in found)
-            {
-                if (Budget.Finished()) yield return null;
-                if (p == null) throw new InvalidOperationException("The selection changed; choose the area again.");
-                string code = Utils.GetPrefabName(p.gameObject);
-                GameObject pattern = ZNetScene.instance.GetPrefab(code);
-                if (pattern == null || pattern.GetComponent<Piece>() == null)
-                    throw new InvalidOperationException("Piece without model: " + code);
-                if (Vector3.Distance(p.transform.lossyScale, pattern.transform.lossyScale) > 0.001f)
-                    throw new InvalidOperationException("Piece with changed scale: " + code);
-                low = Mathf.Min(low, BlueprintData.Transform(BlueprintData.LocalBox(pattern), p.transform.position, p.transform.rotation).min.y);
-                if (code.IndexOf("floor", StringComparison.OrdinalIgnoreCase) >= 0 && Vector3.Dot(p.transform.up, Vector3.up) > 0.999f)
-                    floor = Mathf.Min(floor, p.transform.position.y);
-            }
-            Vector3 origin = new Vector3(c.x, float.IsInfinity(floor) ? low : floor, c.z);
+            // The origin is that of a copied blueprint; the build keeps its world rotation.
+            Vector3 origin = CopyBlueprint.Origin(found, c);
 
             // Line i of the blueprint, of the data and of the places is the same piece.
             List<Piece> pieces = found.OrderBy(p => p.transform.position.y).ToList();
