@@ -884,39 +884,7 @@ namespace Architect
             // reporting a result.
             for (int passo = 0; passo < 1800; passo++)
             {
-                float dif = 0f;
-                for (int i = 0; i < tmp.Count; i++)
-                {
-                    No p2 = tmp[i];
-                    float v = p2.ancora ? p2.m.max : 0f;
-                    if (!p2.ancora)
-                    {
-                        foreach (Elo e in p2.elos)
-                        {
-                            // A link to a piece without WearNTear counts as full support, matching
-                            // how such pieces are modelled with a huge max and flagged static.
-                            if (tmp[e.outro].m.estatico)
-                            {
-                                v = p2.m.max;
-                                break;
-                            }
-
-                            v = Mathf.Max(v, e.direto * atual[e.outro]);
-                        }
-
-                        foreach (Par s in p2.pares)
-                        {
-                            v = Mathf.Max(v, SupportRule.Par(atual[s.a], s.ca, atual[s.b], s.cb));
-                        }
-                    }
-
-                    // Values come only from the previous sweep's array and are written into the
-                    // other buffer, so the order of nodes within a sweep does not affect the
-                    // result.
-                    proximo[i] = Mathf.Min(v, p2.m.max);
-                    dif = Mathf.Max(dif, Mathf.Abs(proximo[i] - atual[i]));
-                }
-
+                float dif = Varrer(tmp, atual, proximo, i => tmp[i].ancora);
                 float[] troca = atual;
                 atual = proximo;
                 proximo = troca;
@@ -965,6 +933,49 @@ namespace Architect
         }
 
         /// <summary>
+        /// One sweep of the relaxation of Calcular and Aplainar: from atual into proximo, each node
+        /// takes its anchor value, or the best of its direct links and paired supports, capped at its
+        /// own max. Returns the largest change.
+        /// </summary>
+        private static float Varrer(List<No> tmp, float[] atual, float[] proximo, Func<int, bool> ancora)
+        {
+            float dif = 0f;
+            for (int i = 0; i < tmp.Count; i++)
+            {
+                No p2 = tmp[i];
+                float v = ancora(i) ? p2.m.max : 0f;
+                if (!ancora(i))
+                {
+                    foreach (Elo e in p2.elos)
+                    {
+                        // A link to a piece without WearNTear counts as full support, matching
+                        // how such pieces are modelled with a huge max and flagged static.
+                        if (tmp[e.outro].m.estatico)
+                        {
+                            v = p2.m.max;
+                            break;
+                        }
+
+                        v = Mathf.Max(v, e.direto * atual[e.outro]);
+                    }
+
+                    foreach (Par s in p2.pares)
+                    {
+                        v = Mathf.Max(v, SupportRule.Par(atual[s.a], s.ca, atual[s.b], s.cb));
+                    }
+                }
+
+                // Values come only from the previous sweep's array and are written into the
+                // other buffer, so the order of nodes within a sweep does not affect the
+                // result.
+                proximo[i] = Mathf.Min(v, p2.m.max);
+                dif = Mathf.Max(dif, Mathf.Abs(proximo[i] - atual[i]));
+            }
+
+            return dif;
+        }
+
+        /// <summary>
         /// The same relaxation as Calcular, anchored as the prepared ground would be: static pieces
         /// and every piece whose search box reaches the leveled floor (Terrain.GroundLevel, relative
         /// to the anchor). The graph is local, so this does not depend on the height tried.
@@ -1001,34 +1012,7 @@ namespace Architect
             bool conv = false;
             for (int passo = 0; passo < 1800; passo++)
             {
-                float dif = 0f;
-                for (int i = 0; i < tmp.Count; i++)
-                {
-                    No p2 = tmp[i];
-                    float v = fixo[i] ? p2.m.max : 0f;
-                    if (!fixo[i])
-                    {
-                        foreach (Elo e in p2.elos)
-                        {
-                            if (tmp[e.outro].m.estatico)
-                            {
-                                v = p2.m.max;
-                                break;
-                            }
-
-                            v = Mathf.Max(v, e.direto * atual[e.outro]);
-                        }
-
-                        foreach (Par s in p2.pares)
-                        {
-                            v = Mathf.Max(v, SupportRule.Par(atual[s.a], s.ca, atual[s.b], s.cb));
-                        }
-                    }
-
-                    proximo[i] = Mathf.Min(v, p2.m.max);
-                    dif = Mathf.Max(dif, Mathf.Abs(proximo[i] - atual[i]));
-                }
-
+                float dif = Varrer(tmp, atual, proximo, i => fixo[i]);
                 float[] troca = atual;
                 atual = proximo;
                 proximo = troca;
