@@ -16,7 +16,7 @@ namespace Architect.Tests
         // The first blueprint of the list aimed at (0, 35, 9) and fixed with a click.
         const string Pin = "goto 2 35 2\nselect Architect: Build\nframes 30\nbutton Preview\naim 0 35 9\nframes 20\nclick left\nframes 40\n";
         // The bench's actions: prepare the ground without a ramp.
-        const string Prepare = "goto -3 35 1\nuse -4 35 3\nframes 5\nbutton Prepare | terrain\nframes 5\nbutton No ramp\nwait 20\n";
+        const string Prepare = "goto -3 35 1\nuse -4 35 3\nuntil Prepare the ground to unlock the build.\nbutton Prepare | terrain\nframes 5\nbutton No ramp\nuntil Ground ready, checking the build.\n";
         // Stone for the preparation into the chest (the chest must be open).
         const string Stone = "give Stone 100\nput Stone 150\n";
         const string Cabana = "#Name:Cabana\n#Pieces\nwood_floor;Building;0;0;0;0;0;0;1\nwood_floor;Building;2;0;0;0;0;0;1\n"
@@ -78,8 +78,8 @@ namespace Architect.Tests
             Write(host, Plans + "Casa.blueprint", "#Name:Casa\n#Pieces\nwood_floor;Building;0;0;0;0;0;0;1\nwood_floor;Building;2;0;0;0;0;0;1\n");
             Write(host, Plans + "Ponte.blueprint", "#Name:Ponte\n#Pieces\nwood_floor;Building;-66;0;0;0;0;0;1\nwood_floor;Building;66;0;0;0;0;0;1\n");
             string o = host.Run("level 0 20 4 40\nplace Construction bench 0 34.3 12\ngoto 0 34 14\nselect Architect: Build\nframes 30\n"
-                + "button Casa\nbutton Ponte\nbutton Preview\naim 0 34.17 17\nframes 20\nkey N\nwait 15\nworld 0 12 1\nkey Backspace\n"
-                + "frames 3\nbutton Preview\naim 0 34.17 17\nframes 20\nkey N\nwait 5\nworld 0 12 1\n");
+                + "button Casa\nbutton Ponte\nbutton Preview\naim 0 34.17 17\nframes 20\nkey N\nuntil Could not find a spot\nworld 0 12 1\nkey Backspace\n"
+                + "frames 3\nbutton Preview\naim 0 34.17 17\nframes 20\nkey N\nuntil flattest spot\nworld 0 12 1\n");
             string failed = After(o, "key N");
             Assert.Contains("message: Could not find a spot within 24 m that works with just a hoe and stone without burying the floor", failed);
             Assert.DoesNotContain("architect_pedido_tipo", failed.Substring(0, failed.IndexOf("> key Backspace")));
@@ -125,16 +125,16 @@ namespace Architect.Tests
             using var host = new HostRun();
             Write(host, Plans + "Cabana.blueprint", Cabana);
             string o = host.Run(Site + "use -6 35 3\nput Wood 2\n" + Stone + "key Tab\nplace Workbench 8 35 15\n" + Pin
-                + "goto 0 35 9\nuse 8 35 15\nkey Tab\n" + Prepare + "goto 0 35 9\nuse 8 35 15\nkey Tab\n"
-                + "goto -5 35 1\nuse -6 35 3\nput Wood 10\nkey Tab\ngoto -4 35 -62\nwait 4\nscreen\n"
-                + "goto 0 35 9\nwait 4\nuse 8 35 15\nframes 3\nscreen\nbutton Yes\nframes 30\nscreen\nwait 5\nworld 0 8 3\ninventory -6 35 3\n");
+                + "goto 0 35 9\nuse 8 35 15\nkey Tab\n" + Prepare.Replace("Ground ready, checking the build.", "not possible yet: missing materials: Wood 2/6") + "goto 0 35 9\nuse 8 35 15\nkey Tab\n"
+                + "goto -5 35 1\nuse -6 35 3\nput Wood 10\nkey Tab\ngoto -4 35 -62\nuntil get closer (within 60 m\nscreen\n"
+                + "goto 0 35 9\nwait 4\nuse 8 35 15\nframes 3\nscreen\nbutton Yes\nframes 30\nscreen\nuntil Build completed\nworld 0 8 3\ninventory -6 35 3\n");
             Assert.Contains("message: Ground needs preparing.", After(o, "use 8 35 15"));
             Assert.Contains("message: Missing materials: Wood 2/6", After(After(o, "button No ramp"), "use 8 35 15"));
             string[] s = o.Split("> screen");
             Assert.Contains("gui label: get closer (within 60 m of the center)", s[1]);
             Assert.Contains("text: Build 4 pieces?", s[2]);
             Assert.Contains("text: 2", s[3]);                     // the countdown
-            string done = After(o, "wait 5");
+            string done = After(o, "until Build completed");
             Assert.Contains("Build completed", done);
             Assert.Equal(2, Regex.Matches(done, @"wood_floor \(\d, 34\.82, 9\) yaw 0\.02 creator 5001").Count);
             Assert.Equal(2, Regex.Matches(done, @"woodwall \(\d, 35\.02, 8\)").Count);
@@ -149,7 +149,7 @@ namespace Architect.Tests
             using var host = new HostRun();
             Write(host, Plans + "Pilar.blueprint", Pillar());
             string o = host.Run(Site + "place Wood stack -6 35 6\nuse -6 35 3\nput Wood 55\n" + Stone + "key Tab\n" + Pin + Prepare
-                + "use -4 35 3\nframes 5\nbutton Build\nframes 5\nbutton Yes\nwait 3\n" + Repeat("key Backspace\n", 150)
+                + "use -4 35 3\nuntil Ground ready. Build available.\nbutton Build\nframes 5\nbutton Yes\nuntil label: 0 / 61 pieces\nkey Backspace\n"
                 + "wait 3\nworld\ninventory -6 35 3\ninventory\n");
             string end = After(o, "world");
             Assert.Contains("stopping the build; the material of the missing pieces goes back to the chest", o);
@@ -171,9 +171,9 @@ namespace Architect.Tests
             using var host = new HostRun();
             Write(host, Plans + "Pilar.blueprint", Pillar());
             string toggle = "hold LeftControl\nkey I\nrelease LeftControl\n";
-            string o = host.Run(Site + "use -6 35 3\nput Wood 70\nkey Tab\n" + Pin + "screen\n" + toggle + "screen\nrelog\nframes 60\nscreen\n"
-                + "goto -5 35 1\nuse -6 35 3\n" + Stone + "key Tab\n" + Prepare + "use -4 35 3\nframes 5\nbutton Build\nframes 5\nbutton Yes\nwait 3\n"
-                + Repeat("frames 2\nscreen\n", 60) + "wait 3\n");
+            string o = host.Run(Site + "use -6 35 3\nput Wood 70\nkey Tab\n" + Pin + "until label: Stone\nscreen\n" + toggle + "screen\nrelog\nframes 60\nscreen\n"
+                + "goto -5 35 1\nuse -6 35 3\n" + Stone + "key Tab\n" + Prepare + "use -4 35 3\nuntil Ground ready. Build available.\nbutton Build\n"
+                + "frames 5\nbutton Yes\nuntil 1 / 61 pieces\nscreen\nuntil Build completed\n");
             string[] s = o.Split("> screen");
             Assert.Contains("gui label: Build: Pilar", s[1]);
             Assert.Matches(@"gui label: Stone\n(.*\n)*gui label: × \d+", s[1]);

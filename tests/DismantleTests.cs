@@ -25,13 +25,13 @@ namespace Architect.Tests
         {
             using var host = new HostRun();
             string o = host.Run(Site + "screen\nwheel 1\nwheel 1\nscreen\nkey Return\nbutton Dismantle | 2 pieces\n"
-                + "button Yes\nworld\nwait 6\nworld 9 8 12\ninventory 9 35 9\ninventory\n");
+                + "button Yes\nworld\nuntil Dismantling complete\nworld 9 8 12\ninventory 9 35 9\ninventory\n");
             string[] screens = o.Split("> screen");
             Assert.Matches(@"shown Architect_Anel at \(9\.\d+, 36\.\d+, 7\) yaw 0: 21 models", screens[1]);   // radius 4
             Assert.Contains("shown Architect_Anel at (9.33, 36.07, 7) yaw 0: 26 models", screens[2]);       // radius 5
             Assert.Contains("Dismantle area linked.", o);
             Assert.Contains("architect_pedido_tipo=\"desmontar\"", After(o, "world"));
-            string done = After(o, "wait 6");
+            string done = After(o, "until Dismantling complete");
             Assert.Contains("Dismantling complete: 2 pieces. 1 chests.", done);
             Assert.DoesNotContain("stone_floor_2x2", done);
             Assert.Matches("piece_chest_wood .* items 1", done);
@@ -44,8 +44,8 @@ namespace Architect.Tests
         public void Dismantle_OfferedTerrainResetRestoresTheGround()
         {
             using var host = new HostRun();
-            string o = host.Run("level 9 8 4 37\n" + Linked + "wait 6\nscreen\nbutton Yes\nwait 3\nground 9 8\n");
-            Assert.Contains("text: Reset the area's terrain (2 m) too?", After(o, "wait 6"));
+            string o = host.Run("level 9 8 4 37\n" + Linked + "until Reset the area's terrain\nscreen\nbutton Yes\nuntil Ground restored to natural.\nground 9 8\n");
+            Assert.Contains("text: Reset the area's terrain (2 m) too?", After(o, "screen"));
             string reset = o.Substring(o.LastIndexOf("> button Yes"));
             Assert.Contains("Ground restored to natural.", reset);
             Assert.Contains("ground at (9, 8): 35.51", reset);   // the host's natural ground there, not the raised 37

@@ -25,9 +25,13 @@ namespace Architect.Tests
             using Process p = Process.Start(info);
             var err = p.StandardError.ReadToEndAsync();
             string output = p.StandardOutput.ReadToEnd();
-            if (!p.WaitForExit(120000)) { p.Kill(true); throw new TimeoutException("host did not finish"); }
-            return output + err.Result;
+            if (!p.WaitForExit(240000)) { p.Kill(true); throw new TimeoutException("host did not finish"); }
+            return Seen(output + err.Result);
         }
+
+        /// <summary>The output, unless an `until` of the script never saw its text.</summary>
+        internal static string Seen(string output)
+            => output.Contains("until: not seen") ? throw new TimeoutException(output) : output;
 
         internal string File_(string relative) => Path.Combine(Root, "game", relative);
 

@@ -65,9 +65,9 @@ namespace Architect.Tests
             using var host = new HostRun();
             Blueprints(host);
             string o = host.Run(Base + "select Architect: Build\nframes 10\nbutton Preview\nframes 60\naim 12 35.17 12\nframes 30\n"
-                + "click left\nframes 60\nuse 3 34.74 3\nframes 5\nscreen\nground 10 12\nground 14 12\nbutton Prepare | terrain\nframes 5\n"
-                + "button With ramp\nframes 600\nground 10 12\nground 14 12\nuse 3 34.74 3\nframes 5\nscreen\nbutton Build\nbutton Yes\n"
-                + "frames 600\nworld\ninventory 6 35.39 3\nquit\n");
+                + "click left\nframes 60\nuse 3 34.74 3\nuntil Prepare the ground to unlock the build.\nscreen\nground 10 12\nground 14 12\nbutton Prepare | terrain\n"
+                + "frames 5\nbutton With ramp\nuntil Ground ready, checking the build.\nground 10 12\nground 14 12\nuse 3 34.74 3\n"
+                + "until Ground ready. Build available.\nscreen\nbutton Build\nbutton Yes\nuntil Build completed\nworld\ninventory 6 35.39 3\nquit\n");
             Assert.Contains("Prepare the ground to unlock the build.", After(o, "screen", 0));
             Assert.Contains("button [Build] (disabled)", After(o, "screen", 0));
             Assert.NotEqual(After(o, "ground 10", 0).Split(':')[1], After(o, "ground 14", 0).Split(':')[1]);
@@ -105,14 +105,16 @@ namespace Architect.Tests
         }
 
         // J23: Run builds the queue in order, a bench and chests at each site, resumes after a relog, and removes its helpers.
+        // The relog falls while Torre's ground is checked; once the central bench is used again, a helper bench still in
+        // use is taken down at the routine's next try, 45 s of game time on.
         [Fact]
         public void Routine_BuildsTheQueueWithHelpersResumesAfterRelogAndCleansUp()
         {
             using var host = new HostRun();
             Blueprints(host);
             string o = host.Run(Schedule + "use 3 34.74 3\nbutton Build | schedule\nbutton [  ]  Build Casa (30, 28)\n"
-                + "button [  ]  Build Torre (-28, -28)\nbutton Run (2)\nselect Wood floor 2x2\nwait 24\nrelog\nwait 60\n"
-                + "use 3 34.74 3\nbutton Close\nwait 50\nworld\nquit\n");
+                + "button [  ]  Build Torre (-28, -28)\nbutton Run (2)\nselect Wood floor 2x2\nuntil Torre: preparing the ground\n"
+                + "until Ground ready, checking the build.\nrelog\nuntil conserto no fim da obra: 0 de 3\nuse 3 34.74 3\nbutton Close\nwait 50\nworld\nquit\n");
             string before = o.Substring(0, o.IndexOf("\n> relog")), after = o.Substring(o.IndexOf("\n> relog"));
             Assert.Contains("bancada de obra posta em (24.27", before);
             Assert.Contains("Casa: finished. Next: Torre (-28, -28).", before);

@@ -102,6 +102,7 @@ namespace Architect.Tests
             {
                 if (!client.WaitForExit(240000)) throw new TimeoutException("the client did not finish:\n" + ClientLog);
                 client.WaitForExit();
+                HostRun.Seen(ClientLog);
                 if (!server.HasExited) StopServer();
             }
 
@@ -127,7 +128,7 @@ namespace Architect.Tests
             using var run = new Pair("bridator.architect.servidor.cfg\n[1 - Geral]\nDesmontar = false\n[2 - Jogadores]\nHabilitados = Astrid\nAdministradores = Builder\n");
             run.StartServer();
             run.StartClient("frames 60\nlevel 3 3 3 36\nwait 3\nscreen\nwait 8\nscreen\nselect Architect: Reset terrain\nframes 5\n"
-                + "aim 3 36 3\nframes 5\nclick left\nframes 5\nbutton Yes\nwait 5\nground 3 3\nquit\n");
+                + "aim 3 36 3\nframes 5\nclick left\nframes 5\nbutton Yes\nuntil Ground restored to natural.\nground 3 3\nquit\n");
             run.WaitClient("> wait 8");
             string cfg = File.ReadAllText(run.Cfg);
             Assert.Matches(@"(?s)\[1 - General\].*Dismantle = false.*\[2 - Players\].*Admins = Builder\n.*Allowed = Astrid\n.*KnownPlayers = Builder \(Steam_76561197960270729\).*\[3 - Areas\].*\[4 - Clients\]", cfg);
@@ -179,9 +180,10 @@ namespace Architect.Tests
             run.StartClient("frames 30\nlevel 0 8 9 35\nplace Construction bench -4 35 3\nwait 1\nplace Construction bench -4 35 3\n"
                 + "place Chest -6 35 3\nuse -6 35 3\nput Wood 20\ngive Stone 100\nput Stone 150\nkey Tab\n"
                 + "goto 2 35 2\nselect Architect: Build\nframes 30\nbutton Preview\naim 0 35 9\nframes 20\nclick left\nframes 40\n"
-                + "goto -3 35 1\nuse -4 35 3\nframes 5\nbutton Prepare | terrain\nframes 5\nbutton No ramp\nwait 20\n"
-                + "use -4 35 3\nframes 5\nbutton Build\nframes 5\nbutton Yes\nwait 8\nworld 0 8 6\n"
-                + "select Architect: Select build\nkey Q\naim 1 35 8.5\nwheel 1\nwheel 1\nkey Return\nframes 3\nbutton Dismantle | 4 pieces\nbutton Yes\nwait 8\n"
+                + "goto -3 35 1\nuse -4 35 3\nuntil Prepare the ground to unlock the build.\nbutton Prepare | terrain\nframes 5\nbutton No ramp\n"
+                + "until Ground ready, checking the build.\nuse -4 35 3\nuntil Ground ready. Build available.\nbutton Build\nframes 5\nbutton Yes\n"
+                + "until Build completed\nworld 0 8 6\nselect Architect: Select build\nkey Q\naim 1 35 8.5\nwheel 1\nwheel 1\nkey Return\nframes 3\n"
+                + "button Dismantle | 4 pieces\nbutton Yes\nuntil Dismantling complete\n"
                 + "world 0 8 6\ngoto 60 36 60\nwait 2\nscreen\nquit\n");
             run.Finish();
             string s = run.ServerLog, c = run.ClientLog;

@@ -17,7 +17,7 @@ namespace Architect.Tests
             + "button Click here to select\ndrag 913 494 1007 401\n";
         // From the marked area: Move build, pieces only, the old place reset in the ring's circle, named.
         const string Store = TopView + "button Copy blueprint\nbutton Move build\nbutton Yes\nbutton Pieces only\nbutton Yes\n"
-            + "frames 10\nclick left\ntype Casa movida\nframes 30\n";
+            + "frames 10\nclick left\ntype Casa movida\nuntil Build stored for moving\n";
 
         static string After(string o, string cmd) => o.Substring(o.IndexOf("> " + cmd, StringComparison.Ordinal));
 
@@ -32,14 +32,14 @@ namespace Architect.Tests
             using var host = new HostRun();
             string o = host.Run(House + "place Chest 10 35.2 0.5\nuse 10 35.2 0.5\nput Wood 7\nkey Tab\n" + Store
                 + "world 10 0 5\ndestroy 10 35.2 -1\ngoto -20 35 -6\nselect Architect: Build\nframes 10\nbutton Preview\n"
-                + "frames 5\naim -30 34.3 0\nframes 5\nclick left\nframes 30\ngoto -9 32.1 -1\nuse -9 32.06 1\nframes 5\n"
-                + "button Prepare | terrain\nframes 5\nbutton No ramp\nwait 20\nworld\ninventory -30 34.5 0.5\nground 10 0\n");
+                + "frames 5\naim -30 34.3 0\nframes 5\nclick left\nframes 30\ngoto -9 32.1 -1\nuse -9 32.06 1\nuntil Prepare the ground to unlock the build.\n"
+                + "button Prepare | terrain\nframes 5\nbutton No ramp\nuntil of the original of Casa movida (a ser movida) deleted\nworld\ninventory -30 34.5 0.5\nground 10 0\n");
             Assert.Contains("Casa movida (a ser movida).blueprint stored (7 pieces", o);
             string stored = After(o, "world 10 0 5");
             Assert.Equal(6, stored.Split("architect_mudanca=\"mv").Length - 1);
             Assert.DoesNotContain("piece_chest_wood", stored.Substring(0, stored.IndexOf("> destroy")));
             Assert.Contains("still standing: woodwall", stored);
-            string done = After(o, "wait 20");
+            string done = After(o, "button No ramp");
             Assert.Contains("Ground prepared. Installing the moved build.", done);
             Assert.Contains("7 pieces of the original of Casa movida (a ser movida) deleted", done);
             Assert.Matches(@"wood_roof \(-30\.0\d, 36\.49, 0\.0\d\)", done);
@@ -59,7 +59,7 @@ namespace Architect.Tests
             string o = host.Run(House + Store + "goto -20 35 -6\nselect Architect: Build\nframes 10\nbutton Preview\nframes 5\n"
                 + "aim -30 34.3 0\nframes 5\nclick left\nframes 30\ngoto -9 32.1 -1\nuse -9 32.06 1\nbutton Build | schedule\n"
                 + "button Add marked build: Casa movida\nuse -9 32.06 1\nbutton Build | schedule\n"
-                + "button [  ]  Move Casa movida (-30, 0)\nbutton Run (1)\nwait 30\nworld\n");
+                + "button [  ]  Move Casa movida (-30, 0)\nbutton Run (1)\nuntil Casa movida: finished.\nworld\n");
             string run = After(o, "button Run (1)");
             Assert.Contains("original of Casa movida (a ser movida) removed before building", run);
             Assert.Contains("Casa movida: finished.", run);

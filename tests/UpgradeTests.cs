@@ -29,14 +29,16 @@ namespace Architect.Tests
             File.WriteAllText(Path.Combine(dir, "casaB.blueprint"), "#Name:casaB\n#Pieces\n" + B);
             return "level 2 -8 9 34\nplace Construction bench 7 34 -8\nplace Chest 10 34 -8 0\nuse 10 34 -8\nput Wood " + wood
                 + "\ngive Stone 150\nput Stone 200\nkey Tab\nselect Architect: Build\nbutton Preview\naim 0 34 -8\nclick left\nframes 30\n"
-                + "use 7 34 -8\nbutton Prepare | terrain\nbutton No ramp\nframes 300\nuse 7 34 -8\nbutton Build\nbutton Yes\nframes 300\n";
+                + "use 7 34 -8\nuntil Prepare the ground to unlock the build.\nbutton Prepare | terrain\nbutton No ramp\nuntil Ground ready, checking the build.\n"
+                + "use 7 34 -8\nuntil Ground ready. Build available.\nbutton Build\nbutton Yes\nuntil conserto no fim da obra\n";
         }
 
         // The eyedropper picks house A and plans casaB; at the bench the ground is prepared and the upgrade confirmed.
         const string Plan = "select Architect: Select build\naim 0 35 -10\nclick left\nbutton Update build | 12 pieces\n"
-            + "button casaA\nbutton casaB\nbutton Calculate\nframes 60\n";
-        const string Upgrade = Plan + "use 7 34 -8\nbutton Prepare | terrain\nframes 30\nuse 7 34 -8\nbutton Prepare | terrain\n"
-            + "button No ramp\nframes 300\nuse 7 34 -8\nbutton Upgrade | build\nframes 60\nbutton Yes\n";
+            + "button casaA\nbutton casaB\nbutton Calculate\nuntil Upgrade planned\n";
+        const string Upgrade = Plan + "use 7 34 -8\nbutton Prepare | terrain\nframes 30\nuse 7 34 -8\nuntil Prepare the ground to unlock the build.\n"
+            + "button Prepare | terrain\nbutton No ramp\nuntil Upgrade: ground prepared\nuse 7 34 -8\nuntil Build upgrade selected.\nbutton Upgrade | build\n"
+            + "until Update to casaB?\nbutton Yes\n";
 
         static string After(string o, string marker) => o.Substring(o.LastIndexOf(marker));
         static int Wood(string o) => System.Text.RegularExpressions.Regex.Matches(o, @"Wood x(\d+)").Sum(m => int.Parse(m.Groups[1].Value));
@@ -45,8 +47,8 @@ namespace Architect.Tests
         public void J24_UpgradeTouchesOnlyTheDifferenceAndItsJournalIsUndoneAfterRelog()
         {
             using var host = new HostRun();
-            string o = host.Run(Setup(host, 60) + Upgrade + "relog\nframes 300\nworld 2 -8 8\ninventory 10 34 -8\n"
-                + Plan + "use 7 34 -8\nbutton Upgrade | build\nframes 60\nbutton Yes\nframes 300\nworld 2 -8 8\ninventory 10 34 -8\nquit\n");
+            string o = host.Run(Setup(host, 60) + Upgrade + "relog\nuntil The update was undone.\nworld 2 -8 8\ninventory 10 34 -8\nuntil Architect: Select build\n" + Plan
+                + "use 7 34 -8\nbutton Upgrade | build\nuntil Update to casaB?\nbutton Yes\nuntil Update done.\nworld 2 -8 8\ninventory 10 34 -8\nquit\n");
             Assert.Contains("Build completed", o);
             Assert.Contains("Upgrade: current build casaA; rectangle 6×6 m; 12 pieces in the area; keep 11; remove 1; place 7", o);
             // Logged out mid-upgrade: back in the world, the journal puts house A and the chest back as they were.
@@ -75,8 +77,8 @@ namespace Architect.Tests
         public void J25_FurnishPlacesTheBedTheUpgradeLeftForLater()
         {
             using var host = new HostRun();
-            string o = host.Run(Setup(host, 30) + Upgrade + "frames 300\nuse 10 34 -8\nput Wood 20\nkey Tab\nuse 7 34 -8\n"
-                + "button Furnish\nframes 2\nscreen\nframes 300\nworld 2 -8 8\ninventory 10 34 -8\nquit\n");
+            string o = host.Run(Setup(host, 30) + Upgrade + "until Update done.\nuse 10 34 -8\nput Wood 20\nkey Tab\nuse 7 34 -8\n"
+                + "button Furnish\nuntil Furnishing\nscreen\nuntil conserto no fim da obra\nworld 2 -8 8\ninventory 10 34 -8\nquit\n");
             // Ten wood left after house A pay the room's structure; the bed waits.
             Assert.Contains("Upgrade: structure now; 0 comfort pieces now and 1 pending.", o);
             Assert.Contains("upgrade casaB: removed 1, placed 6", o);
@@ -92,8 +94,8 @@ namespace Architect.Tests
         public void J26_DestroyedWallIsPlacedAgainAndDamagedWallRepaired()
         {
             using var host = new HostRun();
-            string o = host.Run(Setup(host, 40) + "destroy -2 34.5 -9\nframes 30\nuse 7 34 -8\nbutton Furnish\nframes 120\n"
-                + "use 7 34 -8\nbutton Furnish\nframes 200\nworld 2 -8 8\ninventory 10 34 -8\n"
+            string o = host.Run(Setup(host, 40) + "destroy -2 34.5 -9\nframes 30\nuse 7 34 -8\nbutton Furnish\nuntil Conferir obra casaA\n"
+                + "use 7 34 -8\nbutton Furnish\nuntil conserto no fim da obra\nworld 2 -8 8\ninventory 10 34 -8\n"
                 + "destroy 1 35 -10 40\nuse 7 34 -8\nbutton Repair | build\nbutton Yes\nframes 30\ndestroy 1 35 -10 1\nquit\n");
             Assert.Contains("destroyed woodwall at (-2, 34.02, -9)", o);
             // The bench checks the build against its blueprint, records it and lists the missing wall, then places it.
@@ -119,7 +121,7 @@ namespace Architect.Tests
             File.WriteAllText(host.File_("BepInEx/config/PlanBuild/blueprints/casaC.blueprint"), "#Name:casaC\n#Pieces\n"
                 + A.Replace("wood_floor;Building;1;0;1;", "stone_floor_2x2;Building;1;0;1;") + Floor(1, -3));
             string o = host.Run(setup + "place Chest 1 34.02 -6.6 0\nuse 1 34.02 -6.6\nput Wood 5\nkey Tab\ngoto 5 34 -8\n"
-                + Upgrade.Replace("casaB", "casaC").Replace("12 pieces", "13 pieces") + "frames 60\nuse 7 34 -8\nframes 5\nscreen\nquit\n");
+                + Upgrade.Replace("casaB", "casaC").Replace("12 pieces", "13 pieces") + "until Nothing was consumed.\nuse 7 34 -8\nframes 5\nscreen\nquit\n");
             string refused = After(o, "> button Yes");
             Assert.Contains("message: No safe ground loaded for all leftover chests. Nothing was consumed.", refused);
             Assert.Contains("text: Construction bench", After(refused, "> screen"));

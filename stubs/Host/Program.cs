@@ -35,6 +35,7 @@ namespace Host
         static readonly BindingFlags Inst = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
         static void Out(string s) => System.Console.WriteLine(s);
+        static readonly Printed printed = new Printed(System.Console.Out);
         static string N(float f) => f.ToString("0.##", C);
         static string V(Vector3 v) => "(" + N(v.x) + ", " + N(v.y) + ", " + N(v.z) + ")";
         static string Loc(string s) => Localization.instance.Localize(s);
@@ -50,6 +51,7 @@ namespace Host
                 else if (args[i] == "--connect" && i + 1 < args.Length) connectPort = int.Parse(args[++i], C);
                 else script = args[i];
             Directory.CreateDirectory(root);
+            System.Console.SetOut(printed);
             // The mod calls user32.dll for the native cursor: the host hands it libuser32.so (user32.c).
             System.Runtime.InteropServices.NativeLibrary.SetDllImportResolver(Assembly.Load("Architect"), (lib, asm, path) =>
                 lib == "user32.dll" ? System.Runtime.InteropServices.NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, "libuser32.so")) : IntPtr.Zero);
@@ -71,7 +73,7 @@ namespace Host
                 {
                     string cmd = StripComment(line);
                     if (cmd.Length == 0) continue;
-                    Out("> " + cmd);
+                    printed.Unkept("> " + cmd);
                     try { if (!Run(cmd)) break; }
                     catch (IndexOutOfRangeException) { Out("error: missing argument"); }
                     catch (Exception e) when (e is ArgumentException || e is FormatException || e is InvalidOperationException) { Out("error: " + e.Message); }
@@ -178,6 +180,50 @@ namespace Host
 
         static void Frames(int n) { for (int i = 0; i < n; i++) Frame(); }
 
+        // The mod spreads much of its work over frames by real time (2 ms a frame), so how many frames a result takes
+        // depends on the machine: `until TEXT` runs frames until TEXT is printed after what the previous `until` took
+        // (commands' echoes aside; it takes the output up to the last TEXT), or shown on the screen (it takes what
+        // came before that frame), for at most UntilLimit seconds of game time, after which it says so.
+        const float UntilLimit = 300f;
+
+        static void Until(string text)
+        {
+            if (text.Length == 0) throw new ArgumentException("until TEXT");
+            for (int i = 0, read = -1, before = 0; i <= UntilLimit / Dt; i++)
+            {
+                if (i > 0) { before = printed.Since.Length; Frame(); }
+                int at = printed.Since.Length == read ? -1 : printed.Since.ToString().LastIndexOf(text, StringComparison.Ordinal);
+                read = printed.Since.Length;
+                if (at >= 0) { printed.Since.Remove(0, at + text.Length); return; }
+                if (ScreenText().Contains(text, StringComparison.Ordinal)) { printed.Since.Remove(0, before); return; }
+            }
+            printed.Unkept("until: not seen within " + N(UntilLimit) + " s: " + text);
+        }
+
+        // What `screen` would print, not printed.
+        static string ScreenText()
+        {
+            TextWriter was = System.Console.Out;
+            var seen = new StringWriter();
+            System.Console.SetOut(seen);
+            try { ShowScreen(); }
+            finally { System.Console.SetOut(was); }
+            return seen.ToString();
+        }
+
+        // Standard output, also kept for `until` from what the previous one took on; a command's echo is only printed.
+        sealed class Printed : TextWriter
+        {
+            readonly TextWriter to;
+            internal readonly System.Text.StringBuilder Since = new System.Text.StringBuilder();
+            internal Printed(TextWriter to) { this.to = to; }
+            public override System.Text.Encoding Encoding => to.Encoding;
+            public override void Write(char c) { to.Write(c); Since.Append(c); }
+            public override void Write(string s) { to.Write(s); Since.Append(s); }
+            public override void Flush() => to.Flush();
+            internal void Unkept(string line) => to.WriteLine(line);
+        }
+
         // The camera sits behind the player's eye looking at the aim point (default: the ground 4 m ahead), and the
         // mouse is at the screen centre, so every view ray goes through the aim point.
         static void AimView()
@@ -213,6 +259,7 @@ namespace Host
             {
                 case "frames": Frames(int.Parse(a[1], C)); break;
                 case "wait": Frames(Mathf.CeilToInt(F(a[1]) / Dt)); break;
+                case "until": Until(Rest(cmd)); break;
                 case "key": Input.HostPressKey(Key(a[1])); Frame(); break;
                 case "hold": Input.HostSetKey(Key(a[1]), true); Frame(); break;
                 case "release": Input.HostSetKey(Key(a[1]), false); Frame(); break;
