@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using static Architect.Texto;
 
@@ -85,6 +86,9 @@ namespace Architect
 
         private static readonly global::System.Globalization.CultureInfo C = global::System.Globalization.CultureInfo.InvariantCulture;
 
+        // Listas lidas pela metade: Gravar não as escreve por cima do arquivo.
+        private static readonly ConditionalWeakTable<List<Tarefa>, object> incompletas = new ConditionalWeakTable<List<Tarefa>, object>();
+
         private static string Arquivo()
         {
             return Path.Combine(BlueprintData.StateFolder, "agenda-" + Net.WorldId() + ".txt");
@@ -96,11 +100,14 @@ namespace Architect
             try
             {
                 string path = Arquivo();
-                // A malformed number anywhere throws out of the loop: the warning is logged and
-                // only the lines read before it are returned.
+                // A line with a malformed number is skipped with a warning; the lines after it
+                // still load. A failed read of the file marks the list so Gravar leaves the file.
                 if (!File.Exists(path)) return lista;
                 foreach (string linha in File.ReadAllLines(path))
                 {
+                    int antes = lista.Count;
+                    try
+                    {
                     string[] p = linha.Split('|');
                     // Lines must start with "v1" and have at least 8 fields; shorter or
                     // other-version lines are skipped. Fields from 8 on are optional, so older
@@ -132,14 +139,18 @@ namespace Architect
                     // list is saved.
                     if (string.IsNullOrEmpty(atual.Arquivo) && (atual.Tipo == "mover" || atual.Tipo == "guardar"))
                     { atual.Arquivo = Path.Combine(Transit.Folder, atual.Nome + " (a ser movida).blueprint"); }
+                    }
+                    catch (Exception e) { Plugin.Log.LogWarning("Agenda de obra: " + e.Message); if (lista.Count > antes) lista.RemoveAt(antes); }
                 }
             }
-            catch (Exception e) { Plugin.Log.LogWarning("Agenda de obra: " + e.Message); }
+            catch (Exception e) { Plugin.Log.LogWarning("Agenda de obra: " + e.Message); incompletas.Add(lista, null); }
             return lista;
         }
 
         private static void Gravar(List<Tarefa> l)
         {
+            if (incompletas.TryGetValue(l, out object _))
+            { Plugin.Log.LogWarning("Agenda de obra: lista lida pela metade; não foi gravada"); Plugin.Avisar("Não foi possível gravar a agenda de obra."); return; }
             try
             {
                 Directory.CreateDirectory(BlueprintData.StateFolder);

@@ -101,7 +101,16 @@ namespace Architect.Tests
             Assert.Contains("button [Run (1)]\n", After(o, "screen", 1));
             Assert.Contains("executar marcadas: Torre", After(o, "button Run", 0));
             Assert.Contains("Automatic schedule stopped.", After(o, "button Stop", 0));
-            Assert.Equal(2, File.ReadAllLines(Directory.GetFiles(host.File_("Architect"), "agenda-*.txt").First(f => !f.Contains("escolhida"))).Length);
+            string file = Directory.GetFiles(host.File_("Architect"), "agenda-*.txt").First(f => !f.Contains("escolhida"));
+            Assert.Equal(2, File.ReadAllLines(file).Length);
+            // A line with a bad number is skipped: the tasks after it stay when the schedule is saved again.
+            string[] lines = File.ReadAllLines(file), fields = lines[0].Split('|');
+            fields[4] = "bad";
+            lines[0] = string.Join("|", fields);
+            File.WriteAllLines(file, lines);
+            o = host.Run(TwoInSchedule + FixAndAdd("Casa", "18 34.58 16", "30 35.32 28") + "quit\n");
+            Assert.Contains("Casa: added to the work schedule (2).", o);
+            Assert.Contains("|Torre|", File.ReadAllText(file));
         }
 
         // J23: Run builds the queue in order, a bench and chests at each site, resumes after a relog, and removes its helpers.
