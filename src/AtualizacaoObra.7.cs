@@ -80,13 +80,13 @@ namespace Architect {
                     if (restante > 0) {
                         // A new pile or chest changes both the credit and the cost. The `break`
                         // leaves the demand loop so the whole pass is recomputed from scratch.
-                        Piece pilha = pilhas.FirstOrDefault(p => p.m_sharedName == kv.Key && Cabe(materiais, Material(kv.Key, p.m_chestStatus)));
+                        Piece pilha = pilhas.FirstOrDefault(p => !planoBaus.Pilhas.Contains(p) && p.m_sharedName == kv.Key && Cabe(materiais, Material(kv.Key, p.m_chestStatus)));
                         if (pilha != null) {
                             planoBaus.Pilhas.Add(pilha);
                             mudou = true;
                             break;
                         }
-                        Caixa aberta = caixas.Where(c => !c.Alheia && (c.Reciclar || c.Abrir) && Cabe(materiais, Material(kv.Key, c.Real.GetComponent<Piece>().m_chestStatus))).OrderBy(c => c.Pago.GetAllItems().Count).FirstOrDefault();
+                        Caixa aberta = caixas.Where(c => !c.Alheia && !escolhidos.Contains(c) && (c.Reciclar || c.Abrir) && Cabe(materiais, Material(kv.Key, c.Real.GetComponent<Piece>().m_chestStatus))).OrderBy(c => c.Pago.GetAllItems().Count).FirstOrDefault();
                         if (aberta != null) {
                             escolhidos.Add(aberta);
                             mudou = true;

@@ -120,7 +120,7 @@ namespace Architect
                     // with the larger credit, so at most one source is added per attempt.
                     if (left > 0)
                     {
-                        Piece freeChest = Piles.FirstOrDefault((Piece p) => Utils.GetPrefabName(((Component)p).gameObject) == Utils.GetPrefabName(((Component)planChests.Model).gameObject) && p.GetComponentInChildren<Container>()?.GetInventory() != null && p.GetComponentInChildren<Container>().GetInventory().GetEmptySlots() > 0);
+                        Piece freeChest = Piles.FirstOrDefault((Piece p) => !planChests.Piles.Contains(p) && Utils.GetPrefabName(((Component)p).gameObject) == Utils.GetPrefabName(((Component)planChests.Model).gameObject) && p.GetComponentInChildren<Container>()?.GetInventory() != null && p.GetComponentInChildren<Container>().GetInventory().GetEmptySlots() > 0);
                         if (freeChest != null)
                         {
                             planChests.Piles.Add(freeChest);
