@@ -247,14 +247,32 @@ internal static partial class Build
             if (Net.Local) break;
         }
 
-        // Refused or timed out: every chest gets back its contents from before the settlement.
+        // Refused or timed out: every chest gets back its contents from before the settlement, less what was
+        // taken out of the chests since the settled state.
         if (!paid)
         {
+            var taken = new Dictionary<string, int>();
+            foreach (var settlement in settled)
+                if (settlement.Key != null)
+                {
+                    var before = CopyInventory(settlement.Key.GetInventory());
+                    before.Load(new ZPackage(settlement.Value));
+                    foreach (var item in before.GetAllItems())
+                        taken[item.m_shared.m_name] = taken.GetValueOrDefault(item.m_shared.m_name) + item.m_stack;
+                    foreach (var item in settlement.Key.GetInventory().GetAllItems())
+                        taken[item.m_shared.m_name] = taken.GetValueOrDefault(item.m_shared.m_name) - item.m_stack;
+                }
             foreach (var settlement in saved)
                 if (settlement.Key != null)
                 {
-                    settlement.Key.GetInventory().Load(new ZPackage(settlement.Value));
-                    PileTakeAll.Changed(settlement.Key.GetInventory());
+                    var inventory = settlement.Key.GetInventory();
+                    inventory.Load(new ZPackage(settlement.Value));
+                    foreach (var kind in taken.Keys.ToList())
+                    {
+                        int off = Mathf.Min(taken[kind], inventory.CountItems(kind));
+                        if (off > 0) { inventory.RemoveItem(kind, off); taken[kind] -= off; }
+                    }
+                    PileTakeAll.Changed(inventory);
                 }
 
             Plugin.Avisar("The server did not authorize reusing the chests.");
