@@ -527,6 +527,7 @@ namespace Architect
             foreach (Piece pile in BuildPiles())
             {
                 Piece.Requirement recipe = MaterialPiles.Recipe(pile);
+                if (recipe == null || recipe.m_resItem == null) continue;
                 if (recipe.m_resItem.m_itemData.m_shared.m_name == name) n += recipe.m_amount;
             }
             return n;

@@ -1103,6 +1103,8 @@ namespace Architect
             foreach (Piece pilha in PilhasDaObra())
             {
                 Piece.Requirement receita = PilhasMateriais.Receita(pilha);
+                if (receita == null || receita.m_resItem == null)
+                    continue;
                 if (receita.m_resItem.m_itemData.m_shared.m_name == nome)
                     n += receita.m_amount;
             }
