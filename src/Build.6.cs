@@ -30,7 +30,7 @@ yield return Terrain.TakeRocksInParts(anchor.y, n => { });
 yield return Transit.ClearStripInParts(plan);
 }
 Trail.Tag("prepare: cleanup done, applying");
-yield return Transit.ApplyGroundInParts(plan, () => PreparationValid(key), delegate { SubtractFromState(need); });
+yield return Transit.ApplyGroundInParts(plan, () => PreparationValid(key), delegate { SubtractFromState(need, paid); });
 // This is set only after the whole ground application has finished; any exception before it leaves
 // it false and sends the finally block down the give-back path.
 applied = true;
@@ -341,10 +341,10 @@ return Phase == Phase.Pinned && blueprintData != null && key == PreparationKey()
 }
 // Charges the stones of the preparation to the linked chests (and the authorized piles), right
 // before the ground is written.
-static void SubtractFromState(Dictionary<string, int> need)
+static void SubtractFromState(Dictionary<string, int> need, Dictionary<string, int> paid)
 {
 var chests = LinkedChests();
-foreach (var kv in need) RemoveExact(chests, kv.Key, kv.Value);
+foreach (var kv in need) RemoveExact(chests, kv.Key, kv.Value, taken => paid[kv.Key] = (paid.TryGetValue(kv.Key, out var sum) ? sum : 0) + taken);
 }
 }
 }
