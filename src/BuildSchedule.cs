@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace Architect
@@ -71,6 +72,9 @@ namespace Architect
         private static string File() { return Path.Combine(BlueprintData.StateFolder, "agenda-" + Net.WorldId() + ".txt"); }
         private static string ChosenFile() { return Path.Combine(BlueprintData.StateFolder, "agenda-escolhida-" + Net.WorldId() + ".txt"); }
 
+        // Lists whose file could not be read: Save does not write them over the file.
+        private static readonly ConditionalWeakTable<List<Task>, object> partial = new ConditionalWeakTable<List<Task>, object>();
+
         internal static List<Task> Read()
         {
             var list = new List<Task>();
@@ -80,11 +84,13 @@ namespace Architect
                 if (!System.IO.File.Exists(f)) return list;
                 foreach (var line in System.IO.File.ReadAllLines(f))
                 {
+                    int before = list.Count;
+                    try
+                    {
                     var p = line.Split('|');
                     // A record needs the "v1" tag and at least 8 fields. Fields 8 to 14 are
                     // optional, so shorter lines from older schedules still load with defaults.
-                    // One bad number aborts the rest of the file, and only the tasks read so far
-                    // are returned.
+                    // A line with a bad number is skipped, and the lines after it still load.
                     if (p.Length < 8 || p[0] != "v1") continue;
                     list.Add(new Task
                     {
@@ -113,14 +119,22 @@ namespace Architect
                     var last2 = list[list.Count - 1];
                     if (string.IsNullOrEmpty(last2.File) && (last2.Type == "mover" || last2.Type == "guardar"))
                         last2.File = Path.Combine(Transit.Folder, last2.Name + " (a ser movida).blueprint");
+                    }
+                    catch (Exception e)
+                    {
+                        Plugin.Log.LogWarning("Build schedule: " + e.Message);
+                        if (list.Count > before) list.RemoveAt(before);
+                    }
                 }
             }
-            catch (Exception e) { Plugin.Log.LogWarning("Build schedule: " + e.Message); }
+            catch (Exception e) { Plugin.Log.LogWarning("Build schedule: " + e.Message); partial.Add(list, null); }
             return list;
         }
 
         private static void Save(List<Task> list)
         {
+            if (partial.TryGetValue(list, out object _))
+            { Plugin.Log.LogWarning("Build schedule: list only partly read; not saved"); Plugin.Notify("Could not save the build schedule."); return; }
             try
             {
                 Directory.CreateDirectory(BlueprintData.StateFolder);
