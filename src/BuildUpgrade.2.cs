@@ -151,12 +151,14 @@ namespace Architect
         private static bool IsFire(string name) { return name.Contains("fire_pit") || name.Contains("hearth") || name.Contains("bonfire") || name.Contains("brazier"); }
 
         /// yes when the chest stands on a floor of the current build.
-        private static bool InsideHouse(Piece chest)
+        private static bool InsideHouse(Piece chest) { return InsideHouse(chest, current); }
+
+        private static bool InsideHouse(Piece chest, PlanData o)
         {
-            if (chest == null || current == null) return false;
+            if (chest == null || o == null) return false;
             var c = chest.transform.position;
             // Only floors of the build as it stands now are considered, not those of the new plan.
-            foreach (var f in current.Origin)
+            foreach (var f in o.Origin)
             {
                 if (f == null || f == chest || !IsFloor(Utils.GetPrefabName(f.gameObject))) continue;
                 var b = BoxOf(f);
@@ -564,7 +566,7 @@ namespace Architect
         {
             if (p == null || o == null || o.Workbench == null) return false;
             // Kept pieces and pieces standing on a floor of the current build do not pay.
-            if (o.KeptItems.Contains(p) || InsideHouse(p)) return false;
+            if (o.KeptItems.Contains(p) || InsideHouse(p, o)) return false;
             var pos = p.transform.position;
             // Material piles pay wherever they stand. Other pieces farther than 5 m from the
             // bench, measured in 3D, do not pay.
