@@ -262,7 +262,7 @@ namespace Architect
     {
       if (go != null) UnityEngine.Object.Destroy(go);
       if (outline != null) UnityEngine.Object.Destroy(outline);
-      go = null; cp = null; outline = null; snippets.Clear();
+      go = null; cp = null; outline = null; snippets.Clear(); painted = 0;
       radiusDone = -1f;
     }
   }
