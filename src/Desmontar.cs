@@ -725,6 +725,11 @@ namespace Architect
                     Avisar("outro jogador está com um baú do círculo — tente de novo");
                     yield break;
                 }
+            }
+            foreach (Piece p in todas)
+            {
+                Container c = p.GetComponentInChildren<Container>();
+                if (c == null || c.GetInventory() == null || c.GetInventory().NrOfItems() == 0) continue;
                 // Items are cloned before the chest is cleared, so the copies outlive the
                 // inventory that is emptied.
                 foreach (ItemDrop.ItemData it in c.GetInventory().GetAllItems()) extras.Add(it.Clone());
