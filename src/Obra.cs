@@ -1277,8 +1277,32 @@ namespace Architect
             Terreno.Esconder();
             // RetirarExato throws if stock changed. The preceding total checks are meant to make
             // that exceptional.
+            var retirado = new Dictionary<string, int>();
+            string falhaRetirada = null;
             foreach (KeyValuePair<string, int> par in material)
-                RetirarExato(baus, par.Key, par.Value);
+            {
+                int antes = TotalGuardado(par.Key);
+                try
+                {
+                    RetirarExato(baus, par.Key, par.Value);
+                    retirado[par.Key] = par.Value;
+                }
+                catch (Exception e)
+                {
+                    retirado[par.Key] = Mathf.Max(0, antes - TotalGuardado(par.Key));
+                    falhaRetirada = e.Message;
+                    break;
+                }
+            }
+            if (falhaRetirada != null)
+            {
+                foreach (KeyValuePair<string, int> par in retirado)
+                    Devolver(bau.GetInventory(), bau.transform.position, prefabs[par.Key], par.Value);
+                Plugin.Avisar("cancelado: " + falhaRetirada);
+                Fase = Fase.Fixado;
+                CriarFantasma();
+                yield break;
+            }
             Inventory destino = bau.GetInventory();
             int removidas = 0;
             // Recoverable materials of demolished pieces go to the nearest linked chest, or fall
@@ -1952,6 +1976,7 @@ namespace Architect
                 {
                     int falta, credito;
                     necessidade.TryGetValue(par.Key, out falta);
+                    falta -= TotalGuardado(par.Key);
                     plano.Credito.TryGetValue(par.Key, out credito);
                     // A chest is worth removing only if some material in its recipe is still
                     // needed beyond the credit already planned. For example, if 20 wood is needed
