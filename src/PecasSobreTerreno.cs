@@ -231,7 +231,7 @@ namespace Architect
                 foreach (Collider c in peca.GetComponentsInChildren<Collider>())
                 {
                     if (Orcamento.Acabou()) yield return null;
-                    if (!c.enabled || c.isTrigger
+                    if (c == null || !c.enabled || c.isTrigger
                         || c.GetComponentInParent<Piece>() != peca) continue;
                     Bounds b = c.bounds;
                     if (b.max.x + 1.5f < minX || b.min.x - 1.5f > maxX

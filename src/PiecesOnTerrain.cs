@@ -335,7 +335,7 @@ namespace Architect
                         yield return null;
                     }
                     var collider = colliders[index];
-                    if (!collider.enabled || collider.isTrigger
+                    if (collider == null || !collider.enabled || collider.isTrigger
                         || collider.GetComponentInParent<Piece>() != piece)
                     {
                         continue;
