@@ -448,7 +448,8 @@ namespace Architect
             // A request identical to the current one within 0.015 units and 0.01 degrees, with the
             // same terrain signature, is ignored while it is running or already done, so per-frame
             // calls do not restart the search.
-            if (atual == p && assinatura == terreno && Vector3.Distance(a, ancora) < 0.015f
+            if (atual == p && assinatura == terreno
+                && (Vector3.Distance(a, ancora) < 0.015f || Vector3.Distance(a, new Vector3(ancora.x, alturaPedida, ancora.z)) < 0.015f)
                 && Mathf.Abs(Mathf.DeltaAngle(rot, giro)) < 0.01f && (Pronto || ocupado))
             {
                 return;
