@@ -68,6 +68,7 @@ namespace Architect
 			}
 
 			var stable = false;
+			var islandCovered = new HashSet<Vector2Int>();
 			Dictionary<Vector2Int, float> repairTargets = null, repairBefore = null, repairNaturals = null,
 				repairReferences = null;
 			List<HashSet<Vector2Int>> repairIslands = null;
@@ -373,6 +374,7 @@ namespace Architect
 						if(ramp.ContainsKey(pos))
 						{
 							plan.CleanupArea.Remove(pos);
+							islandCovered.Add(pos);
 						}
 					}
 				}
@@ -530,8 +532,8 @@ namespace Architect
 				if(Budget.Finished()) yield return null;
 
 				// Cleanup covers core points, changed points and any point left off natural by
-				// more than 0.001.
-				if(plan.Core.ContainsKey(target.Key) || plan.Changes(target.Key) || Mathf.Abs(target.Value - plan.Natural[target.Key]) > 0.001f)
+				// more than 0.001, except island points the ramp covers.
+				if(!islandCovered.Contains(target.Key) && (plan.Core.ContainsKey(target.Key) || plan.Changes(target.Key) || Mathf.Abs(target.Value - plan.Natural[target.Key]) > 0.001f))
 				{
 					plan.CleanupArea.Add(target.Key);
 				}
