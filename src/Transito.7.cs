@@ -54,6 +54,7 @@ namespace Architect
                 plano.Nucleo[par.Key] = par.Value;
             }
             bool pronto = false;
+            var ilhasPreservadas = new HashSet<Vector2Int>();
             // This sets shared static state on RampaTerreno, so it affects any later slope
             // calculation too. Recorded ground gets a steeper slope (3) and a narrower minimum
             // band (6); otherwise the slope is 0.4 and the band is at least 28.
@@ -285,7 +286,7 @@ namespace Architect
                     foreach (Vector2Int ponto in ilha)
                     {
                         if (Orcamento.Acabou()) yield return null;
-                        if (alvosNativos.ContainsKey(ponto)) plano.AreaLimpeza.Remove(ponto);
+                        if (alvosNativos.ContainsKey(ponto)) { plano.AreaLimpeza.Remove(ponto); ilhasPreservadas.Add(ponto); }
                     }
                 }
                 foreach (var alvo in alvosNativos)
@@ -389,10 +390,11 @@ namespace Architect
             foreach (var alvo in plano.Alvos)
             {
                 if (Orcamento.Acabou()) yield return null;
-                // A cell needs clearing if it is in the core, if plano.Muda reports it, or if its
-                // target differs from natural ground by more than 0.001.
-                if (plano.Nucleo.ContainsKey(alvo.Key)
-                    || plano.Muda(alvo.Key) || Mathf.Abs(alvo.Value - plano.Naturais[alvo.Key]) > 0.001f)
+                // Unless it belongs to a preserved nature island, a cell needs clearing if it is in
+                // the core, if plano.Muda reports it, or if its target differs from natural ground
+                // by more than 0.001.
+                if (!ilhasPreservadas.Contains(alvo.Key) && (plano.Nucleo.ContainsKey(alvo.Key)
+                    || plano.Muda(alvo.Key) || Mathf.Abs(alvo.Value - plano.Naturais[alvo.Key]) > 0.001f))
                     plano.AreaLimpeza.Add(alvo.Key);
             }
             concluir(plano);
