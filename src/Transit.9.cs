@@ -29,6 +29,7 @@ namespace Architect
             // not reset.
             if (pieces.Count == 0)
             {
+                if (!ZNetScene.instance.IsAreaReady(new Vector3(e.X, 0f, e.Z))) yield break;
                 // The original is already gone: drop the job instead of insisting forever.
                 EraseNature(e.File);
                 End(e);

@@ -293,6 +293,7 @@ namespace Architect
             List<Piece> antigas = Carregadas(e.Token).Select(g => g.GetComponent<Piece>()).Where(p => p != null && p.GetComponent<ZNetView>() != null && p.GetComponent<ZNetView>().IsValid()).ToList();
             if (antigas.Count == 0)
             {
+                if (!ZNetScene.instance.IsAreaReady(new Vector3(e.X, 0f, e.Z))) { yield break; }
                 ApagarNatureza(e.Arquivo);
                 Encerrar(e);
                 Plugin.Log.LogInfo("Mover obra: a original de " + Path.GetFileNameWithoutExtension(e.Arquivo) + " já não está no mundo");
