@@ -64,6 +64,16 @@ namespace Architect
         var go = fGo.GetValue(e) as GameObject;
         if (go == null) continue;
         var verdePai = false;
+        if (inv != null)
+        {
+          var at = (Vector2i)fPos.GetValue(e);
+          var slot = inv.GetItemAt(at.x, at.y);
+          if (slot != null)
+          {
+            int asks = Build.Asks(slot.m_shared.m_name);
+            verdePai = asks > 0 && Build.TotalShown(slot.m_shared.m_name) >= asks;
+          }
+        }
         Paint(go.GetComponent<Image>(), verdePai, greenDepth);
         var qty = fQty != null ? fQty.GetValue(e) as Graphic : null;
         Paint(qty, verdePai, greenNumber);

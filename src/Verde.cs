@@ -58,9 +58,9 @@ namespace Architect
             // redesenho, inclusive ao virar entre as abas do inventario.
             bool eBau = Pilhas.EhBau(inv);
 
-            // Never set to true here, so every slot is painted with its original color and green
-            // is never applied in this loop.
-            bool vinculado = false;
+            // Set only when the grid has an inventory to read slots from; otherwise every slot
+            // is painted with its original color.
+            bool vinculado = inv != null;
             foreach (var el in elementos)
             {
                 var go = fGo.GetValue(el) as GameObject;
