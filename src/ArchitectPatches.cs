@@ -79,7 +79,7 @@ namespace Architect
                 return false;
             }
 
-            // Any other workbench inside the pinned build's area also asks to build (J6).
+            // Any other workbench inside the pinned build's area also asks to build.
             if (!repeat && Build.Bench(false))
             {
                 __result = true;

@@ -38,7 +38,7 @@ namespace Architect.Tests
 
         static string Repeat(string cmd, int n) => string.Concat(Enumerable.Repeat(cmd, n));
 
-        // J3: the list holds the save folder's and the state folder's blueprints; it scrolls, Esc collapses then
+        // The list holds the save folder's and the state folder's blueprints; it scrolls, Esc collapses then
         // closes it, Cancel closes it, Backspace brings it back; the chosen one's ghost follows the aim over the
         // terrain marks; [ switches, . turns, PageUp raises.
         [Fact]
@@ -69,7 +69,7 @@ namespace Architect.Tests
             Assert.DoesNotContain("architect_pedido", o);
         }
 
-        // J4: N finds no spot for a blueprint wider than the loaded ground and says why; on a mound it fixes the
+        // N finds no spot for a blueprint wider than the loaded ground and says why; on a mound it fixes the
         // blueprint on the flattest spot beside it.
         [Fact]
         public void AutoPlace_FixesTheFlattestSpotOrSaysWhyNot()
@@ -90,7 +90,7 @@ namespace Architect.Tests
             Assert.Contains("architect_pedido_tipo=\"montar\" architect_pedido_nome=\"Casa\"", After(found, "world"));
         }
 
-        // J5: Enter fixes the place: the bench's ZDO holds the request and lugar.txt is written; after a relog the
+        // Enter fixes the place: the bench's ZDO holds the request and lugar.txt is written; after a relog the
         // place comes back; at a later login with no bench there the saved place is dropped.
         [Fact]
         public void Fix_LinksTheBenchSavesThePlaceAndResumesAfterRelog()
@@ -116,7 +116,7 @@ namespace Architect.Tests
             Assert.False(File.Exists(host.File_("Architect/lugar.txt")));
         }
 
-        // J6: a workbench used from inside the area shows the block (ground not prepared, then short material);
+        // A workbench used from inside the area shows the block (ground not prepared, then short material);
         // far away the list says to come closer; with all met it asks "Build 4 pieces?", counts down and builds
         // from the chest.
         [Fact]
@@ -141,7 +141,7 @@ namespace Architect.Tests
             Assert.Contains("Wood x6 [Wood]", done);              // 12 − 6
         }
 
-        // J7: the chest's wood and the wood stack beside the bench pay; stopping the build (Backspace) gives every
+        // The chest's wood and the wood stack beside the bench pay; stopping the build (Backspace) gives every
         // unplaced piece's wood back to the chest, the stack's included; the player's own wood is not touched.
         [Fact]
         public void Pay_ChestAndPileGiveTheMaterialAndUnplacedPiecesAreRefunded()
@@ -162,7 +162,7 @@ namespace Architect.Tests
             Assert.Contains("Wood x15 [Wood]", After(end, "inventory\n"));   // 100 − bench, chest, stack, 55
         }
 
-        // J11: the material list shows the stone the pinned build's ground lacks; Ctrl+I hides it, which the state folder
+        // The material list shows the stone the pinned build's ground lacks; Ctrl+I hides it, which the state folder
         // remembers across a relog and into the next session, where Ctrl+I shows it again; while building, the progress
         // panel counts the pieces.
         [Fact]

@@ -18,7 +18,7 @@ namespace Architect.Tests
 
         static string After(string o, string cmd) => o.Substring(o.IndexOf("> " + cmd, StringComparison.Ordinal));
 
-        // J8: the ring follows the aim and the wheel widens it; Enter, Dismantle, Yes link it to the bench; after the
+        // The ring follows the aim and the wheel widens it; Enter, Dismantle, Yes link it to the bench; after the
         // countdown the floors are gone and their stone lies in a new wood chest.
         [Fact]
         public void Dismantle_MarkedCircleGoesIntoANewWoodChest()
@@ -39,7 +39,7 @@ namespace Architect.Tests
             Assert.Contains("Wood x30 [Wood]", After(o, "inventory\n"));   // 100 less the bench and the chest
         }
 
-        // J28 after J8: the terrain reset offered at the end of a dismantle is accepted, the Reset tool never in hand.
+        // After a dismantle: the terrain reset offered at the end of a dismantle is accepted, the Reset tool never in hand.
         [Fact]
         public void Dismantle_OfferedTerrainResetRestoresTheGround()
         {
@@ -51,7 +51,7 @@ namespace Architect.Tests
             Assert.Contains("ground at (9, 8): 35.51", reset);   // the host's natural ground there, not the raised 37
         }
 
-        // J9: the eyedropper picks a build, Copy blueprint asks for a name; the same name twice gives a second,
+        // The eyedropper picks a build, Copy blueprint asks for a name; the same name twice gives a second,
         // numbered file; the blueprint list offers both and loads the copy.
         [Fact]
         public void Copy_PickedBuildSavesNumberedBlueprintsThatTheListLoads()
@@ -73,7 +73,7 @@ namespace Architect.Tests
             Assert.Contains("Casa: 2 pieces", After(o, "button Preview"));
         }
 
-        // J13: a linked dismantle puts its pin on the bench; a relog ends the countdown, the pin comes back from the
+        // A linked dismantle puts its pin on the bench; a relog ends the countdown, the pin comes back from the
         // bench's request (whose eyedropper selection is gone); "Cancel all" at the bench takes it away.
         [Fact]
         public void Pins_FollowTheBenchRequestAcrossRelogUntilCancelled()
@@ -92,7 +92,7 @@ namespace Architect.Tests
             Assert.DoesNotContain("map pin", screens[3]);
         }
 
-        // J18: destroying the bench during the countdown cancels the dismantle and its pin; the floors stay.
+        // Destroying the bench during the countdown cancels the dismantle and its pin; the floors stay.
         [Fact]
         public void DestroyedBench_CancelsItsDismantleAndPin()
         {
@@ -107,7 +107,7 @@ namespace Architect.Tests
             Assert.DoesNotContain("piece_chest_wood", after);
         }
 
-        // J19: unloading the plug-in closes the actions window, hides the ring and takes every Architect piece,
+        // Unloading the plug-in closes the actions window, hides the ring and takes every Architect piece,
         // the construction bench included, out of the hammer.
         [Fact]
         public void Quit_ClosesWindowsAndEmptiesTheHammerOfArchitect()
@@ -124,7 +124,7 @@ namespace Architect.Tests
             Assert.DoesNotContain("window ", after);
         }
 
-        // CopyFile (J9): names cleaned for every file system, never an overwrite, the header names the number.
+        // CopyFile: names cleaned for every file system, never an overwrite, the header names the number.
         [Fact]
         public void CopyFile_SafeNamesAndNumberedCopies()
         {
@@ -160,7 +160,7 @@ namespace Architect.Tests
             return i;
         }
 
-        // StoreInChests/ChestLocationSearch (J8): what came out fills matching stacks, then empty slots, chest after
+        // StoreInChests/ChestLocationSearch: what came out fills matching stacks, then empty slots, chest after
         // chest, and hands back the rest; new chests keep a margin off the dismantled volume.
         [Fact]
         public void Chests_TransferInOrderAndSpotsOutsideTheArea()
@@ -184,7 +184,7 @@ namespace Architect.Tests
             Assert.True(ChestLocationSearch.Outside(new Vector3(5, 0, 5), new List<Bounds>(), 16f));
         }
 
-        // BuildActionsRule (J8/J9 actions window): benches never count for an action, vehicles are not dismantled,
+        // BuildActionsRule (the actions window): benches never count for an action, vehicles are not dismantled,
         // piles not copied, others' pieces only by an admin; an action with nothing to do gives its reason.
         [Fact]
         public void BuildActionsRule_CountsPerActionAndReason()

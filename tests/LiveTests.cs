@@ -14,10 +14,10 @@ namespace Architect.Tests
             return host;
         }
 
-        // J2: the hammer's "Construction bench" places a vanilla workbench flagged as the mod's, with the desk look,
+        // The hammer's "Construction bench" places a vanilla workbench flagged as the mod's, with the desk look,
         // for 10 wood; a vanilla workbench stays plain.
         [Fact]
-        public void J2_ConstructionBenchIsAFlaggedWorkbenchWithTheDeskLook()
+        public void ConstructionBenchIsAFlaggedWorkbenchWithTheDeskLook()
         {
             using var host = new HostRun();
             string o = host.Run("place Construction bench 3 34 3\nplace Workbench 9 34 3\nworld\ninventory\nhover 3.75 35 3\nquit\n");
@@ -28,10 +28,10 @@ namespace Architect.Tests
             Assert.Contains("hover Architect_AnexoMobilia (FurnitureAnnex) at (3.75, 34.98, 2.99): Construction bench | [E] Open build actions", o);
         }
 
-        // J10: a wood chest placed within reach of a site workbench is marked as a site chest (a new one stays of
+        // A wood chest placed within reach of a site workbench is marked as a site chest (a new one stays of
         // the common size); one placed farther away is not.
         [Fact]
-        public void J10_ChestPlacedBySiteBenchIsMarked()
+        public void ChestPlacedBySiteBenchIsMarked()
         {
             using var host = new HostRun();
             string o = host.Run("place Construction bench 3 34 3\nplace Chest 5 34 3\nplace Chest 3 34 14\nworld\ninventory 5 34 3\nquit\n");
@@ -40,10 +40,10 @@ namespace Architect.Tests
             Assert.Contains("Chest at (5, 34, 3) (5x2, 0 stacks)", o);
         }
 
-        // J12: the bench's hover text, with the pinned build's name once one is fixed; Use on the bench or on a site
+        // The bench's hover text, with the pinned build's name once one is fixed; Use on the bench or on a site
         // workbench opens the bench's actions; a plain workbench keeps the game's Use.
         [Fact]
-        public void J12_BenchHoverAndUseRouting()
+        public void BenchHoverAndUseRouting()
         {
             using var host = Blueprint(new HostRun());
             string o = host.Run("level 4 6 14 34\nplace Construction bench 3 34 3\nplace Chest 5 34 3\nplace Workbench -8 34 3\n"
@@ -57,10 +57,10 @@ namespace Architect.Tests
             Assert.Contains("hover piece_workbench (CraftingStation) at (3, 34, 3): Selected build: Cabana — ", o);
         }
 
-        // J16: while the blueprint list is open the wheel does not zoom, W does not walk and the cursor is free; once
+        // While the blueprint list is open the wheel does not zoom, W does not walk and the cursor is free; once
         // aiming, zoom, walking and the locked cursor come back; the bench's dialog stops walking again.
         [Fact]
-        public void J16_DialogsHoldCameraPlayerAndCursor()
+        public void DialogsHoldCameraPlayerAndCursor()
         {
             using var host = Blueprint(new HostRun());
             string o = host.Run("place Construction bench 3 34 3\nselect Architect: Build\nwheel 2\nhold W\nframes 15\nrelease W\nscreen\n"
@@ -71,9 +71,9 @@ namespace Architect.Tests
             Assert.StartsWith("player Builder at (3, 34, 2.13) yaw 0, holding Hammer, place mode\ncamera distance 2, cursor free\nwindow Menu:", s[3]);
         }
 
-        // J17: on a Portuguese game the mod's names and texts are Portuguese, back to English on an English game.
+        // On a Portuguese game the mod's names and texts are Portuguese, back to English on an English game.
         [Fact]
-        public void J17_TextsFollowTheGameLanguage()
+        public void TextsFollowTheGameLanguage()
         {
             using var host = new HostRun();
             string o = host.Run("lang Portuguese\nframes 70\nplace Bancada de obra 3 34 3\nhover 3 34 3\nscreen\n"

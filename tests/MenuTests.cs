@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Architect.Tests
 {
-    /// <summary>Bench actions menu (J20), terrain preparation (J21), the build schedule (J22) and its routine (J23).</summary>
+    /// <summary>Bench actions menu, terrain preparation, the build schedule and its routine.</summary>
     public class MenuTests
     {
         // A bench at (3, 3) on the host's sloping ground, a chest with stones and wood beside it.
@@ -36,7 +36,7 @@ namespace Architect.Tests
         // What each command printed, by its position among the commands that start with `verb`.
         static string After(string o, string verb, int n) => o.Split("\n> ").Where(s => s.StartsWith(verb)).ElementAt(n);
 
-        // J20: Use on the bench opens the six actions; Close and Esc close it; each button reaches its job.
+        // Use on the bench opens the six actions; Close and Esc close it; each button reaches its job.
         [Fact]
         public void BenchMenu_OpensOnUseClosesAndEachButtonReachesItsJob()
         {
@@ -58,7 +58,7 @@ namespace Architect.Tests
             Assert.Contains("Click a piece of the build.", After(o, "button Select | build", 0));
         }
 
-        // J21: a blueprint fixed on sloping ground; the menu's "Prepare terrain" levels it and the build then goes up.
+        // A blueprint fixed on sloping ground; the menu's "Prepare terrain" levels it and the build then goes up.
         [Fact]
         public void PrepareTerrain_LevelsTheGroundUnderAFixedBlueprintAndUnblocksTheBuild()
         {
@@ -81,7 +81,7 @@ namespace Architect.Tests
             Assert.Equal(85, stones);   // 100 less the 15 that the ground took
         }
 
-        // J22: fixed builds are added from the bench, listed with their state, marked, kept across a relog; Run and Stop.
+        // Fixed builds are added from the bench, listed with their state, marked, kept across a relog; Run and Stop.
         [Fact]
         public void Schedule_ListsMarksKeepsAcrossRelogAndStops()
         {
@@ -113,7 +113,7 @@ namespace Architect.Tests
             Assert.Contains("|Torre|", File.ReadAllText(file));
         }
 
-        // J23: Run builds the queue in order, a bench and chests at each site, resumes after a relog, and removes its helpers.
+        // Run builds the queue in order, a bench and chests at each site, resumes after a relog, and removes its helpers.
         // The relog falls while Torre's ground is checked; once the central bench is used again, a helper bench still in
         // use is taken down at the routine's next try, 45 s of game time on.
         [Fact]

@@ -119,11 +119,11 @@ namespace Architect.Tests
         // answer).
         const string Bench = "frames 30\nplace Construction bench 3 34.74 3\nwait 1\nplace Construction bench 3 34.74 3\n";
 
-        // J32: the server takes the old Portuguese cfg over, refuses a player not on its Allowed list and lets him in
+        // The server takes the old Portuguese cfg over, refuses a player not on its Allowed list and lets him in
         // once the list, changed while it runs, names him; it answers the state with its flags (Dismantle off) and
         // validates an admin's terrain reset.
         [Fact]
-        public void J32_ServerConfigMigratedRefusesThenAllowsAfterAChangeWhileRunning()
+        public void ServerConfigMigratedRefusesThenAllowsAfterAChangeWhileRunning()
         {
             using var run = new Pair("bridator.architect.servidor.cfg\n[1 - Geral]\nDesmontar = false\n[2 - Jogadores]\nHabilitados = Astrid\nAdministradores = Builder\n");
             run.StartServer();
@@ -146,10 +146,10 @@ namespace Architect.Tests
             Assert.Contains("ground at (3, 3): 34.74", parts[1]);
         }
 
-        // J14: the hammer's tools follow the server's flags (Build off, then on), and an open tool closes once the
+        // The hammer's tools follow the server's flags (Build off, then on), and an open tool closes once the
         // server stops answering.
         [Fact]
-        public void J14_ToolsFollowTheServerFlagsAndCloseWhenItStops()
+        public void ToolsFollowTheServerFlagsAndCloseWhenItStops()
         {
             using var run = new Pair("renritix.architect.servidor.cfg\n[1 - General]\nBuild = false\n[2 - Players]\nAllowed = Builder\n",
                 "#Name:Casinha\n#Pieces\nwood_floor;Building;0;0;0;0;0;0;1\n");
@@ -169,10 +169,10 @@ namespace Architect.Tests
             Assert.DoesNotContain("Architect:", parts[3]);
         }
 
-        // J2, J6, J8, J15 off the host: the bench stands only once the server allowed its place (and is not offered
+        // Off the host: the bench stands only once the server allowed its place (and is not offered
         // outside the Fire area); a build and a dismantle go through the server's validation, their ends are in its log.
         [Fact]
-        public void J2_J6_J8_J15_ClientBuildsAndDismantlesThroughTheServer()
+        public void ClientBuildsAndDismantlesThroughTheServer()
         {
             using var run = new Pair(Allowed, "#Name:Cabana\n#Pieces\nwood_floor;Building;0;0;0;0;0;0;1\nwood_floor;Building;2;0;0;0;0;0;1\n"
                 + "woodwall;Building;0;0.2;-1;0;0;0;1\nwoodwall;Building;2;0.2;-1;0;0;0;1\n");
@@ -199,11 +199,11 @@ namespace Architect.Tests
             Assert.DoesNotContain("Construction bench", worlds[2].Substring(worlds[2].IndexOf("> screen")));
         }
 
-        // J33 through the server's bench check: with no areas file the server seeds its Fire area with the spawn
+        // Through the server's bench check: with no areas file the server seeds its Fire area with the spawn
         // island, where the client places a bench by itself at (40, 0); once the file is edited to the Fire area
         // around the origin, the bench is offered only inside it, and placed there once the server confirmed the spot.
         [Fact]
-        public void J33_BenchCheckFollowsTheFireAreaOfTheAreasFile()
+        public void BenchCheckFollowsTheFireAreaOfTheAreasFile()
         {
             using var run = new Pair(Allowed, fire: false);
             run.StartServer();

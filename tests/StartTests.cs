@@ -5,7 +5,7 @@ namespace Architect.Tests
 {
     public class StartTests
     {
-        // J1: the plug-in loads; once an own construction bench stands near the player, the hammer offers the
+        // The plug-in loads; once an own construction bench stands near the player, the hammer offers the
         // Architect tools; quitting removes them.
         [Fact]
         public void PluginLoadsAndToolsShowInTheHammerNearAnOwnBench()

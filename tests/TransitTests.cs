@@ -23,7 +23,7 @@ namespace Architect.Tests
 
         static string Moves(HostRun host) => Directory.GetDirectories(host.File_("Architect/transito")).Single();
 
-        // J27: the stored house keeps standing, guarded, with its chest hidden; chosen in Build, placed 40 m
+        // The stored house keeps standing, guarded, with its chest hidden; chosen in Build, placed 40 m
         // away and its ground prepared at the bench, it is rebuilt there with the chest's wood, the original
         // leaves and the dug ground of the old place is natural again.
         [Fact]
@@ -50,7 +50,7 @@ namespace Architect.Tests
             Assert.Contains("Casa movida (a ser movida).estado.concluida-", string.Join("|", Directory.GetFiles(Moves(host))));
         }
 
-        // J27 from the schedule: the stored move, fixed 40 m west and added to the bench's schedule, is run; the
+        // From the schedule: the stored move, fixed 40 m west and added to the bench's schedule, is run; the
         // routine takes the original off its spot, then builds the house at the destination.
         [Fact]
         public void Move_RunFromTheScheduleTakesTheOriginalOffThenBuilds()
@@ -67,7 +67,7 @@ namespace Architect.Tests
             Assert.DoesNotContain("(10, 35", After(run, "world"));
         }
 
-        // J27, giving up: the same area sent to move again asks to cancel the stored move; the original is
+        // Giving up: the same area sent to move again asks to cancel the stored move; the original is
         // unmarked and its files archived.
         [Fact]
         public void Move_GivenUpLeavesTheOriginalUnmarkedAndArchived()
@@ -85,7 +85,7 @@ namespace Architect.Tests
             Assert.Equal(4, files.Length);   // blueprint, data, places, state
         }
 
-        // J28: an admin takes Reset terrain, widens the ring to 3.5 m over a dug pit, confirms; the server side
+        // An admin takes Reset terrain, widens the ring to 3.5 m over a dug pit, confirms; the server side
         // of the host validates the circle on the spawn island and the ground is natural again, with a backup.
         [Fact]
         public void ResetTerrain_AdminResetsADugCircleWithABackup()
@@ -100,7 +100,7 @@ namespace Architect.Tests
             Assert.Single(Directory.GetFiles(host.File_("Architect/backups-terreno"), "reset-*.bin"));
         }
 
-        // J29: Ctrl+K opens the top view; an area drawn on it offers the tools, and Copy blueprint names a copy of
+        // Ctrl+K opens the top view; an area drawn on it offers the tools, and Copy blueprint names a copy of
         // the house, which the Build list then offers.
         [Fact]
         public void TopView_MarkedAreaIsSentToCopy()
@@ -116,7 +116,7 @@ namespace Architect.Tests
                 lines.SkipWhile(l => l != "#Pieces").Skip(1).Select(l => l.Split(';')[0]));
         }
 
-        // J30: the eyedropper grabs the connected house and counts it; Copy blueprint names it; Q switches to a
+        // The eyedropper grabs the connected house and counts it; Copy blueprint names it; Q switches to a
         // circle, whose click counts the same pieces and offers Dismantle.
         [Fact]
         public void Picker_BuildAndAreaSelectionsReachCopyAndDismantle()
@@ -133,7 +133,7 @@ namespace Architect.Tests
             Assert.Contains("text: Dismantle 6 pieces?", After(o, "button Dismantle"));
         }
 
-        // J31: a blueprint with its .lugar beside it is pinned at the saved place when chosen in Build.
+        // A blueprint with its .lugar beside it is pinned at the saved place when chosen in Build.
         [Fact]
         public void FixedLocation_BlueprintIsPinnedAtItsSavedPlace()
         {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Architect.Tests
 {
-    // J24 build upgrade, J25 furnish, J26 repair of a recorded build; the presence and record-reading rules under them.
+    // Build upgrade, furnish, repair of a recorded build; the presence and record-reading rules under them.
     public class UpgradeTests
     {
         static string Floor(int x, int z) => $"wood_floor;Building;{x};0;{z};0;0;0;1\n";
@@ -20,7 +20,7 @@ namespace Architect.Tests
         static readonly string B = A + Floor(3, -1) + Floor(3, 1) + Wall(3, -2) + Wall(3, 2) + Wall(4, -1, true) + Wall(4, 1, true)
             + "bed;Furniture;-1;0.2;0.8;0;0;0;1\n";
 
-        // The blueprints, then house A built from its blueprint by the player (J3–J6) at (0, -8), paid from a site chest.
+        // The blueprints, then house A built from its blueprint by the player at (0, -8), paid from a site chest.
         static string Setup(HostRun host, int wood)
         {
             string dir = host.File_("BepInEx/config/PlanBuild/blueprints");
@@ -44,7 +44,7 @@ namespace Architect.Tests
         static int Wood(string o) => System.Text.RegularExpressions.Regex.Matches(o, @"Wood x(\d+)").Sum(m => int.Parse(m.Groups[1].Value));
 
         [Fact]
-        public void J24_UpgradeTouchesOnlyTheDifferenceAndItsJournalIsUndoneAfterRelog()
+        public void UpgradeTouchesOnlyTheDifferenceAndItsJournalIsUndoneAfterRelog()
         {
             using var host = new HostRun();
             string o = host.Run(Setup(host, 60) + Upgrade + "relog\nuntil The update was undone.\nworld 2 -8 8\ninventory 10 34 -8\nuntil Architect: Select build\n" + Plan
@@ -74,7 +74,7 @@ namespace Architect.Tests
         }
 
         [Fact]
-        public void J25_FurnishPlacesTheBedTheUpgradeLeftForLater()
+        public void FurnishPlacesTheBedTheUpgradeLeftForLater()
         {
             using var host = new HostRun();
             string o = host.Run(Setup(host, 30) + Upgrade + "until Update done.\nuse 10 34 -8\nput Wood 20\nkey Tab\nuse 7 34 -8\n"
@@ -91,7 +91,7 @@ namespace Architect.Tests
         }
 
         [Fact]
-        public void J26_DestroyedWallIsPlacedAgainAndDamagedWallRepaired()
+        public void DestroyedWallIsPlacedAgainAndDamagedWallRepaired()
         {
             using var host = new HostRun();
             string o = host.Run(Setup(host, 40) + "destroy -2 34.5 -9\nframes 30\nuse 7 34 -8\nbutton Furnish\nuntil Conferir obra casaA\n"
@@ -110,11 +110,11 @@ namespace Architect.Tests
             Assert.Contains("still standing: woodwall at (1, 34.02, -10), health 99%", o);
         }
 
-        // J24 refused: casaC lays stone where house A has its floor at (1, 1), lacks its east wall at z 1 and adds a
+        // Refused: casaC lays stone where house A has its floor at (1, 1), lacks its east wall at z 1 and adds a
         // floor outside; a chest of wood stands on the replaced floor with no safe ground for it; Yes at the bench is refused with a notice, nothing consumed, and the
         // bench's actions open again.
         [Fact]
-        public void J24_RefusedUpgradeNotifiesAndReleasesTheBench()
+        public void RefusedUpgradeNotifiesAndReleasesTheBench()
         {
             using var host = new HostRun();
             string setup = Setup(host, 60);
