@@ -12,16 +12,16 @@ internal static class SemCirculoDaBancada
     private static bool Prefix(CraftingStation __instance)
     {
         var ferramenta = Tools.Selected();
-        var chrysalis = ferramenta == Tools.PlanName ||
-                        ferramenta == Tools.DismantleName ||
-                        ferramenta == Tools.CopyName;
+        var ferramentaArchitect = ferramenta == Tools.PlanName ||
+                                  ferramenta == Tools.DismantleName ||
+                                  ferramenta == Tools.CopyName;
 
-        if (chrysalis && __instance.m_areaMarker != null && __instance.m_areaMarker.activeSelf)
+        if (ferramentaArchitect && __instance.m_areaMarker != null && __instance.m_areaMarker.activeSelf)
             __instance.m_areaMarker.SetActive(false);
 
         // Returning false skips the original ShowAreaMarker, so the circle never reappears while
         // one of these three tools is selected.
-        return !chrysalis;
+        return !ferramentaArchitect;
     }
 }
 
