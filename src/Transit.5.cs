@@ -139,15 +139,15 @@ namespace Architect
       var erased = 0;
       foreach (var line in File.ReadAllLines(NatureFile(file)))
       {
-        var entry = new ll();
-        entry.t = line.Split('|');
+        var entry = new NatureLine();
+        entry.Fields = line.Split('|');
         // Lines with fewer than 12 fields are skipped. A malformed number in fields 8 to 10 throws
         // and stops the whole erase.
-        if (entry.t.Length < 12)
+        if (entry.Fields.Length < 12)
           continue;
-        entry.w = new Vector3(float.Parse(entry.t[8], C), float.Parse(entry.t[9], C),
-          float.Parse(entry.t[10], C));
-        var found = views.FirstOrDefault(entry.dhq);
+        entry.Position = new Vector3(float.Parse(entry.Fields[8], C), float.Parse(entry.Fields[9], C),
+          float.Parse(entry.Fields[10], C));
+        var found = views.FirstOrDefault(entry.StandsAt);
         if (found == null)
           continue;
         if (!found.IsOwner())
@@ -234,16 +234,16 @@ namespace Architect
       internal string inv;
     }
     /// <summary>
-    /// One line of the nature file while EraseNature runs: its fields, and in w the world position
+    /// One line of the nature file while EraseNature runs: its fields, and in Position the world position
     /// the object had when it was saved (fields 8 to 10).
     /// </summary>
-    private sealed class ll
+    private sealed class NatureLine
     {
-      internal string[] t;
-      internal Vector3 w;
+      internal string[] Fields;
+      internal Vector3 Position;
       // The object still standing where the line was saved: the same prefab, within 0.1 m.
-      internal bool dhq(ZNetView v) =>
-        Utils.GetPrefabName(v.gameObject) == t[0] && Vector3.Distance(v.transform.position, w) < 0.1f;
+      internal bool StandsAt(ZNetView v) =>
+        Utils.GetPrefabName(v.gameObject) == Fields[0] && Vector3.Distance(v.transform.position, Position) < 0.1f;
     }
     private sealed class State
     {
