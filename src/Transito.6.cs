@@ -275,9 +275,9 @@ namespace Architect
             }
         }
 
-        private sealed partial class jt
+        private sealed partial class ContextoTerreno
         {
-            public js crg;
+            public ContextoPlano contexto;
             public Dictionary<Vector2Int, float> distancias;
             public Dictionary<Vector2Int, float> referencias;
             public Dictionary<Vector2Int, float> naturais;
@@ -286,11 +286,11 @@ namespace Architect
             public Dictionary<Vector2Int, float> fixos;
             public List<HashSet<Vector2Int>> ilhas;
 
-            public void crh(Dictionary<Vector2Int, float> r) { fixos = r; }
-            public void cri(List<HashSet<Vector2Int>> r) { ilhas = r; }
+            public void GuardarFixos(Dictionary<Vector2Int, float> r) { fixos = r; }
+            public void GuardarIlhas(List<HashSet<Vector2Int>> r) { ilhas = r; }
         }
 
-        private sealed class js
+        private sealed class ContextoPlano
         {
             public PlanoChao plano;
             public List<CustoEnxada.Ponto> custo;
@@ -298,7 +298,7 @@ namespace Architect
             public CustoEnxada.Ferramenta enxada;
             public bool chaoGravado;
 
-            public CustoEnxada.Ponto cre(CustoEnxada.Ponto p)
+            public CustoEnxada.Ponto MarcarForaDoNucleo(CustoEnxada.Ponto p)
             {
                 // Points outside Nucleo get a copy marked not principal, and the input point is
                 // left unchanged.
@@ -307,7 +307,7 @@ namespace Architect
                 return p;
             }
 
-            public CustoEnxada.Resultado crf()
+            public CustoEnxada.Resultado CalcularCusto()
             {
                 return CustoEnxada.Calcular(custo, enxada);
             }
