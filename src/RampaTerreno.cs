@@ -361,9 +361,9 @@ namespace Architect
                     continue;
                 }
                 float req = n + (referencias[k] - n) * RegraTerraplenagem.Peso((float)Math.Sqrt(d), largura);
-                float lima = origens[k];
-                r[k] = Math.Max(Math.Max(n - 8f, lima - 8f),
-                    Math.Min(Math.Min(n + 8f, lima + 8f), req));
+                float origem = origens[k];
+                r[k] = Math.Max(Math.Max(n - 8f, origem - 8f),
+                    Math.Min(Math.Min(n + 8f, origem + 8f), req));
             }
             return r;
         }
@@ -425,17 +425,17 @@ namespace Architect
                     // A cell with any neighbour outside the grid is an edge too.
                     if (!naturais.ContainsKey(k + v)) { edge = true; break; }
                 }
-                float process = referencias[k];
+                float referencia = referencias[k];
                 // The lower limit is no higher than the natural height or the lowest core or fixed
                 // height, and no more than 8 below natural or origin. Example: natural 5, low 3
                 // and origin 6 give 3.
-                float iterator = Math.Max(Math.Min(n, low), Math.Max(n - 8f, origens[k] - 8f));
-                float limeter = Math.Min(Math.Max(n, high), Math.Min(n + 8f, origens[k] + 8f));
+                float pisoAtual = Math.Max(Math.Min(n, low), Math.Max(n - 8f, origens[k] - 8f));
+                float tetoAtual = Math.Min(Math.Max(n, high), Math.Min(n + 8f, origens[k] + 8f));
                 // Edge cells stay at natural height so the ramp meets untouched ground.
-                if (edge) { iterator = limeter = n; }
-                if (iterator > limeter + 0.0001f) return false;
-                c[k] = iterator; d[k] = limeter;
-                e[k] = Math.Max(iterator, Math.Min(limeter, n + (process - n) * RegraTerraplenagem.Peso((float)Math.Sqrt(distancias[k]), largura)));
+                if (edge) { pisoAtual = tetoAtual = n; }
+                if (pisoAtual > tetoAtual + 0.0001f) return false;
+                c[k] = pisoAtual; d[k] = tetoAtual;
+                e[k] = Math.Max(pisoAtual, Math.Min(tetoAtual, n + (referencia - n) * RegraTerraplenagem.Peso((float)Math.Sqrt(distancias[k]), largura)));
             }
             // Envelopes of the band limits make them keep the slope. If the lower one passes the
             // upper one anywhere, no surface fits.
