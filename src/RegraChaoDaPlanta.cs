@@ -36,9 +36,9 @@ namespace Architect
         {
             // Example: altura 1.3 rounds to 1.5; with fundo -2, distance 2 and length 4 the result
             // is -1.25.
-            float hard = (float)Math.Round(altura * 2f) / 2f;
-            float paso = Math.Max(0f, Math.Min(1f, distancia / Math.Max(0.5f, comprimento)));
-            return Math.Min(0f, fundo + paso * hard);
+            float subida = (float)Math.Round(altura * 2f) / 2f;
+            float progresso = Math.Max(0f, Math.Min(1f, distancia / Math.Max(0.5f, comprimento)));
+            return Math.Min(0f, fundo + progresso * subida);
         }
 
         internal static void LigarPisos(Dictionary<Vector2Int, float> cotas)
