@@ -611,16 +611,16 @@ internal static class PendingComfort
 
         var missingStructure = new List<Item>();
         var missingItems = new List<Item>();
-        foreach (var shaky in r.Structure.ToArray())
+        foreach (var item in r.Structure.ToArray())
         {
             if (Budget.Finished()) yield return null;
-            if (!r.Scene.InPlace(shaky, 0)) missingStructure.Add(shaky);
+            if (!r.Scene.InPlace(item, 0)) missingStructure.Add(item);
         }
 
-        foreach (var shaky in r.DoneItems.ToArray())
+        foreach (var item in r.DoneItems.ToArray())
         {
             if (Budget.Finished()) yield return null;
-            if (!r.Scene.InPlace(shaky, 0)) missingItems.Add(shaky);
+            if (!r.Scene.InPlace(item, 0)) missingItems.Add(item);
         }
 
         // Missing pieces are requeued only while the structure is still judged whole; otherwise
@@ -869,7 +869,7 @@ internal static class PendingComfort
         var todo = new List<Item>();
         var planned = new Dictionary<Item, Piece>();
         string need = null;
-        var shaky0s = new List<BlueprintPart>();
+        var parts = new List<BlueprintPart>();
         var pendingPart = new Dictionary<BlueprintPart, Item>();
         foreach (var i in r.PendingItems)
         {
@@ -877,14 +877,14 @@ internal static class PendingComfort
             var pc = Model(i.Name);
             if (pc == null) continue;
             var part = new BlueprintPart { Name = i.Name, Piece = pc, Prefab = pc.gameObject, Pos = i.Pos, Rot = i.Rot };
-            shaky0s.Add(part);
+            parts.Add(part);
             pendingPart[part] = i;
         }
 
         var lists = new List<BlueprintPart>();
         // Pieces are sorted by station before planning, and lists passes the pieces already
         // planned to Available.
-        foreach (var part in BuildStations.Sort(shaky0s, workbench))
+        foreach (var part in BuildStations.Sort(parts, workbench))
         {
             if (Budget.Finished()) yield return null;
             var item = pendingPart[part];
