@@ -345,9 +345,9 @@ namespace Architect
                 });
             // Give-up is offered only while the original still stands. Once Transito reports it
             // removed, nothing is left to restore.
-            Func<Tarefa, bool> desmotaSer = m => m.Situacao == "" && File.Exists(m.Arquivo)
+            Func<Tarefa, bool> podeDesistir = m => m.Situacao == "" && File.Exists(m.Arquivo)
                 && !Transit.OriginalTaken(m.Arquivo) && NaOrigem(m, mesa);
-            foreach (Tarefa m in l.Where(desmotaSer))
+            foreach (Tarefa m in l.Where(podeDesistir))
             { Tarefa x = m; acao(T("Desistir de mover") + ": " + m.Nome, delegate
                 {
                     VanillaConfirmation.Open(T("Desistir de mover") + " " + x.Nome + "?", () =>
@@ -586,15 +586,15 @@ namespace Architect
                 return;
             }
             // Quais tarefas e onde o jogador está — amarra os passos a quem está bem na construção e em que ponto.
-            bool anu = t.Situacao != "", ok = t.Situacao == "feita";
+            bool andou = t.Situacao != "", ok = t.Situacao == "feita";
             Tarefa marcada = Build.CurrentTask();
             bool casa = Mesma(marcada, t);
             Vector3 p = Player.m_localPlayer.transform.position;
             float dist = new Vector2(t.Ponto.x - p.x, t.Ponto.z - p.z).magnitude;
             // No local: a tarefa já andou ou o terreno da obra marcada está preparado.
-            bool noLocal = anu || (casa && Build.PreparedTerrain);
+            bool noLocal = andou || (casa && Build.PreparedTerrain);
             // An existing blueprint file counts as the original already stored.
-            bool feita = anu || System.IO.File.Exists(t.Arquivo);
+            bool feita = andou || System.IO.File.Exists(t.Arquivo);
 
             // Distância até a origem da obra, quando passa de 3 m.
             string mover = "";
@@ -606,10 +606,10 @@ namespace Architect
             if (t.Tipo == "mover") Add(T("Vá até a obra a ser movida") + (feita ? "" : mover), feita);
             // Done when the marked work is this task, the task has advanced, or the player is
             // within reach. Otherwise the distance is shown.
-            bool longe = casa || anu || dist <= 50f + Meia(t);
+            bool chegou = casa || andou || dist <= 50f + Meia(t);
             Add(T(t.Tipo == "mover" ? "Vá até o lugar de destino da obra" : "Vá até o local planejado")
-                + (longe ? "" : " · " + Mathf.RoundToInt(dist) + " m"), longe);
-            Add(T(t.Tipo == "mover" ? "Construa a bancada e escolha Mover aqui" : "Construa a bancada e escolha a tarefa"), casa || anu);
+                + (chegou ? "" : " · " + Mathf.RoundToInt(dist) + " m"), chegou);
+            Add(T(t.Tipo == "mover" ? "Construa a bancada e escolha Mover aqui" : "Construa a bancada e escolha a tarefa"), casa || andou);
 
             // Stones are computed only on site, while the marked work is this task and its ground
             // is not yet prepared.
@@ -617,16 +617,16 @@ namespace Architect
             string pedras;
             if (aplanar)
             {
-                Build.PrepStones(out int cuh, out int cut);
-                pedras = T("Forneça") + " " + cut + " " + T("pedras para aplanar") + " (" + cuh + "/" + cut + ")";
+                Build.PrepStones(out int tem, out int precisa);
+                pedras = T("Forneça") + " " + precisa + " " + T("pedras para aplanar") + " (" + tem + "/" + precisa + ")";
                 // The count computed on site is saved to the list so it can be shown later without
                 // recomputing.
-                if (cut != t.Pedras) // o cálculo no local fica na agenda, que abre sem calcular nada
+                if (precisa != t.Pedras) // o cálculo no local fica na agenda, que abre sem calcular nada
                 {
-                    t.Pedras = cut;
+                    t.Pedras = precisa;
                     List<Tarefa> l2 = Ler();
                     Tarefa anotada = l2.FirstOrDefault(a => Chave(a) == Chave(t));
-                    if (anotada != null) { anotada.Pedras = cut; Gravar(l2); }
+                    if (anotada != null) { anotada.Pedras = precisa; Gravar(l2); }
                 }
             }
             else pedras = t.Pedras > 0 ? T("Forneça") + " " + t.Pedras + " " + T("pedras para aplanar")
@@ -637,7 +637,7 @@ namespace Architect
                 noLocal || (casa != false && Build.PrepStones(out int ph, out int pn) && !(ph < pn)));
             if (t.Tipo == "mover")
             {
-                Add(T("Na bancada, escolha Executar"), anu);
+                Add(T("Na bancada, escolha Executar"), andou);
                 Add(T("Volte à obra a ser movida") + (ok ? "" : mover), ok);
                 return;
             }
@@ -690,8 +690,8 @@ namespace Architect
                 float l = Screen.width / escalaG, h = Screen.height / escalaG;
                 // The panel moves 320 units left to leave room for the build list whenever the
                 // work is not queued and not marked on the agenda.
-                float righX = l - 12f - (Build.Phase != Architect.Phase.Idle && !MarcadaNaAgenda ? 320f : 0f);
-                float x = righX - 430f;
+                float direitaX = l - 12f - (Build.Phase != Architect.Phase.Idle && !MarcadaNaAgenda ? 320f : 0f);
+                float x = direitaX - 430f;
                 // The panel starts at least 30% down the screen and 6 units below the status
                 // lines.
                 float y = Mathf.Max(h * 0.30f, MaterialListHUD.BelowStatus(escalaG) + 6f);
@@ -712,7 +712,7 @@ namespace Architect
                 {
                     // The narrower 402 leaves room for the check mark drawn at the right edge.
                     MaterialListHUD.Label(new Rect(x, y, 402f, 27f), T("Concluída"), estiloFeito);
-                    GUI.DrawTexture(new Rect(righX - 22f, y + 1f, 20f, 20f), MaterialListHUD.Marker());
+                    GUI.DrawTexture(new Rect(direitaX - 22f, y + 1f, 20f, 20f), MaterialListHUD.Marker());
                 }
             }
             finally { GUI.matrix = original; }
