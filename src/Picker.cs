@@ -116,8 +116,8 @@ namespace Architect
             Piece piece = Aimed();
             if (piece == null) return;
 
-            bool wall = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
-            if (wall)
+            bool shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
+            if (shift)
             {
                 // Shift-click: the piece becomes a barrier and the build is grabbed again from the seed
                 if (seed == null || piece == seed) return;
