@@ -27,13 +27,13 @@ internal static partial class Build
         // The composition of each chest: those with one can pay for the build.
         var recipes = new Dictionary<Container, Dictionary<string, int>>();
         var recoverable = new List<Container>();
-        var not = new List<Container>();
+        var unrecoverable = new List<Container>();
         foreach (var chest in chests)
         {
             if (Budget.Finished()) yield return null;
             var recipe = RecoverableRecipe(chest, prefabs);
             recipes[chest] = recipe;
-            (recipe.Count > 0 ? recoverable : not).Add(chest);
+            (recipe.Count > 0 ? recoverable : unrecoverable).Add(chest);
         }
 
         foreach (var chest in chests)
@@ -93,7 +93,7 @@ internal static partial class Build
 
         // Slots of the chests without a recipe, which always stay.
         int capacity = 0;
-        foreach (var chest in not)
+        foreach (var chest in unrecoverable)
         {
             if (Budget.Finished()) yield return null;
             capacity += chest.GetInventory().GetWidth() * chest.GetInventory().GetHeight();
@@ -105,7 +105,7 @@ internal static partial class Build
 
         // The first "keep" chests with a recipe stay; all those after them pay.
         var payer = recoverable.GetRange(keep, recoverable.Count - keep);
-        var stayers = new List<Container>(not);
+        var stayers = new List<Container>(unrecoverable);
         stayers.AddRange(recoverable.GetRange(0, keep));
 
         // Nothing to settle: no chest pays, there is no debt, and every staying chest holds
