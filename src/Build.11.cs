@@ -181,8 +181,8 @@ internal static partial class Build
             if (Budget.Finished()) yield return null;
 
             // A non-null result is the part that did not fit in any staying chest.
-            var kept = StoreInChests.Transfer(standings, item);
-            if (kept != null) leftovers.Add(kept);
+            var unfitted = StoreInChests.Transfer(standings, item);
+            if (unfitted != null) leftovers.Add(unfitted);
         }
 
         foreach (var cost in cut)
