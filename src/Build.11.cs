@@ -101,7 +101,7 @@ internal static partial class Build
 
         // By stack size.
         int keep = PayingChestsRule.Keep(removed, debt, sizes, name => maximums.GetValueOrDefault(name), capacity,
-            out var cut, out bool leftover);
+            out var balance, out bool leftover);
 
         // The first "keep" chests with a recipe stay; all those after them pay.
         var payer = recoverable.GetRange(keep, recoverable.Count - keep);
@@ -115,12 +115,12 @@ internal static partial class Build
 
         // What each kind loses beyond the amount kept.
         var missed = new Dictionary<string, int>();
-        foreach (var excess in cut)
+        foreach (var excess in balance)
         {
             if (Budget.Finished()) yield return null;
 
             removed.TryGetValue(excess.Key, out int total);
-            // The kind is cut to the amount in "cut": 30 in the chests with 12 kept removes 18.
+            // The kind is cut to the amount in "balance": 30 in the chests with 12 kept removes 18.
             // With 40 kept, nothing is removed here and a new stack of 10 is added below.
             if (excess.Value >= total)
                 continue;
@@ -147,7 +147,7 @@ internal static partial class Build
         }
 
         // Whatever goes above what each kind had in the chests.
-        foreach (var excess in cut)
+        foreach (var excess in balance)
         {
             if (Budget.Finished()) yield return null;
 
@@ -185,7 +185,7 @@ internal static partial class Build
             if (unfitted != null) leftovers.Add(unfitted);
         }
 
-        foreach (var cost in cut)
+        foreach (var cost in balance)
         {
             if (Budget.Finished()) yield return null;
 
