@@ -13,7 +13,7 @@ namespace Architect
         private static void Postfix(CraftingStation __instance, ref float __result)
         {
             if (BancadaObra.Eh(__instance.GetComponent<Piece>()))
-                __result = 50f;
+                __result = BancadaObra.Alcance;
         }
     }
 }

@@ -301,6 +301,6 @@ internal static class BuildBenchRange
     private static void Postfix(CraftingStation __instance, ref float __result)
     {
         // A marked bench has its build range set to 50, whatever was computed.
-        if (BuildBench.Eh(__instance.GetComponent<Piece>())) __result = 50;
+        if (BuildBench.Eh(__instance.GetComponent<Piece>())) __result = BuildBench.Range;
     }
 }
