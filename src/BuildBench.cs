@@ -442,10 +442,10 @@ namespace Architect
                 return Name;
             }
             ZNetView n = p.GetComponent<ZNetView>();
-            string cambio = n != null && n.IsValid() && Request(p) == "" ? PlanUpgrade.UpgradeText(p) : null; // A pending upgrade takes priority.
-            if (cambio != null)
+            string upgrade = n != null && n.IsValid() && Request(p) == "" ? PlanUpgrade.UpgradeText(p) : null; // A pending upgrade takes priority.
+            if (upgrade != null)
             {
-                return cambio;
+                return upgrade;
             }
             // Read raw, unlike Request, so a "montar" request shows even outside the pinned or
             // constructing phases.
