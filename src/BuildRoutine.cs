@@ -285,9 +285,9 @@ namespace Architect {
         if (n <= 0) break;
         var r = MaterialPiles.Recipe(p);
         if (r == null || r.m_resItem == null || r.m_resItem.m_itemData.m_shared.m_name != name) continue;
-        var zz = p.GetComponent<ZNetView>();
-        if (zz == null || !zz.IsValid()) continue;
-        zz.ClaimOwnership();
+        var nview = p.GetComponent<ZNetView>();
+        if (nview == null || !nview.IsValid()) continue;
+        nview.ClaimOwnership();
         int take = r.m_amount;
         // A matching pile is destroyed whole and counts in full. Asking 3 from a pile of 50 takes
         // 50, so taken can exceed n.
@@ -325,9 +325,9 @@ namespace Architect {
         if (n <= 0) break;
         var r = MaterialPiles.Recipe(p);
         if (r == null || r.m_resItem == null || r.m_resItem.m_itemData.m_shared.m_name != name) continue;
-        var zz = p.GetComponent<ZNetView>();
-        if (zz == null || !zz.IsValid()) continue;
-        zz.ClaimOwnership();
+        var nview = p.GetComponent<ZNetView>();
+        if (nview == null || !nview.IsValid()) continue;
+        nview.ClaimOwnership();
         int take = r.m_amount;
         ZNetScene.instance.Destroy(p.gameObject);
         n -= take;
@@ -885,10 +885,10 @@ namespace Architect {
     static int Reservation(string k) { int v; return reserve.TryGetValue(k, out v) ? v : 0; }
 
     static bool IsHelper(Piece p) {
-      var zz = p.GetComponent<ZNetView>();
-      if (zz == null) return false;
-      var g = zz.GetType().GetMethod("GetZDO");
-      var zdo = g == null ? null : g.Invoke(zz, null);
+      var nview = p.GetComponent<ZNetView>();
+      if (nview == null) return false;
+      var g = nview.GetType().GetMethod("GetZDO");
+      var zdo = g == null ? null : g.Invoke(nview, null);
       if (zdo == null) return false;
       var m = zdo.GetType().GetMethod("GetBool", new Type[] { typeof(string), typeof(bool) });
       return m != null && (bool)m.Invoke(zdo, new object[] { Helper, false });
@@ -943,8 +943,8 @@ namespace Architect {
         // A chest in use is skipped and the site is not marked as collected, so collection is
         // tried again later.
         if (chest.IsInUse()) { away = true; continue; }
-        var zz = holder.GetComponent<ZNetView>();
-        if (zz != null) zz.ClaimOwnership();
+        var nview = holder.GetComponent<ZNetView>();
+        if (nview != null) nview.ClaimOwnership();
         var inv = chest.GetInventory();
         foreach (var kv in keep.ToList()) {
           if (!Budget.Finished()) yield return null;
@@ -1071,9 +1071,9 @@ namespace Architect {
           if (Tag(helper, AuxiliaryStation)) {
             // A station within 50 m of another unfinished build is kept for that build.
             if (list.Any(a => Dist(q, a.Point.x, a.Point.z) <= 50f)) { spent++; continue; }
-            var zzh = helper.GetComponent<ZNetView>();
-            if (zzh == null || !zzh.IsValid()) { spent++; continue; }
-            zzh.ClaimOwnership();
+            var helperNview = helper.GetComponent<ZNetView>();
+            if (helperNview == null || !helperNview.IsValid()) { spent++; continue; }
+            helperNview.ClaimOwnership();
             var cost = Recipe(helper);
             // The station mark is cleared before destruction; if clearing fails, the station stays
             // and the site is retried.
@@ -1093,9 +1093,9 @@ namespace Architect {
           else remove = BuildBench.Eh(helper) && !ReferenceEquals(BuildBench.Active, helper) && !BuildRoutine.WithRequest(helper) && !PendingComfort.HasPending(helper)
             && (central == null || Vector3.Distance(central.Value, q) >= 1.5f) && !list.Any(a => Dist(q, a.Point.x, a.Point.z) <= 50f);
           if (!remove) { spent++; continue; }
-          var zz = helper.GetComponent<ZNetView>();
-          if (zz == null || !zz.IsValid()) { spent++; continue; }
-          zz.ClaimOwnership();
+          var nview = helper.GetComponent<ZNetView>();
+          if (nview == null || !nview.IsValid()) { spent++; continue; }
+          nview.ClaimOwnership();
           ZNetScene.instance.Destroy(helper.gameObject);
           if (cb != null) chestsTaken++; else other++;
         }
