@@ -33,10 +33,10 @@ namespace Architect
 			if (image.type == UnityEngine.UI.Image.Type.Sliced && sprite.border.sqrMagnitude > 0f)
 			{
 				var b = sprite.border;
-				float fitor = Mathf.Max(0.01f, image.pixelsPerUnitMultiplier);
+				float multiplicador = Mathf.Max(0.01f, image.pixelsPerUnitMultiplier);
 				// Border pixels are converted to screen size at 100 pixels per unit, divided by
 				// the image's multiplier.
-				float escala = 100f / Mathf.Max(1f, sprite.pixelsPerUnit) / fitor;
+				float escala = 100f / Mathf.Max(1f, sprite.pixelsPerUnit) / multiplicador;
 				float esquerda = b.x * escala, direita = b.z * escala, embaixo = b.w * escala, acima = b.y * escala;
 				// Borders shrink proportionally when the rect is smaller than both borders
 				// together, so the edges never overlap.
