@@ -104,15 +104,15 @@ namespace Architect
         {
             if (modelo == null)
             {
-                var baseo = ZNetScene.instance != null
+                var prefabBase = ZNetScene.instance != null
                     ? ZNetScene.instance.GetPrefab(Base) : null;
-                if (baseo == null) return null;
+                if (prefabBase == null) return null;
                 // The parent is inactive, so the clone does not run Awake or show up in the world.
                 // DontDestroyOnLoad keeps the template alive across scene changes.
                 suporte = new GameObject("Architect_Modelos");
                 suporte.SetActive(false);
                 UnityEngine.Object.DontDestroyOnLoad(suporte);
-                modelo = UnityEngine.Object.Instantiate(baseo, suporte.transform, false);
+                modelo = UnityEngine.Object.Instantiate(prefabBase, suporte.transform, false);
                 // The clone is renamed so its stable hash and prefab name match `Prefab`. Both
                 // `Caixote` and `Eh` compare against that name.
                 modelo.name = Prefab;
