@@ -22,8 +22,8 @@ namespace Architect
         MaxDepth = 32
       };
 
-    internal static string Save(object amount) =>
-      JsonConvert.SerializeObject(amount, options);
+    internal static string Save(object value) =>
+      JsonConvert.SerializeObject(value, options);
 
     private static void Upgrade(JToken t)
     {
