@@ -270,15 +270,15 @@ namespace Architect.Tests
         public void Rules_WhoIsAllowedAndWhereTheyMayBuild()
         {
             using var server = new InProcess();
-            ServerPlugin.EnabledItems.Value = "Bjorn, steam_76561190000000001";
+            ServerPlugin.Allowed.Value = "Bjorn, steam_76561190000000001";
             Assert.True(Rules.Enabled(false, "bjorn", ""));
             Assert.True(Rules.Enabled(false, "Other", "Steam_76561190000000001"));
             Assert.True(Rules.Enabled(false, "Other", "76561190000000001"));
             Assert.False(Rules.Enabled(false, "Astrid", "76561190000000002"));
             Assert.True(Rules.Enabled(true, "Astrid", ""));          // the host of a local game
-            ServerPlugin.EnabledItems.Value = "";
+            ServerPlugin.Allowed.Value = "";
             Assert.False(Rules.Enabled(false, "Bjorn", ""));
-            ServerPlugin.EnabledItems.Value = "*";
+            ServerPlugin.Allowed.Value = "*";
             Assert.True(Rules.Enabled(false, "Anyone", ""));
             ServerPlugin.Admins.Value = "*, Astrid";
             Assert.False(Rules.Admin("Bjorn", ""));                 // '*' makes nobody an admin
@@ -316,9 +316,9 @@ namespace Architect.Tests
             using var server = new InProcess();
             ServerPlugin.Areas.Value = "";
             Rules.Read();
-            ServerPlugin.EnabledItems.Value = "";
+            ServerPlugin.Allowed.Value = "";
             Assert.False(Dismantle(11, 0f, 5f));                    // not on the Allowed list
-            ServerPlugin.EnabledItems.Value = "*";
+            ServerPlugin.Allowed.Value = "*";
             for (int i = 0; i < 4; i++) Assert.True(Dismantle(12, 0f, 5f));
             Assert.False(Dismantle(12, 0f, 5f));                    // a fifth request within 3 s
             Assert.True(Dismantle(13, 0f, 5f));                     // counted per peer

@@ -274,7 +274,7 @@ namespace ArchitectServer
         internal static bool Enabled(bool host, string name, string id)
         {
             if (host) return true;
-            foreach (var item in (Plugin.EnabledItems.Value ?? "").Split(new[] { ',', ';', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (var item in (Plugin.Allowed.Value ?? "").Split(new[] { ',', ';', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                 if (Bate(item, name, id)) return true;
             return false;
         }

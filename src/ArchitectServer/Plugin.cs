@@ -33,7 +33,7 @@ namespace ArchitectServer
         internal static ConfigEntry<bool> Assemble;
         internal static ConfigEntry<bool> Dismantle;
         internal static ConfigEntry<bool> BenchOnlySpawnIsland;
-        internal static ConfigEntry<string> EnabledItems;
+        internal static ConfigEntry<string> Allowed;
         internal static ConfigEntry<string> Admins;
         internal static ConfigEntry<string> Areas;
         internal static ConfigEntry<string> Known;
@@ -96,7 +96,7 @@ namespace ArchitectServer
             IsActive = Config.Bind("1 - General", "Enabled", true, "false turns Architect off for everyone immediately (a build in progress stops and returns the material).");
             Assemble = Config.Bind("1 - General", "Build", true, "false turns off only Select/Build (building a blueprint). Dismantle keeps working if enabled.");
             Dismantle = Config.Bind("1 - General", "Dismantle", true, "false turns off only Dismantle.");
-            EnabledItems = Config.Bind("2 - Players", "Allowed", "",
+            Allowed = Config.Bind("2 - Players", "Allowed", "",
                 "Who can use it, comma separated: character name or Steam id (76561198... or Steam_76561198...). * = everyone. Empty = nobody. Anyone not on the list is refused and recorded in the server log. The host of the local game can always use it.");
             Admins = Config.Bind("2 - Players", "Admins", "",
                 "Who can modify other people's houses (build, update, furnish, dismantle and copy), comma separated: character name or Steam id, as in Allowed. Must also be in Allowed. Empty = nobody. New pieces are placed under the name of the owner of the construction bench used.");
