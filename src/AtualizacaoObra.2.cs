@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Architect.Blueprint;
 using HarmonyLib;
 using UnityEngine;
 namespace Architect

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Braretec;
 using HarmonyLib;
 using UnityEngine;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Braretec;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Newtonsoft.Json;
