@@ -33,7 +33,7 @@ namespace Architect
             internal float Ox, Oz, Olx, Olz, Oang;
             internal bool WithTerrain;   // "1" no registro; vazio/ausente para agendas antigas
             internal SelectionShape Origin =>
-                SelectionShape.NewItem(Area.Rect, Ox, Oz, Olx, Olz, Oang);
+                SelectionShape.NewItem(SelectionShape.Rectangle, Ox, Oz, Olx, Olz, Oang);
         }
 
         internal static string RampName(string l, float rotation = 0f)
