@@ -45,7 +45,7 @@ if (!applied) foreach (var kv in paid) GiveBack(sources.Count > 0 && sources[0] 
 }
 static IEnumerator PrepareTerrainFlow()
 {
-var ws = BuildBench.Active;
+var bench = BuildBench.Active;
 // The key is taken once, so any later mismatch with PreparationKey() means the build changed
 // during one of the yields.
 string key = PreparationKey();
@@ -72,13 +72,13 @@ yield return null;
 yield return CheckInParts();
 bool groundMatches = false;
 yield return Transit.CheckGroundInParts(plan, r => groundMatches = r);
-if (Phase != Phase.Pinned || ws != (UnityEngine.Object)BuildBench.Active || key != PreparationKey() ||
+if (Phase != Phase.Pinned || bench != (UnityEngine.Object)BuildBench.Active || key != PreparationKey() ||
 !BuildBench.Available() || planGround.Error != null || !groundMatches)
 {
 Plugin.Log.LogInfo("Prepare: ground check failed: " + (groundMatches ? planGround.Error ?? (key != PreparationKey() ? "build changed" : "bench changed") : Transit.LastMismatch));
 // A retry is attempted only when the phase, bench and key are unchanged, so only a ground mismatch
 // or a plan error leads to it.
-if (Phase == Phase.Pinned && ws == (UnityEngine.Object)BuildBench.Active && key == PreparationKey() && RetryGround(key)) yield break;
+if (Phase == Phase.Pinned && bench == (UnityEngine.Object)BuildBench.Active && key == PreparationKey() && RetryGround(key)) yield break;
 Plugin.Avisar("The ground or the build changed; check the bench."); yield break;
 }
 var need = new Dictionary<string, int>(); var prefabs = new Dictionary<string, GameObject>();
@@ -97,16 +97,16 @@ if (c.IsInUse() || !BauDaObra.Rede(c).IsOwner()) yield break;
 beforeChest[c] = SaveInventory(c.GetInventory());
 }
 foreach (var kv in need) if (TotalStored(kv.Key) < kv.Value) { Plugin.Avisar("Not enough stones."); yield break; }
-string app;
-var dto = ToBuild(pl, out var names);
+string gateToken;
+var toBuild = ToBuild(pl, out var names);
 var piecesForLimit = WithAuthorizedPiles(new List<Piece>(), need);
-app = Gate.Pedir(dto, piecesForLimit);
+gateToken = Gate.Pedir(toBuild, piecesForLimit);
 // Time.time is scaled game time. After 8 seconds the flow continues whether or not the server
 // answered, and Gate.Consumir makes the final decision.
 float wait = Time.time + 8;
-while (!Gate.Respondeu(app) && Time.time < wait) { yield return null; }
+while (!Gate.Respondeu(gateToken) && Time.time < wait) { yield return null; }
 yield return Transit.CheckGroundInParts(plan, r => groundMatches = r);
-if (Phase != Phase.Pinned || ws != (UnityEngine.Object)BuildBench.Active || key != PreparationKey() || !BuildBench.Available() || !IntactChests(beforeChest) || !groundMatches)
+if (Phase != Phase.Pinned || bench != (UnityEngine.Object)BuildBench.Active || key != PreparationKey() || !BuildBench.Available() || !IntactChests(beforeChest) || !groundMatches)
 {
 Plugin.Avisar("The build, the ground or the chests changed during authorization."); yield break;
 }
@@ -114,8 +114,8 @@ foreach (var kv in need) if (TotalStored(kv.Key) < kv.Value) { yield break; }
 if (!Mold) { var nature = Transit.CleanupBlock(plan); if (nature != null) { Plugin.Avisar(nature); yield break; } }
 // Material deduction, ownership and state recheck: no yield between
 // the last recheck and the application.
-if (!Gate.Consumir(app, dto, piecesForLimit, out var why)) { Plugin.Avisar("The server did not authorize the preparation of this build."); yield break; }
-yield return ApplyPreparationInParts(plan, need, prefabs, sources, pl, ws, key);
+if (!Gate.Consumir(gateToken, toBuild, piecesForLimit, out var why)) { Plugin.Avisar("The server did not authorize the preparation of this build."); yield break; }
+yield return ApplyPreparationInParts(plan, need, prefabs, sources, pl, bench, key);
 yield return null;
 yield return null;
 // Terraplenagem removes the ground but leaves the grass: nearby piles are plucked next.
@@ -124,11 +124,11 @@ if (!Mold && !RepairMode)
     yield return Transit.WeedCloseGradually(blueprintData.Pieces, anchor.y + Terrain.GroundLevel);
     Trail.Tag("prepare: weeded " + Transit.LastCountdown);
 // The count is copied now because GrassAroundGradually overwrites LastCountdown.
-int dug = Transit.LastCountdown;
+int weeded = Transit.LastCountdown;
 yield return Transit.GrassAroundGradually(blueprintData.Pieces, anchor.y + Terrain.GroundLevel);
-Plugin.Log.LogInfo("Prepare ground: grass removed up to 70 cm from the walls (" + dug + " points) and returned around (" + Transit.LastCountdown + " points)");
+Plugin.Log.LogInfo("Prepare ground: grass removed up to 70 cm from the walls (" + weeded + " points) and returned around (" + Transit.LastCountdown + " points)");
 }
-if (Phase != Phase.Pinned || ws != (UnityEngine.Object)BuildBench.Active || key != PreparationKey() || !BuildBench.Available()) yield break;
+if (Phase != Phase.Pinned || bench != (UnityEngine.Object)BuildBench.Active || key != PreparationKey() || !BuildBench.Available()) yield break;
 var trench = SaveProtectedPrep(plan);
 yield return trench;
 if (!readyTerrain) yield break;
@@ -180,11 +180,11 @@ static IEnumerator ReviewPreview()
 // This is a reentry guard; the finally block always clears it.
 if (previewInProgress) yield break;
 previewInProgress = true;
-var graphBlueprint = blueprintData;
-var graphAnchor = anchor;
-var graphRotation = rotation;
-var graphRamp = Transit.RampSides;
-var graphAction = actionVersion;
+var startBlueprint = blueprintData;
+var startAnchor = anchor;
+var startRotation = rotation;
+var startRamp = Transit.RampSides;
+var startAction = actionVersion;
 // Only the analysis yields the turn to other mods. Waiting between updates
 // occurs after it, outside the matching attempts, so the old loop is not
 // restarted for these pauses.
@@ -195,15 +195,15 @@ stack.Push(AnalyzeInParts());
 bool pathDone = false;
 while (stack.Count > 0)
 {
-if (graphBlueprint != blueprintData || graphAction != actionVersion ||
-graphAnchor != anchor || graphRotation != rotation ||
-graphRamp != Transit.RampSides || Phase == Phase.Idle)
+if (startBlueprint != blueprintData || startAction != actionVersion ||
+startAnchor != anchor || startRotation != rotation ||
+startRamp != Transit.RampSides || Phase == Phase.Idle)
 { yield break; }
 var cur = stack.Peek();
 bool stepped = cur.MoveNext();
 // The analysis itself moves anchor (its y value), so the snapshot is refreshed after each step.
 // Only changes made between steps abort the preview.
-graphAnchor = anchor;
+startAnchor = anchor;
 if (!stepped)
 {
 (cur as IDisposable)?.Dispose();
@@ -219,14 +219,14 @@ continue;
 if (cur.Current is IEnumerator nested) stack.Push(nested);
 else yield return cur.Current;
 }
-if (graphBlueprint != blueprintData || graphAction != actionVersion ||
-graphAnchor != anchor || graphRotation != rotation ||
-graphRamp != Transit.RampSides)
+if (startBlueprint != blueprintData || startAction != actionVersion ||
+startAnchor != anchor || startRotation != rotation ||
+startRamp != Transit.RampSides)
 { yield break; }
 previewValid = true;
 previousAnchor = anchor; previewRotation = rotation;
 previewBlueprint = blueprintData;
-previewRamp = graphRamp;
+previewRamp = startRamp;
 }
 finally
 {
