@@ -122,11 +122,11 @@ yield return null;
 if (!Mold && !RepairMode)
 {
     yield return Transit.WeedCloseGradually(blueprintData.Pieces, anchor.y + Terrain.GroundLevel);
-    Trail.Tag("prepare: weeded " + Transit.LastCountdown);
-// The count is copied now because GrassAroundGradually overwrites LastCountdown.
-int weeded = Transit.LastCountdown;
+    Trail.Tag("prepare: weeded " + Transit.LastCount);
+// The count is copied now because GrassAroundGradually overwrites LastCount.
+int weeded = Transit.LastCount;
 yield return Transit.GrassAroundGradually(blueprintData.Pieces, anchor.y + Terrain.GroundLevel);
-Plugin.Log.LogInfo("Prepare ground: grass removed up to 70 cm from the walls (" + weeded + " points) and returned around (" + Transit.LastCountdown + " points)");
+Plugin.Log.LogInfo("Prepare ground: grass removed up to 70 cm from the walls (" + weeded + " points) and returned around (" + Transit.LastCount + " points)");
 }
 if (Phase != Phase.Pinned || bench != (UnityEngine.Object)BuildBench.Active || key != PreparationKey() || !BuildBench.Available()) yield break;
 var trench = SaveProtectedPrep(plan);

@@ -11,12 +11,12 @@ namespace Architect;
 internal static partial class Transit
 {
 	/// <summary>
-	/// Paints dirt over each point from FlushPoints, then refreshes grass over them; LastCountdown
+	/// Paints dirt over each point from FlushPoints, then refreshes grass over them; LastCount
 	/// holds the count only after the whole run.
 	/// </summary>
 	internal static IEnumerator WeedCloseGradually(List<BlueprintPart> pieces, float groundFloor)
 	{
-		LastCountdown = 0;
+		LastCount = 0;
 		List<Vector2Int> fringe = new List<Vector2Int>(FlushPoints(pieces, groundFloor));
 		MethodInfo mi_DoOp = AccessTools.Method(typeof(TerrainComp), "DoOperation");
 		if (mi_DoOp != null)
@@ -71,13 +71,13 @@ internal static partial class Transit
 					maxLevelDist = Mathf.Max(maxLevelDist, new Vector2(pos.x / 2f - modifiedX, pos.y / 2f - modifiedZ).magnitude);
 				ClutterSystem.instance.ResetGrass(new Vector3(modifiedX, 0, modifiedZ), maxLevelDist + 4);
 			}
-			LastCountdown = modifiedCount;
+			LastCount = modifiedCount;
 		}
 	}
 
 	internal static IEnumerator GrassAroundGradually(List<BlueprintPart> pieces, float groundFloor)
 	{
-		LastCountdown = 0;
+		LastCount = 0;
 		HashSet<Vector2Int> fringe = FlushPoints(pieces, groundFloor);
 		if (fringe.Count > 0)
 		{
@@ -150,7 +150,7 @@ internal static partial class Transit
 					float radius = Mathf.Max(maxX - minX, maxZ - minZ) / 4f + GrassMargin;
 					ClutterSystem.instance.ResetGrass(new Vector3(x, 0, z), radius + 4);
 				}
-				LastCountdown = modifiedCount;
+				LastCount = modifiedCount;
 			}
 		}
 	}

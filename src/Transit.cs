@@ -58,7 +58,7 @@ namespace Architect
         private static int bz;
         private static GroundPlan natureOf;
         private static List<ZNetView> natureList;
-        internal static int LastCountdown;
+        internal static int LastCount;
         /// <summary>
         /// Worked example: a square of radius 4 gives 4 × 1.414 + 1 ≈ 6.66.
         /// </summary>
