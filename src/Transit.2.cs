@@ -200,8 +200,8 @@ namespace Architect
                     foreach (Vertex v in Vertices(center, false, false))
                     {
                         bool[] mod = (bool[])fModAlt.GetValue(v.tc);
-                        float[] tier = (float[])fTier.GetValue(v.tc);
-                        float[] soft = (float[])fSoft.GetValue(v.tc);
+                        float[] tier = (float[])fLevel.GetValue(v.tc);
+                        float[] soft = (float[])fSmooth.GetValue(v.tc);
 
                         if (!BaseHeight(v.hm, center, out float current) ||
                             !EarthworkRule.WithinLimit(kv.Value, current))
@@ -241,8 +241,8 @@ namespace Architect
                 foreach (GroundState state in saved)
                 {
                     ((bool[])fModAlt.GetValue(state.V.tc))[state.V.i] = state.Mod;
-                    ((float[])fTier.GetValue(state.V.tc))[state.V.i] = state.Level;
-                    ((float[])fSoft.GetValue(state.V.tc))[state.V.i] = state.Gentle;
+                    ((float[])fLevel.GetValue(state.V.tc))[state.V.i] = state.Level;
+                    ((float[])fSmooth.GetValue(state.V.tc))[state.V.i] = state.Gentle;
                 }
 
                 // The restored values are persisted to the same set of terrain comps. If that

@@ -68,8 +68,8 @@ internal static partial class Transit
                     foreach (var vertex in Vertices(new Vector3(x, 0f, z), false, false))
                     {
                         var mod = (bool[])fModAlt.GetValue(vertex.tc);
-                        var tiers = (float[])fTier.GetValue(vertex.tc);
-                        var softness = (float[])fSoft.GetValue(vertex.tc);
+                        var tiers = (float[])fLevel.GetValue(vertex.tc);
+                        var softness = (float[])fSmooth.GetValue(vertex.tc);
                         if (mod == null || vertex.i >= mod.Length || !mod[vertex.i])
                             continue;
 

@@ -20,8 +20,8 @@ namespace Architect
 
     private static readonly FieldInfo fWidth = AccessTools.Field(typeof(TerrainComp), "m_width");
     private static readonly FieldInfo fModAlt = AccessTools.Field(typeof(TerrainComp), "m_modifiedHeight");
-    private static readonly FieldInfo fTier = AccessTools.Field(typeof(TerrainComp), "m_levelDelta");
-    private static readonly FieldInfo fSoft = AccessTools.Field(typeof(TerrainComp), "m_smoothDelta");
+    private static readonly FieldInfo fLevel = AccessTools.Field(typeof(TerrainComp), "m_levelDelta");
+    private static readonly FieldInfo fSmooth = AccessTools.Field(typeof(TerrainComp), "m_smoothDelta");
     private static readonly FieldInfo fModPaint = AccessTools.Field(typeof(TerrainComp), "m_modifiedPaint");
     private static readonly FieldInfo fPaint = AccessTools.Field(typeof(TerrainComp), "m_paintMask");
     private static readonly FieldInfo fMap = AccessTools.Field(typeof(TerrainComp), "m_hmap");

@@ -163,8 +163,8 @@ namespace Architect
                     // A missing field or a different type gives null here, which the check below
                     // refuses.
                     bool[] modified = fModAlt.GetValue(vertex.tc) as bool[];
-                    float[] tier = fTier.GetValue(vertex.tc) as float[];
-                    float[] soft = fSoft.GetValue(vertex.tc) as float[];
+                    float[] tier = fLevel.GetValue(vertex.tc) as float[];
+                    float[] soft = fSmooth.GetValue(vertex.tc) as float[];
                     ZNetView view = vertex.tc.GetComponent<ZNetView>();
                     int x;
                     int y;

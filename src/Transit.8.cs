@@ -48,8 +48,8 @@ namespace Architect
           if (!copies.TryGetValue(vx.tc, out cd)) {
             cd = new CopyGround {
               Mod    = (bool[])((bool[])fModAlt.GetValue(vx.tc)).Clone(),
-              Level  = (float[])((float[])fTier.GetValue(vx.tc)).Clone(),
-              Gentle = (float[])((float[])fSoft.GetValue(vx.tc)).Clone()
+              Level  = (float[])((float[])fLevel.GetValue(vx.tc)).Clone(),
+              Gentle = (float[])((float[])fSmooth.GetValue(vx.tc)).Clone()
             };
             // The new arrays start as clones of the snapshot, so vertices the plan doesn't touch
             // keep their values. Mod, Level and Gentle stay untouched for the later comparison and
@@ -89,8 +89,8 @@ namespace Architect
         // The snapshot is compared with the live arrays after the last yield. Any change made
         // meanwhile aborts the move before anything is written.
         if (!d.Value.Mod.SequenceEqual((bool[])fModAlt.GetValue(d.Key)) ||
-            !d.Value.Level.SequenceEqual((float[])fTier.GetValue(d.Key)) ||
-            !d.Value.Gentle.SequenceEqual((float[])fSoft.GetValue(d.Key)))
+            !d.Value.Level.SequenceEqual((float[])fLevel.GetValue(d.Key)) ||
+            !d.Value.Gentle.SequenceEqual((float[])fSmooth.GetValue(d.Key)))
           throw new InvalidOperationException("The ground changed during authorization.");
       }
 
@@ -106,15 +106,15 @@ namespace Architect
       try {
         foreach (var d in copies) {
           fModAlt.SetValue(d.Key, d.Value.NewMod);
-          fTier.SetValue(d.Key, d.Value.NewLevel);
-          fSoft.SetValue(d.Key, d.Value.NewSmooth);
+          fLevel.SetValue(d.Key, d.Value.NewLevel);
+          fSmooth.SetValue(d.Key, d.Value.NewSmooth);
         }
         Persist(touch);
       } catch {
         foreach (var d in copies) {
           fModAlt.SetValue(d.Key, d.Value.Mod);
-          fTier.SetValue(d.Key, d.Value.Level);
-          fSoft.SetValue(d.Key, d.Value.Gentle);
+          fLevel.SetValue(d.Key, d.Value.Level);
+          fSmooth.SetValue(d.Key, d.Value.Gentle);
         }
         Persist(touch);
         throw;

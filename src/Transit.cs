@@ -138,8 +138,8 @@ namespace Architect
                         foreach (Vertex v in Vertices(p0, false, false))
                         {
                             bool[] m = fModAlt.GetValue(v.tc) as bool[];
-                            float[] t = fTier.GetValue(v.tc) as float[];
-                            float[] s = fSoft.GetValue(v.tc) as float[];
+                            float[] t = fLevel.GetValue(v.tc) as float[];
+                            float[] s = fSmooth.GetValue(v.tc) as float[];
                             if (m == null || t == null || s == null || v.i >= m.Length || v.i >= t.Length || v.i >= s.Length)
                                 throw new InvalidOperationException("Height data unavailable.");
                             p.Heights.Add(new ResetHeight { V = new VertexReset { TC = v.tc, HM = v.hm, I = v.i }, Mod = m[v.i], Level = t[v.i], Gentle = s[v.i] });
@@ -211,8 +211,8 @@ namespace Architect
             {
                 if (h.V.HM == null) return false;
                 bool[] m = (bool[])fModAlt.GetValue(h.V.TC);
-                float[] t = (float[])fTier.GetValue(h.V.TC);
-                float[] s = (float[])fSoft.GetValue(h.V.TC);
+                float[] t = (float[])fLevel.GetValue(h.V.TC);
+                float[] s = (float[])fSmooth.GetValue(h.V.TC);
                 // Exact float comparison is intended. An untouched value equals the copy taken at
                 // capture, and any edit since then fails the check.
                 if (m[h.V.I] != h.Mod || t[h.V.I] != h.Level || s[h.V.I] != h.Gentle) return false;
@@ -303,8 +303,8 @@ namespace Architect
                 foreach (ResetHeight h in p.Heights)
                 {
                     ((bool[])fModAlt.GetValue(h.V.TC))[h.V.I] = false;
-                    ((float[])fTier.GetValue(h.V.TC))[h.V.I] = 0f;
-                    ((float[])fSoft.GetValue(h.V.TC))[h.V.I] = 0f;
+                    ((float[])fLevel.GetValue(h.V.TC))[h.V.I] = 0f;
+                    ((float[])fSmooth.GetValue(h.V.TC))[h.V.I] = 0f;
                 }
                 foreach (ResetPainting pt in p.Paintings)
                 {
@@ -318,8 +318,8 @@ namespace Architect
                 foreach (ResetHeight h in p.Heights)
                 {
                     ((bool[])fModAlt.GetValue(h.V.TC))[h.V.I] = h.Mod;
-                    ((float[])fTier.GetValue(h.V.TC))[h.V.I] = h.Level;
-                    ((float[])fSoft.GetValue(h.V.TC))[h.V.I] = h.Gentle;
+                    ((float[])fLevel.GetValue(h.V.TC))[h.V.I] = h.Level;
+                    ((float[])fSmooth.GetValue(h.V.TC))[h.V.I] = h.Gentle;
                 }
                 foreach (ResetPainting pt in p.Paintings)
                 {
@@ -396,7 +396,7 @@ namespace Architect
             // x.
             int w = (int)fWidth.GetValue(tc) + 1;
             int i = z * w + x;
-            float[] soft = fSoft.GetValue(tc) as float[];
+            float[] soft = fSmooth.GetValue(tc) as float[];
             bool[] mod = fModAlt.GetValue(tc) as bool[];
             if (soft == null || mod == null || x < 0 || z < 0 || x >= w || z >= w || i >= soft.Length || i >= mod.Length) return false;
             if (mod[i]) level = current - soft[i];
@@ -430,8 +430,8 @@ namespace Architect
             int x, z; v.hm.WorldToVertex(p, out x, out z);
             origin = v.hm.GetHeight(x, z);
             bool[] mod = fModAlt.GetValue(v.tc) as bool[];
-            float[] tier = fTier.GetValue(v.tc) as float[];
-            float[] soft = fSoft.GetValue(v.tc) as float[];
+            float[] tier = fLevel.GetValue(v.tc) as float[];
+            float[] soft = fSmooth.GetValue(v.tc) as float[];
             if (mod == null || tier == null || soft == null || v.i < 0 || v.i >= mod.Length || v.i >= tier.Length || v.i >= soft.Length) return false;
             return TerrainCompOrigin.Read(v.hm, p, out origin);
         }
