@@ -200,8 +200,8 @@ namespace Architect
                     foreach (Vertex v in Vertices(center, false, false))
                     {
                         bool[] mod = (bool[])fModAlt.GetValue(v.tc);
-                        float[] tier = (float[])fLevel.GetValue(v.tc);
-                        float[] soft = (float[])fSmooth.GetValue(v.tc);
+                        float[] levels = (float[])fLevel.GetValue(v.tc);
+                        float[] smooths = (float[])fSmooth.GetValue(v.tc);
 
                         if (!BaseHeight(v.hm, center, out float current) ||
                             !EarthworkRule.WithinLimit(kv.Value, current))
@@ -212,7 +212,7 @@ namespace Architect
                         if (!ReadCompOrigin(v, center, out float origin) ||
                             !FinalDeltas(current, origin, kv.Value,
                                 plan.BaseAfter[kv.Key], out float storedHeight,
-                                out float storedGentle))
+                                out float storedSmooth))
                         {
                             throw new InvalidOperationException(
                                 "The ground deltas cannot be saved safely.");
@@ -221,12 +221,12 @@ namespace Architect
                         GroundState state = new GroundState();
                         state.V = v;
                         state.Mod = mod[v.i];
-                        state.Level = tier[v.i];
-                        state.Gentle = soft[v.i];
+                        state.Level = levels[v.i];
+                        state.Gentle = smooths[v.i];
                         saved.Add(state);
 
-                        tier[v.i] = storedHeight;
-                        soft[v.i] = storedGentle;
+                        levels[v.i] = storedHeight;
+                        smooths[v.i] = storedSmooth;
                         mod[v.i] = true;
                         persist.Add(v.tc);
                     }

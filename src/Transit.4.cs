@@ -68,8 +68,8 @@ internal static partial class Transit
                     foreach (var vertex in Vertices(new Vector3(x, 0f, z), false, false))
                     {
                         var mod = (bool[])fModAlt.GetValue(vertex.tc);
-                        var tiers = (float[])fLevel.GetValue(vertex.tc);
-                        var softness = (float[])fSmooth.GetValue(vertex.tc);
+                        var levels = (float[])fLevel.GetValue(vertex.tc);
+                        var smooths = (float[])fSmooth.GetValue(vertex.tc);
                         if (mod == null || vertex.i >= mod.Length || !mod[vertex.i])
                             continue;
 
@@ -77,7 +77,7 @@ internal static partial class Transit
                         // the result.
                         ++removed;
                         mod[vertex.i] = false;
-                        tiers[vertex.i] = softness[vertex.i] = 0f;
+                        levels[vertex.i] = smooths[vertex.i] = 0f;
                         modifiers.Add(vertex.tc);
                     }
 

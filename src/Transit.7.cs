@@ -163,8 +163,8 @@ namespace Architect
                     // A missing field or a different type gives null here, which the check below
                     // refuses.
                     bool[] modified = fModAlt.GetValue(vertex.tc) as bool[];
-                    float[] tier = fLevel.GetValue(vertex.tc) as float[];
-                    float[] soft = fSmooth.GetValue(vertex.tc) as float[];
+                    float[] levels = fLevel.GetValue(vertex.tc) as float[];
+                    float[] smooths = fSmooth.GetValue(vertex.tc) as float[];
                     ZNetView view = vertex.tc.GetComponent<ZNetView>();
                     int x;
                     int y;
@@ -183,8 +183,8 @@ namespace Architect
                         !BaseHeight(vertex.hm, point, out height) || !ReadCompOrigin(vertex, point, out origin) ||
                         !plan.BaseAfter.TryGetValue(pair.Key, out baseHeight) ||
                         !FinalDeltas(height, origin, pair.Value, baseHeight, out float hd, out float ds) ||
-                        modified == null || tier == null || soft == null || vertex.i >= modified.Length ||
-                        vertex.i >= tier.Length || vertex.i >= soft.Length || view == null || !view.IsValid() ||
+                        modified == null || levels == null || smooths == null || vertex.i >= modified.Length ||
+                        vertex.i >= levels.Length || vertex.i >= smooths.Length || view == null || !view.IsValid() ||
                         !view.IsOwner())
                     {
                         // Availability is reported before ownership, and every other failure

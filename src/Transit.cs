@@ -381,7 +381,7 @@ namespace Architect
         }
 
         /// <summary>
-        /// The level base is the current height minus the soft offset, but only where the vertex is
+        /// The level base is the current height minus the smooth offset, but only where the vertex is
         /// marked modified. Without a compiler the current height is returned as the base and
         /// counts as success.
         /// </summary>
@@ -396,10 +396,10 @@ namespace Architect
             // x.
             int w = (int)fWidth.GetValue(tc) + 1;
             int i = z * w + x;
-            float[] soft = fSmooth.GetValue(tc) as float[];
+            float[] smooths = fSmooth.GetValue(tc) as float[];
             bool[] mod = fModAlt.GetValue(tc) as bool[];
-            if (soft == null || mod == null || x < 0 || z < 0 || x >= w || z >= w || i >= soft.Length || i >= mod.Length) return false;
-            if (mod[i]) level = current - soft[i];
+            if (smooths == null || mod == null || x < 0 || z < 0 || x >= w || z >= w || i >= smooths.Length || i >= mod.Length) return false;
+            if (mod[i]) level = current - smooths[i];
             return !float.IsNaN(level) && !float.IsInfinity(level);
         }
 
@@ -430,24 +430,24 @@ namespace Architect
             int x, z; v.hm.WorldToVertex(p, out x, out z);
             origin = v.hm.GetHeight(x, z);
             bool[] mod = fModAlt.GetValue(v.tc) as bool[];
-            float[] tier = fLevel.GetValue(v.tc) as float[];
-            float[] soft = fSmooth.GetValue(v.tc) as float[];
-            if (mod == null || tier == null || soft == null || v.i < 0 || v.i >= mod.Length || v.i >= tier.Length || v.i >= soft.Length) return false;
+            float[] levels = fLevel.GetValue(v.tc) as float[];
+            float[] smooths = fSmooth.GetValue(v.tc) as float[];
+            if (mod == null || levels == null || smooths == null || v.i < 0 || v.i >= mod.Length || v.i >= levels.Length || v.i >= smooths.Length) return false;
             return TerrainCompOrigin.Read(v.hm, p, out origin);
         }
 
         /// <summary>
-        /// The level offset is limited to ±8 and the gentle offset to ±1. Example: origin 10,
-        /// desired base 20 gives level 8 and base 18. A target of 18.5 gives gentle 0.5 and
-        /// matches. A target of 20 gives gentle 1, ends at 19 and fails.
+        /// The level offset is limited to ±8 and the smooth offset to ±1. Example: origin 10,
+        /// desired base 20 gives level 8 and base 18. A target of 18.5 gives smooth 0.5 and
+        /// matches. A target of 20 gives smooth 1, ends at 19 and fails.
         /// </summary>
-        private static bool FinalDeltas(float natural, float origin, float target, float desiredBase, out float level, out float gentle)
+        private static bool FinalDeltas(float natural, float origin, float target, float desiredBase, out float level, out float smooth)
         {
             level = Mathf.Clamp(desiredBase - origin, -8f, 8f);
             float atBase = origin + level;
-            gentle = Mathf.Clamp(target - atBase, -1f, 1f);
+            smooth = Mathf.Clamp(target - atBase, -1f, 1f);
             return EarthworkRule.WithinLimit(target, natural) && EarthworkRule.WithinLimit(target, origin) &&
-                Mathf.Abs((atBase + gentle) - target) <= 0.001f;
+                Mathf.Abs((atBase + smooth) - target) <= 0.001f;
         }
 
         /// <summary>
