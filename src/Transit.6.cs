@@ -186,20 +186,20 @@ namespace Architect
                 // "-" opens no side. A point beyond the build keeps its ramp height only if every
                 // side it lies beyond is listed, so a corner needs both letters. Otherwise it is
                 // reset below.
-                bool outside = sides != "-";
-                if(outside && c.z > maxZ + 0.5f) outside = sides.IndexOf('F') >= 0;
-                if(outside && c.z < minZ - 0.5f) outside = sides.IndexOf('T') >= 0;
-                if(outside && c.x > maxX + 0.5f) outside = sides.IndexOf('D') >= 0;
-                if(outside && c.x < minX - 0.5f) outside = sides.IndexOf('E') >= 0;
+                bool keepsRamp = sides != "-";
+                if(keepsRamp && c.z > maxZ + 0.5f) keepsRamp = sides.IndexOf('F') >= 0;
+                if(keepsRamp && c.z < minZ - 0.5f) keepsRamp = sides.IndexOf('T') >= 0;
+                if(keepsRamp && c.x > maxX + 0.5f) keepsRamp = sides.IndexOf('D') >= 0;
+                if(keepsRamp && c.x < minX - 0.5f) keepsRamp = sides.IndexOf('E') >= 0;
 
-                if(outside) continue;
+                if(keepsRamp) continue;
                 // Fixed values come first. Points within LandingWithoutRamp keep the ramp, then
                 // earlier heights apply, then natural ones. With none of these, the ramp height
                 // stays.
-                if(fixedValues.TryGetValue(r, out float edge)) { ramp[r] = edge; continue; }
-                if(distances.TryGetValue(r, out float side) && side <= LandingWithoutRamp) continue;
-                if(before.TryGetValue(r, out edge)) { ramp[r] = edge; continue; }
-                if(naturals.TryGetValue(r, out edge)) ramp[r] = edge;
+                if(fixedValues.TryGetValue(r, out float height)) { ramp[r] = height; continue; }
+                if(distances.TryGetValue(r, out float distance) && distance <= LandingWithoutRamp) continue;
+                if(before.TryGetValue(r, out height)) { ramp[r] = height; continue; }
+                if(naturals.TryGetValue(r, out height)) ramp[r] = height;
             }
         }
     }
