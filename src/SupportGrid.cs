@@ -42,7 +42,7 @@ namespace Architect
                 }
         }
 
-        internal bool Hillside(Bounds y, float d2) { foreach (var b in Near(y, d2)) return true; return false; }
+        internal bool Touches(Bounds y, float d2) { foreach (var b in Near(y, d2)) return true; return false; }
 
         internal IEnumerable<Bounds> Near(Bounds y, float d2)
         {

@@ -153,7 +153,7 @@ internal static partial class Transit
     {
         foreach (var collider in nature.GetComponentsInChildren<Collider>())
             if (collider != null && collider.enabled && !collider.isTrigger &&
-                grade.Hillside(collider.bounds, 0.09f))
+                grade.Touches(collider.bounds, 0.09f))
                 return true;
         return false;
     }
