@@ -246,7 +246,7 @@ namespace Architect
             }
             List<Bounds> piecesNear = current.Destination.Pieces.Select(delegate (BlueprintPart pc) { return pc.World; }).ToList();
             ChestLocationSearch.Result found = new ChestLocationSearch.Result();
-            IEnumerator search = ChestLocationSearch.NearBench(planChests.Model, ((Component)current.Workbench).transform.position, current.Anchor, piecesNear, Build.Mar, planChests.Outputs.Count, planChests.Locations, delegate { return !Net.Released() || !BuildBench.Available(); }, delegate (Piece model, Vector3 spot, Quaternion rot, Transform ignore, out Vector3 level) { level = spot; return !(DistantRoad(spot) && Authorized(spot)) ? false : PostoDaObra.Bom(model, spot, rot, ignore, out level); }, found);
+            IEnumerator search = ChestLocationSearch.NearBench(planChests.Model, ((Component)current.Workbench).transform.position, current.Anchor, piecesNear, Build.Mar, planChests.Outputs.Count, planChests.Locations, delegate { return !Net.Released() || !BuildBench.Available(); }, delegate (Piece model, Vector3 spot, Quaternion rot, Transform ignore, out Vector3 level) { level = spot; return !(AwayFromDoors(spot) && Authorized(spot)) ? false : PostoDaObra.Bom(model, spot, rot, ignore, out level); }, found);
             while (search.MoveNext())
             {
                 yield return search.Current;

@@ -34,7 +34,7 @@ namespace Architect
         /// Keeps the way into the new house clear: no leftover chest within 3 m of one of its doors,
         /// measured horizontally.
         /// </summary>
-        private static bool DistantRoad(Vector3 spot)
+        private static bool AwayFromDoors(Vector3 spot)
         {
             foreach (var p in current.Destination.Pieces)
                 if (p.Prefab != null && p.Prefab.GetComponentInChildren<Door>() != null
