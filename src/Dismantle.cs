@@ -539,13 +539,13 @@ internal static class Dismantle
             if (BuildBench.Active == null || Vector3.Distance(c.transform.position, BuildBench.Active!.transform.position) > Plugin.RaioBau.Value) continue;
             if (BauDaObra.Eh(c)) l.Add(c);
         }
-        Vector3 eup = BuildBench.Active != null ? BuildBench.Active!.transform.position : pl.transform.position;
+        Vector3 origin = BuildBench.Active != null ? BuildBench.Active!.transform.position : pl.transform.position;
         // Nearest to the bench first, or to the player when there is no bench.
         l.Sort((a, b) =>
         {
-            Vector3 da = a.transform.position - eup;
+            Vector3 da = a.transform.position - origin;
             float oz = da.sqrMagnitude;
-            return oz.CompareTo((b.transform.position - eup).sqrMagnitude);
+            return oz.CompareTo((b.transform.position - origin).sqrMagnitude);
         });
         return l;
     }
