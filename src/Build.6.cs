@@ -72,13 +72,13 @@ yield return null;
 yield return CheckInParts();
 bool groundMatches = false;
 yield return Transit.CheckGroundInParts(plan, r => groundMatches = r);
-if (Phase != Phase.Pinned || bench != (UnityEngine.Object)BuildBench.Active || key != PreparationKey() ||
+if (Phase != Phase.Pinned || bench != BuildBench.Active || key != PreparationKey() ||
 !BuildBench.Available() || planGround.Error != null || !groundMatches)
 {
 Plugin.Log.LogInfo("Prepare: ground check failed: " + (groundMatches ? planGround.Error ?? (key != PreparationKey() ? "build changed" : "bench changed") : Transit.LastMismatch));
 // A retry is attempted only when the phase, bench and key are unchanged, so only a ground mismatch
 // or a plan error leads to it.
-if (Phase == Phase.Pinned && bench == (UnityEngine.Object)BuildBench.Active && key == PreparationKey() && RetryGround(key)) yield break;
+if (Phase == Phase.Pinned && bench == BuildBench.Active && key == PreparationKey() && RetryGround(key)) yield break;
 Plugin.Avisar("The ground or the build changed; check the bench."); yield break;
 }
 var need = new Dictionary<string, int>(); var prefabs = new Dictionary<string, GameObject>();
@@ -106,7 +106,7 @@ gateToken = Gate.Pedir(toBuild, piecesForLimit);
 float wait = Time.time + 8;
 while (!Gate.Respondeu(gateToken) && Time.time < wait) { yield return null; }
 yield return Transit.CheckGroundInParts(plan, r => groundMatches = r);
-if (Phase != Phase.Pinned || bench != (UnityEngine.Object)BuildBench.Active || key != PreparationKey() || !BuildBench.Available() || !IntactChests(beforeChest) || !groundMatches)
+if (Phase != Phase.Pinned || bench != BuildBench.Active || key != PreparationKey() || !BuildBench.Available() || !IntactChests(beforeChest) || !groundMatches)
 {
 Plugin.Avisar("The build, the ground or the chests changed during authorization."); yield break;
 }
@@ -128,7 +128,7 @@ int weeded = Transit.LastCount;
 yield return Transit.GrassAroundGradually(blueprintData.Pieces, anchor.y + Terrain.GroundLevel);
 Plugin.Log.LogInfo("Prepare ground: grass removed up to 70 cm from the walls (" + weeded + " points) and returned around (" + Transit.LastCount + " points)");
 }
-if (Phase != Phase.Pinned || bench != (UnityEngine.Object)BuildBench.Active || key != PreparationKey() || !BuildBench.Available()) yield break;
+if (Phase != Phase.Pinned || bench != BuildBench.Active || key != PreparationKey() || !BuildBench.Available()) yield break;
 var trench = SaveProtectedPrep(plan);
 yield return trench;
 if (!readyTerrain) yield break;
