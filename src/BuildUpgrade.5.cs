@@ -25,14 +25,14 @@ namespace Architect
             HashSet<Piece> goingOut = new HashSet<Piece>(current.TakeOut);
             HashSet<Piece> keptOnes = new HashSet<Piece>(current.KeptItems);
             // Removed or kept boxes that hold no items are recycled from the start.
-            HashSet<Box> chosenItems = new HashSet<Box>(boxes.Where(delegate (Box c) { return (goingOut.Contains(((Component)c.Real).GetComponent<Piece>()) || keptOnes.Contains(((Component)c.Real).GetComponent<Piece>())) && c.Real.GetInventory().NrOfItems() == 0; }));
+            HashSet<Box> chosenItems = new HashSet<Box>(boxes.Where(delegate (Box c) { return (goingOut.Contains(c.Real.GetComponent<Piece>()) || keptOnes.Contains(c.Real.GetComponent<Piece>())) && c.Real.GetInventory().NrOfItems() == 0; }));
             Dictionary<string, int> cost = Sum(current.Add.Select(delegate (BlueprintPart pc) { return pc.Piece; }), false, models);
-            Dictionary<string, int> crafts = Sum(AbsentStations().Select(delegate (CraftingStation st) { return ((Component)st).GetComponent<Piece>(); }).Where(delegate (Piece p) { return p != null; }), false, models);
+            Dictionary<string, int> crafts = Sum(AbsentStations().Select(delegate (CraftingStation st) { return st.GetComponent<Piece>(); }).Where(delegate (Piece p) { return p != null; }), false, models);
             More(cost, crafts, 1);
             planChests.Stations = new Dictionary<string, Dictionary<string, int>>();
             foreach (CraftingStation st in AbsentStations())
             {
-                Piece pe = ((Component)st).GetComponent<Piece>();
+                Piece pe = st.GetComponent<Piece>();
                 if (pe != null)
                 {
                     planChests.Stations[st.m_name] = Sum(new Piece[] { pe }, false, models);
@@ -40,8 +40,8 @@ namespace Architect
             }
             Dictionary<string, int> removed = Sum(current.TakeOut, true, models);
             Dictionary<string, int> chestMade = Sum(new Piece[] { planChests.Model }, false, models);
-            List<Piece> Piles = MaterialPiles.Near(((Component)current.Workbench).transform.position, Plugin.RaioBau.Value).Where(delegate (Piece p) { return !goingOut.Contains(p) && !keptOnes.Contains(p) && !IsPlan(p) && !(p.GetComponent<DungeonDB>() != null); }).ToList();
-            HashSet<Box> inside = new HashSet<Box>(boxes.Where(delegate (Box c) { return InsideHouse(((Component)c.Real).GetComponent<Piece>()); }));
+            List<Piece> Piles = MaterialPiles.Near(current.Workbench.transform.position, Plugin.RaioBau.Value).Where(delegate (Piece p) { return !goingOut.Contains(p) && !keptOnes.Contains(p) && !IsPlan(p) && !(p.GetComponent<DungeonDB>() != null); }).ToList();
+            HashSet<Box> inside = new HashSet<Box>(boxes.Where(delegate (Box c) { return InsideHouse(c.Real.GetComponent<Piece>()); }));
             // Movable boxes not already recycled; this list stays fixed while chosenItems grows.
             planChests.Mover.AddRange(boxes.Where(delegate (Box c) { return BoxCanMove(c) && !chosenItems.Contains(c); }));
             foreach (Box c in planChests.Mover)
@@ -52,10 +52,10 @@ namespace Architect
                     throw new InvalidOperationException("Simple chest unavailable.");
                 }
                 planChests.MoveModels.Add(p);
-                planChests.MoveRotations.Add(((Component)c.Real).transform.rotation);
+                planChests.MoveRotations.Add(c.Real.transform.rotation);
             }
-            Dictionary<string, int> joins = Sum(from c in planChests.Mover select ((Component)c.Real).GetComponent<Piece>(), false, models);
-            Container box = ((Component)planChests.Model).GetComponent<Container>();
+            Dictionary<string, int> joins = Sum(from c in planChests.Mover select c.Real.GetComponent<Piece>(), false, models);
+            Container box = planChests.Model.GetComponent<Container>();
             int keptTotal = boxes.Sum(delegate (Box c) { return c.Paid.GetAllItems().Count; });
             // Upper bound on the output chests ever needed: kept stacks, stacks from removed
             // pieces, piles, boxes and a margin of 4. Removing 250 of a material that stacks to 50
@@ -88,7 +88,7 @@ namespace Architect
                 }
                 foreach (Box c in chosenItems)
                 {
-                    Piece p = ((Component)c.Real).GetComponent<Piece>();
+                    Piece p = c.Real.GetComponent<Piece>();
                     // Recycled boxes already in TakeOut are counted in removed, so crediting them
                     // here would count them twice.
                     if (!goingOut.Contains(p))
@@ -120,7 +120,7 @@ namespace Architect
                     // with the larger credit, so at most one source is added per attempt.
                     if (left > 0)
                     {
-                        Piece freeChest = Piles.FirstOrDefault((Piece p) => !planChests.Piles.Contains(p) && Utils.GetPrefabName(((Component)p).gameObject) == Utils.GetPrefabName(((Component)planChests.Model).gameObject) && p.GetComponentInChildren<Container>()?.GetInventory() != null && p.GetComponentInChildren<Container>().GetInventory().GetEmptySlots() > 0);
+                        Piece freeChest = Piles.FirstOrDefault((Piece p) => !planChests.Piles.Contains(p) && Utils.GetPrefabName(p.gameObject) == Utils.GetPrefabName(planChests.Model.gameObject) && p.GetComponentInChildren<Container>()?.GetInventory() != null && p.GetComponentInChildren<Container>().GetInventory().GetEmptySlots() > 0);
                         if (freeChest != null)
                         {
                             planChests.Piles.Add(freeChest);
@@ -227,7 +227,7 @@ namespace Architect
             // position.
             for (int i = 0; i < planChests.Mover.Count; i++)
             {
-                if (!PlaceInside(((Component)planChests.MoveModels[i]).gameObject, planChests.MoveRotations[i], ((Component)planChests.Mover[i].Real).transform.position, out Vector3 there))
+                if (!PlaceInside(planChests.MoveModels[i].gameObject, planChests.MoveRotations[i], planChests.Mover[i].Real.transform.position, out Vector3 there))
                 {
                     throw new InvalidOperationException("No safe ground loaded for all leftover chests. Nothing was consumed.");
                 }
@@ -237,7 +237,7 @@ namespace Architect
             // workbench.
             for (int i = 0; i < planChests.Outputs.Count; i++)
             {
-                if (!PlaceInside(((Component)planChests.Model).gameObject, Quaternion.identity, ((Component)current.Workbench).transform.position, out Vector3 there))
+                if (!PlaceInside(planChests.Model.gameObject, Quaternion.identity, current.Workbench.transform.position, out Vector3 there))
                 {
                     break;
                 }
@@ -246,7 +246,7 @@ namespace Architect
             }
             List<Bounds> piecesNear = current.Destination.Pieces.Select(delegate (BlueprintPart pc) { return pc.World; }).ToList();
             ChestLocationSearch.Result found = new ChestLocationSearch.Result();
-            IEnumerator search = ChestLocationSearch.NearBench(planChests.Model, ((Component)current.Workbench).transform.position, current.Anchor, piecesNear, Build.Mar, planChests.Outputs.Count, planChests.Locations, delegate { return !Net.Released() || !BuildBench.Available(); }, delegate (Piece model, Vector3 spot, Quaternion rot, Transform ignore, out Vector3 level) { level = spot; return !(AwayFromDoors(spot) && Authorized(spot)) ? false : PostoDaObra.Bom(model, spot, rot, ignore, out level); }, found);
+            IEnumerator search = ChestLocationSearch.NearBench(planChests.Model, current.Workbench.transform.position, current.Anchor, piecesNear, Build.Mar, planChests.Outputs.Count, planChests.Locations, delegate { return !Net.Released() || !BuildBench.Available(); }, delegate (Piece model, Vector3 spot, Quaternion rot, Transform ignore, out Vector3 level) { level = spot; return !(AwayFromDoors(spot) && Authorized(spot)) ? false : PostoDaObra.Bom(model, spot, rot, ignore, out level); }, found);
             while (search.MoveNext())
             {
                 yield return search.Current;
