@@ -256,7 +256,7 @@ namespace Architect
         {
             escolhida = t == null ? null : Chave(t);
             // The bench is kept only with a task. Clearing the task also clears the bench.
-            mesaEscolha = t != null && mesa != null ? (Vector3?)mesa.transform.position : null;
+            mesaEscolha = t != null && mesa != null ? mesa.transform.position : null;
             escolhidaLida = true; proximaPassos = 0f;
             try
             {

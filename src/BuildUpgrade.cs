@@ -57,7 +57,7 @@ namespace Architect
     static bool CanStay(Piece p)
     {
       var name = Utils.GetPrefabName(p.gameObject);
-      return IsResource(p) || !DifferentialUpgradeRule.Structural(((object)p.m_category).ToString(), name);
+      return IsResource(p) || !DifferentialUpgradeRule.Structural(p.m_category.ToString(), name);
     }
     // Only includes player structures that can be changed. Ships and carts may carry their base floor.
     static bool EntersArea(Piece p)

@@ -146,8 +146,8 @@ internal static class MateriaisObraUI
         GUI.matrix = Matrix4x4.Scale(new Vector3(proporcao, proporcao, 1f));
         try
         {
-            float telaLargura = (float)Screen.width / proporcao;
-            float telaAltura = (float)Screen.height / proporcao;
+            float telaLargura = Screen.width / proporcao;
+            float telaAltura = Screen.height / proporcao;
             const float desenhoLargura = 840f;
             const float desenhoAltura = 560f;
             const float conteudoLargura = 510f;

@@ -362,7 +362,7 @@ namespace Architect
             object[] arg = new object[prs.Length];
             for (int i = 0; i < prs.Length; i++)
                 arg[i] = prs[i].IsOptional ? prs[i].DefaultValue :
-                    prs[i].ParameterType == typeof(bool) ? (object)true : null;
+                    prs[i].ParameterType == typeof(bool) ? true : null;
             mChanged.Invoke(iv, arg);
         }
     }

@@ -277,7 +277,7 @@ namespace Architect
     internal static IEnumerator TakeAndReset( string file, float radius )
     {
       // Removal must finish before checking whether the original still stands.
-      yield return ((MonoBehaviour) Plugin.Instancia).StartCoroutine( Transit.EraseOriginalFirst(file) );
+      yield return Plugin.Instancia.StartCoroutine( Transit.EraseOriginalFirst(file) );
 
       if (!Transit.StandingOriginal( file ))
       {

@@ -222,7 +222,7 @@ namespace Architect.Tests
             Func<int, int, float?> ground = (x, z) => x == 1 ? 10.515f : 7.25f;
             Assert.True(s.Checks(key, ground));
             Assert.False(s.Checks(key, (x, z) => x == 1 ? 10.53f : 7.25f));
-            Assert.False(s.Checks(key, (x, z) => x == 1 ? (float?)null : 7.25f));
+            Assert.False(s.Checks(key, (x, z) => x == 1 ? null : 7.25f));
             Assert.False(s.Checks(new string('b', 64), ground));
             Assert.Null(PrepareState.Read(new[] { "v1", key.Substring(1), "1|2|10" }));
             Assert.Null(PrepareState.Read(new[] { "v1", key, "1|2|NaN" }));

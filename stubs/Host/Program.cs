@@ -288,8 +288,8 @@ namespace Host
                 case "button": PressButton(Rest(cmd)); break;
                 case "type": TypeText(Rest(cmd)); break;
                 case "screen": ShowScreen(); break;
-                case "world": ShowWorld(a.Length >= 4 ? new Vector3(F(a[1]), F(a[2]), F(a[3])) : (Vector3?)null); break;
-                case "inventory": ShowInventory(a.Length >= 4 ? Vec(a, 1) : (Vector3?)null); break;
+                case "world": ShowWorld(a.Length >= 4 ? new Vector3(F(a[1]), F(a[2]), F(a[3])) : null); break;
+                case "inventory": ShowInventory(a.Length >= 4 ? Vec(a, 1) : null); break;
                 case "give":
                 {
                     GameObject prefab = ObjectDB.instance.m_items.Find(i => string.Equals(i.name, a[1], StringComparison.OrdinalIgnoreCase));
