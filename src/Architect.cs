@@ -225,7 +225,7 @@ namespace Architect
             // catches that.
             var nativa = ((Transform)AccessTools.Field(typeof(Menu), "m_logoutDialog").GetValue(menu)).gameObject;
             var canvas = nativa.GetComponentInParent<Canvas>(true);
-            janela = UnityEngine.Object.Instantiate(nativa.transform.Find("dialog").gameObject, ((Component)canvas).transform, false);
+            janela = UnityEngine.Object.Instantiate(nativa.transform.Find("dialog").gameObject, canvas.transform, false);
             janela.transform.localScale = Vector3.one * 0.75f;
             janela.name = "Architect_QuatroAcoes";
             janela.SetActive(false);

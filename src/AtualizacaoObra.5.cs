@@ -190,7 +190,7 @@ namespace Architect
       novo.Giro = destinoGiro;
       novo.Manter = plano.Manter.Count;
       novo.Hash = Plugin.Hash(File.ReadAllText(arquivo));
-      novo.Original = base_.Planta != null ? base_.Planta.Nome : (string)null;
+      novo.Original = base_.Planta != null ? base_.Planta.Nome : null;
       novo.Forma = forma;
       novo.Segura = segura;
       novo.Estado = origem.Select(p => new AtualizacaoObra.Salva()

@@ -821,7 +821,7 @@ namespace Architect {
             added++;
             // Chests alternate sides of the bench and step outward. Count 0 sits at +1.2 m, count
             // 1 at -1.2 m, count 2 at +2.6 m and count 3 at -2.6 m, all 2.5 m past the bench.
-            fill = Chest(want + from * 2.5f + spread * (float)(count % 2 == 0 ? 1 : -1) * (1.2f + 1.4f * (count / 2)));
+            fill = Chest(want + from * 2.5f + spread * (count % 2 == 0 ? 1 : -1) * (1.2f + 1.4f * (count / 2)));
             count++;
             if (fill == null) continue;
           }

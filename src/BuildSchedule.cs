@@ -241,7 +241,7 @@ namespace Architect
             chosen = t == null ? null : Key(t);
             // A bench position is stored only when both a task and a bench are given. Choosing
             // null deletes the file.
-            benchChoice = t == null || workbench == null ? null : (Vector3?)workbench.transform.position;
+            benchChoice = t == null || workbench == null ? null : workbench.transform.position;
             chosenRead = true;
             // Forces the HUD steps to refresh on the next Update.
             nextSteps = 0f;

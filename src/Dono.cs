@@ -138,7 +138,7 @@ namespace Architect
         {
             try
             {
-                List<ZNet.CrossNetworkUserInfo> hist = (object)ZNet.World != null ? ZNet.World.m_playerHistory : null;
+                List<ZNet.CrossNetworkUserInfo> hist = ZNet.World != null ? ZNet.World.m_playerHistory : null;
                 int i = p.GetCreatorPlatformUserIdIndex();
                 // Returns null when there is no world, the index is out of range, or the lookup
                 // throws.
@@ -148,7 +148,7 @@ namespace Architect
         }
         internal static int IndiceConta(string conta)
         {
-            List<ZNet.CrossNetworkUserInfo> hist = (object)ZNet.World != null ? ZNet.World.m_playerHistory : null;
+            List<ZNet.CrossNetworkUserInfo> hist = ZNet.World != null ? ZNet.World.m_playerHistory : null;
             if (hist == null || conta == null) return -1;
             for (int i = 0; i < hist.Count; i++) if (hist[i].m_id.ToString() == conta) return i;
             return -1;

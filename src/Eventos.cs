@@ -204,7 +204,7 @@ namespace Architect
             object[] av = new object[ps.Length];
             for (int i = 0; i < ps.Length; i++)
                 av[i] = ps[i].IsOptional ? ps[i].DefaultValue
-                    : ps[i].ParameterType == typeof(bool) ? (object)true : null;
+                    : ps[i].ParameterType == typeof(bool) ? true : null;
             mMudou.Invoke(iv, av);
         }
     }

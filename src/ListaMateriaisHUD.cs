@@ -81,8 +81,8 @@ internal static class ListaMateriaisHUD
         {
             // Screen sizes are divided by the scale so that every later coordinate is in unscaled
             // layout units.
-            float telaLargura = (float)Screen.width / escala;
-            float telaAltura = (float)Screen.height / escala;
+            float telaLargura = Screen.width / escala;
+            float telaAltura = Screen.height / escala;
             float y = telaAltura * 0.30f;
             const float largura = 292f;
             float x = telaLargura - largura - 12f;

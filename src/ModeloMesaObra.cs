@@ -170,7 +170,7 @@ internal static class ModeloMesaObra {
   /// </summary>
   internal static void Aplicar(Piece p) {
     if (p == null) return;
-    var station = p.GetComponent<CraftingStation>() as CraftingStation;
+    var station = p.GetComponent<CraftingStation>();
     if (station != null) station.m_craftRequireRoof = false;
     if (p.GetComponent<VisualMesaOficina>() != null) return;
     var v = p.gameObject.AddComponent<VisualMesaOficina>();

@@ -206,7 +206,7 @@ namespace Architect
             {
                 Analisar();
                 yield return null;
-                if (Fase == Fase.Fixado && (object)planta == (object)alvo && ancora == lugar && giro == rot)
+                if (Fase == Fase.Fixado && planta == alvo && ancora == lugar && giro == rot)
                     Verificar();
             }
             finally
@@ -2076,7 +2076,7 @@ namespace Architect
                     if (!precisa.TryGetValue(par.Key, out atual) || atual != par.Value)
                         mesma = false;
                 }
-                if (versao == versaoCreditoBaus && (object)planta == (object)alvo && Fase == Fase.Fixado)
+                if (versao == versaoCreditoBaus && planta == alvo && Fase == Fase.Fixado)
                 {
                     if (mesma)
                     {

@@ -27,7 +27,7 @@ namespace Architect
                 }
 
                 // The grid key's y component is the world z coordinate.
-                Vector3 p = new Vector3((float)i.x, 0f, (float)i.y);
+                Vector3 p = new Vector3(i.x, 0f, i.y);
                 // Each area stores its position in x/z and its radius in y. A point is blocked
                 // when its flat distance is below the radius plus 0.25. For example, an area at
                 // (10, 10) with radius 2 blocks (12, 10), because 2 < 2.25.
@@ -68,7 +68,7 @@ namespace Architect
                 // A radius of 1 also gathers neighbouring heightmaps for points near an edge. The
                 // set removes heightmaps reached from several points.
                 Heightmap.FindHeightmap(
-                    new Vector3((float)i.x, 0f, (float)i.y), 1f, perto);
+                    new Vector3(i.x, 0f, i.y), 1f, perto);
                 foreach (Heightmap hm in perto)
                 {
                     if (Orcamento.Acabou())
@@ -172,7 +172,7 @@ namespace Architect
                     continue;
                 }
 
-                Vector3 p = new Vector3((float)a.Key.x, 0f, (float)a.Key.y);
+                Vector3 p = new Vector3(a.Key.x, 0f, a.Key.y);
                 if (!Dono.Acesso(p, 0f, false, false)
                     || areas.Any(z =>
                         new Vector2(p.x - z.x, p.z - z.z).magnitude < z.y + 0.25f))
@@ -264,7 +264,7 @@ namespace Architect
                     continue;
                 }
 
-                Vector3 p = new Vector3((float)a.Key.x, 0f, (float)a.Key.y);
+                Vector3 p = new Vector3(a.Key.x, 0f, a.Key.y);
                 List<Transito.Vertice> fatia = Transito.Vertices(p, false, false);
                 if (fatia.Count == 0)
                 {

@@ -271,7 +271,7 @@ namespace Architect
 
         internal static IEnumerator TirarEResetar(string arquivo, float raio)
         {
-            yield return ((MonoBehaviour)Plugin.Instancia).StartCoroutine(ApagarOriginalAntes(arquivo));
+            yield return Plugin.Instancia.StartCoroutine(ApagarOriginalAntes(arquivo));
             // The terrain is reset only if the original is no longer standing, the radius is
             // positive and the player is admin. The destination points are passed in so they are
             // left as they are.

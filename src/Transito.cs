@@ -77,7 +77,7 @@ namespace Architect
                 if (!prefab) continue;
                 TerrainModifier tm = prefab.GetComponent<TerrainModifier>();
                 if (!tm || !tm.m_playerModifiction
-                    || !((Component)tm).GetComponent<ZNetView>()) continue;
+                    || !tm.GetComponent<ZNetView>()) continue;
                 float raio = RaioModificador(tm);
                 if (!RegraResetTerreno.Finito(raio) || raio < 0f) return float.NaN;
                 maior = Mathf.Max(maior, raio);
@@ -85,7 +85,7 @@ namespace Architect
             foreach (TerrainModifier tm in UnityEngine.Object.FindObjectsOfType<TerrainModifier>())
             {
                 if (!tm || !tm.m_playerModifiction
-                    || !((Component)tm).GetComponent<ZNetView>()) continue;
+                    || !tm.GetComponent<ZNetView>()) continue;
                 float raio = RaioModificador(tm);
                 if (!RegraResetTerreno.Finito(raio) || raio < 0f) return float.NaN;
                 maior = Mathf.Max(maior, raio);
