@@ -378,8 +378,7 @@ namespace Architect
                 // The blocking notice shows only when no line was listed.
                 if (!string.IsNullOrEmpty(blocking) && rows == 0)
                 {
-                    GUIStyle helpStyle = noticeText;
-                    Label(new Rect(x, y + 8f, w, 48f), Text.T(blocking), helpStyle);
+                    Label(new Rect(x, y + 8f, w, 48f), Text.T(blocking), noticeText);
                 }
             }
             finally { GUI.matrix = oldMatrix; }

@@ -129,8 +129,7 @@ yield return Transit.GrassAroundGradually(blueprintData.Pieces, anchor.y + Terra
 Plugin.Log.LogInfo("Prepare ground: grass removed up to 70 cm from the walls (" + weeded + " points) and returned around (" + Transit.LastCount + " points)");
 }
 if (Phase != Phase.Pinned || bench != BuildBench.Active || key != PreparationKey() || !BuildBench.Available()) yield break;
-var trench = SaveProtectedPrep(plan);
-yield return trench;
+yield return SaveProtectedPrep(plan);
 if (!readyTerrain) yield break;
 // A freshly refurbished building: its new ground is kept as the destination,
 // with the key of this very preparation for a later build confirmation.

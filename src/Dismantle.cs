@@ -543,9 +543,7 @@ internal static class Dismantle
         // Nearest to the bench first, or to the player when there is no bench.
         l.Sort((a, b) =>
         {
-            Vector3 da = a.transform.position - origin;
-            float oz = da.sqrMagnitude;
-            return oz.CompareTo((b.transform.position - origin).sqrMagnitude);
+            return (a.transform.position - origin).sqrMagnitude.CompareTo((b.transform.position - origin).sqrMagnitude);
         });
         return l;
     }
