@@ -244,7 +244,7 @@ namespace Architect
                 && Owner.Access(Active.transform.position, 0f, false, false);
         }
 
-        internal static float Radius => Active != null && Active.GetComponent<CraftingStation>() != null ? Range : Range;
+        internal static float Radius => Range;
 
         /// <summary>True when the point lies within the active bench's reach on X and Z.</summary>
         internal static bool Contains(Vector3 p)
