@@ -43,7 +43,7 @@ internal static partial class BuildUpgrade
     {
         Vector3 centro = mesa.transform.position;
 
-        List<Piece> origem = AreaPieces(SelectionShape.NewItem(0, centro.x, centro.z, 50f, 0f, 0f));
+        List<Piece> origem = AreaPieces(SelectionShape.NewItem(SelectionShape.Circle, centro.x, centro.z, 50f, 0f, 0f));
         if (origem.Count == 0)
         {
             Plugin.Avisar(Texto.T("Nenhuma peça sua dentro da área."));

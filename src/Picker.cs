@@ -448,7 +448,7 @@ namespace Architect
             if (PlanUpgrade.HasPlan) PlanUpgrade.DiscardPlan();
             // Type 2 is the rectangle. It carries the ids of the build's pieces, so the capture is
             // limited to them.
-            SelectionShape f = SelectionShape.NewItem(2, cx, cz, rx, rz, 0f);
+            SelectionShape f = SelectionShape.NewItem(SelectionShape.Rectangle, cx, cz, rx, rz, 0f);
             f.build = new List<string>();
             foreach (Piece p in pieces)
             {

@@ -262,8 +262,8 @@ namespace Architect
         get
         {
           if (!Ret)
-            return SelectionShape.NewItem(0, X, Z, Radius, 0f, 0f);
-          return SelectionShape.NewItem(2, X, Z, Lx, Lz, Angle);
+            return SelectionShape.NewItem(SelectionShape.Circle, X, Z, Radius, 0f, 0f);
+          return SelectionShape.NewItem(SelectionShape.Rectangle, X, Z, Lx, Lz, Angle);
         }
       }
       internal float Range

@@ -629,7 +629,7 @@ internal static class VistaCima
     {
       // The map closes before the copy-or-move dialog shows up.
       Fechar();
-      var forma = SelectionShape.NewItem(2, cx, cz, lx, lz, 0f);
+      var forma = SelectionShape.NewItem(SelectionShape.Rectangle, cx, cz, lx, lz, 0f);
       VanillaConfirmation.Choose("Copiar ou mover a obra?", "Copiar blueprint", () =>
       {
         Tools.Choose(Tools.CopyName);
@@ -656,7 +656,7 @@ internal static class VistaCima
       var cz = (selA.z + selB.z) * 0.5f;
       var lx = Mathf.Max(0.5f, Mathf.Abs(selA.x - selB.x) * 0.5f);
       var lz = Mathf.Max(0.5f, Mathf.Abs(selA.z - selB.z) * 0.5f);
-      var forma = SelectionShape.NewItem(2, cx, cz, lx, lz, 0f);
+      var forma = SelectionShape.NewItem(SelectionShape.Rectangle, cx, cz, lx, lz, 0f);
       forma.fixedPos = true;
       forma.anchorX = origem.x;
       forma.anchorZ = origem.z;
