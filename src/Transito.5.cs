@@ -345,8 +345,8 @@ namespace Architect
             internal bool Ret;
             internal int Pecas;
             internal FormaSelecao Forma => Ret
-                ? FormaSelecao.Nova(2, X, Z, Lx, Lz, Angulo)
-                : FormaSelecao.Nova(0, X, Z, Raio, 0f, 0f);
+                ? FormaSelecao.Nova(FormaSelecao.Retangulo, X, Z, Lx, Lz, Angulo)
+                : FormaSelecao.Nova(FormaSelecao.Circulo, X, Z, Raio, 0f, 0f);
             internal float Alcance => Ret ? new Vector2(Lx, Lz).magnitude : Raio;
         }
 
