@@ -723,16 +723,16 @@ namespace Architect {
 
       // So o que esta errado vira quadrado colorido.
       foreach (var o in Celulas) {
-        if (!o.Lida || o.K == 0 || o.K < 0 || o.K == 2) continue;
+        if (!o.Lida || o.K == OK || o.K < 0 || o.K == PEDRA) continue;
         // ENXADA cells that need raising get no tile. Only hoe-lowering, pickaxe, rock, water and
         // limit cells are painted.
-        if (o.K == 1 && o.D > 0) continue;
+        if (o.K == ENXADA && o.D > 0) continue;
         Color c;
-        if (o.K == 1) c = o.D > 0 ? new Color(1f, 0.15f, 0.1f, 0.5f) : new Color(1f, 0.85f, 0.1f, 0.5f);
-        else if (o.K == 2) c = new Color(1f, 0.15f, 0.1f, 0.5f);
-        else if (o.K == 3) c = new Color(0.65f, 0.2f, 0.9f, 0.55f);
-        else if (o.K == 5) c = new Color(0.45f, 0.45f, 0.45f, 0.6f);
-        else if (o.K == 6) c = new Color(0.2f, 0.85f, 1f, 0.55f);
+        if (o.K == ENXADA) c = o.D > 0 ? new Color(1f, 0.15f, 0.1f, 0.5f) : new Color(1f, 0.85f, 0.1f, 0.5f);
+        else if (o.K == PEDRA) c = new Color(1f, 0.15f, 0.1f, 0.5f);
+        else if (o.K == PICARETA) c = new Color(0.65f, 0.2f, 0.9f, 0.55f);
+        else if (o.K == ROCHA) c = new Color(0.45f, 0.45f, 0.45f, 0.6f);
+        else if (o.K == AGUA) c = new Color(0.2f, 0.85f, 1f, 0.55f);
         else c = new Color(1f, 0.2f, 0.8f, 0.55f);
         // Cells that need raising are drawn flat at their target height plus 0.03 m. The rest
         // follow the ground.
