@@ -222,7 +222,7 @@ namespace Architect
                         state.V = v;
                         state.Mod = mod[v.i];
                         state.Level = levels[v.i];
-                        state.Gentle = smooths[v.i];
+                        state.Smooth = smooths[v.i];
                         saved.Add(state);
 
                         levels[v.i] = storedHeight;
@@ -242,7 +242,7 @@ namespace Architect
                 {
                     ((bool[])fModAlt.GetValue(state.V.tc))[state.V.i] = state.Mod;
                     ((float[])fLevel.GetValue(state.V.tc))[state.V.i] = state.Level;
-                    ((float[])fSmooth.GetValue(state.V.tc))[state.V.i] = state.Gentle;
+                    ((float[])fSmooth.GetValue(state.V.tc))[state.V.i] = state.Smooth;
                 }
 
                 // The restored values are persisted to the same set of terrain comps. If that

@@ -164,7 +164,7 @@ namespace Architect
     internal sealed class ResetHeight
     {
       internal VertexReset V; internal bool Mod;
-      internal float Level, Gentle;
+      internal float Level, Smooth;
     }
     internal sealed class ResetPainting
     {
@@ -221,12 +221,12 @@ namespace Architect
     {
       internal Vertex V;
       internal bool Mod;
-      internal float Level, Gentle;
+      internal float Level, Smooth;
     }
     private sealed class CopyGround
     {
       internal bool[] Mod, NewMod;
-      internal float[] Level, NewLevel, Gentle, NewSmooth;
+      internal float[] Level, NewLevel, Smooth, NewSmooth;
     }
     private sealed class Datum
     {

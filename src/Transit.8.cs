@@ -49,14 +49,14 @@ namespace Architect
             cd = new CopyGround {
               Mod    = (bool[])((bool[])fModAlt.GetValue(vx.tc)).Clone(),
               Level  = (float[])((float[])fLevel.GetValue(vx.tc)).Clone(),
-              Gentle = (float[])((float[])fSmooth.GetValue(vx.tc)).Clone()
+              Smooth = (float[])((float[])fSmooth.GetValue(vx.tc)).Clone()
             };
             // The new arrays start as clones of the snapshot, so vertices the plan doesn't touch
-            // keep their values. Mod, Level and Gentle stay untouched for the later comparison and
+            // keep their values. Mod, Level and Smooth stay untouched for the later comparison and
             // for rollback.
             cd.NewMod    = (bool[])cd.Mod.Clone();
             cd.NewLevel  = (float[])cd.Level.Clone();
-            cd.NewSmooth = (float[])cd.Gentle.Clone();
+            cd.NewSmooth = (float[])cd.Smooth.Clone();
             copies[vx.tc] = cd;
           }
 
@@ -90,7 +90,7 @@ namespace Architect
         // meanwhile aborts the move before anything is written.
         if (!d.Value.Mod.SequenceEqual((bool[])fModAlt.GetValue(d.Key)) ||
             !d.Value.Level.SequenceEqual((float[])fLevel.GetValue(d.Key)) ||
-            !d.Value.Gentle.SequenceEqual((float[])fSmooth.GetValue(d.Key)))
+            !d.Value.Smooth.SequenceEqual((float[])fSmooth.GetValue(d.Key)))
           throw new InvalidOperationException("The ground changed during authorization.");
       }
 
@@ -114,7 +114,7 @@ namespace Architect
         foreach (var d in copies) {
           fModAlt.SetValue(d.Key, d.Value.Mod);
           fLevel.SetValue(d.Key, d.Value.Level);
-          fSmooth.SetValue(d.Key, d.Value.Gentle);
+          fSmooth.SetValue(d.Key, d.Value.Smooth);
         }
         Persist(touch);
         throw;

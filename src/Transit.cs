@@ -142,7 +142,7 @@ namespace Architect
                             float[] s = fSmooth.GetValue(v.tc) as float[];
                             if (m == null || t == null || s == null || v.i >= m.Length || v.i >= t.Length || v.i >= s.Length)
                                 throw new InvalidOperationException("Height data unavailable.");
-                            p.Heights.Add(new ResetHeight { V = new VertexReset { TC = v.tc, HM = v.hm, I = v.i }, Mod = m[v.i], Level = t[v.i], Gentle = s[v.i] });
+                            p.Heights.Add(new ResetHeight { V = new VertexReset { TC = v.tc, HM = v.hm, I = v.i }, Mod = m[v.i], Level = t[v.i], Smooth = s[v.i] });
                             p.Compilers.Add(v.tc);
                         }
                     }
@@ -215,7 +215,7 @@ namespace Architect
                 float[] s = (float[])fSmooth.GetValue(h.V.TC);
                 // Exact float comparison is intended. An untouched value equals the copy taken at
                 // capture, and any edit since then fails the check.
-                if (m[h.V.I] != h.Mod || t[h.V.I] != h.Level || s[h.V.I] != h.Gentle) return false;
+                if (m[h.V.I] != h.Mod || t[h.V.I] != h.Level || s[h.V.I] != h.Smooth) return false;
             }
             foreach (ResetPainting p2 in p.Paintings)
             {
@@ -271,7 +271,7 @@ namespace Architect
                 z.Write(h.V.I);
                 z.Write(h.Mod);
                 z.Write(h.Level);
-                z.Write(h.Gentle);
+                z.Write(h.Smooth);
             }
             z.Write(p.Paintings.Count);
             foreach (ResetPainting pt in p.Paintings)
@@ -319,7 +319,7 @@ namespace Architect
                 {
                     ((bool[])fModAlt.GetValue(h.V.TC))[h.V.I] = h.Mod;
                     ((float[])fLevel.GetValue(h.V.TC))[h.V.I] = h.Level;
-                    ((float[])fSmooth.GetValue(h.V.TC))[h.V.I] = h.Gentle;
+                    ((float[])fSmooth.GetValue(h.V.TC))[h.V.I] = h.Smooth;
                 }
                 foreach (ResetPainting pt in p.Paintings)
                 {
