@@ -888,13 +888,13 @@ internal static class Dismantle
             var cz = cp.GetComponentInParent<ZNetView>();
             // Another owner means a chest from the area may be open elsewhere, so its contents are
             // not taken.
-            if (cz == null || !cz.IsOwner())
-            {
-                // What earlier chests held and did not fit is dropped instead of being lost.
-                foreach (var pend in pendingItems) ItemDrop.DropItem(pend, pend.m_stack, fruitPlace + Vector3.up, Quaternion.identity);
-                Notify("another player has a chest from the circle open, try again");
-                yield break;
-            }
+            if (cz == null || !cz.IsOwner()) { Notify("another player has a chest from the circle open, try again"); yield break; }
+        }
+        // Every chest's owner is checked above before any chest is emptied, so a refusal loses nothing.
+        foreach (var p in pecas)
+        {
+            var cp = p.GetComponentInChildren<Container>();
+            if (cp == null || cp.GetInventory() == null || cp.GetInventory().NrOfItems() == 0) continue;
             var itensInternos = new List<ItemDrop.ItemData>();
             // Items are cloned before RemoveAll empties the chest. The clones then go to the
             // destinations, and whatever does not fit is kept for later.
