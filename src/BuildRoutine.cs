@@ -228,10 +228,11 @@ namespace Architect {
     static List<Container> Chests(Vector3 c) {
       var list = new List<Container>();
       foreach (var chest in UnityEngine.Object.FindObjectsOfType<Container>()) {
-        // Chests in use, bench chests, and those the player may not use are left out.
+        // Chests in use, bench chests, the sites' helper chests, and those the player may not use
+        // are left out.
         if (chest == null || chest.GetInventory() == null || chest.IsInUse()) continue;
         var piece = chest.GetComponentInParent<Piece>();
-        if (piece == null || BuildBench.Eh(piece)) continue;
+        if (piece == null || BuildBench.Eh(piece) || IsHelper(piece)) continue;
         if (!Owner.Chest(piece) && !Owner.Admin) continue;
         var at = chest.transform.position;
         // Distance is measured horizontally from the central point.
@@ -933,6 +934,8 @@ namespace Architect {
       }
       int back = 0;
       bool away = false;
+      // Unfinished sites that already got material keep the helper chests within 50 m of them.
+      var others = BuildSchedule.Read().Where(a => a.Situation != "feita" && BuildSchedule.Key(a) != BuildSchedule.Key(t) && deliveredOnes.ContainsKey(BuildSchedule.Key(a))).ToList();
       foreach (var chest in UnityEngine.Object.FindObjectsOfType<Container>()) {
         if (!Budget.Finished()) yield return null;
         if (chest == null || chest.GetInventory() == null) continue;
@@ -940,9 +943,9 @@ namespace Architect {
         if (holder == null || !IsHelper(holder)) continue;
         var at = chest.transform.position;
         if (new Vector2(at.x - t.Point.x, at.z - t.Point.z).magnitude > 55f) continue;
-        // A chest in use is skipped and the site is not marked as collected, so collection is
-        // tried again later.
-        if (chest.IsInUse()) { away = true; continue; }
+        // A chest in use, or kept for another site, is skipped and the site is not marked as
+        // collected, so collection is tried again later.
+        if (chest.IsInUse() || others.Any(a => Dist(at, a.Point.x, a.Point.z) <= 50f)) { away = true; continue; }
         var nview = holder.GetComponent<ZNetView>();
         if (nview != null) nview.ClaimOwnership();
         var inv = chest.GetInventory();

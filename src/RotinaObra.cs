@@ -376,11 +376,11 @@ namespace Architect
             var r = new List<Container>();
             foreach (var d in UnityEngine.Object.FindObjectsOfType<Container>())
             {
-                // Chests in use, chests belonging to a work bench, and chests without the player's
-                // rights are left out. Distance is horizontal only.
+                // Chests in use, chests belonging to a work bench, the helper chests of the sites,
+                // and chests without the player's rights are left out. Distance is horizontal only.
                 if (d == null || d.GetInventory() == null || d.IsInUse()) continue;
                 var p = d.GetComponentInParent<Piece>();
-                if (p == null || BuildBench.Eh(p)) continue;
+                if (p == null || BuildBench.Eh(p) || EhAuxiliar(p)) continue;
                 if (!(Owner.Chest(p) || Owner.Admin)) continue;
                 Vector3 q = d.transform.position;
                 if (new Vector2(q.x - c.x, q.z - c.z).magnitude > Plugin.RaioBau.Value) continue;
@@ -1554,6 +1554,9 @@ namespace Architect
             }
             int recolhido = 0;
             bool ocupado = false;
+            // Unfinished sites that already got material keep the helper chests within 50 m of them.
+            List<AgendaObra.Tarefa> outras = AgendaObra.Ler().Where(a => a.Situacao != "feita"
+                && AgendaObra.Chave(a) != AgendaObra.Chave(t) && entregues.ContainsKey(AgendaObra.Chave(a))).ToList();
             foreach (Container bau in UnityEngine.Object.FindObjectsOfType<Container>())
             {
                 if (Budget.Finished()) yield return null;
@@ -1563,7 +1566,8 @@ namespace Architect
                 Vector3 q = bau.transform.position;
                 // Only helper chests within 55 m of the site give anything back.
                 if (new Vector2(q.x - t.Ponto.x, q.z - t.Ponto.z).magnitude > 55f) continue;
-                if (bau.IsInUse()) { ocupado = true; continue; }
+                // A chest in use, or kept for another site, is tried again later.
+                if (bau.IsInUse() || outras.Any(a => Dist(q, a.Ponto.x, a.Ponto.z) <= 50f)) { ocupado = true; continue; }
                 ZNetView v = p.GetComponent<ZNetView>();
                 if (v != null) v.ClaimOwnership();
                 Inventory inv = bau.GetInventory();
@@ -1598,8 +1602,8 @@ namespace Architect
             }
             // After collection the site is handed to cleanup.
             limpar[AgendaObra.Chave(t)] = t.Ponto;
-            // An open chest leaves the task without "@recolhida", so collection is tried again
-            // later.
+            // An open chest, or one kept for another site, leaves the task without "@recolhida",
+            // so collection is tried again later.
             if (!ocupado) dados["@recolhida"] = 1;
             Gravar();
             if (recolhido > 0)

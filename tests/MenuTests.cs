@@ -136,6 +136,18 @@ namespace Architect.Tests
             Assert.DoesNotContain("architect_agenda_auxiliar", world);
             Assert.Equal(1, world.Split('\n').Count(l => l.Contains("piece_chest_wood")));
             Assert.StartsWith("v1|parada", File.ReadAllText(Directory.GetFiles(host.File_("Architect"), "rotina-*.txt").Single()));
+            // Casa near the base gets its helper chest beside the central bench, and keeps what it holds: another task
+            // neither counts it as base stock when it starts nor takes it back with its own leftover.
+            using var near = new HostRun();
+            Blueprints(near);
+            o = near.Run(Schedule.Replace("put Stone 100", "put Stone 40")
+                    .Replace(FixAndAdd("Casa", "18 34.58 16", "30 35.32 28"), FixAndAdd("Casa", "8 34.66 14", "18 33.7 22"))
+                + "use 3 34.74 3\nbutton Build | schedule\nbutton [  ]  Build Casa (18, 22)\nbutton Run (1)\nuntil material de Casa\n"
+                + "use 3 34.74 3\nbutton Build | schedule\nbutton Stop automatic schedule\nuse 3 34.74 3\nbutton Cancel | all\nbutton Yes\n"
+                + "frames 5\nuse 3 34.74 3\nbutton Build | schedule\nbutton [  ]  Build Torre (-28, -28)\nbutton Run (1)\nframes 5\n"
+                + "give Stone 10\nuse 6 35.39 3\nput Stone 10\nkey Tab\nuntil Torre: finished\nwait 10\ninventory 0.6 34.15 1.61\nquit\n");
+            Assert.Contains("falta material: Stone 15/23", o);
+            Assert.Contains("Stone x25", After(o, "inventory", 0));
         }
 
         // The routine's overlap test: separating axes on the XZ plane, touching counts, the turn of the build counts.
